@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace DordaRia.Sections;
+
+public sealed record ShotDetection(
+    List<(double startSec, double endSec)> Shots,
+    byte[] TinyFrames,
+    int FrameCount,
+    double Fps);
+
+public sealed record AiShot(
+    double StartSec,
+    double EndSec,
+    double Score,
+    double Saliency,
+    double Motion,
+    double Exposure)
+{
+    public double DurationSec => EndSec - StartSec;
+}

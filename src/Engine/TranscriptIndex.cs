@@ -1,0 +1,3 @@
+namespace DordaRia.Engine;
+
+public sealed record TranscriptSegment(double StartSec, double EndSec, string Text);
