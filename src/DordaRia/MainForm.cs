@@ -140,22 +140,22 @@ public sealed class MainForm : Form
 
         // sections — every one wrapped so a single broken section can't kill the app at startup;
         // a bad section shows an error panel and the rest of the app runs.
-        AddSectionSafe("Library", () => new LibraryControl());
-        AddSectionSafe("Sync", () => new SyncControl());
-        AddSectionSafe("Convert", () => new ConvertControl());
-        AddSectionSafe("View", () => new ViewControl());
-        AddSectionSafe("Player", () => new PlayerControl());
-        AddSectionSafe("Fly", () => new FlyControl());
-        AddSectionSafe("Studio", () => new StudioControl());
-        AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
-        AddSectionSafe("MovieMixer", () => new MovieMixerControl());
-        AddSectionSafe("ClipSorter", () => new ClipSorterControl());
-        AddSectionSafe("Utilities", () => new UtilitiesControl());
-        AddSectionSafe("Toolbox", () => new ToolboxControl());
-        AddSectionSafe("AiLab", () => new AiLabControl());
-        AddSectionSafe("QuestShare", () => new QuestShareControl());
-        AddSectionSafe("Control", () => new CameraControl());
-        AddSectionSafe("Upload", () => new UploadControl());
+        // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
+        // joins with [sync]: AddSectionSafe("Sync", () => new SyncControl());
+        // joins with [convert]: AddSectionSafe("Convert", () => new ConvertControl());
+        // joins with [viewers]: AddSectionSafe("View", () => new ViewControl());
+        // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
+        // joins with [viewers]: AddSectionSafe("Fly", () => new FlyControl());
+        // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
+        // joins with [filmcraft]: AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
+        // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
+        // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
+        // joins with [utilities]: AddSectionSafe("Utilities", () => new UtilitiesControl());
+        // joins with [toolbox]: AddSectionSafe("Toolbox", () => new ToolboxControl());
+        // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
+        // joins with [quest]: AddSectionSafe("QuestShare", () => new QuestShareControl());
+        // joins with [camera]: AddSectionSafe("Control", () => new CameraControl());
+        // joins with [upload]: AddSectionSafe("Upload", () => new UploadControl());
         AddSectionSafe("Logs", () => new LogsControl());
         AddSectionSafe("About", () => new AboutControl());
         NavigateTo("Library");
@@ -217,13 +217,13 @@ public sealed class MainForm : Form
             }
         }
         // S/C/F in the native player
-        if (_active == "Player" && _sections.TryGetValue("Player", out var sec) &&
-            sec is PlayerControl pc && (keyData == Keys.S || keyData == Keys.C ||
-                                        keyData == Keys.F))
-        {
-            pc.HandlePlayerKey(keyData);
-            return true;
-        }
+        // joins with [player]: if (_active == "Player" && _sections.TryGetValue("Player", out var sec) &&
+            // joins with [player]: sec is PlayerControl pc && (keyData == Keys.S || keyData == Keys.C ||
+                                        // joins with [player]: keyData == Keys.F))
+        // joins with [player]: {
+            // joins with [player]: pc.HandlePlayerKey(keyData);
+            // joins with [player]: return true;
+        // joins with [player]: }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
@@ -350,36 +350,36 @@ public sealed class MainForm : Form
     public void OpenInView(string photoPath)
     {
         NavigateTo("View");
-        if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
+        // joins with [viewers]: if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
     }
 
     /// <summary>Load a photo or video straight in the Flight viewer</summary>
     public void OpenInFly(string mediaPath)
     {
         NavigateTo("Fly");
-        if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
+        // joins with [viewers]: if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
     }
 
     /// <summary>Open a video in the native player</summary>
     public void OpenInPlayer(string mediaPath)
     {
         NavigateTo("Player");
-        if (_sections["Player"] is PlayerControl pc) _ = pc.LoadVideoAsync(mediaPath);
+        // joins with [player]: if (_sections["Player"] is PlayerControl pc) _ = pc.LoadVideoAsync(mediaPath);
     }
 
     /// <summary>Queue a native .360 for conversion — lands on the Convert screen with it staged</summary>
     public void SendToConvert(string mediaPath)
     {
         NavigateTo("Convert");
-        if (_sections["Convert"] is ConvertControl cc) cc.EnqueueFiles(new[] { mediaPath });
+        // joins with [convert]: if (_sections["Convert"] is ConvertControl cc) cc.EnqueueFiles(new[] { mediaPath });
     }
 
     /// <summary>Hand a list of shots to the Movie Mixer — lands on the Movie Mixer with them added.</summary>
-    public void SendToMovieMixer(List<Sections.AiEdit.MixerShot> shots)
-    {
-        NavigateTo("MovieMixer");
-        if (_sections["MovieMixer"] is MovieMixerControl mm) mm.AddShots(shots);
-    }
+    // joins with [mixer]: public void SendToMovieMixer(List<Sections.AiEdit.MixerShot> shots)
+    // joins with [mixer]: {
+        // joins with [mixer]: NavigateTo("MovieMixer");
+        // joins with [mixer]: if (_sections["MovieMixer"] is MovieMixerControl mm) mm.AddShots(shots);
+    // joins with [mixer]: }
 
     public void SetStatus(string text)
     {

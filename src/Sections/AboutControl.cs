@@ -300,7 +300,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                 BackColor = Color.Transparent,
                 Padding = new Padding(0, 0, 0, 14)
             };
-            foreach (var line in entry.Highlights.Reverse())
+            foreach (var line in Enumerable.Reverse(entry.Highlights))
             {
                 var lbl = new Label
                 {
