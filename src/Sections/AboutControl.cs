@@ -264,6 +264,8 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
             sizeRow.Controls.Add(b);
         }
         card.Controls.Add(sizeRow);
+        // Dock=Top docks bottom-up: put the title and rows back in reading order
+        foreach (var c in card.Controls.Cast<Control>().ToArray()) c.BringToFront();
 
         return card;
     }

@@ -106,7 +106,7 @@ public sealed class ShortcutHelpDialog : Form
             new[] { "Ctrl+K", "Command palette — jump anywhere" },
             new[] { "F1", "This shortcut list" },
             new[] { "Ctrl+,", "Appearance settings" },
-            new[] { "Ctrl+1 … Ctrl+9", "Jump to Library … Clip Sorter" },
+            new[] { "Ctrl+1 … Ctrl+9", "Jump to Library … Movie Mixer" },
             new[] { "Space", "Play / pause (Player, Studio)" },
             new[] { "← / →", "Seek 5 s (Player)" },
             new[] { "F", "Fullscreen (Player, View)" },

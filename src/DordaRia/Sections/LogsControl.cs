@@ -129,7 +129,7 @@ public sealed class LogsControl : WForms.UserControl, ISectionLifecycle
             Directory.CreateDirectory(AppLog.LogsDir);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = "explorer.exe",
+                FileName = Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe",
                 Arguments = "\"" + AppLog.LogsDir + "\"",
                 UseShellExecute = true,
             });
