@@ -147,7 +147,7 @@ public sealed class MainForm : Form
         // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
         // joins with [viewers]: AddSectionSafe("Fly", () => new FlyControl());
         // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
-        // joins with [filmcraft]: AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
+        AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
         // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
         // joins with [utilities]: AddSectionSafe("Utilities", () => new UtilitiesControl());

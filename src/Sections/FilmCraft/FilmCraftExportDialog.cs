@@ -87,9 +87,9 @@ namespace DordaRia.Sections.FilmCraft
 
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
             _go = new Button { Text = "Export", Width = 110, DialogResult = DialogResult.None };
-            _cancel = new Button { Text = "Close", Width = 110, DialogResult = DialogResult.Cancel };
+            _cancel = new Button { Text = "Close", Width = 110, DialogResult = DialogResult.None };
             _go.Click += (_, __) => StartExport();
-            _cancel.Click += (_, __) => CancelExport();
+            _cancel.Click += (_, __) => { if (_exporting) CancelExport(); else Close(); };
             bottom.Controls.Add(_cancel);
             bottom.Controls.Add(_go);
             layout.Controls.Add(new Label(), 0, r);
@@ -117,7 +117,8 @@ namespace DordaRia.Sections.FilmCraft
             {
                 double scale = _preset.SelectedIndex switch
                 {
-                    1 or 2 => 1.0,
+                    1 => 1.0,
+                    2 => 2.0,
                     3 => 0.5, // 720p draft
                     _ => 1.0,
                 };
