@@ -30,8 +30,13 @@ public class ThemeManagerTests
     [Fact]
     public void ChoicesApplyAtOnceAreSavedAndComeBackOnLoad()
     {
+        var card = new Panel { BackColor = Theme.Panel, Controls = { new TextBox(), new Label { ForeColor = Theme.Accent } } };
         ThemeManager.SetTheme("Arctic");
         ThemeManager.SetAccent("Violet");
+        Theme.ApplyDark(card);
+        Assert.Equal(Theme.Panel, card.BackColor);
+        Assert.Equal(Theme.Bg2, card.Controls[0].BackColor);
+        Assert.Equal(Theme.Accent, card.Controls[1].ForeColor);
         ThemeManager.SetTextSize("Large");
         Assert.Equal(ColorTranslator.FromHtml("#f7f9fc"), Theme.Bg);
         Assert.Equal(ColorTranslator.FromHtml("#a78bfa"), Theme.Accent);

@@ -32,16 +32,22 @@ public static class ToastHost
             ToastKind.Error => Theme.Danger,
             _ => Theme.Accent
         };
-        var toast = new Label
+        var font = Theme.Ui(10f);
+        var text = TextRenderer.MeasureText(message, font, new Size(400, 0), TextFormatFlags.WordBreak);
+        var toast = new Panel { Size = new Size(text.Width + 34, text.Height + 22), BackColor = Theme.Panel };
+        toast.Paint += (_, e) =>
         {
-            Text = message, AutoSize = true, MaximumSize = new Size(420, 0), Padding = new Padding(14, 10, 14, 10),
-            BackColor = Theme.Panel, ForeColor = Theme.Text, Font = Theme.Ui(10f), BorderStyle = BorderStyle.FixedSingle
+            using var bar = new SolidBrush(color);
+            using var pen = new Pen(Theme.Border);
+            e.Graphics.FillRectangle(bar, 0, 0, 4, toast.Height);
+            e.Graphics.DrawRectangle(pen, 0, 0, toast.Width - 1, toast.Height - 1);
+            TextRenderer.DrawText(e.Graphics, message, font, new Rectangle(18, 11, text.Width + 4, text.Height), Theme.Text, TextFormatFlags.WordBreak);
         };
-        toast.Paint += (_, e) => { using var b = new SolidBrush(color); e.Graphics.FillRectangle(b, 0, 0, 4, toast.Height); };
         form.Controls.Add(toast);
         toast.BringToFront();
         Shown.Add(toast);
         Layout();
+        toast.Refresh();
         var timer = new System.Windows.Forms.Timer { Interval = Math.Max(500, ms) };
         timer.Tick += (_, _) =>
         {
@@ -49,6 +55,7 @@ public static class ToastHost
             Shown.Remove(toast);
             toast.Parent?.Controls.Remove(toast);
             toast.Dispose();
+            font.Dispose();
             Layout();
         };
         timer.Start();
