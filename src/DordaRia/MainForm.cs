@@ -141,7 +141,7 @@ public sealed class MainForm : Form
         // sections — every one wrapped so a single broken section can't kill the app at startup;
         // a bad section shows an error panel and the rest of the app runs.
         // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
-        // joins with [sync]: AddSectionSafe("Sync", () => new SyncControl());
+        AddSectionSafe("Sync", () => new SyncControl());
         // joins with [convert]: AddSectionSafe("Convert", () => new ConvertControl());
         // joins with [viewers]: AddSectionSafe("View", () => new ViewControl());
         // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());

@@ -630,7 +630,7 @@ public sealed class SyncControl : UserControl
         {
             ct.ThrowIfCancellationRequested();
             index++;
-            string dest = Path.Combine(StagingRoot, $"{index:0000}_{SanitizeFileName(obj.Name)}");
+            string dest = Path.Combine(Directory.CreateDirectory(Path.Combine(StagingRoot, $"{index:0000}")).FullName, SanitizeFileName(obj.Name));
             int i = index, count = wanted.Count;
             var p = new Progress<double>(v =>
             {
@@ -640,6 +640,7 @@ public sealed class SyncControl : UserControl
                 _totalLabel.Text = $"{(count == 0 ? 1 : (double)(i - 1) / count):P0} overall";
             });
             await WpdMtp.DownloadAsync(obj.DeviceId, obj.ObjectId, dest, p, ct).ConfigureAwait(true);
+            if (obj.Date.Year >= 1980) { File.SetCreationTime(dest, obj.Date); File.SetLastWriteTime(dest, obj.Date); }
             staged.Add(dest);
             _stagedToObjectId[dest] = obj.ObjectId;
             _fileBar.Fraction = 1;
