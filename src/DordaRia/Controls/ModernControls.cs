@@ -86,6 +86,9 @@ public class ModernCard : Panel
 
     protected virtual Color BorderColor => Theme.Border;
 
+    // A card in a table cell sizes to its content (an AutoSize row measures only AutoSize controls).
+    protected override void OnParentChanged(EventArgs e) { base.OnParentChanged(e); if (Parent is TableLayoutPanel) AutoSize = true; }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
