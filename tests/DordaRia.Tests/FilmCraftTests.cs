@@ -61,7 +61,7 @@ public class FilmCraftTests
     }
 
     [Fact]
-    public void ImportNewSequencePlaceAndScrubShowsTheFrameInPreviewMode()
+    public void ImportNewSequencePlaceAndScrubShowsTheFrameInPreviewMode() => TestEnv.OnUi(() =>
     {
         var (form, fc, tv, status) = Editor(place: false);
         using var _ = form;
@@ -84,10 +84,10 @@ public class FilmCraftTests
         Assert.NotEqual(Color.Black.ToArgb(), at3.ToArgb());
         fc.SetPlayhead(5);
         Assert.NotEqual(at3, Pixel(monitor));
-    }
+    });
 
     [Fact]
-    public void RazorThenRippleDeleteTheSelectedClip()
+    public void RazorThenRippleDeleteTheSelectedClip() => TestEnv.OnUi(() =>
     {
         var (form, fc, tv, status) = Editor();
         using var _ = form;
@@ -105,10 +105,10 @@ public class FilmCraftTests
         Assert.Equal(0, left.StartSec, 3);
         Assert.Equal(6, left.EndSec, 3);
         Assert.Empty(tv.SelectedClipIds);
-    }
+    });
 
     [Fact]
-    public void MarkersUndoAndRedoAnswerInTheStatusLine()
+    public void MarkersUndoAndRedoAnswerInTheStatusLine() => TestEnv.OnUi(() =>
     {
         var (form, fc, tv, status) = Editor(place: false);
         using var _ = form;
@@ -122,10 +122,10 @@ public class FilmCraftTests
         Assert.Equal("Nothing to undo.", status.Text);
         fc.UndoRedo(redo: true);
         Assert.Equal("Nothing to redo.", status.Text);
-    }
+    });
 
     [Fact]
-    public void PlayRunsThePlayheadToTheEndAndStops()
+    public void PlayRunsThePlayheadToTheEndAndStops() => TestEnv.OnUi(() =>
     {
         var (form, fc, tv, status) = Editor();
         using var _ = form;
@@ -135,10 +135,10 @@ public class FilmCraftTests
         Pump(() => play.Text == "Play");
         Assert.Equal("Play", play.Text);
         Assert.Equal(10, tv.PlayheadSec, 3);
-    }
+    });
 
     [Fact]
-    public void AMoveTheEngineRefusesShowsItsMessage()
+    public void AMoveTheEngineRefusesShowsItsMessage() => TestEnv.OnUi(() =>
     {
         var (form, fc, tv, status) = Editor();
         using var _ = form;
@@ -148,7 +148,7 @@ public class FilmCraftTests
         Assert.Equal("timeline.move refused: mock: unknown command", status.Text);
         Assert.Equal(Theme.Danger, status.ForeColor);
         Assert.Equal(0, Clips(tv)[0].StartSec, 3);
-    }
+    });
 
     sealed class Spy : IFilmCraftEngine
     {
@@ -166,7 +166,7 @@ public class FilmCraftTests
     }
 
     [Fact]
-    public void ExportDialogPresetsProgressAndCancelThatKeepsTheDialogOpen()
+    public void ExportDialogPresetsProgressAndCancelThatKeepsTheDialogOpen() => TestEnv.OnUi(() =>
     {
         var spy = new Spy();
         using var dlg = new FilmCraftExportDialog(spy, Path.Combine(Path.GetTempPath(), "fc-out.mp4"));
@@ -192,7 +192,7 @@ public class FilmCraftTests
         Assert.Equal(DialogResult.None, dlg.DialogResult);  // a modal dialog would close on any other result
         Assert.True(go.Enabled);
         Assert.Equal("Close", cancel.Text);
-    }
+    });
 
     [Fact]
     public void SequenceInspectParsesTicksTracksMarkersAndRefusals()

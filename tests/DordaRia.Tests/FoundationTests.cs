@@ -28,7 +28,7 @@ public class ThemeManagerTests
     static string SettingsPath => Path.Combine(ToolPaths.AppDataDir, "appearance.json");
 
     [Fact]
-    public void ChoicesApplyAtOnceAreSavedAndComeBackOnLoad()
+    public void ChoicesApplyAtOnceAreSavedAndComeBackOnLoad() => TestEnv.OnUi(() =>
     {
         var card = new Panel { BackColor = Theme.Panel, Controls = { new TextBox(), new Label { ForeColor = Theme.Accent } } };
         ThemeManager.SetTheme("Arctic");
@@ -53,7 +53,7 @@ public class ThemeManagerTests
         ThemeManager.Load();
         Assert.Equal("Dusk", ThemeManager.ThemeName);
         ThemeManager.SetTheme("Midnight"); ThemeManager.SetAccent("Cyan"); ThemeManager.SetTextSize("Normal");
-    }
+    });
 }
 
 public class AppLogTests
@@ -118,7 +118,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.False(Updater.IsNewer("1.0.23", "1.0.23"));
         Assert.False(Updater.IsNewer("1.0.9", "1.0.23"));
         var lines = new List<string>();
-        var path = await Updater.DownloadAsync(m.Zip, m.Version, new SyncProgress(lines), CancellationToken.None);
+        var path = await Updater.DownloadAsync(m.Zip, m.Version, new ListProgress(lines), CancellationToken.None);
         using var read = ZipFile.OpenRead(path);
         Assert.Equal("DordaRia.exe", read.Entries.Single().FullName);
         Assert.Contains(lines, l => l.Contains("100%"));
@@ -134,12 +134,12 @@ public sealed class UpdaterTests : IDisposable
         Environment.SetEnvironmentVariable("DORDARIA_UPDATE_URL", _prefix + "bad.json");
         Assert.Null(await Updater.GetLatestAsync(CancellationToken.None));
         _files["broken.zip"] = Encoding.UTF8.GetBytes("not a zip");
-        await Assert.ThrowsAnyAsync<Exception>(() => Updater.DownloadAsync(_prefix + "broken.zip", "9.9.9", new SyncProgress(new()), CancellationToken.None));
+        await Assert.ThrowsAnyAsync<Exception>(() => Updater.DownloadAsync(_prefix + "broken.zip", "9.9.9", new ListProgress(new()), CancellationToken.None));
     }
 }
 
 /// <summary>Reports on the calling thread (Progress&lt;T&gt; would post to the thread pool).</summary>
-sealed class SyncProgress(List<string> sink) : IProgress<string>
+sealed class ListProgress(List<string> sink) : IProgress<string>
 {
     public void Report(string value) { lock (sink) sink.Add(value); }
 }
@@ -155,7 +155,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void NavigatesBySidebarShortcutsAndShowsAnErrorPanelForABrokenSection()
+    public void NavigatesBySidebarShortcutsAndShowsAnErrorPanelForABrokenSection() => TestEnv.OnUi(() =>
     {
         using var f = new MainForm();
         f.Show();
@@ -174,13 +174,13 @@ public class MainFormTests
         Assert.Contains("camera cable on fire", File.ReadAllText(Path.Combine(AppLog.LogsDir, "startup.log")));
         Assert.True(Key(f, Keys.Control | Keys.D1)); // Ctrl+1 is Library
         Assert.False(about.Visible);
-    }
+    });
 }
 
 public class SectionTests
 {
     [Fact]
-    public void LogsSectionListsTailsAndDeletesLogFiles()
+    public void LogsSectionListsTailsAndDeletesLogFiles() => TestEnv.OnUi(() =>
     {
         AppLog.Write("convert", "encoded GS010001");
         using var logs = new LogsControl();
@@ -191,13 +191,13 @@ public class SectionTests
         TestEnv.Click(TestEnv.All(logs).OfType<ModernButton>().Single(b => b.Text == "Clear selected"));
         Assert.False(File.Exists(Path.Combine(AppLog.LogsDir, "convert.log")));
         Assert.DoesNotContain(list.Items.Cast<object>(), i => i.ToString()!.StartsWith("convert.log"));
-    }
+    });
 
     [Fact]
-    public void AboutSaysWhenModelCreditsAreMissing()
+    public void AboutSaysWhenModelCreditsAreMissing() => TestEnv.OnUi(() =>
     {
         using var about = new AboutControl();
         TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "AI model credits"));
         Assert.Contains(TestEnv.All(about).OfType<Label>(), l => l.Text == "Model credits file not found next to the app.");
-    }
+    });
 }

@@ -128,28 +128,10 @@ public class SyncTests : IDisposable
         Assert.True(ok());
     }
 
-    static Control? _ui;
-
-    /// <summary>One UI thread for every section test (Mono's WinForms keeps to one); it runs message loops for the test's form.</summary>
-    static Control Ui()
-    {
-        lock (typeof(SyncTests))
-        {
-            if (_ui != null) return _ui;
-            using var ready = new ManualResetEventSlim();
-            var t = new Thread(() => { _ui = new Control(); _ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            ready.Wait();
-            return _ui!;
-        }
-    }
-
     /// <summary>Runs a script against a SyncControl on the UI thread; answers the delete dialog with <paramref name="answer"/>.</summary>
     static void OnUi(string answer, Func<SyncControl, Task> script)
     {
-        var done = new TaskCompletionSource<bool>();
-        Ui().BeginInvoke(new Action(async () =>
+        TestEnv.OnUi(async () =>
         {
             var form = new Form { ClientSize = new Size(1000, 700) };
             var sync = new SyncControl { Dock = DockStyle.Fill };
@@ -165,11 +147,9 @@ public class SyncTests : IDisposable
             };
             timer.Start();
             form.Show();
-            try { await script(sync); done.SetResult(true); }
-            catch (Exception ex) { done.SetException(ex); }
+            try { await script(sync); }
             finally { timer.Dispose(); form.Dispose(); }
-        }));
-        Assert.True(done.Task.Wait(60_000), "the section did not finish");
+        });
     }
 
     static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Descendants(k)));

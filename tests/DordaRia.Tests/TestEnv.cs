@@ -22,6 +22,38 @@ static class TestEnv
         return dir;
     }
 
+    static Control? _ui;
+
+    /// <summary>The one UI thread every test that builds controls runs on (Mono's WinForms keeps to one), with its message loop.</summary>
+    public static Control UiThread()
+    {
+        lock (Root)
+        {
+            if (_ui != null) return _ui;
+            using var ready = new ManualResetEventSlim();
+            var t = new Thread(() => { _ui = new Control(); _ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.Wait();
+            return _ui!;
+        }
+    }
+
+    /// <summary>Runs <paramref name="script"/> on the UI thread and waits for it, rethrowing what it threw.</summary>
+    public static void OnUi(Func<Task> script, int timeoutMs = 120_000)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiThread().BeginInvoke(new Action(async () =>
+        {
+            try { await script(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        }));
+        Assert.True(Task.WhenAny(done.Task, Task.Delay(timeoutMs)).Result == done.Task, "the UI script did not finish");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    public static void OnUi(Action script) => OnUi(() => { script(); return Task.CompletedTask; });
+
     /// <summary>Raises a control's Click the way a mouse click does.</summary>
     public static void Click(Control c) =>
         typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
