@@ -111,6 +111,7 @@ static class Polyfills
     {
         public bool Contains(string value, StringComparison comparison) => s.IndexOf(value, comparison) >= 0;
         public bool Contains(char value) => s.IndexOf(value) >= 0;
+        public string[] Split(string separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
     }
 
     extension(Stream source)
@@ -131,6 +132,11 @@ static class Polyfills
             ct.ThrowIfCancellationRequested();
             return await reader.ReadToEndAsync().WaitAsync(ct).ConfigureAwait(false);
         }
+    }
+
+    extension(TextWriter writer)
+    {
+        public Task FlushAsync(CancellationToken ct) => ct.IsCancellationRequested ? Task.FromCanceled(ct) : writer.FlushAsync();
     }
 
     extension(Task task)

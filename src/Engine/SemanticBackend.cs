@@ -86,24 +86,24 @@ public sealed class SemanticBackend : IDisposable
 
     private static async Task<string?> ReadLineAsync(Process p, DateTime deadline, CancellationToken ct)
     {
+        var read = p.StandardOutput.ReadLineAsync(ct).AsTask();
         while (DateTime.UtcNow < deadline)
         {
             if (p.HasExited) return null;
-            var read = p.StandardOutput.ReadLineAsync(ct).AsTask();
             var per = Task.Delay(TimeSpan.FromSeconds(2), ct);
             var t = await Task.WhenAny(read, per).ConfigureAwait(false);
             if (t == read) return await read.ConfigureAwait(false);
         }
-        return await p.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false);
+        return await read.ConfigureAwait(false);
     }
 
     // --- Embedding ----------------------------------------------------------
-    public Task<float[]> EmbedQueryAsync(string query, CancellationToken ct) =>
+    public Task<float[]> EmbedQueryAsync(string query, CancellationToken ct = default) =>
         EmbedOneAsync(new[] { query }, "query", null, ct)
             .ContinueWith(t => t.Result[0], ct);
 
     public async Task<float[][]> EmbedDocumentsAsync(
-        IReadOnlyList<string> docs, IProgress<double>? progress, CancellationToken ct) =>
+        IReadOnlyList<string> docs, IProgress<double>? progress = null, CancellationToken ct = default) =>
         await EmbedOneAsync(docs, "document", progress, ct).ConfigureAwait(false);
 
     private async Task<float[][]> EmbedOneAsync(

@@ -118,7 +118,7 @@ main()
         }
 
         log?.Report("Checking faster-whisper (one-time install)…");
-        var pip = Path.Combine(PythonSidecar.VenvDir, "Scripts", "pip.exe");
+        var pip = Path.DirectorySeparatorChar == '\\' ? Path.Combine(PythonSidecar.VenvDir, "Scripts", "pip.exe") : Path.Combine(PythonSidecar.VenvDir, "bin", "pip");
         // `pip show` exits 0 if installed; install if not.
         if (!await PythonSidecar.RunCaptureAsync(pip, "show faster-whisper", PythonSidecar.DataDir, null,
                 TimeSpan.FromMinutes(2), ct).ConfigureAwait(false))
