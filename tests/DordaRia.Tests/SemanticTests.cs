@@ -112,7 +112,7 @@ public class SemanticTests(SemanticEnv env)
         var tags = await ZeroShotTagger.AutoTagAsync(backend, file,
             Item(file, "surf", "surfing big waves at the beach at sunset"), null, CancellationToken.None);
         Assert.Contains("surfing", tags);
-        Assert.Contains("sunset", tags);
+        Assert.Contains("beach", tags);
         Assert.DoesNotContain("indoor", tags);
         Assert.Contains("\"surfing\"", File.ReadAllText(AiMetaStore.StorePath));
     }

@@ -36,7 +36,8 @@ class SentenceTransformer:
         v = [0.0] * self.dims
         for feature, weight in _features(text).items():
             h = hashlib.md5(feature.encode("utf-8")).digest()
-            v[int.from_bytes(h[:4], "little") % self.dims] += weight if h[4] & 1 else -weight
+            for j in range(4):  # four signed slots per feature, so one collision moves a score little
+                v[int.from_bytes(h[2 * j:2 * j + 2], "little") % self.dims] += weight if h[8 + j] & 1 else -weight
         norm = math.sqrt(sum(x * x for x in v))
         return [x / norm for x in v] if norm else v
 
@@ -46,8 +47,9 @@ def _features(text):
     for w in re.findall(r"[^\W_]+", _PROMPTS.sub(" ", text).lower()):
         if w in _STOP:
             continue
-        feats["w:" + w] = feats.get("w:" + w, 0.0) + 1.0
-        p = "#" + w + "#" if w.isalpha() else ""
+        # Words weigh most, numbers (sizes, dates) little; the trigrams of longer words match word forms.
+        feats["w:" + w] = feats.get("w:" + w, 0.0) + (1.0 if w.isalpha() else 0.3)
+        p = "#" + w + "#" if w.isalpha() and len(w) >= 4 else ""
         for i in range(len(p) - 2):
             feats["c:" + p[i:i + 3]] = feats.get("c:" + p[i:i + 3], 0.0) + 0.25
     return feats
