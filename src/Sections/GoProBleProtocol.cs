@@ -224,7 +224,7 @@ namespace DordaRia.Sections
             }
             id = message[0];
             status = (GoProCommandStatus)message[1];
-            payload = message.Length > 2 ? message[2..] : Array.Empty<byte>();
+            payload = message.Length > 2 ? message.AsSpan(2).ToArray() : Array.Empty<byte>();
             return true;
         }
 

@@ -10,6 +10,7 @@ using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Storage.Streams;
+using Timer = System.Threading.Timer;
 
 namespace DordaRia.Sections
 {
