@@ -17,14 +17,14 @@ namespace Windows.Devices.Bluetooth
         private BluetoothAdapter() { }
 
         // Like a PC without Bluetooth, there is no default adapter unless the simulated radio is on.
-        public static IAsyncOperation<BluetoothAdapter> GetDefaultAsync() =>
+        public static IAsyncOperation<BluetoothAdapter?> GetDefaultAsync() =>
             AsyncOperation.Run(5, () => SimulatedGoPro.RadioOn ? new BluetoothAdapter() : null);
     }
 
     public sealed class BluetoothLEDevice : IDisposable
     {
         internal readonly SimulatedGoPro Camera;
-        internal GattDeviceService Service;
+        internal GattDeviceService? Service;
 
         internal BluetoothLEDevice(SimulatedGoPro camera)
         {
@@ -35,10 +35,10 @@ namespace Windows.Devices.Bluetooth
         public string Name => Camera.Name;
         public DeviceInformation DeviceInformation { get; }
         public BluetoothConnectionStatus ConnectionStatus { get; private set; }
-        public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
+        public event TypedEventHandler<BluetoothLEDevice, object>? ConnectionStatusChanged;
 
         // Resolves only the simulated camera's address, and only while the radio is on.
-        public static IAsyncOperation<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress) =>
+        public static IAsyncOperation<BluetoothLEDevice?> FromBluetoothAddressAsync(ulong bluetoothAddress) =>
             AsyncOperation.Run(50, () => SimulatedGoPro.RadioOn && bluetoothAddress == SimulatedGoPro.Instance.Address
                 ? new BluetoothLEDevice(SimulatedGoPro.Instance) : null);
 
@@ -58,7 +58,7 @@ namespace Windows.Devices.Bluetooth
         {
             if (ConnectionStatus == status) return;
             ConnectionStatus = status;
-            ConnectionStatusChanged?.Invoke(this, null);
+            ConnectionStatusChanged?.Invoke(this, null!);
         }
 
         public void Dispose()
@@ -125,11 +125,11 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
     public sealed class BluetoothLEAdvertisementWatcher
     {
-        private CancellationTokenSource _running;
+        private CancellationTokenSource? _running;
 
         public BluetoothLEScanningMode ScanningMode { get; set; }
-        public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs> Received;
-        public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs> Stopped;
+        public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs>? Received;
+        public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs>? Stopped;
 
         // Hears what is in range about once a second, as devices advertise, until stopped.
         public void Start()
@@ -223,7 +223,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Guid Uuid { get; }
         public GattCharacteristicProperties CharacteristicProperties { get; }
-        public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs> ValueChanged;
+        public event TypedEventHandler<GattCharacteristic, GattValueChangedEventArgs>? ValueChanged;
 
         private bool Linked => _service.Device.ConnectionStatus == BluetoothConnectionStatus.Connected;
 

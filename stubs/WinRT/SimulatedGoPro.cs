@@ -33,7 +33,7 @@ namespace Windows.Devices.Bluetooth
 
         private readonly object _gate = new object();
         private readonly Dictionary<Guid, (int Length, List<byte> Bytes)> _incoming = new Dictionary<Guid, (int, List<byte>)>();
-        private BluetoothLEDevice _link;
+        private BluetoothLEDevice? _link;
         private bool _recording;
         private ushort _group = 1000;
         private double _battery = 87, _sdFreeKb = 41.7 * 1024 * 1024;
@@ -85,12 +85,12 @@ namespace Windows.Devices.Bluetooth
                 answer = Answer(characteristic, message);
             }
             var response = characteristic == Gp(0x72) ? Gp(0x73) : characteristic == Gp(0x74) ? Gp(0x75) : Gp(0x77);
-            var notifier = device.Service.Characteristics.First(c => c.Uuid == response);
+            var notifier = device.Service!.Characteristics.First(c => c.Uuid == response);
             Task.Run(() => { foreach (var p in Packets(answer)) notifier.Notify(p); });
         }
 
         // Start packets carry a general (5-bit), extended 13-bit or 16-bit length; continuations add to the last start.
-        private byte[] Reassemble(Guid characteristic, byte[] p)
+        private byte[]? Reassemble(Guid characteristic, byte[] p)
         {
             if (p.Length == 0) return null;
             if ((p[0] & 0x80) == 0)
@@ -186,7 +186,7 @@ namespace Windows.Devices.Bluetooth
                     0x36 => BigEndian((long)_sdFreeKb, 8),
                     0x23 => BigEndian((long)(_sdFreeKb / VideoKbPerSecond), 4),
                     0x59 => new[] { (byte)(_group == 1001 ? 17 : _group == 1002 ? 13 : 12) },   // flat mode
-                    _ => null,
+                    _ => (byte[]?)null,
                 };
                 if (value == null) continue;
                 m.Add(id);
