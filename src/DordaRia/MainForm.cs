@@ -155,7 +155,7 @@ public sealed class MainForm : Form
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
         // joins with [quest]: AddSectionSafe("QuestShare", () => new QuestShareControl());
         // joins with [camera]: AddSectionSafe("Control", () => new CameraControl());
-        // joins with [upload]: AddSectionSafe("Upload", () => new UploadControl());
+        AddSectionSafe("Upload", () => new UploadControl());
         AddSectionSafe("Logs", () => new LogsControl());
         AddSectionSafe("About", () => new AboutControl());
         NavigateTo("Library");

@@ -59,7 +59,7 @@ public static class ThumbPicker
 
         // The span the fps filter spreads the frames over, taken from the last timestamp;
         // with no timestamps it falls back on 10 seconds.
-        double total = timestamps.Length == 0 ? 10 : timestamps[^1] * 2;
+        double total = timestamps.Length == 0 ? 10 : timestamps[^1] + timestamps[0];
         string rate = Math.Max(total, 0.5).ToString("0.###", CultureInfo.InvariantCulture);
 
         string pattern = Path.Combine(dir, "frame_%02d.jpg");
@@ -126,11 +126,11 @@ public static class ThumbPicker
     public static async Task<string?> PickAsync(System.Windows.Forms.IWin32Window owner,
         string videoPath, string ffmpegPath, CancellationToken ct)
     {
-        TimeSpan duration = await GetDurationAsync(ffmpegPath, videoPath, ct).ConfigureAwait(false);
+        TimeSpan duration = await GetDurationAsync(ffmpegPath, videoPath, ct).ConfigureAwait(true);
         const int count = 12;
         double[] stamps = FilmstripTimestamps(duration, count);
         string[] frames = await ExtractFilmstripAsync(ffmpegPath, videoPath, stamps, 320, 180, ct)
-            .ConfigureAwait(false);
+            .ConfigureAwait(true);
         ct.ThrowIfCancellationRequested();
 
         int picked;
