@@ -17,15 +17,13 @@ namespace Google.Apis.Auth.OAuth2
     public sealed class TokenResponse
     {
         public string AccessToken { get; set; } = "";
-        public string RefreshToken { get; set; } = "";
         public string Scope { get; set; } = "";
         public DateTime IssuedUtc { get; set; }
     }
 
     public sealed class UserCredential
     {
-        public UserCredential(string userId, TokenResponse token) { UserId = userId; Token = token; }
-        public string UserId { get; }
+        public UserCredential(TokenResponse token) => Token = token;
         public TokenResponse Token { get; }
     }
 
@@ -42,12 +40,12 @@ namespace Google.Apis.Auth.OAuth2
             {
                 token = new TokenResponse
                 {
-                    AccessToken = NewSecret(), RefreshToken = NewSecret(),
+                    AccessToken = NewSecret(),
                     Scope = string.Join(" ", scopes), IssuedUtc = DateTime.UtcNow,
                 };
                 await dataStore.StoreAsync(user, token).ConfigureAwait(false);
             }
-            return new UserCredential(user, token);
+            return new UserCredential(token);
         }
 
         static string NewSecret()
@@ -72,14 +70,14 @@ namespace Google.Apis.Util.Store
     {
         public FileDataStore(string folder, bool fullPath = false)
         {
-            FolderPath = fullPath ? folder
+            _folder = fullPath ? folder
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folder);
-            Directory.CreateDirectory(FolderPath);
+            Directory.CreateDirectory(_folder);
         }
 
-        public string FolderPath { get; }
+        readonly string _folder;
 
-        string FileFor<T>(string key) => Path.Combine(FolderPath, typeof(T).FullName + "-" + key);
+        string FileFor<T>(string key) => Path.Combine(_folder, typeof(T).FullName + "-" + key);
 
         public Task StoreAsync<T>(string key, T value)
         {

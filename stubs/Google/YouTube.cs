@@ -24,7 +24,7 @@ namespace Google.Apis.Services
 
 namespace Google.Apis.Upload
 {
-    public enum UploadStatus { NotStarted, Starting, Uploading, Completed, Failed }
+    public enum UploadStatus { Starting, Uploading, Completed, Failed }
 
     public interface IUploadProgress
     {

@@ -1,0 +1,190 @@
+using System.Diagnostics;
+using DordaRia.Controls;
+using DordaRia.Sections;
+
+namespace DordaRia.Tests;
+
+[CollectionDefinition("upload", DisableParallelization = true)]
+public class UploadCollection { }
+
+/// <summary>The Upload section's jobs on the YouTube stand-in, with app data and the upload folder in a temp dir.</summary>
+[Collection("upload")]
+public class UploadTests : IDisposable
+{
+    readonly string _root = Path.Combine(Path.GetTempPath(), "upload-tests-" + Guid.NewGuid().ToString("N"));
+    readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    string Uploads => Path.Combine(_root, "yt");
+
+    public UploadTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
+        Environment.SetEnvironmentVariable("DORDARIA_YOUTUBE_DIR", Uploads);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
+        Environment.SetEnvironmentVariable("DORDARIA_YOUTUBE_DIR", null);
+        Environment.SetEnvironmentVariable("DORDARIA_YOUTUBE_KBPS", null);
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    static T Get<T>(Control c, string name) where T : Control => (T)c.Controls.Find(name, true).Single();
+
+    string MakeVideo(string name, string source)
+    {
+        Directory.CreateDirectory(_root);
+        var path = Path.Combine(_root, name);
+        using var p = Process.Start(new ProcessStartInfo(ToolPaths.FfmpegPath,
+            $"-hide_banner -loglevel error -y -f lavfi -i \"{source}\" -c:v libx264 -pix_fmt yuv420p \"{path}\"") { UseShellExecute = false })!;
+        p.WaitForExit();
+        Assert.True(File.Exists(path));
+        return path;
+    }
+
+    // A new control installs the WinForms context on this thread, which nothing pumps here: keep the test's own.
+    static UploadControl New()
+    {
+        var context = SynchronizationContext.Current;
+        var c = new UploadControl();
+        SynchronizationContext.SetSynchronizationContext(context);
+        return c;
+    }
+
+    UploadControl SignedIn()
+    {
+        var c = New();
+        Get<TextBox>(c, "clientId").Text = "42-test.apps.googleusercontent.com";
+        Get<TextBox>(c, "clientSecret").Text = "secret-42";
+        c.SaveCredentials();
+        return c;
+    }
+
+    string[] Uploaded() => Directory.Exists(Uploads) ? Directory.GetFiles(Uploads).Select(Path.GetFileName).OrderBy(n => n).ToArray()! : Array.Empty<string>();
+
+    [Fact]
+    public void SavedCredentialsComeBackInANewSection()
+    {
+        SignedIn();
+        Assert.StartsWith(Path.Combine(_root, "data"), YouTubeAuth.CredentialsPath);
+        var again = New();
+        Assert.Equal("42-test.apps.googleusercontent.com", Get<TextBox>(again, "clientId").Text);
+        Assert.Equal("secret-42", Get<TextBox>(again, "clientSecret").Text);
+    }
+
+    [Fact]
+    public async Task SignInKeepsItsTokenInTheTokenStore()
+    {
+        var c = SignedIn();
+        await c.SignInAsync();
+        Assert.Equal("Signed in.", Get<Label>(c, "account").Text);
+        Assert.Single(Directory.GetFiles(YouTubeAuth.TokenStorePath));
+    }
+
+    [Fact]
+    public async Task SignInWithoutClientIdSaysSoAndStoresNothing()
+    {
+        var c = New();
+        Get<TextBox>(c, "clientSecret").Text = "secret-only";
+        await c.SignInAsync();
+        Assert.Equal("YouTube client ID / secret are not set.", Get<Label>(c, "account").Text);
+        Assert.False(Directory.Exists(YouTubeAuth.TokenStorePath) && Directory.GetFiles(YouTubeAuth.TokenStorePath).Any());
+    }
+
+    [Fact]
+    public async Task UploadSendsTheVideoWithItsMetadataAndShowsTheId()
+    {
+        var video = MakeVideo("ride.mp4", "testsrc=s=160x90:r=10:d=1");
+        var c = SignedIn();
+        Get<TextBox>(c, "file").Text = video;
+        Get<TextBox>(c, "title").Text = "Ride";
+        Get<TextBox>(c, "tags").Text = "gopro, , 360 ";
+        Get<ComboBox>(c, "privacy").SelectedItem = "private";
+        await c.UploadAsync(); // signs in on the way
+
+        var id = Get<TextBox>(c, "videoId").Text;
+        Assert.Equal(11, id.Length);
+        Assert.Equal("https://www.youtube.com/watch?v=" + id, Get<TextBox>(c, "address").Text);
+        Assert.Equal("Uploaded.", Get<Label>(c, "status").Text);
+        Assert.True(SpinWait.SpinUntil(() => Get<ModernProgressBar>(c, "progress").Fraction == 1, 5000));
+        Assert.Equal(File.ReadAllBytes(video), File.ReadAllBytes(Path.Combine(Uploads, id + ".mp4")));
+        var meta = File.ReadAllText(Path.Combine(Uploads, id + ".json"));
+        Assert.Contains("\"Tags\":[\"gopro\",\"360\"]", meta);
+        Assert.Contains("\"PrivacyStatus\":\"private\"", meta);
+    }
+
+    [Fact]
+    public async Task CancelMidUploadLeavesNothingBehind()
+    {
+        var video = MakeVideo("long.mp4", "testsrc=s=160x90:r=10:d=2");
+        Environment.SetEnvironmentVariable("DORDARIA_YOUTUBE_KBPS", Math.Max(1, new FileInfo(video).Length / 1024 / 3).ToString());
+        var c = SignedIn();
+        await c.SignInAsync();
+        Get<TextBox>(c, "file").Text = video;
+        Get<TextBox>(c, "title").Text = "Long";
+        var upload = c.UploadAsync();
+        await Task.Delay(400);
+        Assert.Contains("Uploading", Get<Label>(c, "status").Text);
+        c.CancelUpload();
+        await upload;
+        Assert.Equal("Upload cancelled.", Get<Label>(c, "status").Text);
+        Assert.Equal("", Get<TextBox>(c, "videoId").Text);
+        Assert.Empty(Uploaded());
+    }
+
+    [Fact]
+    public async Task UploadWithoutTitleOrFileEndsInAPlainMessage()
+    {
+        var video = MakeVideo("untitled.mp4", "testsrc=s=160x90:r=10:d=1");
+        var c = SignedIn();
+        Get<TextBox>(c, "file").Text = video;
+        await c.UploadAsync();
+        Assert.Equal("Give the video a title first.", Get<Label>(c, "status").Text);
+        Get<TextBox>(c, "title").Text = "Gone";
+        Get<TextBox>(c, "file").Text = video + ".missing";
+        await c.UploadAsync();
+        Assert.Equal("Video file not found.", Get<Label>(c, "status").Text);
+        Assert.Empty(Uploaded());
+    }
+
+    static double Brightness(string jpg)
+    {
+        using var bmp = new Bitmap(jpg);
+        double sum = 0;
+        for (int y = 0; y < bmp.Height; y++)
+            for (int x = 0; x < bmp.Width; x++) sum += bmp.GetPixel(x, y).GetBrightness();
+        return sum * 255 / (bmp.Width * bmp.Height);
+    }
+
+    [Fact]
+    public async Task FilmstripHasTwelveFramesAtItsTimestampsAndAPickedOneBecomesTheThumbnail()
+    {
+        // Brightness rises with time, so each frame tells when it was taken.
+        var video = MakeVideo("ramp.mp4", "color=c=black:s=64x36:r=10:d=6,format=yuv420p,geq=lum=T*40:cb=128:cr=128");
+        var ffmpeg = ToolPaths.FfmpegPath;
+        var stamps = ThumbPicker.FilmstripTimestamps(await ThumbPicker.GetDurationAsync(ffmpeg, video, default), 12);
+        var frames = await ThumbPicker.ExtractFilmstripAsync(ffmpeg, video, stamps, 32, 18, default);
+        Assert.Equal(12, frames.Length);
+        string thumb = "";
+        for (int i = 0; i < 12; i++)
+        {
+            Assert.True(File.Exists(frames[i]), frames[i]);
+            thumb = await ThumbPicker.ExportThumbnailAsync(ffmpeg, video, TimeSpan.FromSeconds(stamps[i]), default);
+            Assert.InRange(Brightness(frames[i]) - Brightness(thumb), -8, 8);
+        }
+
+        var c = SignedIn();
+        Get<TextBox>(c, "file").Text = video;
+        Get<TextBox>(c, "title").Text = "Ramp";
+        await c.UploadAsync();
+        var id = Get<TextBox>(c, "videoId").Text;
+        var svc = new Google.Apis.YouTube.v3.YouTubeService(new Google.Apis.Services.BaseClientService.Initializer
+        {
+            HttpClientInitializer = await YouTubeAuth.AuthorizeAsync(YouTubeAuth.Load(), default),
+        });
+        await YouTubeUpload.SetThumbnailAsync(svc, id, thumb, default);
+        Assert.Equal(File.ReadAllBytes(thumb), File.ReadAllBytes(Path.Combine(Uploads, id + ".jpg")));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => YouTubeUpload.SetThumbnailAsync(svc, "nosuchvideo", thumb, default));
+        Assert.StartsWith("Thumbnail upload failed: Video not found", ex.Message);
+    }
+}
