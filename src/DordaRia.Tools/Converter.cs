@@ -44,6 +44,7 @@ public sealed class ProbeInfo
     public int Height { get; set; }
     public double Fps { get; set; }
     public TimeSpan Duration { get; set; }
+    public long Bitrate { get; set; }                  // bits per second, from ffmpeg's "bitrate: N kb/s"
     public string VideoCodecName { get; set; } = "";  // "h264" / "hevc"
     public InputFormat DetectedFormat { get; set; } = InputFormat.Eac360;
     public int GpmdStreamIndex { get; set; } = -1;     // embedded GoPro GPMD motion telemetry, if any
@@ -107,6 +108,9 @@ public static class Converter
         if (dur.Success)
             info.Duration = new TimeSpan(0, int.Parse(dur.Groups[1].Value), int.Parse(dur.Groups[2].Value), 0)
                 .Add(TimeSpan.FromSeconds(double.Parse(dur.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture)));
+
+        var br = BitrateRe.Match(stderr);
+        if (br.Success) info.Bitrate = long.Parse(br.Groups[1].Value) * 1000;
 
         var vmatches = VideoStreamRe.Matches(stderr);
         info.VideoStreams = vmatches.Count;
@@ -552,7 +556,7 @@ public static class Converter
                    $"{drb}crop={size}:{sideW}:0:{frontX},scale={size}:{size},transpose=1{b};" +
                    $"{drd}crop={size}:{sideW}:0:{rightX},scale={size}:{size},transpose=1{d};" +
                    $"{d}{b}{u}hstack=inputs=3{bot};" +
-                   $"{top}{bot}vstack=inputs=2,v360=eac:e:interp=cubic";
+                   $"{top}{bot}vstack=inputs=2,v360=eac:e:interp=cubic,setsar=1";
         }
         // Fallback for other geometries: stack both streams and let v360 read them as EAC.
         return i0 + i1 + "vstack=inputs=2,v360=eac:e:interp=cubic";
@@ -580,6 +584,7 @@ public static class Converter
 
     // ── Regexes ──────────────────────────────────────────────────────────────
     static readonly Regex DurationRe = new(@"Duration: (\d+):(\d+):([\d.]+)", RegexOptions.Compiled);
+    static readonly Regex BitrateRe = new(@"Duration: .*?bitrate: (\d+) kb/s", RegexOptions.Compiled);
     static readonly Regex VideoStreamRe = new(@"Stream #\d+:\d+.*?: Video: (\w+).*?, (\d+)x(\d+).*?, ([\d.]+) fps", RegexOptions.Compiled);
     static readonly Regex AudioStreamRe = new(@"Stream #\d+:\d+.*?: Audio:", RegexOptions.Compiled);
     static readonly Regex GpmdStreamRe = new(@"Stream #\d+:(\d+).*?\(gpmd", RegexOptions.Compiled);

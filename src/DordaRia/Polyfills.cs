@@ -186,6 +186,33 @@ static class Polyfills
         }
     }
 
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>Grey hint shown while the box is empty and unfocused (a label over the box).</summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var hint) ? hint.Text : "";
+            set
+            {
+                var hint = Placeholders.GetValue(box, b =>
+                {
+                    var l = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    void Sync() { l.BackColor = b.BackColor; l.Visible = b.TextLength == 0 && !b.Focused; }
+                    l.Click += (_, _) => b.Focus();
+                    b.TextChanged += (_, _) => Sync();
+                    b.GotFocus += (_, _) => Sync();
+                    b.LostFocus += (_, _) => Sync();
+                    b.BackColorChanged += (_, _) => Sync();
+                    b.Controls.Add(l);
+                    return l;
+                });
+                hint.Text = value;
+            }
+        }
+    }
+
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ProcessStartInfo, ArgumentCollection> ArgLists = new();
 
     extension(ProcessStartInfo psi)

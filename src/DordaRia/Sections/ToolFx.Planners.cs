@@ -1,7 +1,7 @@
 namespace DordaRia.Sections;
 
 
-public enum InputFormat { EquirectPassthrough, DualFish }
+public enum InputFormat { EquirectPassthrough, DualFish, Auto, Eac360 }
 
 /// <summary>Knobs the 360 tools read.</summary>
 public sealed class ToolParams
