@@ -344,7 +344,7 @@ public static class Converter
             if (probe.VideoStreams >= 2)
             {
                 // Dual-stream .360: unwrap the EAC faces from both video streams.
-                string unwrap = GoproEacUnwrapFilter(probe.Width, probe.Height) + "," + scale + "[v]";
+                string unwrap = GoproEacUnwrapFilter(probe.Width, probe.Height) + "," + scale + ",setsar=1[v]";
                 sb.Append($"-filter_complex {Q(unwrap)} -map {Q("[v]")} ");
             }
             else
@@ -556,7 +556,7 @@ public static class Converter
                    $"{drb}crop={size}:{sideW}:0:{frontX},scale={size}:{size},transpose=1{b};" +
                    $"{drd}crop={size}:{sideW}:0:{rightX},scale={size}:{size},transpose=1{d};" +
                    $"{d}{b}{u}hstack=inputs=3{bot};" +
-                   $"{top}{bot}vstack=inputs=2,v360=eac:e:interp=cubic,setsar=1";
+                   $"{top}{bot}vstack=inputs=2,v360=eac:e:interp=cubic";
         }
         // Fallback for other geometries: stack both streams and let v360 read them as EAC.
         return i0 + i1 + "vstack=inputs=2,v360=eac:e:interp=cubic";
