@@ -198,7 +198,7 @@ static class Polyfills
             {
                 var hint = Placeholders.GetValue(box, b =>
                 {
-                    var l = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    var l = new Label { AutoSize = true, Location = new Point(1, 2), ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
                     void Sync() { l.BackColor = b.BackColor; l.Visible = b.TextLength == 0 && !b.Focused; }
                     l.Click += (_, _) => b.Focus();
                     b.TextChanged += (_, _) => Sync();

@@ -842,7 +842,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
 
             if (ok > 0 && _tglOpenFolder.Checked)
             {
-                try { Process.Start(new ProcessStartInfo(EffectiveOutputDir()) { UseShellExecute = true }); }
+                try { Process.Start(Path.DirectorySeparatorChar == '/' ? new ProcessStartInfo("xdg-open", "\"" + EffectiveOutputDir() + "\"") : new ProcessStartInfo(EffectiveOutputDir()) { UseShellExecute = true }); }
                 catch { /* ignore */ }
             }
 
