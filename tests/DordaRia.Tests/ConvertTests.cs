@@ -109,8 +109,8 @@ public class ConvertTests(ConvertInputs io) : IClassFixture<ConvertInputs>
             string output = Converter.BuildOutputPath(opt, input);
             var fractions = new List<double>();
             var logs = new List<string>();
-            await Converter.ConvertAsync(input, output, probe, opt, new SyncProgress<ConversionProgress>(p => fractions.Add(p.Fraction)),
-                new SyncProgress<string>(logs.Add), CancellationToken.None);
+            await Converter.ConvertAsync(input, output, probe, opt, new InlineProgress<ConversionProgress>(p => fractions.Add(p.Fraction)),
+                new InlineProgress<string>(logs.Add), CancellationToken.None);
             Assert.Equal(Path.GetFileNameWithoutExtension(input) + "_4K_360.mp4", Path.GetFileName(output));
             Assert.Contains(fractions, f => f is > 0 and < 1);
             Assert.Contains("Encoder: CPU (libx264)", logs);
@@ -143,8 +143,8 @@ public class ConvertTests(ConvertInputs io) : IClassFixture<ConvertInputs>
     {
         var logs = new List<string>();
         var opt = Opts(io.Dir);
-        opt.Encoder = EncoderMode.Auto;
-        Assert.False(await Converter.ResolveUseNvencAsync(ConvertInputs.Ffmpeg, opt, new SyncProgress<string>(logs.Add), CancellationToken.None));
+        (opt.Encoder, opt.OutWidth, opt.OutHeight) = (EncoderMode.Auto, 1024, 512);   // a size no other test probes (results are cached)
+        Assert.False(await Converter.ResolveUseNvencAsync(ConvertInputs.Ffmpeg, opt, new InlineProgress<string>(logs.Add), CancellationToken.None));
         Assert.Contains(logs, l => l.StartsWith("NVENC probe failed (h264_nvenc)"));
         Assert.Contains("NVENC not available — using the CPU encoder.", logs);
         opt.Encoder = EncoderMode.Nvenc;
@@ -178,7 +178,7 @@ public class ConvertTests(ConvertInputs io) : IClassFixture<ConvertInputs>
 }
 
 /// <summary>IProgress that reports on the calling thread (Progress&lt;T&gt; posts to the thread pool).</summary>
-sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
 {
     public void Report(T value) { lock (this) report(value); }
 }
