@@ -44,6 +44,7 @@ public sealed class ProbeInfo
     public int Height { get; set; }
     public double Fps { get; set; }
     public TimeSpan Duration { get; set; }
+    public long Bitrate { get; set; }                  // bits per second, from ffmpeg's "bitrate: N kb/s"
     public string VideoCodecName { get; set; } = "";  // "h264" / "hevc"
     public InputFormat DetectedFormat { get; set; } = InputFormat.Eac360;
     public int GpmdStreamIndex { get; set; } = -1;     // embedded GoPro GPMD motion telemetry, if any
@@ -107,6 +108,9 @@ public static class Converter
         if (dur.Success)
             info.Duration = new TimeSpan(0, int.Parse(dur.Groups[1].Value), int.Parse(dur.Groups[2].Value), 0)
                 .Add(TimeSpan.FromSeconds(double.Parse(dur.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture)));
+
+        var br = BitrateRe.Match(stderr);
+        if (br.Success) info.Bitrate = long.Parse(br.Groups[1].Value) * 1000;
 
         var vmatches = VideoStreamRe.Matches(stderr);
         info.VideoStreams = vmatches.Count;
@@ -340,7 +344,7 @@ public static class Converter
             if (probe.VideoStreams >= 2)
             {
                 // Dual-stream .360: unwrap the EAC faces from both video streams.
-                string unwrap = GoproEacUnwrapFilter(probe.Width, probe.Height) + "," + scale + "[v]";
+                string unwrap = GoproEacUnwrapFilter(probe.Width, probe.Height) + "," + scale + ",setsar=1[v]";
                 sb.Append($"-filter_complex {Q(unwrap)} -map {Q("[v]")} ");
             }
             else
@@ -580,6 +584,7 @@ public static class Converter
 
     // ── Regexes ──────────────────────────────────────────────────────────────
     static readonly Regex DurationRe = new(@"Duration: (\d+):(\d+):([\d.]+)", RegexOptions.Compiled);
+    static readonly Regex BitrateRe = new(@"Duration: .*?bitrate: (\d+) kb/s", RegexOptions.Compiled);
     static readonly Regex VideoStreamRe = new(@"Stream #\d+:\d+.*?: Video: (\w+).*?, (\d+)x(\d+).*?, ([\d.]+) fps", RegexOptions.Compiled);
     static readonly Regex AudioStreamRe = new(@"Stream #\d+:\d+.*?: Audio:", RegexOptions.Compiled);
     static readonly Regex GpmdStreamRe = new(@"Stream #\d+:(\d+).*?\(gpmd", RegexOptions.Compiled);
