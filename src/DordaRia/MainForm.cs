@@ -155,8 +155,6 @@ public sealed class MainForm : Form
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
         // joins with [quest]: AddSectionSafe("QuestShare", () => new QuestShareControl());
         AddSectionSafe("Control", () => new CameraControl());
-        // joins with [upload]: AddSectionSafe("Upload", () => new UploadControl());
-        // joins with [camera]: AddSectionSafe("Control", () => new CameraControl());
         AddSectionSafe("Upload", () => new UploadControl());
         AddSectionSafe("Logs", () => new LogsControl());
         AddSectionSafe("About", () => new AboutControl());
