@@ -142,7 +142,7 @@ public sealed class MainForm : Form
         // a bad section shows an error panel and the rest of the app runs.
         // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
         AddSectionSafe("Sync", () => new SyncControl());
-        // joins with [convert]: AddSectionSafe("Convert", () => new ConvertControl());
+        AddSectionSafe("Convert", () => new ConvertControl());
         // joins with [viewers]: AddSectionSafe("View", () => new ViewControl());
         // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
         // joins with [viewers]: AddSectionSafe("Fly", () => new FlyControl());
@@ -371,7 +371,7 @@ public sealed class MainForm : Form
     public void SendToConvert(string mediaPath)
     {
         NavigateTo("Convert");
-        // joins with [convert]: if (_sections["Convert"] is ConvertControl cc) cc.EnqueueFiles(new[] { mediaPath });
+        if (_sections["Convert"] is ConvertControl cc) cc.EnqueueFiles(new[] { mediaPath });
     }
 
     /// <summary>Hand a list of shots to the Movie Mixer — lands on the Movie Mixer with them added.</summary>

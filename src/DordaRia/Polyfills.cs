@@ -107,6 +107,11 @@ static class Polyfills
             Task.Run(() => File.WriteAllLines(path, lines), ct);
     }
 
+    extension(string)
+    {
+        public static string Create(IFormatProvider provider, FormattableString text) => text.ToString(provider);
+    }
+
     extension(string s)
     {
         public bool Contains(string value, StringComparison comparison) => s.IndexOf(value, comparison) >= 0;
