@@ -151,7 +151,7 @@ public sealed class MainForm : Form
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
         // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
         // joins with [utilities]: AddSectionSafe("Utilities", () => new UtilitiesControl());
-        // joins with [toolbox]: AddSectionSafe("Toolbox", () => new ToolboxControl());
+        AddSectionSafe("Toolbox", () => new ToolboxControl());
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
         // joins with [quest]: AddSectionSafe("QuestShare", () => new QuestShareControl());
         // joins with [camera]: AddSectionSafe("Control", () => new CameraControl());

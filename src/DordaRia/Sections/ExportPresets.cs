@@ -16,7 +16,7 @@ public static class ExportPresets
 		new("YouTube 4K", "libx264", "18", "3840:-2", "aac", "-pix_fmt yuv420p -movflags +faststart"),
 		new("YouTube 8K", "libx264", "20", "7680:-2", "aac", "-pix_fmt yuv420p -movflags +faststart"),
 		new("Quest 3 (HEVC)", "libx265", "22", "3840:-2", "aac", "-pix_fmt yuv420p -tag:v hvc1 -movflags +faststart"),
-		new("Archive (ProRes-ish)", "libx264", "12", "iw:-2", "pcm_s16le", "-pix_fmt yuv420p"),
+		new("Archive (ProRes-ish)", "libx264", "12", "iw:-2", "alac", "-pix_fmt yuv420p"),
 		new("Social 1080p", "libx264", "21", "1920:-2", "aac", "-pix_fmt yuv420p -movflags +faststart"),
 		new("Tiny preview", "libx264", "26", "960:-2", "aac", "-pix_fmt yuv420p -movflags +faststart"),
 	};

@@ -22,7 +22,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
     {
         public FlowLayoutPanel Options = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Dock = DockStyle.Top, BackColor = Color.Transparent };
         public ModernProgressBar Progress = new() { Dock = DockStyle.Top, Height = 10, Visible = false };
-        public Label Log = new() { Dock = DockStyle.Top, AutoSize = true, Font = Theme.Ui(9f), ForeColor = Theme.TextDim, MaximumSize = new Size(360, 0) };
+        public Label Log = new() { Dock = DockStyle.Top, AutoSize = true, Font = Theme.Ui(9f), ForeColor = Theme.TextDim, MaximumSize = new Size(360, 0), MinimumSize = new Size(0, 36) }; // Mono: AutoSize does not grow for wrapped lines
         public ModernButton Run = new() { Style = ModernButtonStyle.Primary, Text = "Run", Glyph = "▶", Width = 150, Height = 38, Margin = new Padding(0, 8, 0, 0) };
     }
     readonly Dictionary<CardCtx, List<Func<string>>> _getters = new();
@@ -59,6 +59,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
         var header = new Label { Text = glyph + "  " + name, Font = Theme.Ui(12, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 30 };
         var blurb = new Label { Text = desc, Font = Theme.Ui(9.5f), ForeColor = Theme.TextDim, Dock = DockStyle.Top, AutoSize = true, MaximumSize = new Size(370, 0), Padding = new Padding(0, 0, 0, 8) };
         buildOptions(ctx);
+        card.MinimumSize = new Size(Math.Max(card.Width, ctx.Options.PreferredSize.Width + card.Padding.Horizontal), 0); // Mono's AutoSize neither keeps GrowOnly nor widens for docked rows
         ctx.Run.Click += async (_, _) =>
         {
             ctx.Run.Enabled = false;
@@ -383,7 +384,10 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var input = g[0]();
                 var ffmpeg = await Ffmpeg(log, ct);
                 var output = OutPath(input, "telemetry", ".bin");
-                await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, 0, output), 30, prog, log, ct, output);
+                var streams = new List<string>();
+                await PythonSidecarShim("ffprobe", ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
+                var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(0).First();
+                await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, gpmd, output), 30, prog, log, ct, output);
                 var info = new FileInfo(output);
                 log.Report($"Telemetry: {info.Length / 1024} KB extracted → {Path.GetFileName(output)}");
             });
@@ -511,7 +515,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
             if (gs.Count > 0)
             {
                 var first = gs[0]();
-                if (!string.IsNullOrEmpty(first) && !Directory.Exists(first) && !File.Exists(first))
+                if (!Directory.Exists(first) && !File.Exists(first))
                     throw new FileNotFoundException("Pick a file first.");
             }
             await run(ctx, gs,

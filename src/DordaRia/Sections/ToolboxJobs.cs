@@ -85,7 +85,7 @@ public static class ToolboxJobs
 		$"[b]vectorscope=mode=color:graticule=green[v];[w][v]hstack\" {Q(output)}";
 
 	public static string TelemetryExtractArgs(string input, int streamIndex, string output) =>
-		$"-hide_banner -y -i {Q(input)} -map 0:d:{streamIndex} -c copy {Q(output)}";
+		$"-hide_banner -y -i {Q(input)} -map 0:d:{streamIndex} -c copy -f data {Q(output)}";
 
 	/// <summary>List data streams as codec=… tag pairs for telemetry autodetection.</summary>
 	public static string TelemetryProbeArgs(string input) =>
@@ -93,15 +93,15 @@ public static class ToolboxJobs
 
 	/// <summary>Star-trail / panning-movement blend across N frames.</summary>
 	public static string LongExposureArgs(string input, int frames, string output) =>
-		$"-hide_banner -y -i {Q(input)} -vf \"tblend=all_mode=average:all_opacity=1\" " +
-		$"-frames:v {frames} -c:a copy {Q(output)}";
+		$"-hide_banner -y -i {Q(input)} -vf \"tmix=frames={frames}\" " +
+		$"-c:a copy {Q(output)}";
 
 	/// <summary>
 	/// Loudness analysis via ebur128 — output goes to the null muxer, the
 	/// values are parsed out of stderr's "Summary:" block.
 	/// </summary>
 	public static string LoudnessArgs(string input) =>
-		"-hide_banner -i " + Q(input) + " -map 0:a:0 -af ebur128=peak=true:framelog=quiet -f null -";
+		"-hide_banner -i " + Q(input) + " -map 0:a:0 -af ebur128=peak=true:framelog=verbose -f null -";
 
 	public static Dictionary<string, string> ParseLoudness(string stderr)
 	{
@@ -110,10 +110,10 @@ public static class ToolboxJobs
 		foreach (var raw in stderr.Split('\n'))
 		{
 			var line = raw.Trim();
-			if (line.StartsWith("Summary:", StringComparison.Ordinal)) { inSummary = true; continue; }
+			if (line.EndsWith("Summary:", StringComparison.Ordinal)) { inSummary = true; continue; }
 			if (!inSummary || string.IsNullOrWhiteSpace(line)) continue;
 			int colon = line.IndexOf(':');
-			if (colon > 0) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
+			if (colon > 0 && colon < line.Length - 1) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
 		}
 		return result;
 	}

@@ -1,0 +1,1 @@
+namespace DordaRia.Ai { } // named by ToolboxControl's usings; holds no types yet
