@@ -86,8 +86,8 @@ public class ModernCard : Panel
 
     protected virtual Color BorderColor => Theme.Border;
 
-    // A card in a table cell sizes to its content (an AutoSize row measures only AutoSize controls).
-    protected override void OnParentChanged(EventArgs e) { base.OnParentChanged(e); if (Parent is TableLayoutPanel) AutoSize = true; }
+    // A card in a table cell or an auto-sized panel sizes to its content (Mono measures only AutoSize children there).
+    protected override void OnParentChanged(EventArgs e) { base.OnParentChanged(e); if (Parent is TableLayoutPanel || Parent?.AutoSize == true) AutoSize = true; }
 
     protected override void OnPaint(PaintEventArgs e)
     {

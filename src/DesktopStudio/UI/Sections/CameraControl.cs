@@ -160,7 +160,7 @@ namespace DordaRia.Sections
 
         private ModernCard BuildScanCard()
         {
-            var card = new ModernCard { Padding = new Padding(18), AutoSize = true };
+            var card = new ModernCard { Padding = new Padding(18) };
             var body = CardBody(card, "Find your camera");
 
             var actions = new FlowLayoutPanel
@@ -200,7 +200,7 @@ namespace DordaRia.Sections
 
         private ModernCard BuildConnectedCard()
         {
-            var card = new ModernCard { Padding = new Padding(18), AutoSize = true };
+            var card = new ModernCard { Padding = new Padding(18) };
             var body = CardBody(card, "Camera");
 
             // Camera + connection + Disconnect.
