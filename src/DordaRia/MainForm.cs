@@ -143,9 +143,9 @@ public sealed class MainForm : Form
         // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
         // joins with [sync]: AddSectionSafe("Sync", () => new SyncControl());
         // joins with [convert]: AddSectionSafe("Convert", () => new ConvertControl());
-        // joins with [viewers]: AddSectionSafe("View", () => new ViewControl());
+        AddSectionSafe("View", () => new ViewControl());
         // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
-        // joins with [viewers]: AddSectionSafe("Fly", () => new FlyControl());
+        AddSectionSafe("Fly", () => new FlyControl());
         // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
         // joins with [filmcraft]: AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
@@ -350,14 +350,14 @@ public sealed class MainForm : Form
     public void OpenInView(string photoPath)
     {
         NavigateTo("View");
-        // joins with [viewers]: if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
+        if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
     }
 
     /// <summary>Load a photo or video straight in the Flight viewer</summary>
     public void OpenInFly(string mediaPath)
     {
         NavigateTo("Fly");
-        // joins with [viewers]: if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
+        if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
     }
 
     /// <summary>Open a video in the native player</summary>
@@ -396,10 +396,10 @@ public sealed class MainForm : Form
         _statusStrip.Visible = visible;
     }
 
-    public void SetEngineStatus(string text)
+    public void SetEngineStatus(string? text = null, bool ready = false)
     {
-        if (InvokeRequired) { BeginInvoke(new Action(() => SetEngineStatus(text))); return; }
-        _engineLabel.Text = "Video engine: " + text;
+        if (InvokeRequired) { BeginInvoke(new Action(() => SetEngineStatus(text, ready))); return; }
+        _engineLabel.Text = "Video engine: " + (text ?? (ready ? "ready" : "not ready"));
     }
 
     /// <summary>Which GPU the fast AI path landed on — the first question in any bug report.</summary>

@@ -116,6 +116,21 @@ static class Polyfills
     extension(Stream source)
     {
         public Task CopyToAsync(Stream destination, CancellationToken ct) => source.CopyToAsync(destination, 81920, ct);
+
+        public Task<int> ReadAsync(Memory<byte> buffer, CancellationToken ct) =>
+            System.Runtime.InteropServices.MemoryMarshal.TryGetArray<byte>(buffer, out var seg)
+                ? source.ReadAsync(seg.Array!, seg.Offset, seg.Count, ct)
+                : throw new NotSupportedException("Only array-backed buffers can be read into.");
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => 0;
     }
 
     extension(TextReader reader)

@@ -574,10 +574,13 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         {
             if (_videoPipe != null)
             {
+                _pumpCts?.Cancel(); // the pump must not take the old pipe's end for a dead video
                 try { await _videoPipe.DisposeAsync(); } catch { }
                 _videoPipe = null;
             }
             _videoPipe = await VideoPipe.OpenAsync(_ffmpegPath, _mediaPath, _projOverride, ct);
+            var pipe = _videoPipe; _pumpCts = new CancellationTokenSource(); var pumpCt = _pumpCts.Token;
+            _pumpTask = Task.Run(() => PumpVideoAsync(pipe, pumpCt), pumpCt); // frames now come from the new pipe
             UpdateProjLabel();
             FlashBanner("📽 " + _hudProj.Text.Replace("📽 ", ""));
         }
@@ -951,6 +954,8 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
 
     private void OnApplicationIdle(object? sender, EventArgs e)
     {
+        // No user32 PeekMessage off Windows: one frame per idle turn, and the repaint it asks for brings the next.
+        if (Path.DirectorySeparatorChar == '/') { if (_running && _glReady && !_gl.IsDisposed) { Frame(); _gl.Invalidate(); } return; }
         while (_running && _glReady && !_gl.IsDisposed && !PeekMessage(out _, IntPtr.Zero, 0, 0, 0))
             Frame();
     }

@@ -95,8 +95,9 @@ public static class Primitives
     public static Vector2 SphereUv(int latRow, int latSegs, int lonCol, int lonSegs)
         => new(lonCol / (float)lonSegs, latRow / (float)latSegs);
 
-    public static GlMesh Sphere(float radius, int latSegs, int lonSegs, bool invert)
+    public static GlMesh Sphere(float radius, int latSegs, int lonSegs, bool invertNormals = false)
     {
+        bool invert = invertNormals;
         var b = new Builder();
         for (int y = 0; y <= latSegs; y++)
         {

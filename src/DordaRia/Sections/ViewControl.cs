@@ -1450,6 +1450,7 @@ void main()
         {
             AutoSize = true,
             Height = 36,
+            MinimumSize = new Size(0, 36), // Mono's AutoSize would drop the height of Dock=Left children to 0
             Margin = new Padding(8, 4, 8, 4),
             BackColor = Color.Transparent
         };
