@@ -143,6 +143,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
             TextAlign = ContentAlignment.TopCenter, BackColor = Color.Transparent,
             Padding = new Padding(0, 8, 0, 0)
         };
+        foreach (var l in new[] { icon, title, subtitle }) l.AutoSize = true; // Mono gives AutoSize rows only a fixed label's set 23 px
         var browse = new ModernButton
         {
             Style = ModernButtonStyle.Primary, Text = "Browse…", Glyph = "📂",

@@ -318,6 +318,15 @@ public class FlySectionTests
         Assert.NotSame(first, Media.Get(fly, "_frontFrame")); // VideoPipe frames reach the section
         Assert.Contains("ready", f.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Last().Text);
 
+        // Projection override: the pipe restarts as EAC and frames keep coming (the session does not end).
+        typeof(FlyControl).GetField("_projOverride", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(fly, InputFormat.Eac360);
+        var restart = (Task)typeof(FlyControl).GetMethod("RestartVideoPipeAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fly, null)!;
+        Media.Pump(() => restart.IsCompleted);
+        first = Media.Get(fly, "_frontFrame");
+        Media.Pump(() => !ReferenceEquals(first, Media.Get(fly, "_frontFrame")), 3000);
+        Assert.True(Shown(fly, "Manual: EAC") && (bool)Media.Get(fly, "_running")!);
+        Assert.NotSame(first, Media.Get(fly, "_frontFrame"));
+
         f.NavigateTo("Logs"); // leaving pauses the loop and ends the video engine
         Assert.False((bool)Media.Get(fly, "_running")!);
         Assert.Null(Media.Get(fly, "_videoPipe"));
