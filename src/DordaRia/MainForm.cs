@@ -143,9 +143,9 @@ public sealed class MainForm : Form
         // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
         AddSectionSafe("Sync", () => new SyncControl());
         AddSectionSafe("Convert", () => new ConvertControl());
-        // joins with [viewers]: AddSectionSafe("View", () => new ViewControl());
+        AddSectionSafe("View", () => new ViewControl());
         // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
-        // joins with [viewers]: AddSectionSafe("Fly", () => new FlyControl());
+        AddSectionSafe("Fly", () => new FlyControl());
         // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
         AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
@@ -350,14 +350,14 @@ public sealed class MainForm : Form
     public void OpenInView(string photoPath)
     {
         NavigateTo("View");
-        // joins with [viewers]: if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
+        if (_sections["View"] is ViewControl vc) vc.LoadPhoto(photoPath);
     }
 
     /// <summary>Load a photo or video straight in the Flight viewer</summary>
     public void OpenInFly(string mediaPath)
     {
         NavigateTo("Fly");
-        // joins with [viewers]: if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
+        if (_sections["Fly"] is FlyControl fc) fc.LoadMedia(mediaPath);
     }
 
     /// <summary>Open a video in the native player</summary>
@@ -401,6 +401,8 @@ public sealed class MainForm : Form
         if (InvokeRequired) { BeginInvoke(new Action(() => SetEngineStatus(text))); return; }
         _engineLabel.Text = "Video engine: " + text;
     }
+
+    public void SetEngineStatus(bool ready) => SetEngineStatus(ready ? "ready" : "not ready");
 
     /// <summary>Which GPU the fast AI path landed on — the first question in any bug report.</summary>
     public void SetGpuStatus(string text)

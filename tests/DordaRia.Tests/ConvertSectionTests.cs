@@ -22,17 +22,17 @@ public class ConvertSectionTests(ConvertInputs io) : IClassFixture<ConvertInputs
     }
 
     [Fact]
-    public void SendToConvertQueuesTheFile()
+    public void SendToConvertQueuesTheFile() => TestEnv.OnUi(() =>
     {
         using var form = new MainForm();
         form.SendToConvert(io.Plain);
         form.SendToConvert(io.Plain);                       // a path already queued is ignored
         var lv = Queue(All(form).OfType<ConvertControl>().Single());
         Assert.Equal(new[] { "plain.mp4" }, lv.Items.Cast<ListViewItem>().Select(i => i.Text));
-    }
+    });
 
     [Fact]
-    public void DroppedFolderAndBadFileConvertWithTheQueueCarryingOn()
+    public void DroppedFolderAndBadFileConvertWithTheQueueCarryingOn() => TestEnv.OnUi(() =>
     {
         string folder = Path.Combine(io.Dir, "drop"), outDir = Path.Combine(io.Dir, "section-out");
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
@@ -66,5 +66,5 @@ public class ConvertSectionTests(ConvertInputs io) : IClassFixture<ConvertInputs
 
         Raise(All(cc).OfType<ModernButton>().Single(b => b.Text == "Clear"), "OnClick", EventArgs.Empty);
         Assert.Empty(lv.Items);
-    }
+    });
 }

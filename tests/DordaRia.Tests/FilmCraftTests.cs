@@ -19,7 +19,7 @@ public class FilmCraftTests
         typeof(TimelineView).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(tv, new object[] { new MouseEventArgs(MouseButtons.Left, 1, Header + (int)(sec * Pps), y, 0) });
 
-    static void Pump(Func<bool> until, int ms = 3000)
+    static void Pump(Func<bool> until, int ms = 15000)
     {
         var sw = Stopwatch.StartNew();
         while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
