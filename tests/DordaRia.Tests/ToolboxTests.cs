@@ -292,7 +292,7 @@ public class ToolboxTests : IClassFixture<ToolboxInputs>
     }
 
     [Fact]
-    public void EveryCardRunWithoutInputSaysPickAFile()
+    public void EveryCardRunWithoutInputSaysPickAFile() => TestEnv.OnUi(() =>
     {
         using var box = new ToolboxControl();
         var cards = box.Controls[0].Controls.Cast<Control>().ToList();
@@ -303,5 +303,5 @@ public class ToolboxTests : IClassFixture<ToolboxInputs>
             click.Invoke((ModernButton)card.Controls[0], new object[] { EventArgs.Empty });
             Assert.Equal("✕ Pick a file first.", card.Controls[1].Text);
         }
-    }
+    });
 }

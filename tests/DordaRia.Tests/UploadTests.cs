@@ -63,36 +63,36 @@ public class UploadTests : IDisposable
     string[] Uploaded() => Directory.Exists(Uploads) ? Directory.GetFiles(Uploads).Select(Path.GetFileName).OrderBy(n => n).ToArray()! : Array.Empty<string>();
 
     [Fact]
-    public void SavedCredentialsComeBackInANewSection()
+    public void SavedCredentialsComeBackInANewSection() => TestEnv.OnUi(() =>
     {
         SignedIn();
         Assert.StartsWith(Path.Combine(_root, "data"), YouTubeAuth.CredentialsPath);
         var again = New();
         Assert.Equal("42-test.apps.googleusercontent.com", Get<TextBox>(again, "clientId").Text);
         Assert.Equal("secret-42", Get<TextBox>(again, "clientSecret").Text);
-    }
+    });
 
     [Fact]
-    public async Task SignInKeepsItsTokenInTheTokenStore()
+    public void SignInKeepsItsTokenInTheTokenStore() => TestEnv.OnUi(async () =>
     {
         var c = SignedIn();
         await c.SignInAsync();
         Assert.Equal("Signed in.", Get<Label>(c, "account").Text);
         Assert.Single(Directory.GetFiles(YouTubeAuth.TokenStorePath));
-    }
+    });
 
     [Fact]
-    public async Task SignInWithoutClientIdSaysSoAndStoresNothing()
+    public void SignInWithoutClientIdSaysSoAndStoresNothing() => TestEnv.OnUi(async () =>
     {
         var c = New();
         Get<TextBox>(c, "clientSecret").Text = "secret-only";
         await c.SignInAsync();
         Assert.Equal("YouTube client ID / secret are not set.", Get<Label>(c, "account").Text);
         Assert.False(Directory.Exists(YouTubeAuth.TokenStorePath) && Directory.GetFiles(YouTubeAuth.TokenStorePath).Any());
-    }
+    });
 
     [Fact]
-    public async Task UploadSendsTheVideoWithItsMetadataAndShowsTheId()
+    public void UploadSendsTheVideoWithItsMetadataAndShowsTheId() => TestEnv.OnUi(async () =>
     {
         var video = MakeVideo("ride.mp4", "testsrc=s=160x90:r=10:d=1");
         var c = SignedIn();
@@ -111,10 +111,10 @@ public class UploadTests : IDisposable
         var meta = File.ReadAllText(Path.Combine(Uploads, id + ".json"));
         Assert.Contains("\"Tags\":[\"gopro\",\"360\"]", meta);
         Assert.Contains("\"PrivacyStatus\":\"private\"", meta);
-    }
+    });
 
     [Fact]
-    public async Task CancelMidUploadLeavesNothingBehind()
+    public void CancelMidUploadLeavesNothingBehind() => TestEnv.OnUi(async () =>
     {
         var video = MakeVideo("long.mp4", "testsrc=s=160x90:r=10:d=2");
         Environment.SetEnvironmentVariable("DORDARIA_YOUTUBE_KBPS", Math.Max(1, new FileInfo(video).Length / 1024 / 3).ToString());
@@ -130,10 +130,10 @@ public class UploadTests : IDisposable
         Assert.Equal("Upload cancelled.", Get<Label>(c, "status").Text);
         Assert.Equal("", Get<TextBox>(c, "videoId").Text);
         Assert.Empty(Uploaded());
-    }
+    });
 
     [Fact]
-    public async Task UploadWithoutTitleOrFileEndsInAPlainMessage()
+    public void UploadWithoutTitleOrFileEndsInAPlainMessage() => TestEnv.OnUi(async () =>
     {
         var video = MakeVideo("untitled.mp4", "testsrc=s=160x90:r=10:d=1");
         var c = SignedIn();
@@ -145,7 +145,7 @@ public class UploadTests : IDisposable
         await c.UploadAsync();
         Assert.Equal("Video file not found.", Get<Label>(c, "status").Text);
         Assert.Empty(Uploaded());
-    }
+    });
 
     static double Brightness(string jpg)
     {
@@ -157,7 +157,7 @@ public class UploadTests : IDisposable
     }
 
     [Fact]
-    public async Task FilmstripHasTwelveFramesAtItsTimestampsAndAPickedOneBecomesTheThumbnail()
+    public void FilmstripHasTwelveFramesAtItsTimestampsAndAPickedOneBecomesTheThumbnail() => TestEnv.OnUi(async () =>
     {
         // Brightness rises with time, so each frame tells when it was taken.
         var video = MakeVideo("ramp.mp4", "color=c=black:s=64x36:r=10:d=6,format=yuv420p,geq=lum=T*40:cb=128:cr=128");
@@ -186,5 +186,5 @@ public class UploadTests : IDisposable
         Assert.Equal(File.ReadAllBytes(thumb), File.ReadAllBytes(Path.Combine(Uploads, id + ".jpg")));
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => YouTubeUpload.SetThumbnailAsync(svc, "nosuchvideo", thumb, default));
         Assert.StartsWith("Thumbnail upload failed: Video not found", ex.Message);
-    }
+    });
 }

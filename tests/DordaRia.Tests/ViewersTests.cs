@@ -188,7 +188,7 @@ public class ViewSectionTests
     static bool Shown(Control v, string part) => TestEnv.All(v).OfType<Label>().Any(l => l.Visible && l.Text.Contains(part));
 
     [Fact]
-    public void PhotosLoadByPathStepDropAndWarnOrFailPlainly()
+    public void PhotosLoadByPathStepDropAndWarnOrFailPlainly() => TestEnv.OnUi(() =>
     {
         var a = Media.Make("a.jpg", "-f lavfi -i testsrc2=s=64x32 -frames:v 1");
         var dir = Path.GetDirectoryName(a)!;
@@ -220,10 +220,10 @@ public class ViewSectionTests
         Media.Raise(v, "OnDragDrop", new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         Media.Pump(() => Shown(v, "b.png"));
         Assert.True(Shown(v, "40 × 30"));
-    }
+    });
 
     [Fact]
-    public void DragZoomInertiaAutoRotatePlanetSlideshowAndFullscreen()
+    public void DragZoomInertiaAutoRotatePlanetSlideshowAndFullscreen() => TestEnv.OnUi(() =>
     {
         var a = Media.Make("a.jpg", "-f lavfi -i testsrc2=s=64x32 -frames:v 1");
         File.Copy(a, Path.Combine(Path.GetDirectoryName(a)!, "z.jpg"));
@@ -266,7 +266,7 @@ public class ViewSectionTests
         Assert.Equal(FormBorderStyle.Sizable, f.FormBorderStyle);
         v.OnHide();
         Assert.Equal(0, (int)Media.Get(v, "_textureId")!);
-    }
+    });
 }
 
 [Collection("Viewers UI")]
@@ -276,7 +276,7 @@ public class FlySectionTests
     static bool Shown(Control v, string part) => TestEnv.All(v).OfType<Label>().Any(l => l.Visible && l.Text.Contains(part));
 
     [Fact]
-    public void MainFormOpensPhotosAndVideosInViewAndFly()
+    public void MainFormOpensPhotosAndVideosInViewAndFly() => TestEnv.OnUi(() =>
     {
         var photo = Media.Make("pano.jpg", "-f lavfi -i testsrc2=s=64x32 -frames:v 1");
         var mp4 = Media.Make("clip.mp4", "-f lavfi -i testsrc2=s=64x32:r=10 -t 0.5 -pix_fmt yuv420p");
@@ -330,10 +330,10 @@ public class FlySectionTests
         f.NavigateTo("Logs"); // leaving pauses the loop and ends the video engine
         Assert.False((bool)Media.Get(fly, "_running")!);
         Assert.Null(Media.Get(fly, "_videoPipe"));
-    }
+    });
 
     [Fact]
-    public void FlyRefusesOtherFilesAndFlagsPassedRings()
+    public void FlyRefusesOtherFilesAndFlagsPassedRings() => TestEnv.OnUi(() =>
     {
         using var f = new Form { Size = new Size(1000, 650) };
         var fly = new FlyControl { Dock = DockStyle.Fill };
@@ -357,5 +357,5 @@ public class FlySectionTests
         foreach (var g in rings) check.Invoke(fly, new object[] { g.Center - g.Normal, g.Center + g.Normal });
         Assert.True(Shown(fly, "Course complete"));
         fly.OnHide();
-    }
+    });
 }
