@@ -153,7 +153,7 @@ public sealed class MainForm : Form
         // joins with [utilities]: AddSectionSafe("Utilities", () => new UtilitiesControl());
         AddSectionSafe("Toolbox", () => new ToolboxControl());
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
-        // joins with [quest]: AddSectionSafe("QuestShare", () => new QuestShareControl());
+        AddSectionSafe("QuestShare", () => new QuestShareControl());
         AddSectionSafe("Control", () => new CameraControl());
         AddSectionSafe("Upload", () => new UploadControl());
         AddSectionSafe("Logs", () => new LogsControl());

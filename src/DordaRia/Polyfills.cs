@@ -117,11 +117,20 @@ static class Polyfills
         public bool Contains(string value, StringComparison comparison) => s.IndexOf(value, comparison) >= 0;
         public bool Contains(char value) => s.IndexOf(value) >= 0;
         public string[] Split(string separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
+        public bool EndsWith(char value) => s.Length > 0 && s[s.Length - 1] == value;
     }
 
     extension(Stream source)
     {
         public Task CopyToAsync(Stream destination, CancellationToken ct) => source.CopyToAsync(destination, 81920, ct);
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct)
+        {
+            var tmp = new byte[buffer.Length];
+            var n = await source.ReadAsync(tmp, 0, tmp.Length, ct).ConfigureAwait(false);
+            tmp.AsSpan(0, n).CopyTo(buffer.Span);
+            return n;
+        }
+        public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct) => source.WriteAsync(buffer.ToArray(), 0, buffer.Length, ct);
     }
 
     extension(TextReader reader)

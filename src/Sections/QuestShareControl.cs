@@ -159,7 +159,7 @@ public sealed class QuestShareControl : UserControl, ISectionLifecycle
         try
         {
             Directory.CreateDirectory(_settings.SharedFolder);
-            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{_settings.SharedFolder}\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", $"\"{_settings.SharedFolder}\"") { UseShellExecute = true });
         }
         catch (Exception ex)
         {

@@ -503,7 +503,7 @@ public sealed class QuestShareServer : IDisposable
 
         try
         {
-            await using var fs = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read,
+            using var fs = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read,
                 bufferSize: 64 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             fs.Seek(rangeStart, SeekOrigin.Begin);
 
@@ -588,7 +588,7 @@ public sealed class QuestShareServer : IDisposable
         if (req.HttpMethod == "HEAD")
             return;
 
-        await using var fs = new FileStream(thumbPath, FileMode.Open, FileAccess.Read, FileShare.Read,
+        using var fs = new FileStream(thumbPath, FileMode.Open, FileAccess.Read, FileShare.Read,
             bufferSize: 32 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         await fs.CopyToAsync(resp.OutputStream, ct).ConfigureAwait(false);
     }
@@ -697,7 +697,7 @@ public sealed class QuestShareServer : IDisposable
     /// file is never overwritten). Copy only, no move.
     /// </summary>
     public static async Task<string> CopyToSharedFolderAsync(string sharedFolder, string sourcePath,
-        IProgress<string>? log, CancellationToken ct)
+        IProgress<string>? log = null, CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sharedFolder);
         ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath);
@@ -726,9 +726,9 @@ public sealed class QuestShareServer : IDisposable
         }
 
         log?.Report("Copying " + fileName + " to Quest folder…");
-        await using var src = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read,
+        using var src = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read,
             bufferSize: 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        await using var dst = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+        using var dst = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None,
             bufferSize: 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         await src.CopyToAsync(dst, ct).ConfigureAwait(false);
         await dst.FlushAsync(ct).ConfigureAwait(false);
