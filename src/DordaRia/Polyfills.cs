@@ -117,6 +117,7 @@ static class Polyfills
         public bool Contains(string value, StringComparison comparison) => s.IndexOf(value, comparison) >= 0;
         public bool Contains(char value) => s.IndexOf(value) >= 0;
         public string[] Split(string separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
+        public bool EndsWith(char value) => s.Length > 0 && s[s.Length - 1] == value;
     }
 
     extension(Stream source)
@@ -127,6 +128,8 @@ static class Polyfills
             System.Runtime.InteropServices.MemoryMarshal.TryGetArray<byte>(buffer, out var seg)
                 ? source.ReadAsync(seg.Array!, seg.Offset, seg.Count, ct)
                 : throw new NotSupportedException("Only array-backed buffers can be read into.");
+
+        public Task WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct) => source.WriteAsync(buffer.ToArray(), 0, buffer.Length, ct);
     }
 
     extension(Array)
