@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace DordaRia.Sections;
 
 public sealed record ShotDetection(
-    List<(double startSec, double endSec)> Shots,
+    List<(double Start, double End)> Shots,
     byte[] TinyFrames,
     int FrameCount,
     double Fps);

@@ -65,7 +65,7 @@ public static class AiReelBuilder
     /// than 1.5s are skipped. Pure planning — the caller renders the chosen segments.
     /// Returns (path, score, dur) segments.
     /// </summary>
-    public static List<(string path, double score, double dur)> PlanStoryboard(
+    public static List<(string Path, double Score, double Dur)> PlanStoryboard(
         List<(string path, double score, double maxLen)> ranked,
         double targetSec, double perClipSec = 6.0)
     {

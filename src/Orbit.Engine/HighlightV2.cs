@@ -22,7 +22,7 @@ public static class HighlightV2
     /// that would exceed the reel length budget or overlap a kept shot, and stop
     /// at maxShots. Returns kept shots in time order.
     /// </summary>
-    public static List<(DordaRia.Sections.AiShot shot, double score)> PickBudgeted(
+    public static List<(DordaRia.Sections.AiShot Shot, double score)> PickBudgeted(
         List<(DordaRia.Sections.AiShot shot, double personBoost, double faceBoost)> scored,
         double budgetSec, int maxShots = 12)
     {

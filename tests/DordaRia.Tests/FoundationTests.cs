@@ -196,8 +196,14 @@ public class SectionTests
     [Fact]
     public void AboutSaysWhenModelCreditsAreMissing() => TestEnv.OnUi(() =>
     {
-        using var about = new AboutControl();
-        TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "AI model credits"));
-        Assert.Contains(TestEnv.All(about).OfType<Label>(), l => l.Text == "Model credits file not found next to the app.");
+        var credits = Path.Combine(AiAnalyzer.ModelDir, "CREDITS.txt");   // the build places it with the models
+        File.Move(credits, credits + ".off");
+        try
+        {
+            using var about = new AboutControl();
+            TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "AI model credits"));
+            Assert.Contains(TestEnv.All(about).OfType<Label>(), l => l.Text == "Model credits file not found next to the app.");
+        }
+        finally { File.Move(credits + ".off", credits); }
     });
 }

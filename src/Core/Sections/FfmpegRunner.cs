@@ -16,11 +16,11 @@ public static class FfmpegRunner
     /// <summary>Run ffmpeg to completion. <paramref name="prog"/> reports 0..1,
     /// <paramref name="log"/> reports the exit code when ffmpeg fails.</summary>
     public static async Task RunAsync(string ffmpeg, string args, double totalSec,
-        IProgress<double> prog, IProgress<string> log, CancellationToken ct, string? outputToDelete)
+        IProgress<double> prog, IProgress<string> log, CancellationToken ct, string? expectedOutput = null)
     {
-        if (!string.IsNullOrEmpty(outputToDelete))
+        if (!string.IsNullOrEmpty(expectedOutput))
         {
-            try { var d = Path.GetDirectoryName(outputToDelete); if (!string.IsNullOrEmpty(d)) Directory.CreateDirectory(d); }
+            try { var d = Path.GetDirectoryName(expectedOutput); if (!string.IsNullOrEmpty(d)) Directory.CreateDirectory(d); }
             catch { }
         }
 
@@ -72,7 +72,7 @@ public static class FfmpegRunner
 
         if (proc.ExitCode != 0)
         {
-            if (outputToDelete != null) { try { if (File.Exists(outputToDelete)) File.Delete(outputToDelete); } catch { } }
+            if (expectedOutput != null) { try { if (File.Exists(expectedOutput)) File.Delete(expectedOutput); } catch { } }
             string ctxTail;
             lock (tail) ctxTail = string.Join(Environment.NewLine, tail);
             log.Report($"ffmpeg exited {proc.ExitCode}");
