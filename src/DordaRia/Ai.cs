@@ -1,1 +1,0 @@
-namespace DordaRia.Ai { } // named by ToolboxControl's usings; holds no types yet

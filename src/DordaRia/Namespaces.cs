@@ -1,0 +1,4 @@
+// Namespaces the files' usings name that hold no types yet.
+namespace DordaRia.Ai { }
+namespace DordaRia.Core { }
+namespace DordaRia.Forms { }
