@@ -150,7 +150,7 @@ public sealed class MainForm : Form
         AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
         // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
-        // joins with [utilities]: AddSectionSafe("Utilities", () => new UtilitiesControl());
+        AddSectionSafe("Utilities", () => new UtilitiesControl());
         AddSectionSafe("Toolbox", () => new ToolboxControl());
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
         AddSectionSafe("QuestShare", () => new QuestShareControl());

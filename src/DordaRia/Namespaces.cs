@@ -2,3 +2,5 @@
 namespace DordaRia.Ai { }
 namespace DordaRia.Core { }
 namespace DordaRia.Forms { }
+namespace DordaRia.Services { }
+namespace DordaRia.Tools { }

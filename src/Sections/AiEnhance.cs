@@ -117,7 +117,7 @@ public static class AiEnhance
 
             log?.Report("AI interpolation: encoding…");
             double outFps = fps * factor;
-            await using (var fs = new FileStream(outRaw, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+            using (var fs = new FileStream(outRaw, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
             {
                 foreach (var f in outFrames) await fs.WriteAsync(f, ct);
                 await fs.FlushAsync(ct);

@@ -306,7 +306,7 @@ public sealed partial class UtilitiesControl : UserControl
 
     // ---- Keyframed reframe ----
 
-    private void AddKeyframe(object? sender, EventArgs e)
+    private void AddKeyframe(object? sender = null, EventArgs e = null)
     {
         if (!double.TryParse(_kfTime.Text, NumberStyles.Float, Inv, out var time)) return;
         var yaw = double.TryParse(_kfYaw.Text, NumberStyles.Float, Inv, out var y) ? y : 0d;
@@ -320,7 +320,7 @@ public sealed partial class UtilitiesControl : UserControl
     private void RemoveKeyframe(object? sender, EventArgs e)
     {
         if (_keyList.SelectedIndices.Count == 0 || _keys.Count <= 1) return;
-        _keys.RemoveAt(_keyList.SelectedIndices[0]);
+        _keys.Remove(_keys.OrderBy(k => k.TimeSec).ElementAt(_keyList.SelectedIndices[0]));
         RefreshKeyList();
     }
 

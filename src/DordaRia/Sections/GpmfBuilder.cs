@@ -31,8 +31,8 @@ public static class GpmfBuilder
     {
         var body = new List<byte>();
         foreach (var kl in inner) body.AddRange(kl);
-        // For nested blocks (DEVC/STRM), type stays '?', size=1 and repeat=byte count.
-        return Klv(fourcc, '?', 1, (ushort)body.Count, body.ToArray());
+        // For nested blocks (DEVC/STRM), type is 0, size=1 and repeat=byte count.
+        return Klv(fourcc, '\0', 1, (ushort)body.Count, body.ToArray());
     }
 
     private static byte[] CStr(string s)
@@ -88,7 +88,7 @@ public static class GpmfBuilder
             W32s(gps5Payload, (int)Math.Round(p.Speed2d * 1000));
             W32s(gps5Payload, (int)Math.Round(p.Speed3d * 1000));
         }
-        var gps5Bytes = Klv("GPS5", 'l', 4, (ushort)(track.Length * 5), gps5Payload.ToArray());
+        var gps5Bytes = Klv("GPS5", 'l', 20, (ushort)track.Length, gps5Payload.ToArray());
         // Wrap: STRM > [STNM, STMP, TSMP, GPSU, GPSF, SCAL, GPS5]
         var strm = Nested("STRM", stnmBytes, stmpBytes, tsmpBytes, gpsuBytes, gpsfBytes, scalBytes, gps5Bytes);
         // DEVC > [STRM]

@@ -114,10 +114,10 @@ public static class GpmfParser
             var gpsBlocks = new List<GpsBlock>();
             foreach (var devc in ReadKlvs(data, 0, data.Length))
             {
-                if (devc.Key != "DEVC" || devc.Type != '?') continue;
+                if (devc.Key != "DEVC" || devc.Type != '\0') continue;
                 foreach (var strm in ReadKlvs(devc.Payload, 0, devc.Payload.Length))
                 {
-                    if (strm.Key != "STRM" || strm.Type != '?') continue;
+                    if (strm.Key != "STRM" || strm.Type != '\0') continue;
                     var block = ParseGpsStream(strm.Payload);
                     if (block != null) gpsBlocks.Add(block);
                 }
@@ -222,7 +222,7 @@ public static class GpmfParser
                     }
                     break;
                 case "GPS5":
-                    if (k != null && k.Type == 'l' && k.Size == 4 && k.Repeat % 5 == 0)
+                    if (k != null && k.Type == 'l' && k.Size == 20)
                     {
                         gps5 = k.Payload;
                         gps5Stride = 5;
@@ -314,4 +314,20 @@ public static class GpmfParser
         s.AscentM = ag;
         return s;
     }
+}
+
+public sealed class GpsSample
+{
+    public DateTime Time;
+    public double Lat, Lon, Alt, Speed2d, Speed3d;
+    public int Fix;
+    public double HeadingDeg { get; set; }
+    public double DistM { get; set; }
+}
+
+public sealed class GpsStats
+{
+    public int SampleCount;
+    public TimeSpan Duration;
+    public double TotalDistanceM, MaxSpeedMs, AvgSpeedMs, FixPercent, AscentM;
 }

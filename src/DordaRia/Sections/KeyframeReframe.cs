@@ -91,18 +91,19 @@ public static class KeyframeReframe
     /// slice's keyframe-evaluated yaw/pitch/roll/fov). Output is a self-contained .mp4.
     /// </summary>
     public static string BuildSliceArgs(string input, string output, ReframeSlice slice,
-        int outW, int outH, bool useNvenc, InputFormat sourceFormat, int sourceVideoStreams,
+        int outW, int outH, bool useNvenc, InputFormat sourceFormat, int sourceStreams,
         int srcWidth = 0, int srcHeight = 0)
     {
         var params2 = new ToolParams
         {
             SourceFormat = sourceFormat,
-            SourceVideoStreams = sourceVideoStreams,
+            SourceVideoStreams = sourceStreams,
             SourceWidth = srcWidth, SourceHeight = srcHeight,
         };
         var (inArgs, filter) = ToolRecipes.WithSourceUnwrap(params2,
             $"v360=e:flat:yaw={F(slice.YawDeg)}:pitch={F(slice.PitchDeg)}:roll={F(slice.RollDeg)}:h_fov={F(slice.FovDeg)}:w={outW}:h={outH},format=yuv420p");
-        return $"-hide_banner -y -ss {F(slice.StartSec)} -t {F(slice.DurSec)} -i {Q(input)} "
+        double lead = slice.Index > 0 ? XfadeDurationSec : 0; // later slices start one crossfade early: the blend overlaps, the length stays
+        return $"-hide_banner -y -ss {F(slice.StartSec - lead)} -t {F(slice.DurSec + lead)} -i {Q(input)} "
              + $"{inArgs}{filter}-an {ToolRecipes.VideoEncArgs(VideoCodec.H264, useNvenc, 19)} -progress pipe:1 -nostats {Q(output)}";
     }
 
@@ -124,7 +125,7 @@ public static class KeyframeReframe
         {
             double offset = acc - XfadeDurationSec;
             filter.Append($"[{prev}][{i}:v]xfade=transition=fade:duration={F(XfadeDurationSec)}:offset={F(offset)}[x{i}];");
-            acc += slices[i].Slice.DurSec - XfadeDurationSec;
+            acc += slices[i].Slice.DurSec;
             prev = $"x{i}";
         }
         var filterStr = filter.ToString().TrimEnd(';');
@@ -145,5 +146,5 @@ public static class KeyframeReframe
 
     /// <summary>Compute the expected output duration for a reframe-anchored output.</summary>
     public static double OutputDuration(double totalDurSec, int sliceCount)
-        => Math.Max(0.1, totalDurSec - XfadeDurationSec * Math.Max(0, sliceCount - 1));
+        => Math.Max(0.1, totalDurSec);
 }

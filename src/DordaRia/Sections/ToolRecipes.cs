@@ -100,7 +100,7 @@ namespace DordaRia.Sections
             return false;
         }
 
-        public static string BuildArgs(ToolId id, ToolParams p, string input, string output, bool useNvenc)
+        public static string BuildArgs(ToolId id, ToolParams p, string input, string output, bool useNvenc = false)
         {
             var cmd = new StringBuilder();
             cmd.Append($"-hide_banner -y ");

@@ -57,18 +57,14 @@ public sealed partial class UtilitiesControl : UserControl
         _kfPitch = Num("Pitch");
         _kfFov = Num("FOV");
         var addBtn = new ModernButton { Text = "Add", Width = 80, Height = 34 }; addBtn.Click += (_, _) => AddKeyframe();
-        var delBtn = new ModernButton { Text = "Delete", Width = 90, Height = 34 }; delBtn.Click += (_, _) => { if (_keyList.SelectedIndices.Count > 0 && _keyList.SelectedIndices[0] is var i && i >= 0 && i < _keys.Count) { _keys.RemoveAt(i); RefreshKeyList(); } };
+        var delBtn = new ModernButton { Text = "Delete", Width = 90, Height = 34 }; delBtn.Click += RemoveKeyframe;
         addRow.Controls.Add(_kfTime); addRow.Controls.Add(_kfYaw); addRow.Controls.Add(_kfPitch); addRow.Controls.Add(_kfFov);
         addRow.Controls.Add(addBtn); addRow.Controls.Add(delBtn);
         host.Controls.Add(addRow);
 
         Func<string> size = AddDropdown(host, "Output size", "16:9 flat export.", new[] { "Full HD (1920×1080)", "4K (3840×2160)" }, "Full HD (1920×1080)");
         RefreshKeyList();
-        _collectParams = () => new ToolParams
-        {
-            Keyframes = _keys.OrderBy(k => k.TimeSec).ToList(),
-            ReframeSize = size().StartsWith("4K") ? "3840x2160" : "1920x1080",
-        };
+        _collectParams = KeyframeParams(size);
     }
 
     private void RefreshKeyList()

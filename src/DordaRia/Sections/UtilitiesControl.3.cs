@@ -337,7 +337,7 @@ public sealed partial class UtilitiesControl : UserControl
                 SourceVideoStreams = p.SourceVideoStreams,
                 SourceWidth = p.SourceWidth,
                 SourceHeight = p.SourceHeight,
-                EnhanceHeight = p.EnhanceHeight,
+                EnhanceHeight = p.EnhanceHeight > 0 ? p.EnhanceHeight : p.SourceHeight,
                 Sharpen = p.Sharpen,
                 Codec = p.Codec,
             };

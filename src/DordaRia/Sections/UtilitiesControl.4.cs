@@ -376,15 +376,13 @@ public sealed partial class UtilitiesControl : UserControl
     // what we want.
     private static async Task<bool> FindGpmdStreamAsync(string ffmpeg, string file, CancellationToken ct)
     {
-        var info = await RunFfmpegCaptureAsync(ffmpeg, "-hide_banner -i " + ToolRecipes.Q(file), ct);
-        return TelemetryFinder.HasGpmdStream(info);
+        return (await Converter.ProbeAsync(ffmpeg, file, ct)).GpmdStreamIndex >= 0;
     }
 
     // The real stream number of the gpmd track in `file`, for `-map 0:N`.
     private static async Task<int> GpmdStreamIndexAsync(string ffmpeg, string file, CancellationToken ct)
     {
-        var info = await RunFfmpegCaptureAsync(ffmpeg, "-hide_banner -i " + ToolRecipes.Q(file), ct);
-        return TelemetryFinder.GpmdStreamIndex(info);
+        return (await Converter.ProbeAsync(ffmpeg, file, ct)).GpmdStreamIndex;
     }
 
     // Output: dashboard rendered as a PNG sequence in a temp folder → the source's
@@ -457,8 +455,8 @@ public sealed partial class UtilitiesControl : UserControl
     private static Task RunFfmpegAsync(
         string ffmpeg, string args, double totalSec,
         IProgress<double> prog, IProgress<string> log, CancellationToken ct,
-        string? outputToDelete)
-        => FfmpegRunner.RunAsync(ffmpeg, args, totalSec, prog, log, ct, outputToDelete);
+        string? outputToDelete = null, string? firstOutput = null)
+        => FfmpegRunner.RunAsync(ffmpeg, args, totalSec, prog, log, ct, outputToDelete ?? firstOutput);
 
     private static Task<string> RunFfmpegCaptureAsync(string ffmpeg, string args, CancellationToken ct)
         => FfmpegRunner.RunCaptureAsync(ffmpeg, args, ct);
@@ -530,7 +528,7 @@ public sealed partial class UtilitiesControl : UserControl
         {
             try
             {
-                if (drive.DriveType != DriveType.Removable || !drive.IsReady) continue;
+                if ((drive.DriveType != DriveType.Removable && !drive.Name.StartsWith("/media/") && !drive.Name.StartsWith("/run/media/")) || !drive.IsReady) continue;
                 _driveBox.Items.Add((drive.Name + "  (" + drive.VolumeLabel + ")").Trim());
             }
             catch { }

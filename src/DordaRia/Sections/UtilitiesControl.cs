@@ -123,6 +123,7 @@ public sealed partial class UtilitiesControl : UserControl
         card.Controls.Add(new Label { Text = "Options", Font = Theme.Ui(10, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent });
         var host = OptionHost();
         card.Controls.Add(host);
+        host.BringToFront();
 
         switch (def.Id!.Value)
         {
