@@ -144,7 +144,7 @@ public sealed class MainForm : Form
         AddSectionSafe("Sync", () => new SyncControl());
         AddSectionSafe("Convert", () => new ConvertControl());
         AddSectionSafe("View", () => new ViewControl());
-        // joins with [player]: AddSectionSafe("Player", () => new PlayerControl());
+        AddSectionSafe("Player", () => new PlayerControl());
         AddSectionSafe("Fly", () => new FlyControl());
         // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
         AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
@@ -217,13 +217,13 @@ public sealed class MainForm : Form
             }
         }
         // S/C/F in the native player
-        // joins with [player]: if (_active == "Player" && _sections.TryGetValue("Player", out var sec) &&
-            // joins with [player]: sec is PlayerControl pc && (keyData == Keys.S || keyData == Keys.C ||
-                                        // joins with [player]: keyData == Keys.F))
-        // joins with [player]: {
-            // joins with [player]: pc.HandlePlayerKey(keyData);
-            // joins with [player]: return true;
-        // joins with [player]: }
+        if (_active == "Player" && _sections.TryGetValue("Player", out var sec) &&
+            sec is PlayerControl pc && (keyData == Keys.S || keyData == Keys.C ||
+                                        keyData == Keys.F))
+        {
+            pc.HandlePlayerKey(keyData);
+            return true;
+        }
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
@@ -364,7 +364,7 @@ public sealed class MainForm : Form
     public void OpenInPlayer(string mediaPath)
     {
         NavigateTo("Player");
-        // joins with [player]: if (_sections["Player"] is PlayerControl pc) _ = pc.LoadVideoAsync(mediaPath);
+        if (_sections["Player"] is PlayerControl pc) _ = pc.LoadVideoAsync(mediaPath);
     }
 
     /// <summary>Queue a native .360 for conversion — lands on the Convert screen with it staged</summary>

@@ -26,6 +26,7 @@ public enum PixelInternalFormat { Rgb8 = 0x8051 }
 public enum PixelFormat { Rgb = 0x1907, Bgr = 0x80E0 }
 public enum PixelType { UnsignedByte = 0x1401 }
 public enum GenerateMipmapTarget { Texture2D = 0x0DE1 }
+public enum StringName { Vendor = 0x1F00, Renderer = 0x1F01, Version = 0x1F02 }
 
 public class GL
 {
@@ -47,6 +48,8 @@ public class GL
     public static void GetProgram(int program, GetProgramParameterName pname, out int value) => value = 1;
     public static string GetShaderInfoLog(int shader) => "";
     public static string GetProgramInfoLog(int program) => "";
+    /// <summary>No driver stands behind this renderer, so it names none (as GL does with no context current).</summary>
+    public static string? GetString(StringName name) => null;
 
     /// <summary>One location per uniform name of a program, the same one each time it is asked.</summary>
     public static int GetUniformLocation(int program, string name)
