@@ -131,7 +131,7 @@ public static class StudioRenderer
         if (speed == 0.25) return "atempo=0.5,atempo=0.5";
         if (speed == 0.5) return "atempo=0.5";
         if (speed == 2.0) return "atempo=2";
-        return "atempo=2,atempo=2"; // 4.0
+        return speed > 2 ? "atempo=2,atempo=" + F(speed / 2) : speed < 0.5 ? "atempo=0.5,atempo=" + F(speed / 0.5) : "atempo=" + F(speed);
     }
 
     // ── per-clip audio at that clip's own speed (music comes in at assembly mix) ──
@@ -196,8 +196,9 @@ public static class StudioRenderer
         if (kind == "barrel")
         {
             string br = $"br{inIdx}";
-            sb.Append($"[{vprev}]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{br}m];");
-            sb.Append($"[{vprev}]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,rotate='2*PI*t/{T}':fillcolor=black,format=yuv420p,setsar=1[{br}r];");
+            sb.Append($"[{vprev}]split=2[{br}p][{br}q];");
+            sb.Append($"[{br}p]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{br}m];");
+            sb.Append($"[{br}q]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,rotate='2*PI*t/{T}':fillcolor=black,format=yuv420p,setsar=1[{br}r];");
             sb.Append($"[{inIdx}:v]trim=start=0:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{br}h];");
             sb.Append($"[{inIdx}:v]trim=start={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{br}i];");
             // equal lengths → offset 0
@@ -213,8 +214,9 @@ public static class StudioRenderer
         int sq = Math.Min(outW, outH);
         string planet = $"v360=flat:sg:w={sq}:h={sq},pad={outW}:{outH}:(ow-iw)/2:(oh-ih)/2:black,format=yuv420p,setsar=1";
         string tm = F(tr / 2.0);
-        sb.Append($"[{vprev}]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}m];");
-        sb.Append($"[{vprev}]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
+        sb.Append($"[{vprev}]split=2[{pl}p][{pl}v];");
+        sb.Append($"[{pl}p]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}m];");
+        sb.Append($"[{pl}v]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
         sb.Append($"[{pl}t]split=2[{pl}t1][{pl}t2];[{pl}t2]{planet}[{pl}pp];");
         sb.Append($"[{pl}t1][{pl}pp]xfade=transition=fade:duration={tm}:offset=0[{pl}1];");
         sb.Append($"[{inIdx}:v]trim=start=0:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}h];");
@@ -329,7 +331,7 @@ public static class StudioRenderer
         else
         {
             sb.Append($"-filter_complex {Q(fc)} ");
-            sb.Append($"-map {Q("[" + video + "]")} -map {Q("[" + aout + "]")} ");
+            sb.Append($"-map {Q(video.Contains(':') ? video : "[" + video + "]")} -map {Q(aout.Contains(':') ? aout : "[" + aout + "]")} ");
             sb.Append($"{ToolRecipes.VideoEncArgs(codec, useNvenc, 19)} -c:a aac -b:a 192k ");
         }
         sb.Append($"-t {F(totalDurSec)} -movflags +faststart -progress pipe:1 -nostats {Q(output)}");
