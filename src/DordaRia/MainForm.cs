@@ -146,7 +146,7 @@ public sealed class MainForm : Form
         AddSectionSafe("View", () => new ViewControl());
         AddSectionSafe("Player", () => new PlayerControl());
         AddSectionSafe("Fly", () => new FlyControl());
-        // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
+        AddSectionSafe("Studio", () => new StudioControl());
         AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
         // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
         // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
