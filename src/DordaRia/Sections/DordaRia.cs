@@ -115,7 +115,7 @@ public static class StudioRenderer
         sb.Append($"-ss {F(Math.Max(0, clip.InSec))} ");
         if (dur > 0) sb.Append($"-t {F(dur)} ");
         sb.Append($"-i {Q(input)} ");
-        var p = new ToolParams { SourceFormat = clip.SourceFormat, SourceVideoStreams = clip.SourceVideoStreams };
+        var p = new ToolParams { SourceFormat = clip.SourceFormat, SourceVideoStreams = clip.SourceVideoStreams, SourceWidth = clip.SrcWidth, SourceHeight = clip.SrcHeight };
         string chain = $"setpts=PTS/{F(Math.Clamp(clip.Speed, 0.25, 4.0))},fps={fps},format=yuv420p";
         var (vf, streamSel) = ToolRecipes.WithSourceUnwrap(p, chain);
         sb.Append(vf);
