@@ -28,7 +28,6 @@ public sealed partial class UtilitiesControl : UserControl
     {
         Dock = DockStyle.Fill;
         BackColor = Color.Transparent;
-        var title = new Label { Text = "Utilities — 33 video tools", Font = Theme.Ui(16, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 40 };
         _engineLabel = new Label { Text = "Creator tools powered by the bundled video engine.", Font = Theme.Ui(10), ForeColor = Theme.TextDim, Dock = DockStyle.Top, Height = 26 };
         var encRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent, Padding = new Padding(0, 0, 0, 6) };
         var encBox = new ComboBox { Width = 240, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -44,7 +43,7 @@ public sealed partial class UtilitiesControl : UserControl
         _toolList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent };
         foreach (var def in Catalogue)
         {
-            var b = new ModernButton { Text = def.Name, Glyph = def.Glyph, Style = ModernButtonStyle.Nav, Width = 270, Height = 34, Tag = def };
+            var b = new ModernButton { Text = def.Name, Glyph = def.Glyph, Style = ModernButtonStyle.Nav, Width = 420, Height = 34, Tag = def };
             b.Click += ShowToolOnClick(def);
             Theme.Tip(_tips, b, def.Blurb);
             _toolList.Controls.Add(b);
@@ -56,7 +55,6 @@ public sealed partial class UtilitiesControl : UserControl
         Controls.Add(split);
         Controls.Add(encRow);
         Controls.Add(_engineLabel);
-        Controls.Add(title);
         ShowTool(Catalogue[0]);
     }
 
@@ -88,6 +86,7 @@ public sealed partial class UtilitiesControl : UserControl
         {
             AddDetailRow(InputRow(def));
             BuildOptions(_detail, def);
+            WidenRows(_detail);
             BuildRunRow(_detail, def);
         }
         _detail.ResumeLayout();
@@ -121,6 +120,16 @@ public sealed partial class UtilitiesControl : UserControl
     }
 
     private TextBox Num(string placeholder) => KeyField(placeholder);
+
+    // Mono's top-down flow panels leave docked rows at their default width; give them the options' width.
+    private static void WidenRows(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (root is FlowLayoutPanel { FlowDirection: FlowDirection.TopDown } && c.Dock == DockStyle.Top && !c.AutoSize) c.Width = 520;
+            WidenRows(c);
+        }
+    }
 
     // The four looks as .cube files for ffmpeg's lut3d, written once.
     private static Task EnsureLutsAsync() => Task.Run(() =>
