@@ -256,6 +256,14 @@ namespace DordaRia.Sections
             };
         }
 
+        // The Library's call form (open:) and the Movie Mixer's (onOpenFolder:/onUseShot:).
+        public SmartSearchDialog(DialogMode mode, Func<CancellationToken, IProgress<double>, Task<List<ShotDescriptor>>> itemProvider,
+            Action<string, bool> open) : this(mode, itemProvider, openMedia: open) { }
+
+        public SmartSearchDialog(DialogMode mode, Func<CancellationToken, IProgress<double>, Task<List<ShotDescriptor>>> itemProvider,
+            ShotDescriptor? reference, string referenceLabel, Action<string>? onOpenFolder, Action<ShotDescriptor, double> onUseShot)
+            : this(mode, itemProvider, reference, referenceLabel, onOpenFolder == null ? null : (p, _) => onOpenFolder(p), onUseShot) { }
+
         // ------------------------------------------------------------------
         // UI helpers — all marshal onto the UI thread.
         // ------------------------------------------------------------------

@@ -12,8 +12,8 @@ public static class SmartSearchItems
     /// files are probed and cached.</summary>
     public static async Task<List<ShotDescriptor>> BuildLibraryDescriptorsAsync(
         IProgress<double>? progress,
-        IProgress<string>? log,
-        CancellationToken ct)
+        IProgress<string>? log = null,
+        CancellationToken ct = default)
     {
         var roots = LibraryStore.LoadRoots().Where(r => !string.IsNullOrWhiteSpace(r) && Directory.Exists(r)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var collections = LibraryStore.LoadCollections();
