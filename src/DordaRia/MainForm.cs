@@ -140,7 +140,7 @@ public sealed class MainForm : Form
 
         // sections — every one wrapped so a single broken section can't kill the app at startup;
         // a bad section shows an error panel and the rest of the app runs.
-        // joins with [library]: AddSectionSafe("Library", () => new LibraryControl());
+        AddSectionSafe("Library", () => new LibraryControl());
         AddSectionSafe("Sync", () => new SyncControl());
         AddSectionSafe("Convert", () => new ConvertControl());
         AddSectionSafe("View", () => new ViewControl());

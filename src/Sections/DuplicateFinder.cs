@@ -57,6 +57,18 @@ public static class DuplicateFinder
             .ToList();
     }
 
+    /// <summary>Moves a file to the freedesktop Trash (files/ + info/*.trashinfo), the Linux Recycle Bin.</summary>
+    public static void MoveToTrash(string path)
+    {
+        string trash = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash"), name = Path.GetFileName(path);
+        Directory.CreateDirectory(Path.Combine(trash, "files")); Directory.CreateDirectory(Path.Combine(trash, "info"));
+        for (int i = 2; File.Exists(Path.Combine(trash, "files", name)) || File.Exists(Path.Combine(trash, "info", name + ".trashinfo")); i++)
+            name = Path.GetFileNameWithoutExtension(path) + "." + i + Path.GetExtension(path);
+        File.WriteAllText(Path.Combine(trash, "info", name + ".trashinfo"),
+            $"[Trash Info]\nPath={Uri.EscapeUriString(Path.GetFullPath(path))}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
+        File.Move(path, Path.Combine(trash, "files", name));
+    }
+
     private static long SafeLength(string path)
     {
         try { return new FileInfo(path).Length; } catch { return 0; }
@@ -65,7 +77,7 @@ public static class DuplicateFinder
     private static async Task<string> HashFileAsync(string path, CancellationToken ct)
     {
         using SHA256 sha = SHA256.Create();
-        await using var fs = new FileStream(
+        using var fs = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read,
             BufferSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
         byte[] buffer = ArrayPool<byte>.Shared.Rent(BufferSize);

@@ -86,8 +86,9 @@ public class ModernCard : Panel
 
     protected virtual Color BorderColor => Theme.Border;
 
-    // A card in a table cell or an auto-sized panel sizes to its content (Mono measures only AutoSize children there).
-    protected override void OnParentChanged(EventArgs e) { base.OnParentChanged(e); if (Parent is TableLayoutPanel || Parent?.AutoSize == true) AutoSize = true; }
+    // A card in a table cell or an auto-sized panel sizes to its content (Mono measures only AutoSize children there);
+    // tiles in a wrapping flow keep their own size.
+    protected override void OnParentChanged(EventArgs e) { base.OnParentChanged(e); if (Parent is TableLayoutPanel || Parent?.AutoSize == true && Parent is not FlowLayoutPanel { WrapContents: true }) AutoSize = true; }
 
     protected override void OnPaint(PaintEventArgs e)
     {

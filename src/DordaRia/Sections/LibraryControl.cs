@@ -83,8 +83,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
                 Visible = false,
             };
-            _thumbWrap.Controls.Add(_thumb);
             _thumbWrap.Controls.Add(_badge);
+            _thumbWrap.Controls.Add(_thumb);
 
             var nameLabel = new Label
             {
@@ -108,8 +108,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             nameLabel.MouseDown += (_, e) => OnMouseDown(e);
             _badge.Click += (_, e) => OnClick(e);
 
-            Controls.Add(_thumbWrap);
             Controls.Add(nameLabel);
+            Controls.Add(_thumbWrap);
         }
 
         public void SetThumbnail(Bitmap bmp)
@@ -187,7 +187,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     private readonly FlowLayoutPanel _grid = new();
     private readonly HoverPreview _hoverPreview = new();
     private readonly BreadcrumbBar _crumbs = new();
-    private readonly SkeletonPanel _skeleton = new() { Visible = false };
+    private readonly SkeletonPanel _skeleton = new();
     private readonly DropOverlay _dropOverlay = new("Drop media to add its folder to the library");
     private readonly Label _viewLabel = new();
     private readonly ModernButton _clearFilterBtn = new();
@@ -989,7 +989,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 {
                     string p = hits[list.SelectedIndex].Path;
                     Close();
-                    _ownerControl.OpenMedia(p, false);
+                    _ownerControl.OpenMedia(p, ThumbCache.IsPhoto(p));
                 }
             };
 
@@ -1282,10 +1282,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             {
                 try
                 {
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(
-                        extra,
-                        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
-                        Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    DuplicateFinder.MoveToTrash(extra);
                     recycled++;
                 }
                 catch (Exception ex) { failures.Add($"{Path.GetFileName(extra)}: {ex.Message}"); }
@@ -1382,7 +1379,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             {
                 var child = _viewHost.Controls[i];
                 _viewHost.Controls.RemoveAt(i);
-                if (!ReferenceEquals(child, _gridScroll)) child.Dispose();
+                if (!ReferenceEquals(child, _gridScroll) && !ReferenceEquals(child, _skeleton)) child.Dispose();
             }
             c.Dock = DockStyle.Fill;
             _viewHost.Controls.Add(c);
@@ -1457,6 +1454,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 if (card.IsDisposed || cts.IsCancellationRequested) { bmp?.Dispose(); return; }
                 if (bmp != null) card.SetThumbnail(bmp);
                 card.SetBadge(card.Item.IsPhoto ? "📷" : badge);
+                ApplyQualityBadge(card, card.Item);
             });
         }
     }
@@ -1592,7 +1590,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             Height = 40,
             Margin = new Padding(0, 0, 0, 8),
         };
-        openBtn.Click += (_, _) => OpenMedia(path, item?.IsPhoto == true);
+        openBtn.Click += (_, _) => { if (item?.IsPhoto == true) OpenMedia(path, true); else (ParentForm as MainForm)?.OpenInFly(path); };
         var convertBtn = new ModernButton
         {
             Style = ModernButtonStyle.Secondary,
@@ -1972,7 +1970,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         if (_contextCard == null || _contextCard.IsDisposed) return;
         try
         {
-            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _contextCard.Item.Path + "\"")
+            Process.Start(Path.DirectorySeparatorChar == '/' ? new ProcessStartInfo("xdg-open", "\"" + Path.GetDirectoryName(_contextCard.Item.Path) + "\"") : new ProcessStartInfo("explorer.exe", "/select,\"" + _contextCard.Item.Path + "\"")
             {
                 UseShellExecute = true,
             });
