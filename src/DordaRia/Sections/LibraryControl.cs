@@ -479,6 +479,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         _inspectorBody.Dock = DockStyle.Fill;
         _inspectorBody.AutoScroll = true;
         _inspectorBody.BackColor = Color.Transparent;
+        _inspectorBody.ControlAdded += (_, e) => e.Control.BringToFront();   // Top-docked rows stack in the order they are added
         inspectorPanel.Controls.Add(_inspectorBody);
 
         // z-order
@@ -1614,7 +1615,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         }
         AddInspectorRow("Folder", Path.GetDirectoryName(path) ?? "", Theme.TextDim);
 
-        Ui(() => AddInspectorRating(path));
+        Ui(() => { if (!ct.IsCancellationRequested) AddInspectorRating(path); });
 
         MediaInfo? info;
         try
