@@ -1200,7 +1200,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
 
             var card = new ModernCard
             {
-                Width = 660,
+                Width = 660, MinimumSize = new Size(660, 0),   // Mono sizes an AutoSize card of docked rows to its padding
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Margin = new Padding(0, 0, 0, 12),
