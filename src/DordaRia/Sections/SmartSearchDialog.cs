@@ -242,6 +242,7 @@ namespace DordaRia.Sections
             _stateOverlay.Controls.Add(_stateGlyph);
             Controls.Add(_stateOverlay);
             _stateOverlay.BringToFront();
+            foreach (Control c in Controls.Cast<Control>().ToList()) c.BringToFront();   // dock in the order added: top panel first, the list fills the rest
 
             Theme.ApplyDark(this);
 
