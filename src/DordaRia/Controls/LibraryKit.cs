@@ -9,7 +9,14 @@ public class DropOverlay : Control
     public DropOverlay(string message)
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-        Text = message; Dock = DockStyle.Fill; Visible = false; AllowDrop = true; BackColor = Theme.Bg;
+        Text = message; Visible = false; AllowDrop = true; BackColor = Theme.Bg;
+    }
+
+    // Covers the parent's visible area (also over a scrolled grid), in front of its other children.
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (Visible && Parent != null) { Bounds = Parent.ClientRectangle; BringToFront(); }
     }
 
     void Forward(string name, EventArgs e) =>
