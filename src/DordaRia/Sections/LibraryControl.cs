@@ -83,8 +83,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
                 Visible = false,
             };
-            _thumbWrap.Controls.Add(_thumb);
             _thumbWrap.Controls.Add(_badge);
+            _thumbWrap.Controls.Add(_thumb);
 
             var nameLabel = new Label
             {
@@ -108,8 +108,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             nameLabel.MouseDown += (_, e) => OnMouseDown(e);
             _badge.Click += (_, e) => OnClick(e);
 
-            Controls.Add(_thumbWrap);
             Controls.Add(nameLabel);
+            Controls.Add(_thumbWrap);
         }
 
         public void SetThumbnail(Bitmap bmp)
@@ -187,7 +187,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     private readonly FlowLayoutPanel _grid = new();
     private readonly HoverPreview _hoverPreview = new();
     private readonly BreadcrumbBar _crumbs = new();
-    private readonly SkeletonPanel _skeleton = new() { Visible = false };
+    private readonly SkeletonPanel _skeleton = new();
     private readonly DropOverlay _dropOverlay = new("Drop media to add its folder to the library");
     private readonly Label _viewLabel = new();
     private readonly ModernButton _clearFilterBtn = new();
@@ -479,6 +479,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         _inspectorBody.Dock = DockStyle.Fill;
         _inspectorBody.AutoScroll = true;
         _inspectorBody.BackColor = Color.Transparent;
+        _inspectorBody.ControlAdded += (_, e) => e.Control.BringToFront();   // Top-docked rows stack in the order they are added
         inspectorPanel.Controls.Add(_inspectorBody);
 
         // z-order
@@ -989,7 +990,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 {
                     string p = hits[list.SelectedIndex].Path;
                     Close();
-                    _ownerControl.OpenMedia(p, false);
+                    _ownerControl.OpenMedia(p, ThumbCache.IsPhoto(p));
                 }
             };
 
@@ -1199,7 +1200,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
 
             var card = new ModernCard
             {
-                Width = 660,
+                Width = 660, MinimumSize = new Size(660, 0),   // Mono sizes an AutoSize card of docked rows to its padding
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Margin = new Padding(0, 0, 0, 12),
@@ -1282,10 +1283,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             {
                 try
                 {
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(
-                        extra,
-                        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
-                        Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    DuplicateFinder.MoveToTrash(extra);
                     recycled++;
                 }
                 catch (Exception ex) { failures.Add($"{Path.GetFileName(extra)}: {ex.Message}"); }
@@ -1382,7 +1380,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             {
                 var child = _viewHost.Controls[i];
                 _viewHost.Controls.RemoveAt(i);
-                if (!ReferenceEquals(child, _gridScroll)) child.Dispose();
+                if (!ReferenceEquals(child, _gridScroll) && !ReferenceEquals(child, _skeleton)) child.Dispose();
             }
             c.Dock = DockStyle.Fill;
             _viewHost.Controls.Add(c);
@@ -1457,6 +1455,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 if (card.IsDisposed || cts.IsCancellationRequested) { bmp?.Dispose(); return; }
                 if (bmp != null) card.SetThumbnail(bmp);
                 card.SetBadge(card.Item.IsPhoto ? "📷" : badge);
+                ApplyQualityBadge(card, card.Item);
             });
         }
     }
@@ -1592,7 +1591,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             Height = 40,
             Margin = new Padding(0, 0, 0, 8),
         };
-        openBtn.Click += (_, _) => OpenMedia(path, item?.IsPhoto == true);
+        openBtn.Click += (_, _) => { if (item?.IsPhoto == true) OpenMedia(path, true); else (ParentForm as MainForm)?.OpenInFly(path); };
         var convertBtn = new ModernButton
         {
             Style = ModernButtonStyle.Secondary,
@@ -1616,7 +1615,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         }
         AddInspectorRow("Folder", Path.GetDirectoryName(path) ?? "", Theme.TextDim);
 
-        Ui(() => AddInspectorRating(path));
+        Ui(() => { if (!ct.IsCancellationRequested) AddInspectorRating(path); });
 
         MediaInfo? info;
         try
@@ -1972,7 +1971,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         if (_contextCard == null || _contextCard.IsDisposed) return;
         try
         {
-            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _contextCard.Item.Path + "\"")
+            Process.Start(Path.DirectorySeparatorChar == '/' ? new ProcessStartInfo("xdg-open", "\"" + Path.GetDirectoryName(_contextCard.Item.Path) + "\"") : new ProcessStartInfo("explorer.exe", "/select,\"" + _contextCard.Item.Path + "\"")
             {
                 UseShellExecute = true,
             });

@@ -242,6 +242,7 @@ namespace DordaRia.Sections
             _stateOverlay.Controls.Add(_stateGlyph);
             Controls.Add(_stateOverlay);
             _stateOverlay.BringToFront();
+            foreach (Control c in Controls.Cast<Control>().ToList()) c.BringToFront();   // dock in the order added: top panel first, the list fills the rest
 
             Theme.ApplyDark(this);
 
@@ -255,6 +256,14 @@ namespace DordaRia.Sections
                 await PrepareAsync(false);   // one-time scan + warm + embed, on open
             };
         }
+
+        // The Library's call form (open:) and the Movie Mixer's (onOpenFolder:/onUseShot:).
+        public SmartSearchDialog(DialogMode mode, Func<CancellationToken, IProgress<double>, Task<List<ShotDescriptor>>> itemProvider,
+            Action<string, bool> open) : this(mode, itemProvider, openMedia: open) { }
+
+        public SmartSearchDialog(DialogMode mode, Func<CancellationToken, IProgress<double>, Task<List<ShotDescriptor>>> itemProvider,
+            ShotDescriptor? reference, string referenceLabel, Action<string>? onOpenFolder, Action<ShotDescriptor, double> onUseShot)
+            : this(mode, itemProvider, reference, referenceLabel, onOpenFolder == null ? null : (p, _) => onOpenFolder(p), onUseShot) { }
 
         // ------------------------------------------------------------------
         // UI helpers — all marshal onto the UI thread.
