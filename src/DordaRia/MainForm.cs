@@ -148,8 +148,8 @@ public sealed class MainForm : Form
         AddSectionSafe("Fly", () => new FlyControl());
         // joins with [studio]: AddSectionSafe("Studio", () => new StudioControl());
         AddSectionSafe("FilmCraft", () => new Sections.FilmCraft.FilmCraftControl());
-        // joins with [mixer]: AddSectionSafe("MovieMixer", () => new MovieMixerControl());
-        // joins with [mixer]: AddSectionSafe("ClipSorter", () => new ClipSorterControl());
+        AddSectionSafe("MovieMixer", () => new MovieMixerControl());
+        AddSectionSafe("ClipSorter", () => new ClipSorterControl());
         AddSectionSafe("Utilities", () => new UtilitiesControl());
         AddSectionSafe("Toolbox", () => new ToolboxControl());
         // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
@@ -375,11 +375,11 @@ public sealed class MainForm : Form
     }
 
     /// <summary>Hand a list of shots to the Movie Mixer — lands on the Movie Mixer with them added.</summary>
-    // joins with [mixer]: public void SendToMovieMixer(List<Sections.AiEdit.MixerShot> shots)
-    // joins with [mixer]: {
-        // joins with [mixer]: NavigateTo("MovieMixer");
-        // joins with [mixer]: if (_sections["MovieMixer"] is MovieMixerControl mm) mm.AddShots(shots);
-    // joins with [mixer]: }
+    public void SendToMovieMixer(List<Sections.AiEdit.MixerShot> shots)
+    {
+        NavigateTo("MovieMixer");
+        if (_sections["MovieMixer"] is MovieMixerControl mm) mm.AddShots(shots);
+    }
 
     public void SetStatus(string text)
     {
