@@ -41,7 +41,10 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
     static ModernButton Button(Control root, string text) => TestEnv.All(root).OfType<ModernButton>().First(b => b.Text.Contains(text));
     static List<Panel> Cards(MovieMixerControl mm) => ((FlowLayoutPanel)Get(mm, "_boardPanel")).Controls.Cast<Panel>().ToList();
     static string Texts(Control card) => string.Join(" | ", card.Controls.OfType<Label>().Select(l => l.Text));
-    static Control Part(Control card, string text) => TestEnv.All(card).First(c => c.Text.Contains(text));
+    static Control Part(Control card, string text) => TestEnv.All(card).First(c => c.Text == text);
+    static string Probe(string file, string entry, string sel = "v:0") => FfProbe(file, entry, sel);
+    static void Key(Control c, Keys k) => c.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!
+        .Invoke(c, new object[] { new Message(), k });
 
     /// <summary>Answers the next file dialog titled <paramref name="title"/> with the files, as typed into its name box.</summary>
     static void Pick(string title, params string[] files)
@@ -100,5 +103,145 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         var first = Texts(Cards(people)[0]);
         Assert.Contains("moving ·", first);                  // People first: the shot with a person leads
         Assert.Contains("face-aware", first);
+    });
+
+    [Fact]
+    public void StoryboardCardsKeepCutReorderTrimAndRemove() => TestEnv.OnUi(() =>
+    {
+        using var mm = new MovieMixerControl();
+        mm.AddShots(new AiEdit.MixerShot[] { new(io.Cuts, 0, 2, 0.6), new(io.Mute, 2, 4, 0.5), new(io.Cuts, 3.5, 5.5, 0.4) });
+        var count = (Label)Get(mm, "_boardCount");
+        string Names() => string.Join(", ", Cards(mm).Select(c => c.Controls.OfType<Label>().First().Text));
+        Assert.Equal("3/3 shots kept · ~6 s movie", count.Text);
+
+        ((CheckBox)Part(Cards(mm)[1], "In the movie")).Checked = false;
+        Assert.Equal("2/3 shots kept · ~4 s movie", count.Text);
+        Assert.Equal(Theme.Bg2, Cards(mm)[1].BackColor);
+
+        TestEnv.Click(Part(Cards(mm)[0], "→"));
+        Assert.Equal("mute · 2.0–4.0 s, cuts · 0.0–2.0 s, cuts · 3.5–5.5 s", Names());
+        TestEnv.Click(Part(Cards(mm)[0], "←"));                  // the first card cannot move further left
+        TestEnv.Click(Part(Cards(mm)[2], "→"));
+        Assert.Equal("mute · 2.0–4.0 s, cuts · 0.0–2.0 s, cuts · 3.5–5.5 s", Names());
+
+        Cards(mm)[2].Controls.OfType<NumericUpDown>().First().Value = 0.5M;
+        Assert.EndsWith("cuts · 4.0–5.5 s", Names());
+        Assert.Equal("2/3 shots kept · ~3.5 s movie", count.Text);
+        Cards(mm)[2].Controls.OfType<NumericUpDown>().Last().Value = 1.5M;   // nothing left: the whole shot again
+        Assert.EndsWith("cuts · 3.5–5.5 s", Names());
+
+        TestEnv.Click(Part(Cards(mm)[0], "✕ Remove"));
+        Assert.Equal("cuts · 0.0–2.0 s, cuts · 3.5–5.5 s", Names());
+        Assert.Equal("2/2 shots kept · ~4 s movie", count.Text);
+    });
+
+    [Fact]
+    public void RenderWritesTheMovieBesideTheFirstSource() => TestEnv.OnUi(async () =>
+    {
+        var dir = TestEnv.NewDir("render");
+        string cuts = Path.Combine(dir, "cuts.mp4"), mute = Path.Combine(dir, "mute.mp4");
+        File.Copy(io.Cuts, cuts); File.Copy(io.Mute, mute);
+        using var mm = new MovieMixerControl();
+        mm.AddShots(new AiEdit.MixerShot[] { new(cuts, 0, 1, 0.6), new(mute, 2.5, 3.5, 0.5), new(mute, 0, 2, 0.4) });
+        ((CheckBox)Part(Cards(mm)[2], "In the movie")).Checked = false;
+        Pick("Pick a music track", io.Music);
+        TestEnv.Click(Button(mm, "Pick music"));
+        Assert.Equal("🎵 music.wav", ((Label)Get(mm, "_musicLabel")).Text);
+        ((ComboBox)Get(mm, "_sizeBox")).SelectedIndex = 2;                  // vertical, crossfade, music
+        TestEnv.Click(Button(mm, "Render movie"));
+        await Until(() => Status(mm).StartsWith("Done") || Status(mm).StartsWith("Render failed"));
+        var o = Path.Combine(dir, "cuts_moviemix.mp4");
+        Assert.Equal("Done — saved cuts_moviemix.mp4", Status(mm));
+        Assert.InRange(Num(Probe(o, "format=duration")), 1.35, 1.65);       // two 1 s shots less one 0.5 s fade
+        Assert.Equal(("1080", "1920", "aac"), (Probe(o, "width"), Probe(o, "height"), Probe(o, "codec_name", "a:0")));
+
+        ((ComboBox)Get(mm, "_transitionBox")).SelectedIndex = 1;            // hard cut, 1080p
+        ((ComboBox)Get(mm, "_sizeBox")).SelectedIndex = 0;
+        TestEnv.Click(Button(mm, "Render movie"));
+        await Until(() => Status(mm).Contains("(2)") || Status(mm).StartsWith("Render failed"));
+        o = Path.Combine(dir, "cuts_moviemix (2).mp4");
+        Assert.InRange(Num(Probe(o, "format=duration")), 1.85, 2.15);
+        Assert.Equal(("1920", "1080"), (Probe(o, "width"), Probe(o, "height")));
+        Assert.Contains("Render: 2 shots, cut, 1920×1080, music music.wav", ((TextBox)Get(mm, "_log")).Text);
+    });
+
+    [Fact]
+    public void ShotsSentToTheMixerAppearAsCards() => TestEnv.OnUi(async () =>
+    {
+        using var form = new MainForm();
+        form.SendToMovieMixer(new() { new(io.Cuts, 2, 3.5, 0.6), new(io.Eac, 0, 2, 0.5, AutoFramed: true, FrameMode: "static") });
+        var mm = TestEnv.All(form).OfType<MovieMixerControl>().Single();
+        Assert.Equal("MovieMixer", Get(form, "_active"));
+        Assert.Equal(new[] { "cuts.mp4", "GS010001.360" }, ((ListBox)Get(mm, "_sourceList")).Items.Cast<string>());
+        Assert.Equal("2 shots on the storyboard.", Status(mm));
+        Assert.Contains("cuts · 2.0–3.5 s", Texts(Cards(mm)[0]));
+        Assert.Contains("🎥 level view", Texts(Cards(mm)[1]));
+        await Until(() => Cards(mm).All(c => c.Controls.OfType<PictureBox>().Single().Image != null));
+    });
+
+    [Fact]
+    public void ClipSorterShowsBestFirstKeepsSkipsUndoesAndSendsKeepers() => TestEnv.OnUi(async () =>
+    {
+        using var form = new MainForm();
+        var cs = TestEnv.All(form).OfType<ClipSorterControl>().Single();
+        Pick("Add videos to sort", io.Cuts, io.Mute);
+        TestEnv.Click(Button(cs, "Add videos & find shots"));
+        await Until(() => Status(cs).Contains("keep or skip"));
+        Assert.Equal("5 shots — keep or skip each one.", Status(cs));
+        var title = (Label)Get(cs, "_shotTitle");
+        var preview = (PictureBox)Get(cs, "_preview");
+        await Until(() => preview.Image != null);
+        var seen = new List<(string Label, double Score)>();
+        void Look() => seen.Add((title.Text, double.Parse(((Label)Get(cs, "_shotMeta")).Text.Split(' ')[2], System.Globalization.CultureInfo.InvariantCulture)));
+        Look(); Key(cs, Keys.Right);                               // keep
+        Look(); Key(cs, Keys.Left);                                // skip
+        Look(); TestEnv.Click(Button(cs, "Keep"));
+        TestEnv.Click(Button(cs, "Undo"));
+        Assert.Equal(seen[2].Label, title.Text);
+        TestEnv.Click(Button(cs, "Undo"));
+        Assert.Equal(seen[1].Label, title.Text);
+        var kept = (ListBox)Get(cs, "_keptList");
+        Assert.Equal(new[] { seen[0].Label }, kept.Items.Cast<string>());
+        TestEnv.Click(Button(cs, "Keep")); Key(cs, Keys.Right);
+        Look(); TestEnv.Click(Button(cs, "Skip"));
+        Look(); Key(cs, Keys.Left);
+        Assert.Equal(seen.Select(s => s.Score).OrderByDescending(x => x), seen.Select(s => s.Score));   // best first
+        Assert.Equal(5, seen.Select(s => s.Label).Distinct().Count());
+        Assert.Equal("All sorted! 🎉", title.Text);
+        Assert.Equal("Shot 5 of 5 · 3 kept", ((Label)Get(cs, "_progressLabel")).Text);
+        Assert.False(((ModernButton)Get(cs, "_keepBtn")).Enabled);
+
+        TestEnv.Click(Button(cs, "Send keepers"));
+        var mm = TestEnv.All(form).OfType<MovieMixerControl>().Single();
+        Assert.Equal("MovieMixer", Get(form, "_active"));
+        Assert.Equal(seen.Take(3).Select(s => s.Label), Cards(mm).Select(c => c.Controls.OfType<Label>().First().Text));
+    });
+
+    [Fact]
+    public void NothingToMixOrRenderEndsInAPlainMessage() => TestEnv.OnUi(async () =>
+    {
+        using var mm = new MovieMixerControl();
+        TestEnv.Click(Button(mm, "Auto-Mix"));
+        Assert.Equal("Add some videos first.", Status(mm));
+        TestEnv.Click(Button(mm, "Render movie"));
+        Assert.Equal("Nothing to render — keep at least one card.", Status(mm));
+        mm.AddShots(new AiEdit.MixerShot[] { new(io.Cuts, 0, 2, 0.6) });
+        ((CheckBox)Part(Cards(mm)[0], "In the movie")).Checked = false;
+        TestEnv.Click(Button(mm, "Render movie"));
+        Assert.Equal("Nothing to render — keep at least one card.", Status(mm));
+
+        var bad = Path.Combine(TestEnv.NewDir("bad"), "notes.mp4");
+        File.WriteAllText(bad, "not a video");
+        using var broken = await MixAsync("Epic", false, bad);
+        Assert.StartsWith("Auto-Mix failed: ", Status(broken));
+        Assert.True(((ModernButton)Get(broken, "_mixBtn")).Enabled);
+
+        using var cs = new ClipSorterControl();
+        TestEnv.Click(Button(cs, "Send keepers"));
+        Assert.Equal("Keep at least one shot first.", Status(cs));
+        Pick("Add videos to sort", bad);
+        TestEnv.Click(Button(cs, "Add videos & find shots"));
+        await Until(() => Status(cs).StartsWith("Failed: "));
+        Assert.Equal("No shots yet", ((Label)Get(cs, "_shotTitle")).Text);
     });
 }
