@@ -245,3 +245,52 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         Assert.Equal("No shots yet", ((Label)Get(cs, "_shotTitle")).Text);
     });
 }
+
+/// <summary>"🔎 Similar" on a card: the smart search dialog over the Library's folders, on the Python stand-ins.</summary>
+[Collection("semantic")]
+public class MixerSimilarTests
+{
+    static object Get(object o, string field) => o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
+    static List<Panel> Cards(MovieMixerControl mm) => ((FlowLayoutPanel)Get(mm, "_boardPanel")).Controls.Cast<Panel>().ToList();
+
+    [Fact]
+    public void SimilarOpensTheSmartSearchAndAddsItsPicks() => TestEnv.OnUi(async () =>
+    {
+        var lib = TestEnv.NewDir("library");
+        string V(string name)   // big enough (256 KB) for the Library's scan
+        {
+            var f = Path.Combine(lib, name);
+            ToolboxTests.Make("-f lavfi -i \"nullsrc=s=160x90:r=10:d=2,geq=lum='random(1)*255':cb=128:cr=128\" -c:v libx264 -qp 0 -pix_fmt yuv420p", f);
+            return f;
+        }
+        string a = V("beach_day.mp4"), b = V("beach_night.mp4"), c = V("city_walk.mp4");
+        LibraryStore.SaveRoots(new() { lib });
+        try
+        {
+            using var mm = new MovieMixerControl();
+            mm.AddShots(new AiEdit.MixerShot[] { new(a, 0.5, 1.5, 0.7), new(b, 0, 1, 0.5) });
+            string seen = "";
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += async (_, _) =>
+            {
+                var dlg = Application.OpenForms.OfType<SmartSearchDialog>().FirstOrDefault(f => f.Visible);
+                if (dlg is null) return;
+                t.Dispose();
+                var results = (ListView)Get(dlg, "_results");
+                for (var end = DateTime.Now.AddSeconds(60); results.Items.Count == 0 && DateTime.Now < end;) await Task.Delay(100);
+                seen = dlg.Text + " | " + TestEnv.All(dlg).OfType<Label>().First(l => l.Text.StartsWith("beach_day")).Text + " | " +
+                       string.Join(", ", results.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+                foreach (ListViewItem i in results.Items) i.Selected = true;
+                TestEnv.Click((Control)Get(dlg, "_addBtn"));
+                dlg.Close();
+            };
+            t.Start();
+            TestEnv.Click(TestEnv.All(Cards(mm)[0]).First(x => x.Text == "🔎 Similar"));
+            Assert.Equal("🔎 Shots like this one | beach_day · 0.5–1.5 s | ", seen.Substring(0, seen.LastIndexOf('|') + 2));
+            Assert.Equal(new[] { "beach_night", "city_walk" }, seen.Split('|')[2].Trim().Split(new[] { ", " }, 0).OrderBy(x => x));
+            Assert.Equal(new[] { "beach_day · 0.5–1.5 s", "beach_night · 0.0–1.0 s", "city_walk · 0.0–2.0 s" },
+                Cards(mm).Select(k => k.Controls.OfType<Label>().First().Text));      // the one already there is not added twice
+        }
+        finally { LibraryStore.SaveRoots(new()); File.Delete(DordaRia.Engine.SemanticSearchEngine.IndexFilePath); }
+    });
+}
