@@ -50,6 +50,7 @@ public sealed class ClipSorterControl : UserControl
         AutoScaleMode = AutoScaleMode.Dpi;
         AutoScaleDimensions = new SizeF(96, 96);
         Dock = DockStyle.Fill;
+        Size = new Size(1148, 900);   // Mono anchors the 1100-wide rows to the size the panel has when they are added
         BackColor = Theme.Bg;
         Font = Theme.Ui(10F);
 
