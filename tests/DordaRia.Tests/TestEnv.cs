@@ -39,17 +39,25 @@ static class TestEnv
         }
     }
 
-    /// <summary>Runs <paramref name="script"/> on the UI thread and waits for it, rethrowing what it threw.</summary>
+    static readonly SemaphoreSlim UiGate = new(1, 1);
+
+    /// <summary>Runs <paramref name="script"/> on the UI thread and waits for it, rethrowing what it threw. One script
+    /// at a time: two scripts' modal dialogs would nest in each other's message loops.</summary>
     public static void OnUi(Func<Task> script, int timeoutMs = 120_000)
     {
-        var done = new TaskCompletionSource<bool>();
-        UiThread().BeginInvoke(new Action(async () =>
+        UiGate.Wait();
+        try
         {
-            try { await script(); done.SetResult(true); }
-            catch (Exception ex) { done.SetException(ex); }
-        }));
-        Assert.True(Task.WhenAny(done.Task, Task.Delay(timeoutMs)).Result == done.Task, "the UI script did not finish");
-        done.Task.GetAwaiter().GetResult();
+            var done = new TaskCompletionSource<bool>();
+            UiThread().BeginInvoke(new Action(async () =>
+            {
+                try { await script(); done.SetResult(true); }
+                catch (Exception ex) { done.SetException(ex); }
+            }));
+            Assert.True(Task.WhenAny(done.Task, Task.Delay(timeoutMs)).Result == done.Task, "the UI script did not finish");
+            done.Task.GetAwaiter().GetResult();
+        }
+        finally { UiGate.Release(); }
     }
 
     public static void OnUi(Action script) => OnUi(() => { script(); return Task.CompletedTask; });
