@@ -516,6 +516,7 @@ public sealed partial class UtilitiesControl : UserControl
             MaximumSize = new System.Drawing.Size(520, 0), Padding = new Padding(0, 6, 0, 0)
         };
         card.Controls.Add(_sdResult);
+        foreach (var c in card.Controls.Cast<Control>().ToList()) c.BringToFront(); // docked Top: the first added must be last in z-order to sit on top
         AddDetailRow(card);
         DordaRia.Controls.Theme.Tip(_tips, run, "Writes 256 MB in 1 MB chunks, measures the speed, deletes the file.");
     }

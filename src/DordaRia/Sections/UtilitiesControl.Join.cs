@@ -89,6 +89,8 @@ public sealed partial class UtilitiesControl : UserControl
             WidenRows(_detail);
             BuildRunRow(_detail, def);
         }
+        _detail.RowCount++;                                       // the space left over goes below the log
+        _detail.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         _detail.ResumeLayout();
     }
 
