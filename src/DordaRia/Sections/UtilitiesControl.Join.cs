@@ -43,7 +43,7 @@ public sealed partial class UtilitiesControl : UserControl
         _toolList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent };
         foreach (var def in Catalogue)
         {
-            var b = new ModernButton { Text = def.Name, Glyph = def.Glyph, Style = ModernButtonStyle.Nav, Width = 420, Height = 34, Tag = def };
+            var b = new ModernButton { Text = def.Name, Glyph = def.Glyph, Style = ModernButtonStyle.Nav, Width = 420, Height = 34 };
             b.Click += ShowToolOnClick(def);
             Theme.Tip(_tips, b, def.Blurb);
             _toolList.Controls.Add(b);
@@ -72,7 +72,7 @@ public sealed partial class UtilitiesControl : UserControl
         _collectParams = null;
         _keyList = null; _gpsStats = null; _driveBox = null; _sdResult = null;
         if (!def.MultiInput && _inputs.Count > 1) _inputs.RemoveRange(1, _inputs.Count - 1);
-        foreach (var b in _toolList.Controls.OfType<ModernButton>()) b.Selected = b.Tag == def;
+        foreach (var b in _toolList.Controls.OfType<ModernButton>()) b.Selected = b.Text == def.Name;
         _detail.SuspendLayout();
         foreach (var c in _detail.Controls.Cast<Control>().ToList()) c.Dispose();
         _detail.Controls.Clear();
