@@ -161,7 +161,7 @@ public class MainFormTests
         f.Show();
         var logs = TestEnv.All(f).OfType<LogsControl>().Single();
         var about = TestEnv.All(f).OfType<AboutControl>().Single();
-        TestEnv.Click(TestEnv.All(f).OfType<ModernButton>().Single(b => (string?)b.Tag == "Logs"));
+        TestEnv.Click(TestEnv.All(f).OfType<ModernButton>().Single(b => b.Tag as string == "Logs"));
         Assert.True(logs.Visible);
         Assert.True(Key(f, Keys.Control | Keys.Oemcomma));
         Assert.True(about.Visible && !logs.Visible);
