@@ -624,11 +624,12 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                     int cw = 320, chH = 180;
                     int x = (int)Math.Clamp(cx * 640 - cw / 2.0, 0, 640 - cw),
                         y = (320 - chH) / 2;
+                    int k = (await Converter.ProbeAsync(ffmpeg, input, ct)).Width;   // analysis px → source px
                     var outp = OutPath(input, "smartcrop", ".mp4");
                     await FfmpegRunner.RunAsync(ffmpeg,
-                        $"-hide_banner -y -i \"{input}\" -vf \"crop=iw/2:ih/2:{x * 6}:{y * 6}\" -c:a copy -movflags +faststart \"{outp}\"",
+                        $"-hide_banner -y -i \"{input}\" -vf \"crop=iw/2:ih/2:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
                         120, prog, log, ct, outp);
-                    log.Report($"✓ Smart crop (x={x * 6}) → {Path.GetFileName(outp)}");
+                    log.Report($"✓ Smart crop (x={x * k / 640}) → {Path.GetFileName(outp)}");
                 }
                 finally { try { File.Delete(raw); } catch { } }
             });
@@ -841,8 +842,8 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
 
     static string MoodFilter(string mood) => mood switch
     {
-        "Golden Hour" => "colorbalance=rs=0.25:gs=0.08:bs=-0.18:eq=1.08:0.02:saturation=1.25",
-        "Teal & Orange" => "colorbalance=rs=0.18:bs=0.22:eq=1.05:0.03:saturation=1.2",
+        "Golden Hour" => "colorbalance=rs=0.25:gs=0.08:bs=-0.18,eq=1.08:0.02:saturation=1.25",
+        "Teal & Orange" => "colorbalance=rs=0.18:bs=0.22,eq=1.05:0.03:saturation=1.2",
         "Noir" => "eq=0.95:0.05:saturation=0.25,curves=all='0/0 0.5/0.42 1/1'",
         _ => "eq=1.06:0.02:saturation=1.35",
     };
@@ -886,19 +887,22 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
 
     // ---- stabilization analysis ----
 
-    /// <summary>Mean per-frame motion magnitude from a vidstabdetect .trf file (whitespace-separated
-    /// rows starting with "f", DX and DY in the third and fourth fields). Invariant-culture parsing throughout — a European-locale
+    /// <summary>Mean per-frame motion magnitude from a vidstabdetect .trf file (rows
+    /// "Frame N (List k [(LM vx vy …),…])", a frame's motion the mean |vx|+|vy| of its fields). Invariant-culture parsing throughout — a European-locale
     /// host would otherwise mis-read the decimal separator and misclassify shake severity.</summary>
     static double ParseStabMotion(string trfPath)
     {
         double sum = 0; int n = 0;
         foreach (var l in File.ReadLines(trfPath))
         {
-            var t = l.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (t.Length >= 4 && t[0] == "f" && double.TryParse(t[2], System.Globalization.NumberStyles.Float,
+            var t = l.Split(new[] { ' ', '\t', '(', ')', '[', ']', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            double fs = 0; int fn = 0;
+            for (int k = 1; k + 2 < t.Length && t[0] == "Frame"; k++)
+                if (t[k] == "LM" && double.TryParse(t[k + 1], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var dx) &&
-                double.TryParse(t[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dy))
-            { sum += Math.Abs(dx) + Math.Abs(dy); n++; }
+                double.TryParse(t[k + 2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dy))
+                { fs += Math.Abs(dx) + Math.Abs(dy); fn++; }
+            if (fn > 0) { sum += fs / fn; n++; }
         }
         return n == 0 ? 0 : sum / n;
     }
