@@ -62,7 +62,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
         var getters = new List<Func<string>>();
         _getters[ctx] = getters;
 
-        var card = new ModernCard { Width = 400, AutoSize = true, Margin = new Padding(8), Padding = new Padding(14) };
+        var card = new ModernCard { Width = 400, MinimumSize = new Size(400, 0), AutoSize = true, Margin = new Padding(8), Padding = new Padding(14) };
         var t = new Label
         {
             Text = glyph + "  " + name, Font = Theme.Ui(12, FontStyle.Bold),
