@@ -152,7 +152,7 @@ public sealed class MainForm : Form
         AddSectionSafe("ClipSorter", () => new ClipSorterControl());
         AddSectionSafe("Utilities", () => new UtilitiesControl());
         AddSectionSafe("Toolbox", () => new ToolboxControl());
-        // joins with [ailab]: AddSectionSafe("AiLab", () => new AiLabControl());
+        AddSectionSafe("AiLab", () => new AiLabControl());
         AddSectionSafe("QuestShare", () => new QuestShareControl());
         AddSectionSafe("Control", () => new CameraControl());
         AddSectionSafe("Upload", () => new UploadControl());
