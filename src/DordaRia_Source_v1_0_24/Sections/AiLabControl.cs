@@ -924,7 +924,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
         };
         public ModernButton Run = new()
         {
-            Style = ModernButtonStyle.Primary, Text = "Run", Glyph = "🤖", Width = 150, Height = 38,
+            Style = ModernButtonStyle.Primary, Text = "Run", Glyph = "🤖", Width = 150, Height = 38, Dock = DockStyle.Bottom,
             Margin = new Padding(0, 8, 0, 0)
         };
     }
