@@ -49,6 +49,9 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
     /// <summary>Answers the next file dialog titled <paramref name="title"/> with the files, as typed into its name box.</summary>
     static void Pick(string title, params string[] files)
     {
+        // Mono's dialog opens in the folder it last saw; one since deleted stops it behind a message box
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")?.GetMethod("SetValue")!
+            .Invoke(null, new object[] { "FileDialog", "LastFolder", Path.GetDirectoryName(files[0]) });
         var t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += (_, _) =>
         {
