@@ -143,8 +143,9 @@ public static class AiEnhance
             {
                 int px = dstX + tx, py = dstY + ty;
                 if (px < 0 || py < 0 || px >= cw || py >= ch) continue;
-                double rx = feather <= 0 ? 1 : Math.Min(1.0, Math.Min(tx + 1, tw - tx) / (double)feather);
-                double ry = feather <= 0 ? 1 : Math.Min(1.0, Math.Min(ty + 1, th - ty) / (double)feather);
+                // Tiles land in raster order: ramp only over the left/top neighbour already written, never at the frame's edge.
+                double rx = feather <= 0 || dstX <= 0 ? 1 : Math.Min(1.0, (tx + 1) / (double)feather);
+                double ry = feather <= 0 || dstY <= 0 ? 1 : Math.Min(1.0, (ty + 1) / (double)feather);
                 double wgt = Math.Min(rx, ry);
                 for (int c = 0; c < 3; c++)
                 {
@@ -180,8 +181,8 @@ public static class AiEnhance
                 }
             using var r = session.Run(new[] { Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor(inName, input) });
             var outTensor = r.First(x => x.Name == outName).AsTensor<float>(); // [1,3,(H+2p)*4,(W+2p)*4]
-            int cropX = padPx * 4, cropY = padPx * 4;
-            int tw = tile.DstW * 4, th = tile.DstH * 4;
+            int cropX = 0, cropY = 0;                                   // the padded tile overlaps its neighbours
+            int tw = tile.SrcW * 4, th = tile.SrcH * 4;
             var tileOut = new float[tw * th * 3];
             for (int y = 0; y < th; y++)
                 for (int x = 0; x < tw; x++)
@@ -190,7 +191,7 @@ public static class AiEnhance
                         float v = outTensor[0, c, cropY + y, cropX + x];
                         tileOut[(y * tw + x) * 3 + c] = v < 0 ? 0 : v > 1 ? 1 : v;
                     }
-            BlendTile(canvas, outW, outH, tileOut, tw, th, tile.DstX * 4, tile.DstY * 4, padPx * 4);
+            BlendTile(canvas, outW, outH, tileOut, tw, th, tile.SrcX * 4, tile.SrcY * 4, padPx * 8);
             done++;
             log?.Report($"AI upscaling… tile {done}/{tiles.Count}");
         }
@@ -305,9 +306,9 @@ public static class AiEnhance
                 }
             using var r = session.Run(new[] { Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor(inName, input) });
             var outTensor = r.First(x => x.Name == outName).AsTensor<float>();
-            int padX = 16;
-            int cropY = 16;
-            int tw = tile.DstW, th = tile.DstH;
+            int padX = 0;
+            int cropY = 0;
+            int tw = tile.SrcW, th = tile.SrcH;
             var tileOut = new float[tw * th * 3];
             for (int y = 0; y < th; y++)
                 for (int x = 0; x < tw; x++)
@@ -316,7 +317,7 @@ public static class AiEnhance
                         float v = outTensor[0, c, cropY + y, padX + x];
                         tileOut[(y * tw + x) * 3 + c] = v < 0 ? 0 : v > 1 ? 1 : v;
                     }
-            BlendTile(canvas, w, h, tileOut, tw, th, tile.DstX, tile.DstY, 16);
+            BlendTile(canvas, w, h, tileOut, tw, th, tile.SrcX, tile.SrcY, 32);
             done++;
         }
         var final = new byte[w * h * 3];
@@ -368,7 +369,7 @@ public static class AiEnhance
                         int sx = wrapX ? ((tx + x) % w + w) % w : Math.Min(tx + x, w - 1);
                         int s = (sy * w + sx) * 3, d = (y * TileSize + x) * 3;
                         tile[d] = rgb[s]; tile[d + 1] = rgb[s + 1]; tile[d + 2] = rgb[s + 2];
-                        float m = (tx + x < w && ty + y < h) ? mask[(ty + y) * w + (tx + x)] : 0f;
+                        float m = mask[sy * w + sx];   // padded pixels take the mask of the pixel they copy
                         tileMask[y * TileSize + x] = m; ms += m;
                     }
                 }

@@ -90,6 +90,21 @@ public class AiEditJoinTests : IClassFixture<AiEditInputs>
     }
 
     [Fact]
+    public async Task MixerCameraStaysOnTheSubject()
+    {
+        var still = _in.P("subject.mp4");   // a white square 60° right of the front, standing still
+        ToolboxTests.Make("-f lavfi -i color=c=0x202020:s=320x160:r=10:d=2,drawbox=x=197:y=64:w=32:h=32:c=white:t=fill -c:v libx264 -pix_fmt yuv420p", still);
+        var (pr, _) = await ProbeAsync(still);
+        var keys = new List<ReframeKeyframe> { new() { TimeSec = 0, YawDeg = 60 }, new() { TimeSec = 1.5, YawDeg = 60 } };
+        var o = _in.P("mix-still.mp4");
+        var args = AiEdit.BuildMixerArgs(new() { new(still, 0, 2, 0.6, AutoFramed: true, CamKeys: keys) }, o, 10, 160, 90, false, "cut", null,
+            new() { [still] = (pr.DetectedFormat, pr.VideoStreams, pr.Width, pr.Height) });
+        await FfmpegRunner.RunAsync(Ff, args, 2, NoProg, new InlineProgress<string>(_ => { }), default, o);
+        foreach (var at in new[] { 0.1, 1.0, 1.8 })
+            Assert.True(Frame(o, 1, 1, "crop=20:20,", at)[0] > 200, $"the subject is in the middle at {at} s");
+    }
+
+    [Fact]
     public async Task TrackingFollowsThePersonOrStaysLevel()
     {
         var p = new ToolParams { SourceFormat = InputFormat.EquirectPassthrough, SourceVideoStreams = 1, SourceWidth = 320, SourceHeight = 160 };
@@ -106,6 +121,17 @@ public class AiEditJoinTests : IClassFixture<AiEditInputs>
         Assert.InRange(slow[^1].TimeSec, 2.5, 4);                       // keys in the slowed clip's time
         Assert.All(AiAnalyzer.TrackSubject(Ff, new StudioClip { Source = Moving }, 1080, 1920, null!, default), k => Assert.Equal(60, k.FovDeg));
         Assert.Empty(AiAnalyzer.TrackSubject(new StudioClip { Source = Grey }, 120));
+    }
+
+    [Fact]
+    public async Task AiTilesLeaveNoDarkEdgesOrSeams()
+    {
+        // a flat red frame stays red to its edges and across the seams (upscale tiles every 16 px here, denoise every 256)
+        var red = Enumerable.Range(0, 300 * 40 * 3).Select(i => (byte)(i % 3 == 0 ? 255 : 0)).ToArray();
+        var up = await AiEnhance.UpscaleFrameAsync(red, 300, 40, false, 16, 4, null, default);
+        var clean = await AiEnhance.DenoiseFrameAsync(red, 300, 40, false, null, default);
+        Assert.InRange(up.Where((_, i) => i % 3 == 0).Min(), 250, 255);
+        Assert.InRange(clean.Where((_, i) => i % 3 == 0).Min(), 250, 255);
     }
 
     [Fact]
@@ -147,6 +173,7 @@ public class AiEditJoinTests : IClassFixture<AiEditInputs>
         for (int i = 0; i < 512 * 256; i++) for (int c = 0; c < 3; c++) scene[i * 3 + c] = (byte)(i / 512 >= 192 ? 255 : 100);   // a white tripod band
         var fixedUp = await AiEnhance.InpaintFrameAsync(scene, 512, 256, AiEnhance.NadirMask(512, 256, 0.25), true, null, default);
         Assert.InRange(fixedUp[(200 * 512 + 256) * 3], 90, 130);       // the band takes the ground's grey
+        Assert.InRange(fixedUp[(255 * 512 + 256) * 3], 90, 130);       // down to the frame's bottom row
         Assert.Equal(100, fixedUp[(100 * 512 + 256) * 3]);             // the rest stays
     }
 }

@@ -90,7 +90,7 @@ public static partial class AiEdit
         var (yaw, pitch, roll, fov) = keys.Count > 0 ? KeyframeReframe.Eval(0, keys) : (s.YawDeg, s.PitchDeg, 0, 90.0);
         string Cam(double y, double p, double r, double hf) =>
             $"yaw={F(y)}:pitch={F(p)}:roll={F(r)}:h_fov={F(hf)}:v_fov={F(VFov(hf, w, h))}";
-        var view = $"v360@c{i}=e:flat:{Cam(yaw, pitch, roll, fov)}:w={w}:h={h}";
+        var view = $"v360@c{i}=e:flat:{Cam(yaw, pitch, roll, fov)}:w={w}:h={h}:reset_rot=1";   // each sendcmd turns from the start, not from the last view
         if (keys.Count < 2) return view;
         var cmds = new List<string>();
         for (double t = 0.2; t < s.DurationSec; t += 0.2)
