@@ -146,6 +146,12 @@ public class AiEditTests : IClassFixture<AiEditInputs>
         Assert.Equal("96", FfProbe(o, "height"));
         Assert.Equal("", FfProbe(o, "codec_name", "a:0"));
         Assert.InRange(Num(FfProbe(o, "format=duration")), 1.9, 2.1);
+
+        var dark = _in.P("dark.mp4");
+        ToolboxTests.Make("-f lavfi -i color=c=0x303030:s=160x90:r=10:d=1 -c:v libx264 -pix_fmt yuv420p", dark);
+        (probe, p) = await ProbeAsync(dark);
+        await AiEdit.GradeAsync(Ff, dark, o = _in.P("brighter.mp4"), p, probe, 1, probe.Width, probe.Height, false, null, NoProg, default);
+        Assert.True(Frame(o, 1, 1)[1] > Frame(dark, 1, 1)[1] + 20, "a dark clip comes out brighter");
     }
 
     [Fact]
@@ -155,6 +161,9 @@ public class AiEditTests : IClassFixture<AiEditInputs>
         double soft = QualityScorer.Score(Frame(_in.Cuts, 160, 90, "boxblur=6:2,", 1), 160, 90);
         double dark = QualityScorer.Score(Frame(_in.Cuts, 160, 90, "lutrgb=r=0:g=0:b=0,", 1), 160, 90);
         Assert.True(sharp > soft && soft > dark, $"{sharp} {soft} {dark}");
+        double grey = QualityScorer.Score(Frame(_in.Cuts, 160, 90, "lutrgb=r=128:g=128:b=128,", 1), 160, 90);
+        double noisy = QualityScorer.Score(Frame(_in.Cuts, 160, 90, "lutrgb=r=128:g=128:b=128,noise=alls=60:allf=t,", 1), 160, 90);
+        Assert.True(noisy < grey && noisy < sharp, $"noise is no detail: {noisy} {grey} {sharp}");
         Assert.Contains(QualityScorer.Badge(sharp).Band, new[] { "good", "excellent" });
         Assert.Equal("poor", QualityScorer.Badge(dark).Band);
         Assert.Equal(("62", "good"), QualityScorer.Badge(61.6));

@@ -219,7 +219,7 @@ public static partial class AiEdit
         r /= px; gg /= px; b /= px; sat /= px;
         double grey = (r + gg + b) / 3, k = Math.Clamp(strength, 0, 1);
         double Gain(double c) => 1 + (Math.Clamp(grey / Math.Max(1, c), 0.8, 1.25) - 1) * k;
-        double gamma = 1 + (Math.Clamp(Math.Log(0.45) / Math.Log(Math.Clamp(grey / 255, 0.02, 0.98)), 0.7, 1.5) - 1) * k;
+        double gamma = 1 + (Math.Clamp(Math.Log(Math.Clamp(grey / 255, 0.02, 0.98)) / Math.Log(0.45), 0.7, 1.5) - 1) * k;   // eq raises to 1/gamma
         double satMul = 1 + (Math.Clamp(0.35 / Math.Max(0.01, sat), 0.8, 1.5) - 1) * k;
         log?.Report($"AI grade: balance R×{Gain(r):0.00} G×{Gain(gg):0.00} B×{Gain(b):0.00}, gamma {gamma:0.00}, saturation ×{satMul:0.00}");
         var (ow, oh) = OutSize(p.SourceFormat, w, h);

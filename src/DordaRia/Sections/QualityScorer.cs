@@ -43,7 +43,7 @@ public static class QualityScorer
                 if (n > 0) sal = Math.Max(sal, Math.Abs(sum / n - mean));
             }
         double m = mean / 255;
-        return (Math.Clamp(lap / inner / 40.0, 0, 1),
+        return (Math.Clamp((lap / inner - Math.Sqrt(40 / Math.PI) * sigma) / 40.0, 0, 1),   // less the Laplacian noise alone gives
                 Math.Clamp(1 - Math.Abs(m - 0.5) * 1.6 - 2.0 * clipped / y.Length, 0, 1),
                 Math.Clamp(sigma / 12.0, 0, 1),
                 Math.Clamp(sal / 80.0, 0, 1),
