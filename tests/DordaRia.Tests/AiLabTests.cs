@@ -29,6 +29,7 @@ public sealed class AiLabInputs : IDisposable
         foreach (var n in new[] { "sunset_beach", "GS010045", "GS010046" })
             Make("-f lavfi -i testsrc2=s=160x80:r=10:d=2 -pix_fmt yuv420p", Path.Combine("reel", n + ".mp4"));
         Make("-f lavfi -i testsrc2=s=160x80:r=10:d=1 -pix_fmt yuv420p", Path.Combine("reel", "sunset_short.mp4"));
+        File.WriteAllText(Path.Combine(P("reel"), "GS010045.srt"), "1\n00:00:00,000 --> 00:00:01,000\nhello\n\n");   // AI Transcription's, no picture
         File.WriteAllText(P("notes.txt"), "not a video");
     }
 
@@ -210,6 +211,14 @@ public class AiLabTests(SemanticEnv env, AiLabInputs io) : IClassFixture<AiLabIn
         Assert.Equal("✓ Left = lanczos, right = AI → clip_upscaleAB.png", await Run(lab, "Upscale A/B Compare", io.P("clip.mp4")));
         Assert.Equal("5120\n1440", Probe(io.P("clip_upscaleAB.png"), "-show_entries stream=width,height"));
         Assert.Equal("✕ Frame extract failed.", await Run(lab, "Upscale A/B Compare", io.P("steady.mp4")));   // 2 s: nothing at 5 s
+        var model = Path.Combine(AiAnalyzer.ModelDir, "realesrgan-x4plus.onnx");
+        File.Move(model, model + ".off");
+        try
+        {
+            Assert.Equal($"✕ Real-ESRGAN x4plus model not installed: put realesrgan-x4plus.onnx in {AiAnalyzer.ModelDir}",
+                await Run(lab, "Upscale A/B Compare", io.P("clip.mp4")));   // not the progress line posted before
+        }
+        finally { File.Move(model + ".off", model); }
     });
 
     [Fact]

@@ -13,13 +13,14 @@ public static class AiModels
 
     /// <summary>The model's file in the models folder; a plain message saying where to put it when it is not there
     /// (the app has no download address for them).</summary>
-    public static Task<string> EnsureAsync(Model model, IProgress<string>? log, CancellationToken ct)
+    public static async Task<string> EnsureAsync(Model model, IProgress<string>? log, CancellationToken ct)
     {
+        await Task.Yield();   // progress lines the caller posted before land before this answer
         ct.ThrowIfCancellationRequested();
         var path = Path.Combine(AiAnalyzer.ModelDir, model.FileName);
         if (!File.Exists(path)) throw new FileNotFoundException(NotInstalled(model.Title, model.FileName), path);
         log?.Report($"{model.Title}: {model.FileName}");
-        return Task.FromResult(path);
+        return path;
     }
 
     internal static string NotInstalled(string title, string file) =>

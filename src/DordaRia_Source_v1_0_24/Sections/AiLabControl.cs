@@ -331,7 +331,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 if (backend == null) return;
                 log.Report($"Target {req.TargetSec:0}s · keywords: {string.Join(", ", req.Keywords)}");
                 var kwVecs = await backend.EmbedDocumentsAsync(req.Keywords.Select(k => "a video of " + k).ToList(), null, ct);
-                var files = Directory.GetFiles(dir).Where(WatchFolderService.IsMedia).Take(60).ToList();
+                var files = Directory.GetFiles(dir).Where(HasPicture).Take(60).ToList();
                 var ranked = new List<(string Path, double Score, double Dur)>();
                 int i = 0;
                 foreach (var file in files)
@@ -411,7 +411,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("Pick a folder.");
                 var backend = await Backend(log, ct);
                 if (backend == null) return;
-                var files = Directory.GetFiles(dir).Where(WatchFolderService.IsMedia).Take(80).ToList();
+                var files = Directory.GetFiles(dir).Where(HasPicture).Take(80).ToList();
                 var vecs = new List<(string P, float[] V)>();
                 int i = 0;
                 foreach (var file in files)
@@ -736,6 +736,10 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
         if (!File.Exists(f)) throw new FileNotFoundException("Pick a file first.");
         return f;
     }
+
+    // The folder's videos and photos: media but for sound and subtitles, which have no picture to describe.
+    static bool HasPicture(string f) =>
+        WatchFolderService.IsMedia(f) && Path.GetExtension(f).ToLowerInvariant() is not (".wav" or ".mp3" or ".srt");
 
     // Builds a ShotDescriptor for a whole file from its probe data.
     static async Task<ShotDescriptor> DescribeFileAsync(string file, IProgress<string>? log, CancellationToken ct)
