@@ -83,6 +83,19 @@ public class StudioTests(StudioInputs io) : IClassFixture<StudioInputs>
     }
 
     [Fact]
+    public void PreviewOfTwoStreamClipUnwrapsThePanelsWithTheSeam() => TestEnv.OnUi(async () =>
+    {
+        string g = io.P("GS010003.360");                                    // 420×128 strips: a green front panel between red side panels with the seam
+        StudioInputs.Ff("-f lavfi -i color=red:s=420x128:r=30:d=1,drawbox=x=146:w=128:h=128:color=lime:t=fill -f lavfi -i color=blue:s=420x128:r=30:d=1 " +
+            "-map 0:v -map 1:v -c:v libx264 -preset ultrafast -pix_fmt yuv420p -f mov", g);
+        var sc = new StudioControl();
+        await sc.AddClipsAsync(new[] { g });
+        await sc.PreviewAsync();
+        var px = ((Bitmap)TestEnv.All(sc).OfType<PictureBox>().Single().Image).GetPixel(5, 180);
+        Assert.True(px.G > 200 && px.R < 60, px.ToString());                // straight ahead, 90°: the front panel to the edge
+    });
+
+    [Fact]
     public void BuildSaveAndLoadAProjectProbedAgain() => TestEnv.OnUi(async () =>
     {
         var sc = await Build();

@@ -339,10 +339,10 @@ public static class StudioRenderer
     }
 
     // ── live 360 preview straight off the source timeline ──
-    public static string BuildPreviewArgs(string input, InputFormat format, int streams, double srcTimeSec,
+    public static string BuildPreviewArgs(string input, InputFormat format, int streams, int srcW, int srcH, double srcTimeSec,
         double yaw, double pitch, double roll, double fov, int w, int h, string outJpg)
     {
-        var p = new ToolParams { SourceFormat = format, SourceVideoStreams = streams };
+        var p = new ToolParams { SourceFormat = format, SourceVideoStreams = streams, SourceWidth = srcW, SourceHeight = srcH };
         string chain = $"v360=e:flat:yaw={F(yaw)}:pitch={F(pitch)}:roll={F(roll)}:h_fov={F(fov)}:w={w}:h={h},format=yuv420p";
         var (vf, streamSel) = ToolRecipes.WithSourceUnwrap(p, chain);
         return $"-hide_banner -y -ss {F(Math.Max(0, srcTimeSec))} -i {Q(input)} " + vf + streamSel +

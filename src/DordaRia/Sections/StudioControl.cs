@@ -429,7 +429,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
         string jpg = Path.Combine(ToolPaths.TempDir, "studio-preview.jpg");
         var (yaw, pitch, roll, fov) = KeyframeReframe.Eval(local, StudioRenderer.ClipKeys(c, StudioProject.ClipOutDuration(c)));
         string args = c.Is360Source
-            ? StudioRenderer.BuildPreviewArgs(c.Source, c.SourceFormat, c.SourceVideoStreams, src, yaw, pitch, roll, fov, w, h, jpg)
+            ? StudioRenderer.BuildPreviewArgs(c.Source, c.SourceFormat, c.SourceVideoStreams, c.SrcWidth, c.SrcHeight, src, yaw, pitch, roll, fov, w, h, jpg)
             : $"-hide_banner -y -ss {src.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i \"{c.Source}\" -vf \"{Fit(w, h)}\" -frames:v 1 -q:v 4 \"{jpg}\"";
         try
         {
