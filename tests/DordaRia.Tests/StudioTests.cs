@@ -211,6 +211,16 @@ public class StudioTests(StudioInputs io) : IClassFixture<StudioInputs>
     }
 
     [Fact]
+    public void PlanetTransitionHandsOverToTheIncomingClipOnTime()
+    {
+        string a = Clip("ta.mp4", "testsrc2", 1.5), b = Clip("tb.mp4", "smptebars", 1.2), o = io.P("planet-on-time.mp4");
+        var args = StudioRenderer.BuildAssemblyArgs(new() { a, b }, new() { 1.5, 1.2 }, new() { a, b }, new() { 0.5 }, new() { "planet" },
+            new(), "", 0, 2.2, VideoCodec.H264, false, 160, 90, o);
+        FfmpegRunner.RunAsync("/usr/bin/ffmpeg", args, 2.2, new Progress<double>(), new Progress<string>(), default, o).GetAwaiter().GetResult();
+        Assert.InRange(AiEditTests.Frame(o, 1, 1, "crop=8:8:0:20,", 1.6)[0], 150, 255);   // 0.1 s after the 1–1.5 s planet: the bars' grey, not the black beside the planet
+    }
+
+    [Fact]
     public void OneClipWithATitleOrWithMusicMapsItsOwnStreams()
     {
         string a = Clip("ta.mp4", "testsrc2", 1.5), png = io.P("t.png"), o1 = io.P("one-title.mp4"), o2 = io.P("one-music.mp4");

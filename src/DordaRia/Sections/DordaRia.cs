@@ -216,10 +216,10 @@ public static class StudioRenderer
         string tm = F(tr / 2.0);
         sb.Append($"[{vprev}]split=2[{pl}p][{pl}v];");
         sb.Append($"[{pl}p]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}m];");
-        sb.Append($"[{pl}v]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
+        sb.Append($"[{pl}v]trim=start={O}:end={F(off + tr / 2.0)},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
         sb.Append($"[{pl}t]split=2[{pl}t1][{pl}t2];[{pl}t2]{planet}[{pl}pp];");
         sb.Append($"[{pl}t1][{pl}pp]xfade=transition=fade:duration={tm}:offset=0[{pl}1];");
-        sb.Append($"[{inIdx}:v]trim=start=0:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}h];");
+        sb.Append($"[{inIdx}:v]trim=start={tm}:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}h];");
         sb.Append($"[{pl}h]split=2[{pl}h1][{pl}h2];[{pl}h2]{planet}[{pl}q];");
         sb.Append($"[{pl}q][{pl}h1]xfade=transition=fade:duration={tm}:offset=0[{pl}2];");
         sb.Append($"[{inIdx}:v]trim=start={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}i];");
