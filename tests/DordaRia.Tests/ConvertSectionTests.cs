@@ -67,4 +67,22 @@ public class ConvertSectionTests(ConvertInputs io) : IClassFixture<ConvertInputs
         Raise(All(cc).OfType<ModernButton>().Single(b => b.Text == "Clear"), "OnClick", EventArgs.Empty);
         Assert.Empty(lv.Items);
     });
+
+    [Fact]
+    public void ScheduledStartSwitchedOnAfterTheSectionWasLeftStartsTheQueue() => TestEnv.OnUi(() =>
+    {
+        using var cc = new ConvertControl();
+        ((System.Windows.Forms.Timer)typeof(ConvertControl).GetField("_scheduleTimer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .GetValue(cc)!).Interval = 50;                  // the 30-s check, sooner
+        cc.OnHide();                                         // the section left once, then shown again
+        cc.OnShow();
+        cc.EnqueueFiles(new[] { Path.Combine(io.Dir, "notes.mp4") });
+        All(cc).OfType<DateTimePicker>().Single().Value = DateTime.Now.AddMinutes(-1);
+        Set(cc, "Scheduled start", true);
+        var lv = Queue(cc);
+        for (var until = DateTime.Now.AddSeconds(30); lv.Items[0].SubItems[3].Text != "Failed" && DateTime.Now < until;)
+            Application.DoEvents();
+        Assert.Contains("Scheduled start reached", All(cc).OfType<TextBox>().Single(t => t.Multiline).Text);
+    });
+
 }

@@ -348,7 +348,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
                 Value = DateTime.Today.AddDays(1).AddHours(1),
                 Enabled = false
             };
-            _tglSchedule.CheckedChanged += (_, _) => _dtpStart.Enabled = _tglSchedule.Checked;
+            _tglSchedule.CheckedChanged += (_, _) => { _dtpStart.Enabled = _tglSchedule.Checked; if (_tglSchedule.Checked) _scheduleTimer.Start(); };
             card.Controls.Add(_dtpStart);
             Theme.Tip(_tips, _dtpStart, "The queue starts when this time arrives. Defaults to tomorrow at 1:00 AM.");
             cy += 34;
