@@ -503,6 +503,11 @@ public static class Converter
                 log.Report("360° spherical metadata injected (recognized by Insta360 Studio / YouTube / VLC).");
             }
         }
+        catch (OperationCanceledException)
+        {
+            try { proc.WaitForExit(5000); if (File.Exists(output)) File.Delete(output); } catch { /* ignore */ }
+            throw;
+        }
         finally
         {
             proc?.Dispose();

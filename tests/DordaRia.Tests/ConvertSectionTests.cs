@@ -85,4 +85,23 @@ public class ConvertSectionTests(ConvertInputs io) : IClassFixture<ConvertInputs
         Assert.Contains("Scheduled start reached", All(cc).OfType<TextBox>().Single(t => t.Multiline).Text);
     });
 
+    [Fact]
+    public void CancelLeavesNoPartOfTheOutput() => TestEnv.OnUi(() =>
+    {
+        string outDir = Path.Combine(io.Dir, "cancel-out");
+        io.Run(ConvertInputs.Ffmpeg, "-f lavfi -i testsrc2=s=256x128:r=25:d=30 -c:v libx264 -preset ultrafast -pix_fmt yuv420p long.mp4");
+        using var cc = new ConvertControl();
+        cc.EnqueueFiles(new[] { Path.Combine(io.Dir, "long.mp4") });
+        All(cc).OfType<TextBox>().First(t => !t.Multiline).Text = outDir;
+        Set(cc, "Open output folder when finished", false);
+        Raise(All(cc).OfType<ModernButton>().Single(b => b.Text == "CONVERT"), "OnClick", EventArgs.Empty);
+        var lv = Queue(cc);
+        for (var until = DateTime.Now.AddSeconds(60); !(Directory.Exists(outDir) && Directory.GetFiles(outDir, "*.mp4").Length > 0) && DateTime.Now < until;)
+            Application.DoEvents();
+        Raise(All(cc).OfType<ModernButton>().Single(b => b.Text == "Cancel"), "OnClick", EventArgs.Empty);   // once ffmpeg has begun the file
+        for (var until = DateTime.Now.AddSeconds(30); lv.Items[0].SubItems[3].Text != "Cancelled" && DateTime.Now < until;)
+            Application.DoEvents();
+        Assert.Equal("Cancelled", lv.Items[0].SubItems[3].Text);
+        Assert.Empty(Directory.GetFiles(outDir));
+    });
 }
