@@ -63,12 +63,15 @@ public static class FfmpegRunner
         }, ct);
 
         using (ct.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } }))
-            await proc.WaitForExitAsync(ct);
+            await proc.WaitForExitAsync();      // on cancel the kill above ends it
 
         try { await Task.WhenAll(stdoutTask, stderrTask); } catch { }
 
         if (ct.IsCancellationRequested)
+        {
+            if (expectedOutput != null) { try { if (File.Exists(expectedOutput)) File.Delete(expectedOutput); } catch { } }
             throw new OperationCanceledException(ct);
+        }
 
         if (proc.ExitCode != 0)
         {
