@@ -203,7 +203,7 @@ public static class OverlayRenderer
         if (opt.ShowMap) panels.Add("map");
         if (panels.Count == 0) return bmp;
 
-        bool right = opt.Corner.EndsWith("Right", StringComparison.Ordinal);
+        bool right = opt.Corner.EndsWith("Right", StringComparison.OrdinalIgnoreCase);
         int baseX = right ? opt.Width - margin - panelW : margin;
         int speedoH = (int)(300 * scale);
         int statsH = (int)(96 * scale);

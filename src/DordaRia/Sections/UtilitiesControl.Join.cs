@@ -71,6 +71,7 @@ public sealed partial class UtilitiesControl : UserControl
         _current = def;
         _collectParams = null;
         _keyList = null; _gpsStats = null; _driveBox = null; _sdResult = null;
+        _gpsTeleOverride = null; _gpsSamples = null;          // a reopened card is back on Auto
         if (!def.MultiInput && _inputs.Count > 1) _inputs.RemoveRange(1, _inputs.Count - 1);
         foreach (var b in _toolList.Controls.OfType<ModernButton>()) b.Selected = b.Text == def.Name;
         _detail.SuspendLayout();
