@@ -167,7 +167,7 @@ public sealed partial class UtilitiesControl : UserControl
             case ToolId.SlowMo:
             {
                 var slow = new SlowSlot();
-                slow.speed = AddSlider(host, "Playback speed", "25% is dramatic; 50% is gentle.", 25, 50, 5, 50, "0%");
+                slow.speed = AddSlider(host, "Playback speed", "25% is dramatic; 50% is gentle.", 25, 50, 5, 50, "0\\%");
                 slow.mode = AddDropdown(host, "Smoothness", "Motion-compensated invents in-between frames (smoother, slower). Simple blend just crossfades.",
                     new[] { "Motion-compensated (smoother)", "Simple blend (faster)" }, "Motion-compensated (smoother)");
                 _collectParams = slow.Params;
@@ -313,7 +313,7 @@ public sealed partial class UtilitiesControl : UserControl
                 var patch = new PatchSlot();
                 patch.mode = AddDropdown(host, "Patch style", "Blur melts the tripod away; Mirror reflects the ground over it; Darken fades it to black; AI Inpaint rebuilds the ground with LaMa (Apache-2.0) — best quality, much slower, downloads once (~208 MB).",
                     new[] { "Blur (soft)", "Mirror (reflect the ground)", "Darken (fade to black)", "AI Inpaint (LaMa, slow)" }, "Blur (soft)");
-                patch.size = AddSlider(host, "Patch size", "How tall the patched band at the bottom is. Bigger covers more, smaller looks more natural.", 10, 35, 1, 18, "0%");
+                patch.size = AddSlider(host, "Patch size", "How tall the patched band at the bottom is. Bigger covers more, smaller looks more natural.", 10, 35, 1, 18, "0\\%");
                 patch.codec = AddCodecDropdown(host);
                 AddNote(host, "Works on the full 360° sphere — the patch sits at the very bottom (nadir), where the tripod lives.");
                 _collectParams = patch.Params;
