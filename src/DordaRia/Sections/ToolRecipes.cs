@@ -118,7 +118,7 @@ namespace DordaRia.Sections
                 case ToolId.TinyPlanet:
                 {
                     cmd.Append($"-i {Q(input)} ");
-                    var (vf, vmap) = WithSourceUnwrap(p, $"v360=e:sg:yaw={F(p.YawDeg)}:pitch=-90:h_fov=140:w={p.PlanetSize}:h={p.PlanetSize},format=yuv420p");
+                    var (vf, vmap) = WithSourceUnwrap(p, $"v360=e:sg:yaw={F(p.YawDeg)}:pitch=-90:h_fov=140:v_fov=140:w={p.PlanetSize}:h={p.PlanetSize},format=yuv420p");
                     cmd.Append($"{vf}{vmap}-map 0:a:0? {VideoEncArgs(p.Codec, useNvenc, 19)} -c:a aac -ac 2 -b:a 192k -movflags +faststart ");
                     break;
                 }
@@ -227,7 +227,7 @@ namespace DordaRia.Sections
                 case ToolId.ShotPlanetInvert:
                 {
                     int size = Math.Clamp(p.PlanetSize, 480, 2160);
-                    string chain = $"v360=e:sg:yaw={F(p.YawDeg)}:pitch=90:h_fov=140:w={size}:h={size},format=yuv420p";
+                    string chain = $"v360=e:sg:yaw={F(p.YawDeg)}:pitch=90:h_fov=140:v_fov=140:w={size}:h={size},format=yuv420p";
                     cmd.Append($"-i {Q(input)} ");
                     var (vf, vmap) = WithSourceUnwrap(p, chain);
                     cmd.Append(vf);
