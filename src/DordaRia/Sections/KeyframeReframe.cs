@@ -129,7 +129,7 @@ public static class KeyframeReframe
             prev = $"x{i}";
         }
         var filterStr = filter.ToString().TrimEnd(';');
-        sb.Append($"-filter_complex {Q(filterStr)} -map {Q("[" + prev + "]")} ");
+        sb.Append(slices.Count > 1 ? $"-filter_complex {Q(filterStr)} -map {Q("[" + prev + "]")} " : "-map 0:v ");   // one slice: no crossfade
         sb.Append($"-c:v libx264 -preset medium -crf 19 -pix_fmt yuv420p -progress pipe:1 -nostats {Q(output)}");
         return sb.ToString();
     }
