@@ -83,6 +83,19 @@ public class StudioTests(StudioInputs io) : IClassFixture<StudioInputs>
     }
 
     [Fact]
+    public void PreviewOfTwoStreamClipUnwrapsThePanelsWithTheSeam() => TestEnv.OnUi(async () =>
+    {
+        string g = io.P("GS010003.360");                                    // 420×128 strips: a green front panel between red side panels with the seam
+        StudioInputs.Ff("-f lavfi -i color=red:s=420x128:r=30:d=1,drawbox=x=146:w=128:h=128:color=lime:t=fill -f lavfi -i color=blue:s=420x128:r=30:d=1 " +
+            "-map 0:v -map 1:v -c:v libx264 -preset ultrafast -pix_fmt yuv420p -f mov", g);
+        var sc = new StudioControl();
+        await sc.AddClipsAsync(new[] { g });
+        await sc.PreviewAsync();
+        var px = ((Bitmap)TestEnv.All(sc).OfType<PictureBox>().Single().Image).GetPixel(5, 180);
+        Assert.True(px.G > 200 && px.R < 60, px.ToString());                // straight ahead, 90°: the front panel to the edge
+    });
+
+    [Fact]
     public void BuildSaveAndLoadAProjectProbedAgain() => TestEnv.OnUi(async () =>
     {
         var sc = await Build();
@@ -195,6 +208,16 @@ public class StudioTests(StudioInputs io) : IClassFixture<StudioInputs>
         FfmpegRunner.RunAsync("/usr/bin/ffmpeg", args, 3, new Progress<double>(), new Progress<string>(), default, o).GetAwaiter().GetResult();
         Assert.Equal(total, Probe(o, "stream=duration", "-select_streams v:0 "), 1);
         Assert.Equal(total, Probe(o, "stream=duration", "-select_streams a:0 "), 1);
+    }
+
+    [Fact]
+    public void PlanetTransitionHandsOverToTheIncomingClipOnTime()
+    {
+        string a = Clip("ta.mp4", "testsrc2", 1.5), b = Clip("tb.mp4", "smptebars", 1.2), o = io.P("planet-on-time.mp4");
+        var args = StudioRenderer.BuildAssemblyArgs(new() { a, b }, new() { 1.5, 1.2 }, new() { a, b }, new() { 0.5 }, new() { "planet" },
+            new(), "", 0, 2.2, VideoCodec.H264, false, 160, 90, o);
+        FfmpegRunner.RunAsync("/usr/bin/ffmpeg", args, 2.2, new Progress<double>(), new Progress<string>(), default, o).GetAwaiter().GetResult();
+        Assert.InRange(AiEditTests.Frame(o, 1, 1, "crop=8:8:0:20,", 1.6)[0], 150, 255);   // 0.1 s after the 1–1.5 s planet: the bars' grey, not the black beside the planet
     }
 
     [Fact]

@@ -216,10 +216,10 @@ public static class StudioRenderer
         string tm = F(tr / 2.0);
         sb.Append($"[{vprev}]split=2[{pl}p][{pl}v];");
         sb.Append($"[{pl}p]trim=start=0:end={O},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}m];");
-        sb.Append($"[{pl}v]trim=start={O}:end={OpT},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
+        sb.Append($"[{pl}v]trim=start={O}:end={F(off + tr / 2.0)},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}t];");
         sb.Append($"[{pl}t]split=2[{pl}t1][{pl}t2];[{pl}t2]{planet}[{pl}pp];");
         sb.Append($"[{pl}t1][{pl}pp]xfade=transition=fade:duration={tm}:offset=0[{pl}1];");
-        sb.Append($"[{inIdx}:v]trim=start=0:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}h];");
+        sb.Append($"[{inIdx}:v]trim=start={tm}:end={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}h];");
         sb.Append($"[{pl}h]split=2[{pl}h1][{pl}h2];[{pl}h2]{planet}[{pl}q];");
         sb.Append($"[{pl}q][{pl}h1]xfade=transition=fade:duration={tm}:offset=0[{pl}2];");
         sb.Append($"[{inIdx}:v]trim=start={T},setpts=PTS-STARTPTS,format=yuv420p,setsar=1[{pl}i];");
@@ -339,10 +339,10 @@ public static class StudioRenderer
     }
 
     // ── live 360 preview straight off the source timeline ──
-    public static string BuildPreviewArgs(string input, InputFormat format, int streams, double srcTimeSec,
+    public static string BuildPreviewArgs(string input, InputFormat format, int streams, int srcW, int srcH, double srcTimeSec,
         double yaw, double pitch, double roll, double fov, int w, int h, string outJpg)
     {
-        var p = new ToolParams { SourceFormat = format, SourceVideoStreams = streams };
+        var p = new ToolParams { SourceFormat = format, SourceVideoStreams = streams, SourceWidth = srcW, SourceHeight = srcH };
         string chain = $"v360=e:flat:yaw={F(yaw)}:pitch={F(pitch)}:roll={F(roll)}:h_fov={F(fov)}:w={w}:h={h},format=yuv420p";
         var (vf, streamSel) = ToolRecipes.WithSourceUnwrap(p, chain);
         return $"-hide_banner -y -ss {F(Math.Max(0, srcTimeSec))} -i {Q(input)} " + vf + streamSel +
