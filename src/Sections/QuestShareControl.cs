@@ -60,6 +60,7 @@ public sealed class QuestShareControl : UserControl, ISectionLifecycle
             Height = 24
         };
         card.Controls.Add(hint);
+        foreach (var c in card.Controls.Cast<Control>().ToList()) c.BringToFront(); // docked Top: the first added must be last in z-order to sit on top
         return card;
     }
 
@@ -112,6 +113,7 @@ public sealed class QuestShareControl : UserControl, ISectionLifecycle
         var autoLabel = new Label { Text = "Start the server automatically when DordaRia launches", Font = Theme.Ui(10), ForeColor = Theme.TextDim, AutoSize = true, Margin = new Padding(0, 10, 0, 0) };
         autoRow.Controls.Add(autoLabel);
         card.Controls.Add(autoRow);
+        foreach (var c in card.Controls.Cast<Control>().ToList()) c.BringToFront(); // docked Top: the first added must be last in z-order to sit on top
 
         return card;
     }
@@ -134,6 +136,7 @@ public sealed class QuestShareControl : UserControl, ISectionLifecycle
 
         _logList = new ListBox { Dock = DockStyle.Fill, BackColor = Theme.Bg0, ForeColor = Theme.TextDim, BorderStyle = BorderStyle.None, Font = Theme.Ui(9.5f) };
         card.Controls.Add(_logList);
+        foreach (var c in card.Controls.Cast<Control>().ToList()) c.BringToFront(); // docked Top: the first added must be last in z-order to sit on top
 
         return card;
     }
