@@ -47,7 +47,7 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         .Invoke(c, new object[] { new Message(), k });
 
     /// <summary>Answers the next file dialog titled <paramref name="title"/> with the files, as typed into its name box.</summary>
-    static void Pick(string title, params string[] files)
+    internal static void Pick(string title, params string[] files)
     {
         // Mono's dialog opens in the folder it last saw; one since deleted stops it behind a message box
         typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")?.GetMethod("SetValue")!

@@ -147,6 +147,36 @@ public class UploadTests : IDisposable
         Assert.Empty(Uploaded());
     });
 
+    [Fact]
+    public void ChoosingAnotherVideoDropsThePickedThumbnail() => TestEnv.OnUi(async () =>
+    {
+        string first = MakeVideo("first.mp4", "testsrc=s=160x90:r=10:d=1"), second = MakeVideo("second.mp4", "testsrc2=s=160x90:r=10:d=1");
+        var c = SignedIn();
+        var browse = TestEnv.All(c).OfType<ModernButton>().Single(b => b.Text == "Choose MP4…");
+        MixerTests.Pick("Open", first);
+        TestEnv.Click(browse);
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pick a thumbnail" && f.Visible);
+            if (dlg is null) return;
+            t.Dispose();
+            TestEnv.Click(TestEnv.All(dlg).OfType<PictureBox>().First());
+            TestEnv.Click(TestEnv.All(dlg).OfType<ModernButton>().Single(b => b.Text == "Use this frame"));
+        };
+        t.Start();
+        await c.PickThumbnailAsync();
+        Assert.Equal("Thumbnail picked.", Get<Label>(c, "thumb").Text);
+
+        MixerTests.Pick("Open", second);
+        TestEnv.Click(browse);
+        Assert.Equal((second, "", null), (Get<TextBox>(c, "file").Text, Get<Label>(c, "thumb").Text, TestEnv.All(c).OfType<PictureBox>().Single().Image));
+        Get<TextBox>(c, "title").Text = "Second";
+        await c.UploadAsync();
+        Assert.Equal("Uploaded.", Get<Label>(c, "status").Text);
+        Assert.DoesNotContain(Uploaded(), n => n.EndsWith(".jpg"));
+    });
+
     static double Brightness(string jpg)
     {
         using var bmp = new Bitmap(jpg);

@@ -125,6 +125,7 @@ public sealed class UploadControl : WForms.UserControl, ISectionLifecycle
         using var dlg = new WForms.OpenFileDialog { Filter = "MP4 video (*.mp4)|*.mp4|All files (*.*)|*.*" };
         if (dlg.ShowDialog(this) != WForms.DialogResult.OK) return;
         _file.Text = dlg.FileName;
+        _thumbPath = null; _thumb.Image?.Dispose(); _thumb.Image = null; _thumbNote.Text = "";   // the last video's thumbnail is not this one's
     }
 
     public async Task PickThumbnailAsync()
