@@ -139,6 +139,24 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
     }
 
     [Fact]
+    public void ASearchHidesTheHoverPreviewBeforeItsCardIsDisposed()
+    {
+        var dir = m.Folder(("clip.mp4", m.Video, May), ("pic.jpg", m.Photo, July));
+        Lib(new() { dir }, async (form, lib) =>
+        {
+            await Until(() => Cards(lib).Count == 2 && Cards(lib).All(c => F<bool>(c, "_hasRealThumb")));
+            Raise(TestEnv.All(Card(lib, "clip.mp4")).OfType<PictureBox>().Single(), "OnMouseHover", EventArgs.Empty);
+            var preview = F<Form>(F<HoverPreview>(lib, "_hoverPreview"), "_form");
+            Assert.True(preview.Visible);
+            var search = F<TextBox>(lib, "_searchBox");
+            Raise(search, "OnEnter", EventArgs.Empty);
+            search.Text = "pic";
+            await Until(() => Names(lib).SequenceEqual(new[] { "pic.jpg" }));
+            Assert.False(preview.Visible);
+        });
+    }
+
+    [Fact]
     public void FiltersByNameDateFolderAndCollection_NoMatchShowsTheEmptyState()
     {
         var a = m.Folder(("beach_day.mp4", m.Video, May));

@@ -1303,6 +1303,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     private void RebuildGrid()
     {
         _thumbCts?.Cancel();   // stop loading cards from the old grid
+        _hoverPreview.HideNow();   // it shows a card's own image, disposed below
 
         foreach (var c in _grid.Controls.OfType<MediaCard>().ToList())
         {
