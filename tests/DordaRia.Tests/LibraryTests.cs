@@ -394,6 +394,19 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
     }
 
     [Fact]
+    public void OnWindowsTheRestGoToTheRecycleBin()
+    {
+        // Linux takes the Trash (test above); the other branch is the Recycle Bin call, which Mono can't load.
+        var file = Path.Combine(TestEnv.NewDir("recycle"), "extra.mp4");
+        File.WriteAllText(file, "x");
+        var recycle = typeof(LibraryControl).GetNestedType("DuplicateDialog", BindingFlags.NonPublic)!
+            .GetMethods(BindingFlags.NonPublic | BindingFlags.Static).Single(mi => mi.Name.Contains("RecycleBin"));
+        var ex = Assert.Throws<TargetInvocationException>(() => recycle.Invoke(null, new object[] { file }));
+        Assert.Contains("Microsoft.VisualBasic", ex.InnerException!.Message);
+        Assert.True(File.Exists(file));
+    }
+
+    [Fact]
     public async Task DuplicateGroupsNeedTheSameBytes_BiggestGroupFirst()
     {
         var dir = TestEnv.NewDir("dups");

@@ -1283,7 +1283,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             {
                 try
                 {
-                    DuplicateFinder.MoveToTrash(extra);
+                    if (Path.DirectorySeparatorChar == '/') DuplicateFinder.MoveToTrash(extra);   // Linux: the freedesktop Trash
+                    else RecycleBin(extra);                                                        // Windows: the Recycle Bin
                     recycled++;
                 }
                 catch (Exception ex) { failures.Add($"{Path.GetFileName(extra)}: {ex.Message}"); }
@@ -1295,6 +1296,13 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
                 ? $"Moved {recycled} duplicate(s) to the Recycle Bin. The original was kept."
                 : $"Moved {recycled} of {group.Count - 1} to the Recycle Bin.\nCouldn't move:\n" + string.Join("\n", failures);
             MessageBox.Show(this, summary, "Duplicates", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            // A method of its own: Mono has no Microsoft.VisualBasic, and can't compile a method that names it.
+            static void RecycleBin(string extra) =>
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(
+                        extra,
+                        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
+                        Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
         }
     }
 
