@@ -139,6 +139,24 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
     }
 
     [Fact]
+    public void ASearchHidesTheHoverPreviewBeforeItsCardIsDisposed()
+    {
+        var dir = m.Folder(("clip.mp4", m.Video, May), ("pic.jpg", m.Photo, July));
+        Lib(new() { dir }, async (form, lib) =>
+        {
+            await Until(() => Cards(lib).Count == 2 && Cards(lib).All(c => F<bool>(c, "_hasRealThumb")));
+            Raise(TestEnv.All(Card(lib, "clip.mp4")).OfType<PictureBox>().Single(), "OnMouseHover", EventArgs.Empty);
+            var preview = F<Form>(F<HoverPreview>(lib, "_hoverPreview"), "_form");
+            Assert.True(preview.Visible);
+            var search = F<TextBox>(lib, "_searchBox");
+            Raise(search, "OnEnter", EventArgs.Empty);
+            search.Text = "pic";
+            await Until(() => Names(lib).SequenceEqual(new[] { "pic.jpg" }));
+            Assert.False(preview.Visible);
+        });
+    }
+
+    [Fact]
     public void FiltersByNameDateFolderAndCollection_NoMatchShowsTheEmptyState()
     {
         var a = m.Folder(("beach_day.mp4", m.Video, May));
@@ -373,6 +391,19 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
             finally { File.WriteAllBytes(model, good); }
         }
         Assert.Equal(new[] { "Library is empty", "Smart search couldn't start" }, seen);
+    }
+
+    [Fact]
+    public void OnWindowsTheRestGoToTheRecycleBin()
+    {
+        // Linux takes the Trash (test above); the other branch is the Recycle Bin call, which Mono can't load.
+        var file = Path.Combine(TestEnv.NewDir("recycle"), "extra.mp4");
+        File.WriteAllText(file, "x");
+        var recycle = typeof(LibraryControl).GetNestedType("DuplicateDialog", BindingFlags.NonPublic)!
+            .GetMethods(BindingFlags.NonPublic | BindingFlags.Static).Single(mi => mi.Name.Contains("RecycleBin"));
+        var ex = Assert.Throws<TargetInvocationException>(() => recycle.Invoke(null, new object[] { file }));
+        Assert.Contains("Microsoft.VisualBasic", ex.InnerException!.Message);
+        Assert.True(File.Exists(file));
     }
 
     [Fact]
