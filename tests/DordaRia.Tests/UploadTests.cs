@@ -106,7 +106,8 @@ public class UploadTests : IDisposable
         Assert.Equal(11, id.Length);
         Assert.Equal("https://www.youtube.com/watch?v=" + id, Get<TextBox>(c, "address").Text);
         Assert.Equal("Uploaded.", Get<Label>(c, "status").Text);
-        Assert.True(SpinWait.SpinUntil(() => Get<ModernProgressBar>(c, "progress").Fraction == 1, 5000));
+        for (var end = DateTime.Now.AddSeconds(5); Get<ModernProgressBar>(c, "progress").Fraction != 1 && DateTime.Now < end;) await Task.Delay(50);
+        Assert.Equal(1, Get<ModernProgressBar>(c, "progress").Fraction);   // the last progress line is posted to this (UI) thread
         Assert.Equal(File.ReadAllBytes(video), File.ReadAllBytes(Path.Combine(Uploads, id + ".mp4")));
         var meta = File.ReadAllText(Path.Combine(Uploads, id + ".json"));
         Assert.Contains("\"Tags\":[\"gopro\",\"360\"]", meta);
