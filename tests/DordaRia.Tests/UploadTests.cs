@@ -73,6 +73,14 @@ public class UploadTests : IDisposable
     });
 
     [Fact]
+    public void ReadOnlyBoxesAreDarkLikeTheInputs() => TestEnv.OnUi(() =>
+    {
+        var c = New();
+        Assert.Equal(Theme.Bg2, Get<TextBox>(c, "videoId").BackColor);
+        Assert.Equal(Theme.Bg2, Get<TextBox>(c, "address").BackColor);
+    });
+
+    [Fact]
     public void SignInKeepsItsTokenInTheTokenStore() => TestEnv.OnUi(async () =>
     {
         var c = SignedIn();
