@@ -54,6 +54,19 @@ public class ThemeManagerTests
         Assert.Equal("Dusk", ThemeManager.ThemeName);
         ThemeManager.SetTheme("Midnight"); ThemeManager.SetAccent("Cyan"); ThemeManager.SetTextSize("Normal");
     });
+
+    [Fact]
+    public void BlueAfterGreenTurnsAccentLabelsBlue() => TestEnv.OnUi(() =>
+    {
+        using var f = new MainForm();
+        var accentLabels = TestEnv.All(TestEnv.All(f).OfType<ConvertControl>().Single()).OfType<Label>().Where(l => l.ForeColor == Theme.Accent).ToList();
+        Control Swatch(string name) => TestEnv.All(f).OfType<Label>().Single(l => l.Text == "Accent").Parent!.Controls[1 + Array.FindIndex(ThemeManager.Accents, a => a.Name == name)];
+        TestEnv.Click(Swatch("Green"));
+        TestEnv.Click(Swatch("Blue"));
+        Assert.NotEmpty(accentLabels);
+        Assert.All(accentLabels, l => Assert.Equal(ColorTranslator.FromHtml("#4f8cff"), l.ForeColor));
+        ThemeManager.SetAccent("Cyan");
+    });
 }
 
 public class AppLogTests

@@ -49,6 +49,9 @@ namespace DordaRia.Controls
             new("Blue",   "#4f8cff", "#2f5fc4", "#16294f"),
         };
 
+        /// <summary>The accent the controls on screen were coloured with: while Changed runs, the one before the change.</summary>
+        internal static AccentSpec Painted = Accents[0];
+
         public static readonly (string Name, float Scale)[] TextSizes =
         {
             ("Compact", 0.92f), ("Normal", 1.00f), ("Large", 1.15f), ("Extra large", 1.30f),
@@ -134,6 +137,7 @@ namespace DordaRia.Controls
             Theme.Danger = C(p.Danger);
             Theme.UiScale = TextSizes.First(t => t.Name == TextSizeName).Scale;
             Changed?.Invoke();
+            Painted = a;
         }
 
         public static string BuildSettingsJson(string theme, string accent, string textSize) =>
