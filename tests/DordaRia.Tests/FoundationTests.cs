@@ -149,6 +149,15 @@ public sealed class UpdaterTests : IDisposable
         _files["broken.zip"] = Encoding.UTF8.GetBytes("not a zip");
         await Assert.ThrowsAnyAsync<Exception>(() => Updater.DownloadAsync(_prefix + "broken.zip", "9.9.9", new ListProgress(new()), CancellationToken.None));
     }
+
+    [Fact]
+    public void CheckWithoutAnAddressEndsOnCouldNotReach() => TestEnv.OnUi(async () =>
+    {
+        using var about = new AboutControl();
+        TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "Check for updates"));
+        await Task.Delay(300);
+        Assert.Contains(TestEnv.All(about).OfType<Label>(), l => l.Text == "Couldn't reach the update server. Try again later.");
+    });
 }
 
 /// <summary>Reports on the calling thread (Progress&lt;T&gt; would post to the thread pool).</summary>
