@@ -343,7 +343,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                 _updateStatus.Text = "Model credits file not found next to the app.";
                 return;
             }
-            Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+            Process.Start(Path.DirectorySeparatorChar == '/' ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") : new ProcessStartInfo { FileName = path, UseShellExecute = true });
         }
         catch (Exception ex)
         {

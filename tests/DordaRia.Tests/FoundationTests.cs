@@ -228,4 +228,25 @@ public class SectionTests
         }
         finally { File.Move(credits + ".off", credits); }
     });
+
+    [Fact]
+    public void AboutOpensTheModelCredits()
+    {
+        var bin = TestEnv.NewDir("bin");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" > {bin}/opened\n");
+        System.Diagnostics.Process.Start("chmod", $"+x {bin}/xdg-open")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            TestEnv.OnUi(async () =>
+            {
+                using var about = new AboutControl();
+                TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "AI model credits"));
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(bin, "opened")); i++) await Task.Delay(50);
+            });
+            Assert.Equal(Path.Combine(AiAnalyzer.ModelDir, "CREDITS.txt"), File.ReadAllText(Path.Combine(bin, "opened")).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }
