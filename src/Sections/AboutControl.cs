@@ -144,7 +144,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
         });
         // Reverse add order — Dock=Top docks bottom-up. Heart is above body text.
         card.Controls.Add(updateRow);
-        card.Controls.Add(body);
+        card.Controls.Add(Theme.Wrap(body));
         card.Controls.Add(heart);
         return card;
     }
@@ -314,7 +314,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                     MaximumSize = new Size(860, 0),
                     Padding = new Padding(12, 3, 0, 3)
                 };
-                bubble.Controls.Add(lbl);
+                bubble.Controls.Add(Theme.Wrap(lbl));
             }
             card.Controls.Add(bubble);
             var header = new Label

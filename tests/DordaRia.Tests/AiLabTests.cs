@@ -252,6 +252,17 @@ public class AiLabTests(SemanticEnv env, AiLabInputs io) : IClassFixture<AiLabIn
     });
 
     [Fact]
+    public void Labels_ShowAllTheirLines_AndRunCoversNothing() => OnLab(async lab =>
+    {
+        await Run(lab, "AI Scene Summary", io.P("clip.mp4"));   // a log of several lines
+        using var about = new AboutControl();
+        foreach (var l in TestEnv.All(lab).Concat(TestEnv.All(about)).OfType<Label>().Where(l => l.MaximumSize.Width > 0))
+            Assert.True(l.Height >= l.GetPreferredSize(new Size(l.Width, 0)).Height, l.Text);
+        foreach (var c in TestEnv.All(lab).OfType<ModernCard>())
+            Assert.True(c.Controls.OfType<Control>().Where(x => x is not ModernButton).Max(x => x.Bottom) <= c.Controls.OfType<ModernButton>().Single().Top, c.Controls[^1].Text);
+    });
+
+    [Fact]
     public void Cards_EndInAPlainMessage_WithNoFileOrNotAVideo() => OnLab(async lab =>
     {
         Assert.Equal("✕ Pick a file first.", await Run(lab, "AI Quality Score", ""));

@@ -95,8 +95,8 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
             finally { ctx.Progress.Visible = false; if (!ctx.Run.IsDisposed) ctx.Run.Enabled = true; }
         };
 
-        card.Controls.Add(ctx.Run); card.Controls.Add(ctx.Log); card.Controls.Add(ctx.Progress);
-        card.Controls.Add(ctx.Options); card.Controls.Add(body); card.Controls.Add(t);
+        card.Controls.Add(ctx.Run); card.Controls.Add(Theme.Wrap(ctx.Log)); card.Controls.Add(ctx.Progress);
+        card.Controls.Add(ctx.Options); card.Controls.Add(Theme.Wrap(body)); card.Controls.Add(t);
         _cards.Controls.Add(card);
     }
 
@@ -143,7 +143,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
     static Func<string> TextOpt(Ctx ctx, string label, string initial, int width = 200)
     {
         var row = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true,
-            Dock = DockStyle.Top, BackColor = Color.Transparent };
+            Dock = DockStyle.Top, BackColor = Color.Transparent, WrapContents = false }; // Mono wraps it while built, then sizes the card for one line
         var tb = new TextBox { Text = initial, Width = width, BackColor = Theme.Bg2, ForeColor = Theme.Text,
             BorderStyle = BorderStyle.FixedSingle, Font = Theme.Ui(9.5f) };
         row.Controls.Add(new Label { Text = label, ForeColor = Theme.TextDim, Font = Theme.Ui(9.5f),
