@@ -54,6 +54,19 @@ public class ThemeManagerTests
         Assert.Equal("Dusk", ThemeManager.ThemeName);
         ThemeManager.SetTheme("Midnight"); ThemeManager.SetAccent("Cyan"); ThemeManager.SetTextSize("Normal");
     });
+
+    [Fact]
+    public void BlueAfterGreenTurnsAccentLabelsBlue() => TestEnv.OnUi(() =>
+    {
+        using var f = new MainForm();
+        var accentLabels = TestEnv.All(TestEnv.All(f).OfType<ConvertControl>().Single()).OfType<Label>().Where(l => l.ForeColor == Theme.Accent).ToList();
+        Control Swatch(string name) => TestEnv.All(f).OfType<Label>().Single(l => l.Text == "Accent").Parent!.Controls[1 + Array.FindIndex(ThemeManager.Accents, a => a.Name == name)];
+        TestEnv.Click(Swatch("Green"));
+        TestEnv.Click(Swatch("Blue"));
+        Assert.NotEmpty(accentLabels);
+        Assert.All(accentLabels, l => Assert.Equal(ColorTranslator.FromHtml("#4f8cff"), l.ForeColor));
+        ThemeManager.SetAccent("Cyan");
+    });
 }
 
 public class AppLogTests
@@ -136,6 +149,15 @@ public sealed class UpdaterTests : IDisposable
         _files["broken.zip"] = Encoding.UTF8.GetBytes("not a zip");
         await Assert.ThrowsAnyAsync<Exception>(() => Updater.DownloadAsync(_prefix + "broken.zip", "9.9.9", new ListProgress(new()), CancellationToken.None));
     }
+
+    [Fact]
+    public void CheckWithoutAnAddressEndsOnCouldNotReach() => TestEnv.OnUi(async () =>
+    {
+        using var about = new AboutControl();
+        TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "Check for updates"));
+        await Task.Delay(300);
+        Assert.Contains(TestEnv.All(about).OfType<Label>(), l => l.Text == "Couldn't reach the update server. Try again later.");
+    });
 }
 
 /// <summary>Reports on the calling thread (Progress&lt;T&gt; would post to the thread pool).</summary>
@@ -206,4 +228,25 @@ public class SectionTests
         }
         finally { File.Move(credits + ".off", credits); }
     });
+
+    [Fact]
+    public void AboutOpensTheModelCredits()
+    {
+        var bin = TestEnv.NewDir("bin");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$@\" > {bin}/opened\n");
+        System.Diagnostics.Process.Start("chmod", $"+x {bin}/xdg-open")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            TestEnv.OnUi(async () =>
+            {
+                using var about = new AboutControl();
+                TestEnv.Click(TestEnv.All(about).OfType<ModernButton>().Single(b => b.Text == "AI model credits"));
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(bin, "opened")); i++) await Task.Delay(50);
+            });
+            Assert.Equal(Path.Combine(AiAnalyzer.ModelDir, "CREDITS.txt"), File.ReadAllText(Path.Combine(bin, "opened")).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }
