@@ -94,7 +94,7 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
-    public void NameClashesAreSettledByHash()
+    public async Task NameClashesAreSettledByHash()
     {
         var dir = Path.Combine(_root, "d");
         var mine = Make("x/A.MP4", 1_000, seed: 1);
@@ -106,6 +106,13 @@ public class SyncTests : IDisposable
         File.Copy(mine, Path.Combine(dir, "A (2).MP4"));
         Assert.Equal(Path.Combine(dir, "A (2).MP4"), SyncEngine.ResolveDestination(dir, "A.MP4", hash, out dup));
         Assert.True(dup);
+
+        // One name in several source folders, synced at once: each gets its own destination, every source goes.
+        var src = "pqrs".Select((d, i) => Make(d + "/B.MP4", 8_000_000, May3, seed: 3 + i)).ToArray();
+        var hashes = src.Select(SyncEngine.ComputeSha256).OrderBy(h => h).ToArray();
+        var r = await SyncEngine.RunAsync(new SyncRequest { SourceFiles = src.ToList(), DestDir = dir, OrganizeByDate = false }, null, null, CancellationToken.None);
+        Assert.Equal((4, 3, 4), (r.Copied, r.Renamed, r.Deleted.Count));
+        Assert.Equal(hashes, new[] { "B.MP4", "B (2).MP4", "B (3).MP4", "B (4).MP4" }.Select(n => SyncEngine.ComputeSha256(Path.Combine(dir, n))).OrderBy(h => h));
     }
 
     [Fact]

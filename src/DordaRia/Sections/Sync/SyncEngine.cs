@@ -112,20 +112,22 @@ public static class SyncEngine
     /// Picks the destination path for <paramref name="fileName"/> in <paramref name="destDir"/>:
     /// the plain name when free (clean copy), "name (2).ext" when it collides with a *different*
     /// file, or — when the name is held by the very same file (IsDuplicate) — that existing path back.
-    /// Collisions are always resolved by checksum, never by size or date alone.
+    /// Collisions are always resolved by checksum, never by size or date alone. A path in
+    /// <paramref name="taken"/> (picked for another file of the same run) counts as held by a different file.
     /// </summary>
-    public static string ResolveDestination(string destDir, string fileName, string srcHash, out bool isDuplicate)
+    public static string ResolveDestination(string destDir, string fileName, string srcHash, out bool isDuplicate, ISet<string>? taken = null)
     {
         // File.Exists is false for a *directory*, so a folder already sitting on the plain name
         // ("name.jpg" made a folder earlier) would slip through as "free" and then poison the
         // candidate every run after. Treat a non-file path as occupied and move on.
         static bool ExistsAsFile(string p) { try { return File.Exists(p) && !Directory.Exists(p); } catch { return false; } }
+        bool Taken(string p) => taken?.Contains(p) == true;
 
         Directory.CreateDirectory(destDir);
         var candidate = Path.Combine(destDir, fileName);
-        if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
+        if (!ExistsAsFile(candidate) && !Taken(candidate)) { isDuplicate = false; return candidate; }
 
-        if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+        if (!Taken(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
         {
             isDuplicate = true;
             return candidate; // same bytes already backed up (e.g. re-picking the same source folder)
@@ -136,8 +138,8 @@ public static class SyncEngine
         for (int i = 2; ; i++)
         {
             candidate = Path.Combine(destDir, $"{stem} ({i}){ext}");
-            if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
-            if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+            if (!ExistsAsFile(candidate) && !Taken(candidate)) { isDuplicate = false; return candidate; }
+            if (!Taken(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
             {
                 isDuplicate = true;
                 return candidate;
@@ -175,6 +177,7 @@ public static class SyncEngine
 
         var result = new SyncResult();
         var gate = new object();
+        var claimed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // destinations already picked in this run
         void Log(string message) { lock (gate) log?.Report(message); }
 
         // Files sync independently, so several threads overlap one file's writes with the next one's reads.
@@ -208,7 +211,8 @@ public static class SyncEngine
 
                 // 2) Destination: the root, or <root>/YYYY-MM-DD by the file's own date.
                 var destDir = req.OrganizeByDate ? Path.Combine(req.DestDir, DateFolderName(FileDate(src))) : req.DestDir;
-                destPath = ResolveDestination(destDir, name, srcHash, out var isDuplicate);
+                bool isDuplicate;
+                lock (claimed) { destPath = ResolveDestination(destDir, name, srcHash, out isDuplicate, claimed); if (!isDuplicate) claimed.Add(destPath); }
 
                 if (isDuplicate)
                 {
