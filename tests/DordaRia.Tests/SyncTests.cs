@@ -200,6 +200,19 @@ public class SyncTests : IDisposable
             Get<TextBox>(s, "_destBox").Text = dest;
             Call(s, "OnSyncClicked");
             await Until(() => Log(s).Contains("Kept the originals on the source"));
+
+            // Another source picked after a scan: Sync waits for a scan of it.
+            Set(s, "_sourcePath", Path.GetDirectoryName(src[0])!);
+            await (Task)s.GetType().GetMethod("ScanAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(s, null)!;
+            Assert.True(Get<Control>(s, "_syncBtn").Enabled);
+            var box = Get<ComboBox>(s, "_driveBox");
+            box.Items.Clear();
+            box.Items.Add("/  card");
+            Get<List<DriveInfo>>(s, "_drives").Add(new DriveInfo("/"));
+            box.SelectedIndex = 0;
+            Assert.False(Get<Control>(s, "_syncBtn").Enabled);
+            Call(s, "OnSyncClicked");
+            Assert.EndsWith("Nothing to sync — hit Scan first." + Environment.NewLine, Log(s));
         });
 
         Assert.True(File.Exists(src[0]));

@@ -398,6 +398,7 @@ public sealed class SyncControl : UserControl
         var d = _drives[_driveBox.SelectedIndex];
         _sourceKind = SourceKind.Drive;
         _sourcePath = d.Name;
+        _localFiles = new();   // the last scan was of another source
         string label;
         try { label = string.IsNullOrEmpty(d.VolumeLabel) ? "USB drive" : d.VolumeLabel; } catch { label = "USB drive"; }
         _sourceLabel.Text = "Source: " + d.Name + " — " + label;
@@ -412,6 +413,7 @@ public sealed class SyncControl : UserControl
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _sourceKind = SourceKind.Folder;
         _sourcePath = dlg.SelectedPath;
+        _localFiles = new();   // the last scan was of another source
         _sourceLabel.Text = "Source: " + dlg.SelectedPath;
         _sourceLabel.ForeColor = Theme.Text;
         AppendLog("Source set to folder: " + dlg.SelectedPath + ". Hit Scan when ready.");
@@ -440,6 +442,7 @@ public sealed class SyncControl : UserControl
             if (devices.Count > 1) AppendLog($"Found {devices.Count} devices; using “{pick.FriendlyName}”.");
             _sourceKind = SourceKind.Mtp;
             _mtpDeviceId = pick.DeviceId;
+            _mtpFiles = new();   // the last scan was of another source
             _mtpDeviceName = pick.FriendlyName;
             _sourceLabel.Text = "Source: " + pick.FriendlyName + " (USB camera)";
             _sourceLabel.ForeColor = Theme.Text;
