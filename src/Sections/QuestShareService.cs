@@ -730,8 +730,18 @@ public sealed class QuestShareServer : IDisposable
             bufferSize: 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         using var dst = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None,
             bufferSize: 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        await src.CopyToAsync(dst, ct).ConfigureAwait(false);
-        await dst.FlushAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await src.CopyToAsync(dst, ct).ConfigureAwait(false);
+            await dst.FlushAsync(ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A part-copied file would be listed and streamed as a video: remove it.
+            dst.Dispose();
+            try { File.Delete(dest); } catch { }
+            throw;
+        }
         return dest;
     }
 }
