@@ -155,6 +155,12 @@ public class ToolboxTests : IClassFixture<ToolboxInputs>
         File.WriteAllText(Path.Combine(dir, "b.srt"), "x");
         Assert.True(got.Task.Wait(TimeSpan.FromSeconds(10)));
         Assert.Equal(new[] { "a.MP4", "b.srt" }, got.Task.Result.Select(Path.GetFileName).OrderBy(n => n));
+        got = new();
+        using (var fs = File.Create(Path.Combine(dir, "c.mp4")))          // written for longer than the quiet period
+            for (int i = 0; i < 8; i++) { Thread.Sleep(400); fs.WriteByte(1); fs.Flush(); }
+        Assert.False(got.Task.IsCompleted);
+        Assert.True(got.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("c.mp4", Path.GetFileName(got.Task.Result.Single()));
         Assert.Throws<DirectoryNotFoundException>(() => w.Start(_in.P("missing")));
     }
 

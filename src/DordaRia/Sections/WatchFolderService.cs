@@ -29,9 +29,10 @@ public sealed class WatchFolderService : IDisposable
 		{
 			IncludeSubdirectories = false,
 			EnableRaisingEvents = true,
-			NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime
+			NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime | NotifyFilters.Size | NotifyFilters.LastWrite
 		};
 		_watcher.Created += OnCreated;
+		_watcher.Changed += OnChanged;
 		_debounce.Elapsed += (_, _) => Flush();
 	}
 
@@ -41,6 +42,13 @@ public sealed class WatchFolderService : IDisposable
 		lock (_gate) _pending.Add(e.FullPath);
 		_debounce.Stop();
 		_debounce.Start();   // restart the settle window on every new file
+	}
+
+	void OnChanged(object s, FileSystemEventArgs e)
+	{
+		lock (_gate) if (!_pending.Contains(e.FullPath)) return;
+		_debounce.Stop();
+		_debounce.Start();   // a file still being written keeps the window open
 	}
 
 	void Flush()
