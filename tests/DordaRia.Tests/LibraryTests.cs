@@ -407,6 +407,25 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
     }
 
     [Fact]
+    public async Task AStoppedThumbnailLeavesNoPartOfItAndIsMadeNextTime()
+    {
+        var video = Path.Combine(m.Folder(("clip.mp4", m.Video, May)), "clip.mp4");
+        var bin = TestEnv.NewDir("slow-ffmpeg");
+        File.WriteAllText(Path.Combine(bin, "ffmpeg"), $"#!/bin/sh\nfor a; do out=$a; done\nprintf part > \"$out\"\necho \"$out\" > {bin}/out\nsleep 30\n");
+        Process.Start("chmod", $"+x {bin}/ffmpeg")!.WaitForExit();
+        using var cts = new CancellationTokenSource();
+        var run = ThumbCache.GetAsync(Path.Combine(bin, "ffmpeg"), video, cts.Token);
+        await Until(() => File.Exists(Path.Combine(bin, "out")));
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        var thumb = File.ReadAllText(Path.Combine(bin, "out")).Trim();
+        Assert.False(File.Exists(thumb));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ThumbCache.GetAsync(ToolPaths.FfmpegPath, video, new CancellationToken(true)));
+        Assert.Equal(thumb, await ThumbCache.GetAsync(ToolPaths.FfmpegPath, video, CancellationToken.None));
+        Assert.True(new FileInfo(thumb).Length > 1000);
+    }
+
+    [Fact]
     public async Task DuplicateGroupsNeedTheSameBytes_BiggestGroupFirst()
     {
         var dir = TestEnv.NewDir("dups");

@@ -38,7 +38,7 @@ public static class ThumbCache
             if (File.Exists(target)) return Task.FromResult(target);
             if (InFlight.TryGetValue(key, out var existing)) return existing;
             var task = GenerateAsync(ffmpeg, mediaPath, target, key, ct);
-            InFlight[key] = task;
+            if (!task.IsCompleted) InFlight[key] = task;   // one that ended already has run its finally
             return task;
         }
     }
@@ -92,7 +92,13 @@ public static class ThumbCache
 
                 using (ct.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } }))
                 {
-                    await proc.WaitForExitAsync(ct).ConfigureAwait(false);
+                    try { await proc.WaitForExitAsync(ct).ConfigureAwait(false); }
+                    catch (OperationCanceledException)
+                    {
+                        proc.WaitForExit();   // killed just now; then drop what it wrote
+                        try { new FileInfo(target).Delete(); } catch { }
+                        throw;
+                    }
                 }
 
                 if (proc.ExitCode == 0 && File.Exists(target) && new FileInfo(target).Length > 0) return target;
