@@ -215,7 +215,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     private readonly List<MediaItem> _items = new();
     private readonly List<MediaItem> _view = new();
     private readonly HashSet<string> _selected = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, MediaInfo?> _probeCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, MediaInfo?> _probeCache = new(StringComparer.OrdinalIgnoreCase);   // thumbnail loading and the inspector fill it from pool threads
 
     private List<string> _roots = new();
     private List<LibraryCollection> _collections = new();
@@ -1122,7 +1122,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     {
         _items.RemoveAll(i => { try { return !File.Exists(i.Path); } catch { return true; } });
         var alive = new HashSet<string>(_items.Select(i => i.Path), StringComparer.OrdinalIgnoreCase);
-        foreach (var k in _probeCache.Keys.Where(k => !alive.Contains(k)).ToList()) _probeCache.Remove(k);
+        foreach (var k in _probeCache.Keys.Where(k => !alive.Contains(k)).ToList()) _probeCache.TryRemove(k, out _);
         _selected.RemoveWhere(p => !alive.Contains(p));
         ApplyFilter();
     }
