@@ -112,11 +112,18 @@ public class LibraryTests(LibraryMedia m, SemanticEnv env) : IClassFixture<Libra
     {
         var dir = m.Folder(("clip.mp4", m.Video, May), ("rated.mp4", m.Video, May), ("pic.jpg", m.Photo, July));
         AiMetaStore.SetQuality(Path.Combine(dir, "rated.mp4"), 90);
+        for (int i = 0; i < 300; i++) Directory.CreateDirectory(Path.Combine(dir, "empty", i.ToString()));   // the scan takes a moment
         Lib(new(), async (form, lib) =>
         {
             await Until(() => Center(lib) is EmptyStatePanel && Shows(lib, "No folders yet"));
             var drop = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(dir, "clip.mp4") });
             Raise(F<DropOverlay>(lib, "_dropOverlay"), "OnDragDrop", new DragEventArgs(drop, 0, 5, 5, DragDropEffects.Copy, DragDropEffects.Copy));
+            form.NavigateTo("Sync");                                            // leaving stops the scan; coming back scans again
+            form.NavigateTo("Library");
+            Press(lib, "Cancel");                                               // stopped by hand: the skeleton goes, showing scans again
+            await Until(() => Center(lib) is not SkeletonPanel);
+            form.NavigateTo("Sync");
+            form.NavigateTo("Library");
             Assert.Equal(new[] { dir }, LibraryStore.LoadRoots());
             await Until(() => Cards(lib).Count == 3 && Cards(lib).All(c => F<bool>(c, "_hasRealThumb") && Badge(c).Visible));
             Assert.Equal("0:02", Badge(Card(lib, "clip.mp4")).Text);

@@ -232,6 +232,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
 
     private bool _initialized;
     private bool _thumbsDirty;
+    private bool _scanDirty;   // a scan was started and has not finished
     private bool _searchActive;
     private bool _updatingFilters;
 
@@ -552,6 +553,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             Initialize();
             return;
         }
+        if (_scanDirty) { RescanAsync(); return; }
         if (_thumbsDirty && _grid.Controls.Count > 0) StartThumbLoading();
     }
 
@@ -680,6 +682,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         }
 
         ShowScanBar(true);
+        _scanDirty = true;
         Ui(() => ShowCenter(_skeleton));
 
         var found = new List<MediaItem>();
@@ -710,7 +713,8 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         }
         catch (OperationCanceledException)
         {
-            Ui(() => ShowScanBar(false));
+            // Unless a newer scan took over, leave the skeleton; showing the section again scans again.
+            Ui(() => { if (cts == _scanCts) { ShowScanBar(false); ApplyFilter(); } });
             return;
         }
         catch (Exception ex)
@@ -726,6 +730,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
         Ui(() =>
         {
             ShowScanBar(false);
+            if (cts == _scanCts) _scanDirty = false;
             _items.AddRange(found.OrderByDescending(i => i.Modified).ThenBy(i => i.Name, StringComparer.OrdinalIgnoreCase));
             ApplyFilter();
             main?.SetStatus($"Library: {_items.Count} files in {roots.Count} folder(s).");
