@@ -555,7 +555,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
     {
         using var dlg = new FolderBrowserDialog { Description = "Add every .360 / video file in a folder" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        var files = Directory.GetFiles(dlg.SelectedPath, "*.*", SearchOption.AllDirectories)
+        var files = FilesUnder(dlg.SelectedPath)
                              .Where(f => VideoExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
         AddPaths(files);
     }
@@ -567,7 +567,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
         {
             if (Directory.Exists(p))
             {
-                AddPaths(Directory.GetFiles(p, "*.*", SearchOption.AllDirectories)
+                AddPaths(FilesUnder(p)
                     .Where(f => VideoExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())));
                 continue;
             }
@@ -577,6 +577,15 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             added++;
         }
         if (added > 0) { RefreshList(); Log($"Added {added} file(s)."); }
+    }
+
+    /// <summary>Every file in <paramref name="folder"/> and its subfolders, less those of a folder that can't be read.</summary>
+    private static IEnumerable<string> FilesUnder(string folder)
+    {
+        string[] files, dirs;
+        try { files = Directory.GetFiles(folder); dirs = Directory.GetDirectories(folder); }
+        catch (UnauthorizedAccessException) { return Array.Empty<string>(); }
+        return files.Concat(dirs.SelectMany(FilesUnder));
     }
 
     private void RemoveSelected()
