@@ -79,6 +79,7 @@ public class ConvertSectionTests(ConvertInputs io) : IClassFixture<ConvertInputs
         cc.EnqueueFiles(new[] { Path.Combine(io.Dir, "notes.mp4") });
         All(cc).OfType<DateTimePicker>().Single().Value = DateTime.Now.AddMinutes(-1);
         Set(cc, "Scheduled start", true);
+        cc.OnHide();                                         // left again with the schedule on: it still starts
         var lv = Queue(cc);
         for (var until = DateTime.Now.AddSeconds(30); lv.Items[0].SubItems[3].Text != "Failed" && DateTime.Now < until;)
             Application.DoEvents();

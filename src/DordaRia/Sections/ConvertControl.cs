@@ -124,7 +124,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
 
     public void OnHide()
     {
-        _scheduleTimer.Stop();
+        if (!_tglSchedule.Checked) _scheduleTimer.Stop();   // a scheduled start must fire while another section is shown
         _thumbCts?.Cancel();
     }
 
