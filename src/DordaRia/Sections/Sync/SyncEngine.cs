@@ -112,22 +112,20 @@ public static class SyncEngine
     /// Picks the destination path for <paramref name="fileName"/> in <paramref name="destDir"/>:
     /// the plain name when free (clean copy), "name (2).ext" when it collides with a *different*
     /// file, or — when the name is held by the very same file (IsDuplicate) — that existing path back.
-    /// Collisions are always resolved by checksum, never by size or date alone. A path in
-    /// <paramref name="taken"/> (picked for another file of the same run) counts as held by a different file.
+    /// Collisions are always resolved by checksum, never by size or date alone.
     /// </summary>
-    public static string ResolveDestination(string destDir, string fileName, string srcHash, out bool isDuplicate, ISet<string>? taken = null)
+    public static string ResolveDestination(string destDir, string fileName, string srcHash, out bool isDuplicate)
     {
         // File.Exists is false for a *directory*, so a folder already sitting on the plain name
         // ("name.jpg" made a folder earlier) would slip through as "free" and then poison the
         // candidate every run after. Treat a non-file path as occupied and move on.
         static bool ExistsAsFile(string p) { try { return File.Exists(p) && !Directory.Exists(p); } catch { return false; } }
-        bool Taken(string p) => taken?.Contains(p) == true;
 
         Directory.CreateDirectory(destDir);
         var candidate = Path.Combine(destDir, fileName);
-        if (!ExistsAsFile(candidate) && !Taken(candidate)) { isDuplicate = false; return candidate; }
+        if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
 
-        if (!Taken(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
         {
             isDuplicate = true;
             return candidate; // same bytes already backed up (e.g. re-picking the same source folder)
@@ -138,8 +136,8 @@ public static class SyncEngine
         for (int i = 2; ; i++)
         {
             candidate = Path.Combine(destDir, $"{stem} ({i}){ext}");
-            if (!ExistsAsFile(candidate) && !Taken(candidate)) { isDuplicate = false; return candidate; }
-            if (!Taken(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+            if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
+            if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
             {
                 isDuplicate = true;
                 return candidate;
@@ -177,7 +175,7 @@ public static class SyncEngine
 
         var result = new SyncResult();
         var gate = new object();
-        var claimed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // destinations already picked in this run
+        var nameLocks = new System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);   // files of one name are placed one after another: each sees the copy the last one made
         void Log(string message) { lock (gate) log?.Report(message); }
 
         // Files sync independently, so several threads overlap one file's writes with the next one's reads.
@@ -199,6 +197,7 @@ public static class SyncEngine
             var name = Path.GetFileName(src);
             string? destPath = null;
             bool destComplete = false;
+            SemaphoreSlim? nameLock = null;
             try
             {
                 token.ThrowIfCancellationRequested();
@@ -211,8 +210,9 @@ public static class SyncEngine
 
                 // 2) Destination: the root, or <root>/YYYY-MM-DD by the file's own date.
                 var destDir = req.OrganizeByDate ? Path.Combine(req.DestDir, DateFolderName(FileDate(src))) : req.DestDir;
-                bool isDuplicate;
-                lock (claimed) { destPath = ResolveDestination(destDir, name, srcHash, out isDuplicate, claimed); if (!isDuplicate) claimed.Add(destPath); }
+                await nameLocks.GetOrAdd(name, _ => new SemaphoreSlim(1, 1)).WaitAsync(token).ConfigureAwait(false);
+                nameLock = nameLocks[name];
+                destPath = ResolveDestination(destDir, name, srcHash, out var isDuplicate);
 
                 if (isDuplicate)
                 {
@@ -266,6 +266,7 @@ public static class SyncEngine
             }
             finally
             {
+                nameLock?.Release();
                 long done = Interlocked.Increment(ref completed);
                 ReportFile(name, 1, done);
             }
