@@ -65,7 +65,7 @@ public sealed class SemanticBackend : IDisposable
             while (DateTime.UtcNow < deadline)
             {
                 var line = await ReadLineAsync(proc, deadline, ct).ConfigureAwait(false);
-                if (line == null) throw Fail("the sidecar exited during startup.");
+                if (line == null) throw Fail(DateTime.UtcNow >= deadline ? "startup timed out (model download taking too long?)." : "the sidecar exited during startup.");
                 line = line.Trim();
                 if (line == "READY") break;
                 var p = SemanticSearchEngine.TryParseProgress(line);
@@ -94,7 +94,8 @@ public sealed class SemanticBackend : IDisposable
             var t = await Task.WhenAny(read, per).ConfigureAwait(false);
             if (t == read) return await read.ConfigureAwait(false);
         }
-        return await read.ConfigureAwait(false);
+        try { p.Kill(entireProcessTree: true); } catch { }   // no answer by the deadline: the sidecar is given up
+        return null;
     }
 
     // --- Embedding ----------------------------------------------------------
