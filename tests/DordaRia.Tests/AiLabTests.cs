@@ -190,6 +190,12 @@ public class AiLabTests(SemanticEnv env, AiLabInputs io) : IClassFixture<AiLabIn
         Assert.Equal("1 silence(s): 1.5s–3.0s", await Run(lab, "Silence Cutter", io.P("clip.mp4"), "List silences"));
         Assert.Equal("✓ Removed 1 silences → clip_nosilence.mp4", await Run(lab, "Silence Cutter", null, "Cut silences out"));
         Assert.InRange(Num(Probe(io.P("clip_nosilence.mp4"), "-show_entries format=duration")), 4.3, 5.0);   // 6 s less 1.5 s, on keyframes
+
+        var talks = io.P("talks.mp4");   // 51 stretches of 1.3 s with 0.9 s pauses, then 20 s more: 52 to keep
+        ToolboxTests.Make("-f lavfi -i color=c=black:s=32x32:r=5:d=132 -f lavfi -i \"aevalsrc='0.5*sin(2*PI*440*t)*max(lt(mod(t,2.2),1.3),gte(t,112.2))':s=16000:d=132\" " +
+            "-g 1 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest", talks);
+        Assert.Equal("✓ Removed 51 silences → talks_nosilence.mp4", await Run(lab, "Silence Cutter", talks, "Cut silences out"));
+        Assert.InRange(Num(Probe(io.P("talks_nosilence.mp4"), "-show_entries format=duration")), 88, 94);   // all 52 kept: 51 × ~1.4 s and 20 s
     });
 
     [Fact]

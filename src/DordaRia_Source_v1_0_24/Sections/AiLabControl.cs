@@ -525,13 +525,13 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 var list = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
                 var segs = new List<string>();
                 int i = 0;
-                foreach (var (s, e) in keeps.Take(50))
+                foreach (var (s, e) in keeps)
                 {
                     var seg = Path.Combine(Path.GetTempPath(), $"keep_{Guid.NewGuid():N}.mp4");
                     await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -ss {s:0.###} -t {e - s:0.###} -i \"{input}\" -c copy \"{seg}\"", e - s,
                         new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct, seg);
                     segs.Add(seg);
-                    prog.Report((double)++i / Math.Min(50, keeps.Count));
+                    prog.Report((double)++i / keeps.Count);
                 }
                 await File.WriteAllLinesAsync(list, segs.Select(s => "file '" + s + "'"), ct);
                 var outp = OutPath(input, "nosilence", ".mp4");
