@@ -91,7 +91,7 @@ public static class AiEnhance
         double fps = Math.Max(1, probe.Fps);
         double dur = probe.Duration.TotalSeconds;
         int srcW = Math.Max(2, probe.Width), srcH = Math.Max(2, probe.Height);
-        procW = Math.Clamp(procW, 640, Math.Min(3840, srcW));
+        procW = Math.Clamp(procW, Math.Min(640, srcW), Math.Min(3840, srcW));
         int procH = Math.Max(2, (int)Math.Round(procW * srcH / (double)srcW) & ~1);
         string work = Path.Combine(ToolPaths.TempDir, "aiinterp_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
