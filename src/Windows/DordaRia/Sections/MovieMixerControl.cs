@@ -595,7 +595,7 @@ public sealed class MovieMixerControl : UserControl
                     return;
                 }
                 double dur = d.EndSec - d.StartSec;
-                AddShots(new[] { new AiEdit.MixerShot(d.FilePath, 0, dur > 0 ? dur : 30, score, 0, 0, 0, 0, 0, false, null, "") });
+                AddShots(new[] { new AiEdit.MixerShot(d.FilePath, d.StartSec, d.StartSec + (dur > 0 ? dur : 30), score, 0, 0, 0, 0, 0, false, null, "") });
                 SetStatus($"Added “{d.Title}” to the storyboard.", Theme.Success);
             });
         dlg.ShowDialog(this);
