@@ -117,8 +117,10 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         string Names() => string.Join(", ", Cards(mm).Select(c => c.Controls.OfType<Label>().First().Text));
         Assert.Equal("3/3 shots kept · ~6 s movie", count.Text);
 
-        ((CheckBox)Part(Cards(mm)[1], "In the movie")).Checked = false;
+        var old = Cards(mm)[1];
+        ((CheckBox)Part(old, "In the movie")).Checked = false;
         Assert.Equal("2/3 shots kept · ~4 s movie", count.Text);
+        Assert.True(old.IsDisposed);                              // the rebuilt board lets its old cards go
         Assert.Equal(Theme.Bg2, Cards(mm)[1].BackColor);
 
         TestEnv.Click(Part(Cards(mm)[0], "→"));
@@ -180,6 +182,9 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         Assert.Contains("cuts · 2.0–3.5 s", Texts(Cards(mm)[0]));
         Assert.Contains("🎥 level view", Texts(Cards(mm)[1]));
         await Until(() => Cards(mm).All(c => c.Controls.OfType<PictureBox>().Single().Image != null));
+        var thumb = Cards(mm)[0].Controls.OfType<PictureBox>().Single().Image;
+        ((CheckBox)Part(Cards(mm)[0], "In the movie")).Checked = false;
+        Assert.Throws<ArgumentException>(() => thumb.Width);       // the old card's thumbnail is released
     });
 
     [Fact]

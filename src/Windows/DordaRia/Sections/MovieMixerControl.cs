@@ -448,7 +448,10 @@ public sealed class MovieMixerControl : UserControl
     private void RebuildBoard()
     {
         _boardPanel.SuspendLayout();
+        var gone = _boardPanel.Controls.Cast<Control>().ToList();
         _boardPanel.Controls.Clear();
+        // the old cards are let go once the event that asked for this rebuild, often one of their own, is done
+        if (IsHandleCreated) BeginInvoke(new Action(() => gone.ForEach(c => c.Dispose()))); else gone.ForEach(c => c.Dispose());
         for (int i = 0; i < _board.Count; i++)
             _boardPanel.Controls.Add(BuildCard(_board[i], i));
         _boardPanel.ResumeLayout();
@@ -484,7 +487,7 @@ public sealed class MovieMixerControl : UserControl
         };
         if (bs.ThumbPath is not null && File.Exists(bs.ThumbPath))
         {
-            try { pic.Image = Image.FromFile(bs.ThumbPath); } catch { }
+            try { var img = Image.FromFile(bs.ThumbPath); pic.Image = img; pic.Disposed += (_, _) => img.Dispose(); } catch { }
         }
         else
         {
@@ -563,7 +566,9 @@ public sealed class MovieMixerControl : UserControl
         card.Controls.Add(remove);
 
         var similar = new ModernButton { Text = "🔎 Similar", Size = new Size(100, 32), Location = new Point(120, 262), Style = ModernButtonStyle.Secondary };
-        new ToolTip().SetToolTip(similar, "Find library shots that look like this one and add them to the storyboard.");
+        var tip = new ToolTip();
+        tip.SetToolTip(similar, "Find library shots that look like this one and add them to the storyboard.");
+        similar.Disposed += (_, _) => tip.Dispose();
         similar.Click += (_, _) => FindSimilar(bs);
         card.Controls.Add(similar);
 
