@@ -251,6 +251,12 @@ public class MixerTests(MixerInputs io) : IClassFixture<MixerInputs>
         TestEnv.Click(Button(cs, "Add videos & find shots"));
         await Until(() => Status(cs).StartsWith("Failed: "));
         Assert.Equal("No shots yet", ((Label)Get(cs, "_shotTitle")).Text);
+
+        Pick("Add videos to sort", io.Mute, bad);                          // the first file's shots found, then a failure
+        TestEnv.Click(Button(cs, "Add videos & find shots"));
+        await Until(() => Status(cs).StartsWith("Failed: "));
+        Assert.Equal("Shot 1 of 2 · 0 kept", ((Label)Get(cs, "_progressLabel")).Text);
+        Assert.StartsWith("mute · ", ((Label)Get(cs, "_shotTitle")).Text);
     });
 }
 

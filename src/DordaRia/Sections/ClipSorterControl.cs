@@ -227,8 +227,8 @@ public sealed class ClipSorterControl : UserControl
             UpdateCard();
             _ = ExtractThumbAsync();
         }
-        catch (OperationCanceledException) { SetStatus("Cancelled."); }
-        catch (Exception ex) { SetStatus("Failed: " + ex.Message, Theme.Danger); }
+        catch (OperationCanceledException) { SetStatus("Cancelled."); _queue.Sort((a, b) => b.Shot.Score.CompareTo(a.Shot.Score)); UpdateCard(); _ = ExtractThumbAsync(); }
+        catch (Exception ex) { SetStatus("Failed: " + ex.Message, Theme.Danger); _queue.Sort((a, b) => b.Shot.Score.CompareTo(a.Shot.Score)); UpdateCard(); _ = ExtractThumbAsync(); }
         finally { _busy = false; _analyzeBtn.Enabled = true; _cancelBtn.Enabled = false; _progress.Fraction = 0; }
     }
 
