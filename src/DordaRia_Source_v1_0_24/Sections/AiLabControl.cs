@@ -556,7 +556,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 // Detection pass only: writes the motion vectors to the .trf file, no output stream.
                 var lines = new List<string>();
                 await FfmpegRunner.RunAsync(ffmpeg,
-                    $"-hide_banner -y -i \"{input}\" -vf vidstabdetect=shakiness=8:result=\"{trf}\" -f null -",
+                    $"-hide_banner -y -i \"{input}\" -vf \"vidstabdetect=shakiness=8:result='{ToolRecipes.EscapeFilterPath(trf)}'\" -f null -",
                     120, prog, new Progress<string>(s => { lines.Add(s); }), ct);
                 if (!File.Exists(trf)) { log.Report("Stabilization analysis failed."); return; }
                 double motion = ParseStabMotion(trf);   // mean |dx|+|dy| in pixels
