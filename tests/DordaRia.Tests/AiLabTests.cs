@@ -232,6 +232,7 @@ public class AiLabTests(SemanticEnv env, AiLabInputs io) : IClassFixture<AiLabIn
     {
         // analysis at 640 px puts the window at 230; the 1280-px source doubles it
         Assert.Equal("✓ Smart crop (x=460) → wide_smartcrop.mp4", await Run(lab, "Smart 16:9 Crop", io.P("wide.mp4")));
+        Assert.Equal("640\n360", Probe(io.P("wide_smartcrop.mp4"), "-show_entries stream=width,height"));   // 16:9
         var box = ProcessOut(ToolPaths.FfmpegPath, $"-hide_banner -i \"{io.P("wide_smartcrop.mp4")}\" -frames:v 3 -vf cropdetect=limit=100:round=2:reset=1 -f null -");
         Assert.Contains("x1:240 x2:399", box);                 // the square sits in the middle of the 640-px window
     });

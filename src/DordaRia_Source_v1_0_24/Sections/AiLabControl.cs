@@ -627,7 +627,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                     int k = (await Converter.ProbeAsync(ffmpeg, input, ct)).Width;   // analysis px → source px
                     var outp = OutPath(input, "smartcrop", ".mp4");
                     await FfmpegRunner.RunAsync(ffmpeg,
-                        $"-hide_banner -y -i \"{input}\" -vf \"crop=iw/2:ih/2:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
+                        $"-hide_banner -y -i \"{input}\" -vf \"crop={cw * k / 640}:{chH * k / 640}:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
                         120, prog, log, ct, outp);
                     log.Report($"✓ Smart crop (x={x * k / 640}) → {Path.GetFileName(outp)}");
                 }
