@@ -179,8 +179,10 @@ public sealed class SemanticBackend : IDisposable
         EmbedIndex index = string.IsNullOrEmpty(indexPath)
             ? new EmbedIndex()
             : EmbedIndex.Load(indexPath);
-        index.Model = "google/embeddinggemma-2@" +
+        var model = "google/embeddinggemma-2@" +
             "914f7f89142e33e77833254d9c9b90c3cef7303b"[..8];
+        if (index.Model != model) index.Clips.Clear();   // another model's vectors don't compare with this one's
+        index.Model = model;
 
         var dirty = new List<ShotDescriptor>();
         foreach (var c in items)

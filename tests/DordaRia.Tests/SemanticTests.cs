@@ -102,6 +102,15 @@ public class SemanticTests(SemanticEnv env)
             Assert.Equal(dogVec, again.Clips["/m/dog.jpg"].Vector);
         }
         Assert.False(EmbedIndex.Load(SemanticSearchEngine.IndexFilePath).Clips.ContainsKey("/m/beach.mp4"));
+
+        var stale = EmbedIndex.Load(SemanticSearchEngine.IndexFilePath);
+        stale.Model = "another/model@0123abcd";   // vectors another model made are not reused
+        stale.Save(SemanticSearchEngine.IndexFilePath);
+        using (var backend = await StartAsync(log))
+        {
+            await backend.EnsureIndexAsync(items, SemanticSearchEngine.IndexFilePath, null, log, CancellationToken.None);
+            Assert.Contains("Embedding 2 new/changed item(s)…", log.Lines);
+        }
     }
 
     [Fact]

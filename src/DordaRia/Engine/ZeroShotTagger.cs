@@ -60,7 +60,7 @@ public static class ZeroShotTagger
 
         var cachePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "DordaRia", $"tag-vocab-embeddings.bin");
+            "DordaRia", $"tag-vocab-embeddings-{Models.EmbeddingGemmaCatalog.Revision[..8]}.bin");
 
         var loaded = LoadEmbeddingCache(cachePath);
         if (loaded is not null && loaded.Length == Vocabulary.Length)
