@@ -65,7 +65,7 @@ public sealed class SemanticBackend : IDisposable
             while (DateTime.UtcNow < deadline)
             {
                 var line = await ReadLineAsync(proc, deadline, ct).ConfigureAwait(false);
-                if (line == null) throw Fail("the sidecar exited during startup.");
+                if (line == null) throw Fail(DateTime.UtcNow >= deadline ? "startup timed out (model download taking too long?)." : "the sidecar exited during startup.");
                 line = line.Trim();
                 if (line == "READY") break;
                 var p = SemanticSearchEngine.TryParseProgress(line);
@@ -94,7 +94,8 @@ public sealed class SemanticBackend : IDisposable
             var t = await Task.WhenAny(read, per).ConfigureAwait(false);
             if (t == read) return await read.ConfigureAwait(false);
         }
-        return await read.ConfigureAwait(false);
+        try { p.Kill(entireProcessTree: true); } catch { }   // no answer by the deadline: the sidecar is given up
+        return null;
     }
 
     // --- Embedding ----------------------------------------------------------
@@ -178,8 +179,10 @@ public sealed class SemanticBackend : IDisposable
         EmbedIndex index = string.IsNullOrEmpty(indexPath)
             ? new EmbedIndex()
             : EmbedIndex.Load(indexPath);
-        index.Model = "google/embeddinggemma-2@" +
+        var model = "google/embeddinggemma-2@" +
             "914f7f89142e33e77833254d9c9b90c3cef7303b"[..8];
+        if (index.Model != model) index.Clips.Clear();   // another model's vectors don't compare with this one's
+        index.Model = model;
 
         var dirty = new List<ShotDescriptor>();
         foreach (var c in items)

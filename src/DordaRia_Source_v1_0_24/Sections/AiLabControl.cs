@@ -525,13 +525,13 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 var list = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
                 var segs = new List<string>();
                 int i = 0;
-                foreach (var (s, e) in keeps.Take(50))
+                foreach (var (s, e) in keeps)
                 {
                     var seg = Path.Combine(Path.GetTempPath(), $"keep_{Guid.NewGuid():N}.mp4");
                     await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -ss {s:0.###} -t {e - s:0.###} -i \"{input}\" -c copy \"{seg}\"", e - s,
                         new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct, seg);
                     segs.Add(seg);
-                    prog.Report((double)++i / Math.Min(50, keeps.Count));
+                    prog.Report((double)++i / keeps.Count);
                 }
                 await File.WriteAllLinesAsync(list, segs.Select(s => "file '" + s + "'"), ct);
                 var outp = OutPath(input, "nosilence", ".mp4");
@@ -556,7 +556,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 // Detection pass only: writes the motion vectors to the .trf file, no output stream.
                 var lines = new List<string>();
                 await FfmpegRunner.RunAsync(ffmpeg,
-                    $"-hide_banner -y -i \"{input}\" -vf vidstabdetect=shakiness=8:result=\"{trf}\" -f null -",
+                    $"-hide_banner -y -i \"{input}\" -vf \"vidstabdetect=shakiness=8:result='{ToolRecipes.EscapeFilterPath(trf)}'\" -f null -",
                     120, prog, new Progress<string>(s => { lines.Add(s); }), ct);
                 if (!File.Exists(trf)) { log.Report("Stabilization analysis failed."); return; }
                 double motion = ParseStabMotion(trf);   // mean |dx|+|dy| in pixels
@@ -627,7 +627,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                     int k = (await Converter.ProbeAsync(ffmpeg, input, ct)).Width;   // analysis px → source px
                     var outp = OutPath(input, "smartcrop", ".mp4");
                     await FfmpegRunner.RunAsync(ffmpeg,
-                        $"-hide_banner -y -i \"{input}\" -vf \"crop=iw/2:ih/2:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
+                        $"-hide_banner -y -i \"{input}\" -vf \"crop={cw * k / 640}:{chH * k / 640}:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
                         120, prog, log, ct, outp);
                     log.Report($"✓ Smart crop (x={x * k / 640}) → {Path.GetFileName(outp)}");
                 }
