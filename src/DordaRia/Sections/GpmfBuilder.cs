@@ -31,8 +31,8 @@ public static class GpmfBuilder
     {
         var body = new List<byte>();
         foreach (var kl in inner) body.AddRange(kl);
-        // For nested blocks (DEVC/STRM), type is 0, size=1 and repeat=byte count.
-        return Klv(fourcc, '\0', 1, (ushort)body.Count, body.ToArray());
+        // For nested blocks (DEVC/STRM), type is 0, size=4 and repeat=count of 32-bit words (the body is 4-byte aligned).
+        return Klv(fourcc, '\0', 4, (ushort)(body.Count / 4), body.ToArray());
     }
 
     private static byte[] CStr(string s)
