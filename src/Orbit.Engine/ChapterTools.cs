@@ -26,7 +26,7 @@ public static class ChapterTools
 
     /// <summary>ffmpeg args to write chapter metadata back into the file (stream copy — instant).</summary>
     public static string BuildWriteArgs(string input, string metadataFile, string output) =>
-        $"-hide_banner -y -i \"{input}\" -i \"{metadataFile}\" -map_metadata 1 " +
+        $"-hide_banner -y -i \"{input}\" -i \"{metadataFile}\" -map_metadata 1 -map_chapters 1 " +
         $"-c copy -movflags +faststart \"{output}\"";
 
     /// <summary>
@@ -58,7 +58,7 @@ public static class ChapterTools
 
     /// <summary>ffprobe args to dump a file's chapters. Pure.</summary>
     public static string BuildProbeArgs(string input) =>
-        "-hide_banner -v error -show_chapters -of flat \"" + input + "\"";
+        "-hide_banner -v error -show_chapters -of default \"" + input + "\"";
 
     /// <summary>
     /// Splits chapters longer than a max duration (e.g. 5 min) into numbered parts.

@@ -93,6 +93,11 @@ public class AiLabTests(SemanticEnv env, AiLabInputs io) : IClassFixture<AiLabIn
         Assert.Equal(new[] { "Opening", "Scene 3" }, probed.Select(c => c.Title));
         Assert.Equal(stored.Select(c => Math.Round(c.StartSec, 1)), probed.Select(c => Math.Round(c.StartSec, 1)));
         Assert.InRange(stored[1].StartSec, 3.8, 4.2);
+        File.WriteAllText(io.P("old.ffmeta"), ChapterTools.BuildMetadata(new[] { new Chapter(1, "Old") }));
+        ToolboxTests.Make($"-i \"{io.P("clip.mp4")}\" -i \"{io.P("old.ffmeta")}\" -c copy", io.P("old.mp4"));   // a file with a chapter of its own
+        Assert.StartsWith("✓ 2 chapters written", await Run(lab, "AI Auto-Chapters", io.P("old.mp4")));
+        var rewritten = ChapterTools.ParseFfprobeChapters(ProcessOut("ffprobe", ChapterTools.BuildProbeArgs(io.P("old_chapters.mp4"))));
+        Assert.Equal(new[] { "Opening", "Scene 3" }, rewritten.Select(c => c.Title));
     });
 
     [Fact]
