@@ -27,7 +27,7 @@ public static partial class LutData
         sb.AppendLine("DOMAIN_MAX 1.0 1.0 1.0");
         sb.AppendLine();
         for (int i = 0; i + 2 < f.Length; i += 3)
-            sb.AppendLine($"{f[i]:0.000000} {f[i + 1]:0.000000} {f[i + 2]:0.000000}");
+            sb.AppendLine(FormattableString.Invariant($"{f[i]:0.000000} {f[i + 1]:0.000000} {f[i + 2]:0.000000}"));
         File.WriteAllText(path, sb.ToString(), System.Text.Encoding.ASCII);
     }
 }
