@@ -87,6 +87,11 @@ public class PlayerSectionTests
         Media.Pump(() => !ReferenceEquals(shown, video.Image), 3000);
         var px = ((Bitmap)video.Image!).GetPixel(80, 40);
         Assert.True(px.B > 200 && px.R < 60, px.ToString()); // resumed at 0.7 s, in the blue half
+
+        f.OpenInPlayer(Media.Make("long.mp4", "-f lavfi -i color=red:s=16x16:r=1:d=3700 -pix_fmt yuv420p"));   // an hour and 100 s
+        var time = F<Label>(pc, "_time");
+        Media.Pump(() => time.Text.EndsWith("1:40"), 5000);
+        Assert.EndsWith(" / 1:01:40", time.Text);
     });
 
     [Fact]

@@ -231,7 +231,8 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
         if (_engine == null || _seekDragging) return;
         var pos = _engine.Position;
         var dur = _engine.Duration;
-        _time.Text = $"{pos:m\\:ss} / {dur:m\\:ss}";
+        var fmt = dur.TotalHours >= 1 ? "h\\:mm\\:ss" : "m\\:ss";
+        _time.Text = $"{pos.ToString(fmt)} / {dur.ToString(fmt)}";
         if (dur > TimeSpan.Zero)
         {
             int v = (int)(1000L * pos.Ticks / dur.Ticks);
