@@ -385,7 +385,9 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var ffmpeg = await Ffmpeg(log, ct);
                 var output = OutPath(input, "telemetry", ".bin");
                 var streams = new List<string>();
-                await PythonSidecarShim("ffprobe", ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
+                var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
+                if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
+                await PythonSidecarShim(ffprobe, ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
                 var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(0).First();
                 await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, gpmd, output), 30, prog, log, ct, output);
                 var info = new FileInfo(output);
@@ -415,7 +417,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var input = g[0]();
                 if (!File.Exists(input)) throw new FileNotFoundException("Pick a file first.");
                 var ffmpeg = await Ffmpeg(log, ct);
-                var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe.exe");
+                var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
                 if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
                 var lines = new List<string>();
                 var sink = new Progress<string>(s => lines.Add(s));
