@@ -137,7 +137,7 @@ public sealed class UploadControl : WForms.UserControl, ISectionLifecycle
             if (path is null) { _thumbNote.Text = _thumbPath is null ? "" : "Thumbnail kept."; return; }
             _thumbPath = path;
             _thumb.Image?.Dispose();
-            using (var ms = new MemoryStream(File.ReadAllBytes(path))) _thumb.Image = Image.FromStream(ms);
+            _thumb.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));   // the image reads from the stream for its whole life
             _thumbNote.Text = "Thumbnail picked.";
         }
         catch (Exception ex)

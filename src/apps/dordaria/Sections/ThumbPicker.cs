@@ -218,7 +218,7 @@ public static class ThumbPicker
                 {
                     // Load into a MemoryStream rather than FromFile so the file isn't locked
                     // (the directory is deleted when the dialog closes).
-                    using var ms = new MemoryStream(File.ReadAllBytes(frames[i]));
+                    var ms = new MemoryStream(File.ReadAllBytes(frames[i]));   // the image reads from it for its whole life
                     pic.Image = Image.FromStream(ms);
                 }
                 catch { /* a missing frame just shows blank; the rest still work */ }
