@@ -184,6 +184,21 @@ public class UploadTests : IDisposable
         await c.UploadAsync();
         Assert.Equal("Uploaded.", Get<Label>(c, "status").Text);
         Assert.DoesNotContain(Uploaded(), n => n.EndsWith(".jpg"));
+
+        Get<TextBox>(c, "file").Text = MakeVideo("hours.mp4", "color=s=16x16:r=1:d=7200");   // two hours: the last cell is at 1:55:00
+        string[] stamps = { };
+        var t2 = new System.Windows.Forms.Timer { Interval = 100 };
+        t2.Tick += (_, _) =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pick a thumbnail" && f.Visible);
+            if (dlg is null) return;
+            t2.Dispose();
+            stamps = TestEnv.All(dlg).OfType<Label>().Select(l => l.Text).Where(s => s.Contains(':')).ToArray();
+            dlg.Close();
+        };
+        t2.Start();
+        await c.PickThumbnailAsync();
+        Assert.Equal(("0:05:00", "1:55:00"), (stamps[0], stamps[^1]));
     });
 
     static double Brightness(string jpg)

@@ -225,7 +225,7 @@ public static class ThumbPicker
 
                 var stamp = new System.Windows.Forms.Label
                 {
-                    Text = TimeSpan.FromSeconds(_timestamps[i]).ToString(@"m\:ss"),
+                    Text = TimeSpan.FromSeconds(_timestamps[i]).ToString(_timestamps[^1] >= 3600 ? @"h\:mm\:ss" : @"m\:ss"),
                     Font = Theme.Ui(8), ForeColor = Theme.TextFaint,
                     Dock = System.Windows.Forms.DockStyle.Bottom, Height = 16,
                     TextAlign = ContentAlignment.MiddleCenter, BackColor = System.Drawing.Color.Transparent,
