@@ -218,14 +218,14 @@ public static class ThumbPicker
                 {
                     // Load into a MemoryStream rather than FromFile so the file isn't locked
                     // (the directory is deleted when the dialog closes).
-                    using var ms = new MemoryStream(File.ReadAllBytes(frames[i]));
+                    var ms = new MemoryStream(File.ReadAllBytes(frames[i]));   // the image reads from it for its whole life
                     pic.Image = Image.FromStream(ms);
                 }
                 catch { /* a missing frame just shows blank; the rest still work */ }
 
                 var stamp = new System.Windows.Forms.Label
                 {
-                    Text = TimeSpan.FromSeconds(_timestamps[i]).ToString(@"m\:ss"),
+                    Text = TimeSpan.FromSeconds(_timestamps[i]).ToString(_timestamps[^1] >= 3600 ? @"h\:mm\:ss" : @"m\:ss"),
                     Font = Theme.Ui(8), ForeColor = Theme.TextFaint,
                     Dock = System.Windows.Forms.DockStyle.Bottom, Height = 16,
                     TextAlign = ContentAlignment.MiddleCenter, BackColor = System.Drawing.Color.Transparent,
