@@ -54,7 +54,7 @@ void main()
     if (uMode == 0)
     {
         vec3 v = uViewRot * aPos;
-        vec2 ndc = v.xy / (v.z * uTanHalf);
+        vec2 ndc = v.xy / uTanHalf;   // the GPU divides by w = v.z
         ndc.x /= uAspect;
         vUv = aUv;
         vNdc = vec2(0.0);
