@@ -92,16 +92,17 @@ public static class SphereMesh
 
             for (var lon = 0; lon <= lonSegs; lon++)
             {
-                var phi = 2.0 * Math.PI * lon / lonSegs;
+                var phi = 2.0 * Math.PI * (lon / (double)lonSegs - 0.25);
                 var idx = lat * ringSize + lon;
 
                 positions[idx * 3] = (float)(-sinTheta * Math.Cos(phi));
                 positions[idx * 3 + 1] = (float)cosTheta;
                 positions[idx * 3 + 2] = (float)(-sinTheta * Math.Sin(phi));
 
-                // Shift u by 0.25 so the texture's center (u = 0.5) lands on local -Z (straight ahead),
-                // not at the camera's side. Looking at Yaw 0 then shows the clip's visual center.
-                uvs[idx * 2] = (float)((lon / (double)lonSegs + 0.25) % 1.0);
+                // phi starts a quarter turn back so the texture's center (u = 0.5) lands on local -Z (straight ahead),
+                // not at the camera's side, and u runs 0..1 along the ring (its seam is the ring's doubled end vertex).
+                // Looking at Yaw 0 then shows the clip's visual center.
+                uvs[idx * 2] = (float)lon / lonSegs;
                 uvs[idx * 2 + 1] = (float)lat / latSegs;
             }
         }

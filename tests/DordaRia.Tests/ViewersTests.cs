@@ -79,6 +79,9 @@ public class CameraMathTests
             Assert.Equal(uvs[v * 2 + 1], vv, 3);
             Assert.True(Math.Abs(uvs[v * 2] - u) < 1e-3 || Math.Abs(Math.Abs(uvs[v * 2] - u) - 1) < 1e-3);
         }
+        var us = idx.Select(k => uvs[k * 2]).ToArray();
+        for (int t = 0; t < us.Length; t += 3) // each triangle spans one column of the photo; none wraps across its seam
+            Assert.InRange(Math.Max(us[t], Math.Max(us[t + 1], us[t + 2])) - Math.Min(us[t], Math.Min(us[t + 1], us[t + 2])), 0f, 1.01f / 24);
         Assert.False(SphereMesh.Validate(pos, uvs, idx.Concat(new uint[] { 0, 1, 99999 }).ToArray()));
         Assert.Throws<ArgumentOutOfRangeException>(() => SphereMesh.BuildSphere(4, 2));
         Assert.Equal((0.5, 0.5), ProjectionMath.DirectionToEquirectUV(-NVector3.UnitZ)); // straight ahead is the frame centre
