@@ -1154,7 +1154,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         for (int i = 0; i < _rings.Length; i++)
         {
             var ring = _rings[i];
-            var model = Matrix4.CreateTranslation(ToOtk(ring.Center)) * BasisForNormal(ToOtk(ring.Normal));
+            var model = BasisForNormal(ToOtk(ring.Normal)) * Matrix4.CreateTranslation(ToOtk(ring.Center));
             var mvp = model * view * proj;
             _progLit.Mat4("uMVP", ref mvp);
             _progLit.Mat4("uModel", ref model);
@@ -1215,9 +1215,9 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         else up = Vector3.Normalize(up);
         var right = Vector3.Cross(f, up);
         return new Matrix4(
-            up.X, f.X, right.X, 0,
-            up.Y, f.Y, right.Y, 0,
-            up.Z, f.Z, right.Z, 0,
+            up.X, up.Y, up.Z, 0,
+            f.X, f.Y, f.Z, 0,
+            right.X, right.Y, right.Z, 0,
             0, 0, 0, 1);
     }
 
