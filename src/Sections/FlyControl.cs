@@ -1165,14 +1165,14 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
 
         if (_flyMode && _droneAsm != null)
         {
-            var droneModel = Matrix4.CreateTranslation(ToOtk(_drone.Position)) *
-                             Matrix4.CreateRotationY(_drone.Yaw) *
+            var droneModel = Matrix4.CreateRotationZ(_drone.Roll) *
                              Matrix4.CreateRotationX(_drone.Pitch) *
-                             Matrix4.CreateRotationZ(_drone.Roll);
+                             Matrix4.CreateRotationY(-_drone.Yaw) *
+                             Matrix4.CreateTranslation(ToOtk(_drone.Position));
             var spin = Matrix4.CreateRotationY(_rotorAngle);
             foreach (var part in _droneAsm.Parts)
             {
-                var model = droneModel * part.Local * (part.IsRotor ? spin : Matrix4.Identity);
+                var model = (part.IsRotor ? spin : Matrix4.Identity) * part.Local * droneModel;
                 var mvp = model * view * proj;
                 _progLit.Mat4("uMVP", ref mvp);
                 _progLit.Mat4("uModel", ref model);
