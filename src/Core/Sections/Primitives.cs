@@ -53,8 +53,8 @@ public static class Primitives
         for (int i = 0; i < segments; i++)
         {
             uint b0 = (uint)(i * 2), t0 = (uint)(i * 2 + 1), b1 = (uint)(i * 2 + 2), t1 = (uint)(i * 2 + 3);
-            b.I.Add(b0); b.I.Add(b1); b.I.Add(t0);
-            b.I.Add(t0); b.I.Add(b1); b.I.Add(t1);
+            b.I.Add(b0); b.I.Add(t0); b.I.Add(b1);
+            b.I.Add(t0); b.I.Add(t1); b.I.Add(b1);
         }
 
         Cap(rTop, hy, Vector3.UnitY);
