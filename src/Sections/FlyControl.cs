@@ -70,6 +70,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private CancellationTokenSource? _sessionCts;
     private readonly object _frameLock = new();
     private byte[] _frontFrame = new byte[2048 * 1024 * 3];
+    private byte[] _uploadFrame = new byte[2048 * 1024 * 3]; // the UI's own: the frame it uploads, never the pump's
     private bool _frameDirty;
     private bool _disposed;
 
@@ -1104,7 +1105,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         byte[]? frame = null;
         lock (_frameLock)
         {
-            if (_frameDirty) { frame = _frontFrame; _frameDirty = false; }
+            if (_frameDirty) { frame = _frontFrame; _frontFrame = _uploadFrame; _uploadFrame = frame; _frameDirty = false; }
         }
         if (frame == null) return;
 

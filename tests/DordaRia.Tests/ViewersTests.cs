@@ -320,6 +320,13 @@ public class FlySectionTests
         Media.Pump(() => !ReferenceEquals(first, Media.Get(fly, "_frontFrame")));
         Assert.NotSame(first, Media.Get(fly, "_frontFrame")); // VideoPipe frames reach the section
         Assert.Contains("ready", f.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Last().Text);
+        // The frame the UI takes to upload stays as it was: the pump decodes the next ones into other buffers.
+        Media.Pump(() => (bool)Media.Get(fly, "_frameDirty")!);
+        byte[] taken;
+        lock (Media.Get(fly, "_frameLock")!) { taken = (byte[])Media.Get(fly, "_frontFrame")!; typeof(FlyControl).GetMethod("UploadVideoFrame", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fly, null); }
+        var seen = (byte[])taken.Clone();
+        for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 1000 && taken.SequenceEqual(seen);) Thread.Sleep(20);
+        Assert.True(taken.SequenceEqual(seen), "the pump wrote into the frame being uploaded");
 
         // Projection override: the pipe restarts as EAC and frames keep coming (the session does not end).
         typeof(FlyControl).GetField("_projOverride", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(fly, InputFormat.Eac360);
