@@ -131,9 +131,11 @@ public class CameraControllerTests
         c.ConnectionLost += (_, _) => lost.TrySetResult(true);
         Assert.Same(lost.Task, await Task.WhenAny(lost.Task, Task.Delay(5000)));
         Assert.False(c.IsConnected);
+        var oldKeepAlive = (System.Threading.Timer)typeof(GoProBleController).GetField("_keepAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
         Environment.SetEnvironmentVariable("DORDARIA_BLE_SIM", "1");
         await c.ConnectAsync(Camera);
         Assert.True(c.IsConnected);
+        Assert.Throws<ObjectDisposedException>(() => oldKeepAlive.Change(Timeout.Infinite, Timeout.Infinite)); // the dropped link's keep-alive ended
         await c.PollStatusAsync();
     }
 

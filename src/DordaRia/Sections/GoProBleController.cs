@@ -219,7 +219,7 @@ namespace DordaRia.Sections
         {
             ThrowIfDisposed();
 
-            if (IsConnected)
+            if (IsConnected || _device != null)
             {
                 Disconnect();
             }
