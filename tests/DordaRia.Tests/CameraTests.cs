@@ -169,6 +169,17 @@ public class CameraControllerTests
     }
 
     [Fact]
+    public void CardRowsStayInTheOrderTheyAreAdded() => TestEnv.OnUi(() =>
+    {
+        using var f = new Form { Size = new Size(1000, 700) };
+        f.Controls.Add(new CameraControl()); f.Show();
+        var bodies = TestEnv.All(f).OfType<TableLayoutPanel>().Where(t => t.Parent is DordaRia.Controls.ModernCard).ToList();
+        Assert.Equal(2, bodies.Count); // Find your camera, Camera
+        foreach (var body in bodies)
+            Assert.Equal(Enumerable.Range(0, body.Controls.Count), body.Controls.Cast<Control>().Select(c => body.GetPositionFromControl(c).Row));
+    });
+
+    [Fact]
     public async Task UnknownAddressIsUnreachable()
     {
         Environment.SetEnvironmentVariable("DORDARIA_BLE_SIM", "1");

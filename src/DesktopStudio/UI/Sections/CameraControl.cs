@@ -368,7 +368,7 @@ namespace DordaRia.Sections
             {
                 Dock = DockStyle.Fill, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                ColumnCount = 1, BackColor = Color.Transparent,
+                ColumnCount = 1, RowCount = 1, BackColor = Color.Transparent,
             };
             body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             var heading = new Label
