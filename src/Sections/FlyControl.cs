@@ -70,6 +70,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private CancellationTokenSource? _sessionCts;
     private readonly object _frameLock = new();
     private byte[] _frontFrame = new byte[2048 * 1024 * 3];
+    private byte[] _uploadFrame = new byte[2048 * 1024 * 3]; // the UI's own: the frame it uploads, never the pump's
     private bool _frameDirty;
     private bool _disposed;
 
@@ -1104,7 +1105,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         byte[]? frame = null;
         lock (_frameLock)
         {
-            if (_frameDirty) { frame = _frontFrame; _frameDirty = false; }
+            if (_frameDirty) { frame = _frontFrame; _frontFrame = _uploadFrame; _uploadFrame = frame; _frameDirty = false; }
         }
         if (frame == null) return;
 
@@ -1154,7 +1155,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         for (int i = 0; i < _rings.Length; i++)
         {
             var ring = _rings[i];
-            var model = Matrix4.CreateTranslation(ToOtk(ring.Center)) * BasisForNormal(ToOtk(ring.Normal));
+            var model = BasisForNormal(ToOtk(ring.Normal)) * Matrix4.CreateTranslation(ToOtk(ring.Center));
             var mvp = model * view * proj;
             _progLit.Mat4("uMVP", ref mvp);
             _progLit.Mat4("uModel", ref model);
@@ -1165,14 +1166,14 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
 
         if (_flyMode && _droneAsm != null)
         {
-            var droneModel = Matrix4.CreateTranslation(ToOtk(_drone.Position)) *
-                             Matrix4.CreateRotationY(_drone.Yaw) *
+            var droneModel = Matrix4.CreateRotationZ(_drone.Roll) *
                              Matrix4.CreateRotationX(_drone.Pitch) *
-                             Matrix4.CreateRotationZ(_drone.Roll);
+                             Matrix4.CreateRotationY(-_drone.Yaw) *
+                             Matrix4.CreateTranslation(ToOtk(_drone.Position));
             var spin = Matrix4.CreateRotationY(_rotorAngle);
             foreach (var part in _droneAsm.Parts)
             {
-                var model = droneModel * part.Local * (part.IsRotor ? spin : Matrix4.Identity);
+                var model = (part.IsRotor ? spin : Matrix4.Identity) * part.Local * droneModel;
                 var mvp = model * view * proj;
                 _progLit.Mat4("uMVP", ref mvp);
                 _progLit.Mat4("uModel", ref model);
@@ -1215,9 +1216,9 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         else up = Vector3.Normalize(up);
         var right = Vector3.Cross(f, up);
         return new Matrix4(
-            up.X, f.X, right.X, 0,
-            up.Y, f.Y, right.Y, 0,
-            up.Z, f.Z, right.Z, 0,
+            up.X, up.Y, up.Z, 0,
+            f.X, f.Y, f.Z, 0,
+            right.X, right.Y, right.Z, 0,
             0, 0, 0, 1);
     }
 

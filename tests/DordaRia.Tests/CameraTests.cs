@@ -131,9 +131,11 @@ public class CameraControllerTests
         c.ConnectionLost += (_, _) => lost.TrySetResult(true);
         Assert.Same(lost.Task, await Task.WhenAny(lost.Task, Task.Delay(5000)));
         Assert.False(c.IsConnected);
+        var oldKeepAlive = (System.Threading.Timer)typeof(GoProBleController).GetField("_keepAliveTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
         Environment.SetEnvironmentVariable("DORDARIA_BLE_SIM", "1");
         await c.ConnectAsync(Camera);
         Assert.True(c.IsConnected);
+        Assert.Throws<ObjectDisposedException>(() => oldKeepAlive.Change(Timeout.Infinite, Timeout.Infinite)); // the dropped link's keep-alive ended
         await c.PollStatusAsync();
     }
 
@@ -165,6 +167,17 @@ public class CameraControllerTests
         Assert.Equal("The camera didn't answer in time. Move closer and try again.", ex.Message);
         Assert.False(c.IsConnected);
     }
+
+    [Fact]
+    public void CardRowsStayInTheOrderTheyAreAdded() => TestEnv.OnUi(() =>
+    {
+        using var f = new Form { Size = new Size(1000, 700) };
+        f.Controls.Add(new CameraControl()); f.Show();
+        var bodies = TestEnv.All(f).OfType<TableLayoutPanel>().Where(t => t.Parent is DordaRia.Controls.ModernCard).ToList();
+        Assert.Equal(2, bodies.Count); // Find your camera, Camera
+        foreach (var body in bodies)
+            Assert.Equal(Enumerable.Range(0, body.Controls.Count), body.Controls.Cast<Control>().Select(c => body.GetPositionFromControl(c).Row));
+    });
 
     [Fact]
     public async Task UnknownAddressIsUnreachable()

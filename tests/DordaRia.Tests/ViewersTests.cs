@@ -79,6 +79,9 @@ public class CameraMathTests
             Assert.Equal(uvs[v * 2 + 1], vv, 3);
             Assert.True(Math.Abs(uvs[v * 2] - u) < 1e-3 || Math.Abs(Math.Abs(uvs[v * 2] - u) - 1) < 1e-3);
         }
+        var us = idx.Select(k => uvs[k * 2]).ToArray();
+        for (int t = 0; t < us.Length; t += 3) // each triangle spans one column of the photo; none wraps across its seam
+            Assert.InRange(Math.Max(us[t], Math.Max(us[t + 1], us[t + 2])) - Math.Min(us[t], Math.Min(us[t + 1], us[t + 2])), 0f, 1.01f / 24);
         Assert.False(SphereMesh.Validate(pos, uvs, idx.Concat(new uint[] { 0, 1, 99999 }).ToArray()));
         Assert.Throws<ArgumentOutOfRangeException>(() => SphereMesh.BuildSphere(4, 2));
         Assert.Equal((0.5, 0.5), ProjectionMath.DirectionToEquirectUV(-NVector3.UnitZ)); // straight ahead is the frame centre
@@ -317,6 +320,13 @@ public class FlySectionTests
         Media.Pump(() => !ReferenceEquals(first, Media.Get(fly, "_frontFrame")));
         Assert.NotSame(first, Media.Get(fly, "_frontFrame")); // VideoPipe frames reach the section
         Assert.Contains("ready", f.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Last().Text);
+        // The frame the UI takes to upload stays as it was: the pump decodes the next ones into other buffers.
+        Media.Pump(() => (bool)Media.Get(fly, "_frameDirty")!);
+        byte[] taken;
+        lock (Media.Get(fly, "_frameLock")!) { taken = (byte[])Media.Get(fly, "_frontFrame")!; typeof(FlyControl).GetMethod("UploadVideoFrame", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(fly, null); }
+        var seen = (byte[])taken.Clone();
+        for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 1000 && taken.SequenceEqual(seen);) Thread.Sleep(20);
+        Assert.True(taken.SequenceEqual(seen), "the pump wrote into the frame being uploaded");
 
         // Projection override: the pipe restarts as EAC and frames keep coming (the session does not end).
         typeof(FlyControl).GetField("_projOverride", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(fly, InputFormat.Eac360);
