@@ -41,16 +41,13 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
         Controls.Add(root);
 
         // ---- Release log card ----
-        var logCard = BuildReleaseLogCard();
-        root.Controls.Add(logCard);
+        root.Controls.Add(BuildReleaseLogCard());
 
         // ---- Appearance card ----
-        var appearanceCard = BuildAppearanceCard();
-        root.Controls.Add(appearanceCard);
+        root.Controls.Add(BuildAppearanceCard());
 
         // ---- App card ----
-        var appCard = BuildAppCard();
-        root.Controls.Add(appCard);
+        root.Controls.Add(BuildAppCard());
     }
 
     private ModernCard BuildAppCard()

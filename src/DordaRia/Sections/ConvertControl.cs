@@ -221,9 +221,8 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
         // Settings column
         var side = new Panel { Dock = DockStyle.Right, Width = 340, BackColor = Theme.Bg };
         side.AutoScroll = true;
-        var col = side;
 
-        int y = AddCard(col, "Output", 0, card =>
+        int y = AddCard(side, "Output", 0, card =>
         {
             int cy = 36;
             var lbl = new Label
@@ -257,7 +256,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             return cy + 48 + hint.Height;
         });
 
-        y = AddCard(col, "Video", y, card =>
+        y = AddCard(side, "Video", y, card =>
         {
             int cy = 36;
             cy = AddLabeledCombo(card, "Encoder", new[]
@@ -318,7 +317,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             return cy + 2 + note.Height;
         });
 
-        y = AddCard(col, "Source format", y, card =>
+        y = AddCard(side, "Source format", y, card =>
         {
             int cy = 36;
             cy = AddLabeledCombo(card, "Projection", new[]
@@ -331,7 +330,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             return cy;
         });
 
-        y = AddCard(col, "Overnight", y, card =>
+        y = AddCard(side, "Overnight", y, card =>
         {
             int cy = 36;
             cy = AddToggleRow(card, "Scheduled start",
@@ -361,7 +360,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             return cy;
         });
 
-        y = AddCard(col, "360° metadata", y, card =>
+        y = AddCard(side, "360° metadata", y, card =>
         {
             int cy = 36;
             cy = AddToggleRow(card, "Inject 360° spherical metadata",
@@ -376,9 +375,9 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
         {
             Text = "How to use\r\n① Drop your GoPro Max 2 .360 files on the queue\r\n② Press CONVERT\r\n③ In Insta360 Studio: File → Import the *_8K_360.mp4",
             Font = Theme.Ui(9f), ForeColor = Theme.TextDim, AutoSize = true,
-            Location = new Point(4, y + 4), MaximumSize = new Size(col.Width - 8, 0)
+            Location = new Point(4, y + 4), MaximumSize = new Size(side.Width - 8, 0)
         };
-        col.Controls.Add(help);
+        side.Controls.Add(help);
 
         main.Controls.Add(side);
 
@@ -517,8 +516,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
     private int CurrentCrf()
     {
         // slider 100 → CRF 16 ; slider 0 → CRF 28, linear in between
-        int crf = 28 - (int)Math.Round(_trkQuality.Value / 100.0 * 12.0);
-        return crf;
+        return 28 - (int)Math.Round(_trkQuality.Value / 100.0 * 12.0);
     }
 
     // ───────────────────────── drag & drop ──────────────────────────────────
@@ -683,14 +681,12 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
 
     private InputFormat DetectedOrForced(QueueItem q)
     {
-        int sel = _cmbFormat.SelectedIndex;
-        InputFormat forced = sel switch
+        return _cmbFormat.SelectedIndex switch
         {
             1 => InputFormat.Eac360,
             2 => InputFormat.EquirectPassthrough,
             _ => q.Probe?.DetectedFormat ?? InputFormat.Eac360
         };
-        return forced;
     }
 
     private void UpdateRow(int index)
