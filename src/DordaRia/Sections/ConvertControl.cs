@@ -415,8 +415,8 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
         queuePanel.Controls.Add(_dropZone);
 
         // Log at the bottom of the queue panel
-        var card2 = new ModernCard { Dock = DockStyle.Bottom, Height = 148 };
-        var lbl2 = new Label
+        var logCard = new ModernCard { Dock = DockStyle.Bottom, Height = 148 };
+        var logTitle = new Label
         {
             Text = "Log", Font = Theme.Ui(9.5f, FontStyle.Bold), ForeColor = Theme.TextDim,
             Dock = DockStyle.Top, Height = 20
@@ -427,9 +427,9 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             Font = new Font("Consolas", 9f), BorderStyle = BorderStyle.None,
             BackColor = Theme.Bg0, ForeColor = Color.FromArgb(190, 200, 215)
         };
-        card2.Controls.Add(_txtLog);
-        card2.Controls.Add(lbl2);
-        queuePanel.Controls.Add(card2);
+        logCard.Controls.Add(_txtLog);
+        logCard.Controls.Add(logTitle);
+        queuePanel.Controls.Add(logCard);
 
         main.Controls.Add(queuePanel);
         main.Controls.SetChildIndex(queuePanel, 0);
