@@ -239,7 +239,7 @@ public static class StudioRenderer
         $"-hide_banner -y -f concat -safe 0 -i {Q(listFile)} -c copy " +
         $"-movflags +faststart -progress pipe:1 -nostats {Q(output)}";
 
-    // ── step 3: the story. N video inputs + N audio inputs + titles + music →
+    // ── the story: N video inputs + N audio inputs + titles + music →
     //    xfade chain / acrossfade chain / overlay titles / mix music under the program ──
     public static string BuildAssemblyArgs(List<string> clipVideos, List<double> clipDurations,
         List<string> clipAudios, List<double> transitions, List<string> transitionKinds,
