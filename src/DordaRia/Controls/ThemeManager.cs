@@ -20,7 +20,7 @@ namespace DordaRia.Controls
     public sealed record AccentSpec(string Name, string Accent, string AccentDark, string AccentDim);
 
     /// <summary>Appearance choices (background / accent / text size), persisted
-    /// in %LocalAppData%\OrbitStudio\appearance.json.</summary>
+    /// in %LocalAppData%\DordaRia\appearance.json.</summary>
     public static class ThemeManager
     {
         private sealed record AppearanceSettings(string Theme, string Accent, string TextSize);
