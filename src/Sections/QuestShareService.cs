@@ -487,8 +487,8 @@ public sealed class QuestShareServer : IDisposable
         resp.AddHeader("Accept-Ranges", "bytes");
         if (isRange)
             resp.AddHeader("Content-Range", $"bytes {rangeStart}-{rangeEnd}/{total}");
-        resp.ContentType = ContentTypes.TryGetValue(Path.GetExtension(name), out var ct2)
-            ? ct2
+        resp.ContentType = ContentTypes.TryGetValue(Path.GetExtension(name), out var contentType)
+            ? contentType
             : "application/octet-stream";
         resp.AddHeader("Access-Control-Allow-Origin", "*");
         resp.ContentLength64 = length;

@@ -1956,7 +1956,7 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
             var result = MessageBox.Show(this,
                 "Pick a Quest shared folder first. Open the Quest Share section now?",
                 "Quest Share", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
-            if (result == DialogResult.Yes && ParentForm is MainForm main2) main2.NavigateTo("QuestShare");
+            if (result == DialogResult.Yes && ParentForm is MainForm main) main.NavigateTo("QuestShare");
             return;
         }
 

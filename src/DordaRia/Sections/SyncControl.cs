@@ -553,13 +553,13 @@ public sealed class SyncControl : UserControl
         try
         {
             // Camera data has to cross USB to a local staging folder first.
-            List<string> sendExists = _sourceKind == SourceKind.Mtp
+            List<string> sourceFiles = _sourceKind == SourceKind.Mtp
                 ? await DownloadStagingAsync(_cts.Token).ConfigureAwait(true)
                 : _localFiles.ToList();
 
             var request = new SyncRequest
             {
-                SourceFiles = sendExists,
+                SourceFiles = sourceFiles,
                 DestDir = dest,
                 OrganizeByDate = _optDates.Checked,
                 SkipProxies = _optProxies.Checked,
