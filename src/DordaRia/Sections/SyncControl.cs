@@ -469,8 +469,7 @@ public sealed class SyncControl : UserControl
             if (_sourceKind == SourceKind.Mtp)
             {
                 AppendLog("Reading " + _mtpDeviceName + "'s file list…");
-                var files = await WpdMtp.ListFilesAsync(_mtpDeviceId, CancellationToken.None).ConfigureAwait(true);
-                _mtpFiles = files;
+                _mtpFiles = await WpdMtp.ListFilesAsync(_mtpDeviceId, CancellationToken.None).ConfigureAwait(true);
                 long total = 0; int proxies = 0;
                 foreach (var f in _mtpFiles) { total += Math.Max(0, f.Size); if (SyncEngine.IsProxyFile(f.Name)) proxies++; }
                 ShowScanSummary(_mtpFiles.Count, total, proxies);
@@ -478,8 +477,7 @@ public sealed class SyncControl : UserControl
             }
 
             AppendLog("Scanning " + _sourcePath + "…");
-            var list = await Task.Run(() => EnumerateSafe(_sourcePath)).ConfigureAwait(true);
-            _localFiles = list;
+            _localFiles = await Task.Run(() => EnumerateSafe(_sourcePath)).ConfigureAwait(true);
             long bytes = 0; int prox = 0;
             foreach (var f in _localFiles)
             {
