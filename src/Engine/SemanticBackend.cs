@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using DordaRia.Models;
 
 namespace DordaRia.Engine;
 
@@ -29,8 +30,8 @@ public sealed class SemanticBackend : IDisposable
             {
                 FileName = pythonExe,
                 Arguments = SemanticSearchEngine.BuildDriverArgs(driverPath, modelDir,
-                    device, 256,
-                    "197a32965d4b1105faf060417baa899e193fb73cd401f42ec9295234d5553d79"),
+                    device, EmbeddingGemmaCatalog.EmbedDims,
+                    EmbeddingGemmaCatalog.ModelFileSha256),
                 WorkingDirectory = Path.GetDirectoryName(driverPath) ?? modelDir,
                 UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true,
@@ -144,9 +145,9 @@ public sealed class SemanticBackend : IDisposable
                         (root.TryGetProperty("error", out var err) ? err.GetString() ?? "unknown error" : "unknown error") +
                         " Keyword search still works.");
                 int dims = root.GetProperty("dims").GetInt32();
-                if (dims != 256)
+                if (dims != EmbeddingGemmaCatalog.EmbedDims)
                     throw new InvalidOperationException(
-                        $"Sidecar returned {dims}d vectors, expected {256}d.");
+                        $"Sidecar returned {dims}d vectors, expected {EmbeddingGemmaCatalog.EmbedDims}d.");
                 var vecs = new List<float[]>();
                 foreach (var v in root.GetProperty("vectors").EnumerateArray())
                 {
@@ -179,8 +180,8 @@ public sealed class SemanticBackend : IDisposable
         EmbedIndex index = string.IsNullOrEmpty(indexPath)
             ? new EmbedIndex()
             : EmbedIndex.Load(indexPath);
-        var model = "google/embeddinggemma-2@" +
-            "914f7f89142e33e77833254d9c9b90c3cef7303b"[..8];
+        var model = EmbeddingGemmaCatalog.Repo + "@" +
+            EmbeddingGemmaCatalog.Revision[..8];
         if (index.Model != model) index.Clips.Clear();   // another model's vectors don't compare with this one's
         index.Model = model;
 
