@@ -4,7 +4,7 @@ using DordaRia.Engine;
 
 namespace DordaRia.Sections;
 
-/// <summary>Phase 2 entry points for feeding the searchable library.</summary>
+/// <summary>Entry points for feeding the searchable library.</summary>
 public static class SmartSearchItems
 {
     /// <summary>Scans the configured library roots for video/photo files and probes each with
