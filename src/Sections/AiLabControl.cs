@@ -338,8 +338,8 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 {
                     ct.ThrowIfCancellationRequested();
                     var desc = await DescribeFileAsync(file, null, ct);
-                    var (doc, metadata) = SemanticSearchEngine.BuildDocument(desc);
-                    var vecs = await backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(doc, metadata) }, null, ct);
+                    var (title, body) = SemanticSearchEngine.BuildDocument(desc);
+                    var vecs = await backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(title, body) }, null, ct);
                     if (vecs.Length > 0) ranked.Add((file, AiReelBuilder.ScoreClip(vecs[0], kwVecs), desc.EndSec));
                     prog.Report((double)++i / files.Count * 0.9);
                 }
@@ -418,8 +418,8 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 {
                     ct.ThrowIfCancellationRequested();
                     var desc = await DescribeFileAsync(file, null, ct);
-                    var (doc, metadata) = SemanticSearchEngine.BuildDocument(desc);
-                    var v = await backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(doc, metadata) }, null, ct);
+                    var (title, body) = SemanticSearchEngine.BuildDocument(desc);
+                    var v = await backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(title, body) }, null, ct);
                     if (v.Length > 0) vecs.Add((file, v[0]));
                     prog.Report((double)++i / files.Count);
                 }

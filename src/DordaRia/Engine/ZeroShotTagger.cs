@@ -41,8 +41,8 @@ public static class ZeroShotTagger
     /// <summary>Auto-tag a clip. Stores result via AiMetaStore.SetTags.</summary>
     public static async Task<List<string>> AutoTagAsync(SemanticBackend backend, string filePath, ShotDescriptor descriptor, IProgress<string>? log, CancellationToken ct)
     {
-        var (doc, context) = SemanticSearchEngine.BuildDocument(descriptor);
-        var docText = SemanticSearchEngine.FormatDocument(doc, context);
+        var (title, body) = SemanticSearchEngine.BuildDocument(descriptor);
+        var docText = SemanticSearchEngine.FormatDocument(title, body);
         var docVecs = await backend.EmbedDocumentsAsync(new[] { docText }, null, ct).ConfigureAwait(false);
         if (docVecs.Length == 0) return new List<string>();
 

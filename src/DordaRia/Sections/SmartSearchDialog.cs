@@ -504,8 +504,8 @@ namespace DordaRia.Sections
             try
             {
                 SetStatus("Comparing shots…");
-                var (bare, rich) = SemanticSearchEngine.BuildDocument(_reference);
-                var vecs = await _backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(bare, rich) }, prog, ct).ConfigureAwait(false);
+                var (title, body) = SemanticSearchEngine.BuildDocument(_reference);
+                var vecs = await _backend.EmbedDocumentsAsync(new[] { SemanticSearchEngine.FormatDocument(title, body) }, prog, ct).ConfigureAwait(false);
                 var ranked = SemanticSearchEngine
                     .Rank(vecs[0], _index.AllVectors(), 60)
                     .Where(r => !r.Id.Equals(_reference.Id, StringComparison.OrdinalIgnoreCase))
