@@ -99,8 +99,8 @@ public static class AiEnhance
         {
             string inRaw = Path.Combine(work, "in.raw"), outRaw = Path.Combine(work, "out.raw");
             log?.Report("AI interpolation: preparing frames…");
-            var (unwrap, postvf) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
-            await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -i {Q(input)} {unwrap}{postvf}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
+            var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
+            await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -i {Q(input)} {vf}{vmap}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
                 dur, Slice(progress, 0, 0.08), log ?? new Progress<string>(_ => { }), ct);
 
             byte[] all = await File.ReadAllBytesAsync(inRaw, ct);
@@ -232,9 +232,9 @@ public static class AiEnhance
         {
             string inRaw = Path.Combine(work, "in.raw"), outRaw = Path.Combine(work, "out.raw");
             log?.Report("AI upscale: preparing frames…");
-            var (unwrap, postvf) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
+            var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
             await FfmpegRunner.RunAsync(ffmpeg,
-                $"-hide_banner -y -i {Q(input)} {unwrap}{postvf}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
+                $"-hide_banner -y -i {Q(input)} {vf}{vmap}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
                 dur, Slice(progress, 0, 0.05), log ?? new Progress<string>(_ => { }), ct);
 
             int frameBytes = procW * procH * 3;
@@ -431,9 +431,9 @@ public static class AiEnhance
             string inRaw = Path.Combine(work, "in.raw"), outRaw = Path.Combine(work, "out.raw");
             log?.Report("AI inpaint: preparing frames…");
             // Unwrap the source projection before feeding the AI model.
-            var (unwrap, postvf) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
+            var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
             await FfmpegRunner.RunAsync(ffmpeg,
-                $"-hide_banner -y -i {Q(input)} {unwrap}{postvf}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
+                $"-hide_banner -y -i {Q(input)} {vf}{vmap}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
                 dur, Slice(progress, 0, 0.05), log ?? new Progress<string>(_ => { }), ct);
 
             int frameBytes = procW * procH * 3;
@@ -494,9 +494,9 @@ public static class AiEnhance
             string inRaw = Path.Combine(work, "in.raw"), outRaw = Path.Combine(work, "out.raw");
             log?.Report("AI denoise: preparing frames…");
             // Unwrap the source projection before feeding the AI model.
-            var (unwrap, postvf) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
+            var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, $"scale={procW}:{procH}:flags=lanczos,format=rgb24");
             await FfmpegRunner.RunAsync(ffmpeg,
-                $"-hide_banner -y -i {Q(input)} {unwrap}{postvf}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
+                $"-hide_banner -y -i {Q(input)} {vf}{vmap}-f rawvideo -pix_fmt rgb24 {Q(inRaw)}",
                 dur, Slice(progress, 0, 0.05), log ?? new Progress<string>(_ => { }), ct);
             int frameBytes = procW * procH * 3;
             long have = new FileInfo(inRaw).Length / frameBytes;

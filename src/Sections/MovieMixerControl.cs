@@ -649,9 +649,9 @@ public sealed class MovieMixerControl : UserControl
                           $"v360=equirect:flat:yaw={aimYaw.ToString("0.###", Inv)}:" +
                           $"pitch={aimPitch.ToString("0.###", Inv)}:h_fov=90:w=320:h=180,format=yuv420p"
                         : "scale=320:160,format=yuv420p";
-                    var (vp, vo) = ToolRecipes.WithSourceUnwrap(p, proj);
+                    var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, proj);
                     var args = $"-hide_banner -y -ss {mid.ToString("0.###", Inv)} -i {ToolRecipes.Q(shot.Source)} " +
-                               $"{vp}{vo}-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
+                               $"{vf}{vmap}-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
                     await FfmpegRunner.RunAsync(ffmpeg, args, 1, new Progress<double>(_ => { }),
                         new Progress<string>(_ => { }), CancellationToken.None);
                 }

@@ -317,8 +317,8 @@ public sealed class ClipSorterControl : UserControl
             {
                 var info = await Converter.ProbeAsync(ffmpeg, s.Source, CancellationToken.None);
                 var p = new ToolParams { SourceFormat = info.DetectedFormat, SourceVideoStreams = info.VideoStreams };
-                var (pre, flt) = ToolRecipes.WithSourceUnwrap(p, "scale=640:320,format=yuv420p");
-                var args = $"-hide_banner -y -ss {mid.ToString("0.###", Inv)} -i {ToolRecipes.Q(s.Source)} {pre}{flt}" +
+                var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, "scale=640:320,format=yuv420p");
+                var args = $"-hide_banner -y -ss {mid.ToString("0.###", Inv)} -i {ToolRecipes.Q(s.Source)} {vf}{vmap}" +
                            $"-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
                 await FfmpegRunner.RunAsync(ffmpeg, args, 1, new Progress<double>(_ => { }), new Progress<string>(_ => { }), CancellationToken.None);
             }
