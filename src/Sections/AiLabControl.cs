@@ -233,12 +233,12 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 var scored = await AiEdit.ScoreShotsAsync(ffmpeg, input, tp, det.Shots, det.TinyFrames,
                     det.FrameCount, det.Fps, log, prog, ct);
                 // weighting: person presence per shot
-                var rescored = new List<(AiShot Shot, double Score, double During)>();
-                using var det2 = AiAnalyzer.DetectReady ? OpenDetector() : null;
+                var rescored = new List<(AiShot Shot, double PersonBoost, double FaceBoost)>();
+                using var detector = AiAnalyzer.DetectReady ? OpenDetector() : null;
                 foreach (var s in scored.Take(24))
                 {
                     ct.ThrowIfCancellationRequested();
-                    double person = await PersonBoostAsync(ffmpeg, input, tp, (s.StartSec + s.EndSec) / 2, det2, log, ct);
+                    double person = await PersonBoostAsync(ffmpeg, input, tp, (s.StartSec + s.EndSec) / 2, detector, log, ct);
                     rescored.Add((s, person, 0));
                     prog.Report(0.5 + 0.4 * rescored.Count / Math.Max(1, Math.Min(24, scored.Count)));
                 }
@@ -428,9 +428,9 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 foreach (var a in vecs)
                 {
                     if (!assigned.Add(a.P)) continue;
-                    var g2 = vecs.Where(o => o.P != a.P && SemanticSearchEngine.Cosine(a.V, o.V) > 0.965)
+                    var group = vecs.Where(o => o.P != a.P && SemanticSearchEngine.Cosine(a.V, o.V) > 0.965)
                         .Select(o => o.P).ToList();
-                    if (g2.Count > 0) { g2.Insert(0, a.P); foreach (var gp in g2) assigned.Add(gp); groups.Add(g2); }
+                    if (group.Count > 0) { group.Insert(0, a.P); foreach (var gp in group) assigned.Add(gp); groups.Add(group); }
                 }
                 log.Report(groups.Count == 0 ? "✓ No near-duplicates found." :
                     $"{groups.Count} near-duplicate group(s):\n" +
@@ -621,13 +621,13 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                         3, new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct);
                     var bytes = await File.ReadAllBytesAsync(raw, ct);
                     double cx = SaliencyCentroid(bytes, 640, 320).Cx;
-                    int cw = 320, chH = 180;
+                    int cw = 320, ch = 180;
                     int x = (int)Math.Clamp(cx * 640 - cw / 2.0, 0, 640 - cw),
-                        y = (320 - chH) / 2;
+                        y = (320 - ch) / 2;
                     int k = (await Converter.ProbeAsync(ffmpeg, input, ct)).Width;   // analysis px → source px
                     var outp = OutPath(input, "smartcrop", ".mp4");
                     await FfmpegRunner.RunAsync(ffmpeg,
-                        $"-hide_banner -y -i \"{input}\" -vf \"crop={cw * k / 640}:{chH * k / 640}:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
+                        $"-hide_banner -y -i \"{input}\" -vf \"crop={cw * k / 640}:{ch * k / 640}:{x * k / 640}:{y * k / 640}\" -c:a copy -movflags +faststart \"{outp}\"",
                         120, prog, log, ct, outp);
                     log.Report($"✓ Smart crop (x={x * k / 640}) → {Path.GetFileName(outp)}");
                 }
