@@ -39,9 +39,9 @@ public sealed class MovieMixerControl : UserControl
         var sub = new Label { Text = "Drop in a few videos, pick a vibe, and the AI cuts a first draft — no timeline. " +
             "Tap cards to keep or cut, drag the order, trim, then render.",
             Font = Theme.Ui(10f), ForeColor = Theme.TextDim, Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-        var head2 = new Label { Text = "🎬  Movie Mixer", Font = Theme.Ui(20f, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true };
+        var heading = new Label { Text = "🎬  Movie Mixer", Font = Theme.Ui(20f, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true };
         head.Controls.Add(sub);
-        head.Controls.Add(head2);
+        head.Controls.Add(heading);
         Place(head, 64);
 
         // Step 1: footage.
