@@ -306,7 +306,7 @@ public static class AiEnhance
                 }
             using var r = session.Run(new[] { Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor(inName, input) });
             var outTensor = r.First(x => x.Name == outName).AsTensor<float>();
-            int padX = 0;
+            int cropX = 0;
             int cropY = 0;
             int tw = tile.SrcW, th = tile.SrcH;
             var tileOut = new float[tw * th * 3];
@@ -314,7 +314,7 @@ public static class AiEnhance
                 for (int x = 0; x < tw; x++)
                     for (int c = 0; c < 3; c++)
                     {
-                        float v = outTensor[0, c, cropY + y, padX + x];
+                        float v = outTensor[0, c, cropY + y, cropX + x];
                         tileOut[(y * tw + x) * 3 + c] = v < 0 ? 0 : v > 1 ? 1 : v;
                     }
             BlendTile(canvas, w, h, tileOut, tw, th, tile.SrcX, tile.SrcY, 32);
@@ -340,9 +340,9 @@ public static class AiEnhance
         var model = await AiModels.EnsureAsync(AiModels.Lama, log, ct);
         using var session = OnnxSessions.Create(model);
         // Resolve actual input names from metadata instead of hardcoding "image"/"mask".
-        var input_names = session.InputMetadata;
-        var imageName = input_names.Keys.First(k => k.Contains("image", StringComparison.OrdinalIgnoreCase));
-        var maskName = input_names.Keys.First(k => k.Contains("mask", StringComparison.OrdinalIgnoreCase));
+        var inputs = session.InputMetadata;
+        var imageName = inputs.Keys.First(k => k.Contains("image", StringComparison.OrdinalIgnoreCase));
+        var maskName = inputs.Keys.First(k => k.Contains("mask", StringComparison.OrdinalIgnoreCase));
         var outputName = session.OutputMetadata.Keys.First();
 
         var canvas = new float[w * h * 3];
