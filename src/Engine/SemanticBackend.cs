@@ -101,14 +101,14 @@ public sealed class SemanticBackend : IDisposable
 
     // --- Embedding ----------------------------------------------------------
     public Task<float[]> EmbedQueryAsync(string query, CancellationToken ct = default) =>
-        EmbedOneAsync(new[] { query }, "query", null, ct)
+        EmbedAsync(new[] { query }, "query", null, ct)
             .ContinueWith(t => t.Result[0], ct);
 
     public async Task<float[][]> EmbedDocumentsAsync(
         IReadOnlyList<string> docs, IProgress<double>? progress = null, CancellationToken ct = default) =>
-        await EmbedOneAsync(docs, "document", progress, ct).ConfigureAwait(false);
+        await EmbedAsync(docs, "document", progress, ct).ConfigureAwait(false);
 
-    private async Task<float[][]> EmbedOneAsync(
+    private async Task<float[][]> EmbedAsync(
         IReadOnlyList<string> texts, string kind,
         IProgress<double>? progress, CancellationToken ct)
     {
