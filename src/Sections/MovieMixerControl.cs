@@ -39,9 +39,9 @@ public sealed class MovieMixerControl : UserControl
         var sub = new Label { Text = "Drop in a few videos, pick a vibe, and the AI cuts a first draft — no timeline. " +
             "Tap cards to keep or cut, drag the order, trim, then render.",
             Font = Theme.Ui(10f), ForeColor = Theme.TextDim, Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-        var head2 = new Label { Text = "🎬  Movie Mixer", Font = Theme.Ui(20f, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true };
+        var heading = new Label { Text = "🎬  Movie Mixer", Font = Theme.Ui(20f, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true };
         head.Controls.Add(sub);
-        head.Controls.Add(head2);
+        head.Controls.Add(heading);
         Place(head, 64);
 
         // Step 1: footage.
@@ -649,9 +649,9 @@ public sealed class MovieMixerControl : UserControl
                           $"v360=equirect:flat:yaw={aimYaw.ToString("0.###", Inv)}:" +
                           $"pitch={aimPitch.ToString("0.###", Inv)}:h_fov=90:w=320:h=180,format=yuv420p"
                         : "scale=320:160,format=yuv420p";
-                    var (vp, vo) = ToolRecipes.WithSourceUnwrap(p, proj);
+                    var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, proj);
                     var args = $"-hide_banner -y -ss {mid.ToString("0.###", Inv)} -i {ToolRecipes.Q(shot.Source)} " +
-                               $"{vp}{vo}-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
+                               $"{vf}{vmap}-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
                     await FfmpegRunner.RunAsync(ffmpeg, args, 1, new Progress<double>(_ => { }),
                         new Progress<string>(_ => { }), CancellationToken.None);
                 }
