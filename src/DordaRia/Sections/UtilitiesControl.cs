@@ -1,423 +1,272 @@
-using System.Globalization;
 using DordaRia.Controls;
 
 namespace DordaRia.Sections;
 
-/// <summary>
-/// Video tools: one-click fixes and extras for 360° video. Each tool gets a
-/// friendly option card — sliders, dropdowns and toggles — and every option has a
-/// tooltip, so a first-timer can hover to learn what it does.
-/// </summary>
+/// <summary>The Utilities section's frame: tool list, detail pane and the state the tool fragments share.</summary>
 public sealed partial class UtilitiesControl : UserControl
 {
-    // ----- widget builders -----
+    private ToolDef? _current;
+    private readonly List<string> _inputs = new();
+    private Func<ToolParams>? _collectParams;
+    private bool _running;
+    private CancellationTokenSource? _runCts;
+    private ModernButton? _runBtn, _cancelBtn;
+    private ModernProgressBar? _progress;
+    private Label? _status, _engineLabel, _gpsStats, _gpsTeleLabel, _sdResult;
+    private TextBox? _log;
+    private readonly TableLayoutPanel _detail;
+    private readonly FlowLayoutPanel _toolList;
+    private string? _ffmpeg, _gpsTeleOverride, _gpsSource;
+    private readonly ToolTip _tips = new();
+    private readonly List<ReframeKeyframe> _keys = new();
+    private ListView? _keyList;
+    private TextBox _kfTime = null!, _kfYaw = null!, _kfPitch = null!, _kfFov = null!;
+    private List<GpsSample>? _gpsSamples;
+    private ComboBox? _driveBox;
 
-    private FlowLayoutPanel OptionHost()
+    public UtilitiesControl()
     {
-        return new FlowLayoutPanel
+        Dock = DockStyle.Fill;
+        BackColor = Color.Transparent;
+        _engineLabel = new Label { Text = "Creator tools powered by the bundled video engine.", Font = Theme.Ui(10), ForeColor = Theme.TextDim, Dock = DockStyle.Top, Height = 26 };
+        var encRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent, Padding = new Padding(0, 0, 0, 6) };
+        var encBox = new ComboBox { Width = 240, DropDownStyle = ComboBoxStyle.DropDownList };
+        encBox.Items.AddRange(new object[] { "Auto (GPU when it works)", "NVIDIA NVENC (GPU)", "CPU (software)" });
+        encBox.SelectedIndex = PreferredEncoder == EncoderMode.Nvenc ? 1 : PreferredEncoder == EncoderMode.Cpu ? 2 : 0;
+        encBox.SelectedIndexChanged += EncoderChanged(encBox);
+        encRow.Controls.Add(new Label { Text = "Encoder", Font = Theme.Ui(10), ForeColor = Theme.TextDim, AutoSize = true, Margin = new Padding(0, 6, 8, 0) });
+        encRow.Controls.Add(encBox);
+        Theme.Tip(_tips, encBox, "Auto uses the NVIDIA encoder when a test encode proves it works, the CPU otherwise.");
+
+        var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, BackColor = Color.Transparent };
+        split.SizeChanged += SplitSized(split);
+        _toolList = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent };
+        foreach (var def in Catalogue)
         {
-            Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown,
-            WrapContents = false, BackColor = Color.Transparent
-        };
-    }
-
-    private Panel RowPanel(int height)
-    {
-        return new Panel
-        {
-            Dock = DockStyle.Top, Height = height, BackColor = Color.Transparent,
-            Padding = new Padding(0, 2, 0, 2)
-        };
-    }
-
-    private Func<double> AddSlider(FlowLayoutPanel host, string label, string tip,
-        double min, double max, double step, double initial, string format = "0.##")
-    {
-        var row = RowPanel(62);
-        var text = new Label { Text = label, Font = Theme.Ui(10), ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
-        var val = new Label { Text = initial.ToString(format, Inv), Font = Theme.Ui(10, FontStyle.Bold), ForeColor = Theme.Accent, Dock = DockStyle.Right, Width = 90, TextAlign = ContentAlignment.TopRight, BackColor = Color.Transparent };
-        text.Controls.Add(val);
-        var track = new TrackBar { Dock = DockStyle.Fill, Minimum = 0, Maximum = Math.Max(1, (int)Math.Round((max - min) / step)), TickStyle = TickStyle.None };
-        track.Value = Math.Clamp((int)Math.Round((initial - min) / step), track.Minimum, track.Maximum);
-        double current = initial;
-        track.Scroll += (_, _) => { current = min + track.Value * step; val.Text = current.ToString(format, Inv); };
-        row.Controls.Add(track);
-        row.Controls.Add(text);
-        host.Controls.Add(row);
-        Theme.Tip(_tips, row, tip);
-        Theme.Tip(_tips, track, tip);
-        return () => current;
-    }
-
-    private Func<string> AddDropdown(FlowLayoutPanel host, string label, string tip, string[] items, string initial)
-    {
-        var row = RowPanel(58);
-        var text = new Label { Text = label, Font = Theme.Ui(10), ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
-        var cb = new ComboBox { Dock = DockStyle.Top, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList };
-        cb.Items.AddRange(items);
-        cb.SelectedItem = items.Contains(initial) ? initial : items[0];
-        row.Controls.Add(cb);
-        row.Controls.Add(text);
-        host.Controls.Add(row);
-        Theme.Tip(_tips, cb, tip);
-        return () => cb.SelectedItem?.ToString() ?? items[0];
-    }
-
-    private Func<bool> AddToggle(FlowLayoutPanel host, string label, string tip, bool initial)
-    {
-        var row = RowPanel(36);
-        var box = new ToggleSwitch { Dock = DockStyle.Left, Width = 52, Checked = initial };
-        var text = new Label { Text = label, Font = Theme.Ui(10), ForeColor = Theme.Text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, BackColor = Color.Transparent, Padding = new Padding(8, 0, 0, 0) };
-        row.Controls.Add(text);
-        row.Controls.Add(box);
-        host.Controls.Add(row);
-        Theme.Tip(_tips, box, tip);
-        Theme.Tip(_tips, text, tip);
-        return () => box.Checked;
-    }
-
-    private Func<string> AddText(FlowLayoutPanel host, string label, string tip, string initial)
-    {
-        var row = RowPanel(58);
-        var text = new Label { Text = label, Font = Theme.Ui(10), ForeColor = Theme.Text, Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
-        var tb = new TextBox { Dock = DockStyle.Top, Height = 28, Text = initial };
-        row.Controls.Add(tb);
-        row.Controls.Add(text);
-        host.Controls.Add(row);
-        Theme.Tip(_tips, tb, tip);
-        return () => tb.Text.Trim();
-    }
-
-    private static double ParseTimeSec(string text, double fallback = 0)
-    {
-        text = text.Trim();
-        if (text.Length == 0) return fallback;
-        var parts = text.Split(':');
-        if (parts.All(p => double.TryParse(p, NumberStyles.Float, Inv, out _)))
-        {
-            double sec = 0;
-            foreach (var p in parts) sec = sec * 60 + double.Parse(p, Inv);
-            return sec;
+            var b = new ModernButton { Text = def.Name, Glyph = def.Glyph, Style = ModernButtonStyle.Nav, Width = 420, Height = 34 };
+            b.Click += ShowToolOnClick(def);
+            Theme.Tip(_tips, b, def.Blurb);
+            _toolList.Controls.Add(b);
         }
-        return fallback;
+        split.Panel1.Controls.Add(_toolList);
+        _detail = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 1, BackColor = Color.Transparent, Padding = new Padding(12, 0, 18, 12) };
+        _detail.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        split.Panel2.Controls.Add(_detail);
+        Controls.Add(split);
+        Controls.Add(encRow);
+        Controls.Add(_engineLabel);
+        ShowTool(Catalogue[0]);
     }
 
-    private void AddNote(FlowLayoutPanel host, string text)
+    private void AddDetailRow(Control c)
     {
-        host.Controls.Add(new Label
-        {
-            Text = text, Font = Theme.Ui(9), ForeColor = Theme.TextFaint,
-            Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent,
-            MaximumSize = new Size(520, 0), Padding = new Padding(0, 4, 0, 4)
-        });
+        _detail.RowCount++;
+        _detail.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        _detail.Controls.Add(c, 0, _detail.RowCount - 1);
     }
 
-    // ----- per-tool option cards -----
-
-    /// <summary>
-    /// Rebuilds the Options card for the chosen tool with its friendly controls.
-    /// </summary>
-    private void BuildOptions(TableLayoutPanel d, ToolDef def)
+    private void ShowTool(ToolDef def)
     {
-        var card = new ModernCard { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(12) };
-        card.Controls.Add(new Label { Text = "Options", Font = Theme.Ui(10, FontStyle.Bold), ForeColor = Theme.Text, Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent });
-        var host = OptionHost();
-        card.Controls.Add(host);
-        host.BringToFront();
-
-        switch (def.Id!.Value)
+        if (_running) return;
+        _current = def;
+        _collectParams = null;
+        _keyList = null; _gpsStats = null; _driveBox = null; _sdResult = null;
+        _gpsTeleOverride = null; _gpsSamples = null;          // a reopened card is back on Auto
+        if (!def.MultiInput && _inputs.Count > 1) _inputs.RemoveRange(1, _inputs.Count - 1);
+        foreach (var b in _toolList.Controls.OfType<ModernButton>()) b.Selected = b.Text == def.Name;
+        _detail.SuspendLayout();
+        foreach (var c in _detail.Controls.Cast<Control>().ToList()) c.Dispose();
+        _detail.Controls.Clear();
+        _detail.RowStyles.Clear();
+        _detail.RowCount = 0;
+        AddDetailRow(new Label { Text = def.Glyph + "  " + def.Name, Font = Theme.Ui(14, FontStyle.Bold), ForeColor = Theme.Text, AutoSize = true, BackColor = Color.Transparent });
+        AddDetailRow(new Label { Text = def.Blurb, Font = Theme.Ui(10), ForeColor = Theme.TextDim, AutoSize = true, MaximumSize = new Size(560, 0), BackColor = Color.Transparent, Padding = new Padding(0, 2, 0, 8) });
+        if (def.Id == null)
+            BuildSdTestOptions(_detail);
+        else
         {
-            case ToolId.Reframe:
-            {
-                var reframe = new ReframeSlot();
-                reframe.yaw = AddSlider(host, "Look direction (left ↔ right)", "Which way the virtual camera points. 0° is straight ahead.", -180, 180, 1, 0, "0°");
-                reframe.pitch = AddSlider(host, "Look up / down", "Tilt the virtual camera up or down.", -90, 90, 1, 0, "0°");
-                reframe.fov = AddSlider(host, "Field of view", "How wide the shot is — like zooming a lens.", 30, 150, 1, 90, "0°");
-                reframe.size = AddDropdown(host, "Output size", "4K is sharper; Full HD renders faster.", new[] { "4K (3840×2160)", "Full HD (1920×1080)" }, "4K (3840×2160)");
-                reframe.codec = AddCodecDropdown(host);
-                _collectParams = reframe.Params;
-                break;
-            }
-            case ToolId.TinyPlanet:
-            {
-                var planet = new TinyPlanetSlot();
-                planet.yaw = AddSlider(host, "Spin", "Rotate the little planet.", -180, 180, 1, 0, "0°");
-                planet.size = AddDropdown(host, "Output size", "Square video — the classic tiny-planet look.", new[] { "1080×1080", "2160×2160" }, "1080×1080");
-                planet.codec = AddCodecDropdown(host);
-                _collectParams = planet.Params;
-                break;
-            }
-            case ToolId.Hyperlapse:
-            {
-                var hyper = new HyperSlot();
-                hyper.speed = AddSlider(host, "Speed", "How much faster time flies.", 4, 32, 1, 8, "0×");
-                hyper.smooth = AddToggle(host, "Smoothness — blend frames together", "Blends neighboring frames so motion looks silky instead of choppy.", true);
-                AddNote(host, "Audio is removed at hyperlapse speeds — it would just be a squeak.");
-                _collectParams = hyper.Params;
-                break;
-            }
-            case ToolId.Stabilize:
-            {
-                var stab = new StabSlot();
-                AddNote(host, "Two passes: the first analyzes the shake, the second smooths it out. Takes a while on long clips — worth it.");
-                stab.codec = AddCodecDropdown(host);
-                _collectParams = stab.Params;
-                break;
-            }
-            case ToolId.SlowMo:
-            {
-                var slow = new SlowSlot();
-                slow.speed = AddSlider(host, "Playback speed", "25% is dramatic; 50% is gentle.", 25, 50, 5, 50, "0\\%");
-                slow.mode = AddDropdown(host, "Smoothness", "Motion-compensated invents in-between frames (smoother, slower). Simple blend just crossfades.",
-                    new[] { "Motion-compensated (smoother)", "Simple blend (faster)" }, "Motion-compensated (smoother)");
-                _collectParams = slow.Params;
-                break;
-            }
-            case ToolId.Boomerang:
-            {
-                var boom = new BoomSlot();
-                boom.start = AddText(host, "Start (seconds or mm:ss)", "Where the looped moment begins.", "0");
-                boom.end = AddText(host, "End (seconds or mm:ss, blank = end of clip)", "Where the looped moment ends.", "");
-                AddNote(host, "The moment plays forward, then backward — audio is removed for a clean loop.");
-                _collectParams = boom.Params;
-                break;
-            }
-            case ToolId.Stills:
-            {
-                var grab = new StillsSlot();
-                grab.mode = AddDropdown(host, "Capture", "Grab frames on a timer, or jump to exact timestamps.", new[] { "Every N seconds", "At timestamps" }, "Every N seconds");
-                grab.every = AddSlider(host, "Interval", "How often to save a frame.", 1, 30, 1, 5, "0 s");
-                grab.stamps = AddText(host, "Timestamps (e.g. 12.5, 30, 1:05)", "Comma-separated moments to capture.", "5, 10, 15");
-                grab.fmt = AddDropdown(host, "Image format", "JPG is smaller; PNG is lossless.", new[] { "JPG", "PNG" }, "JPG");
-                _collectParams = grab.Params;
-                break;
-            }
-            case ToolId.Trim:
-            {
-                var cut = new TrimSlot();
-                cut.start = AddText(host, "Start (seconds or mm:ss)", "Where to cut from.", "0");
-                cut.end = AddText(host, "End (seconds or mm:ss, blank = end of clip)", "Where to cut to.", "");
-                cut.mode = AddDropdown(host, "Cut style", "Fast cut keeps perfect quality but can only cut on keyframes. Exact cut re-encodes and lands exactly where you asked.",
-                    new[] { "Fast cut (no quality loss)", "Exact cut (re-encode)" }, "Fast cut (no quality loss)");
-                cut.split = AddDropdown(host, "Split", "Chop the clip into equal parts.", new[] { "No split", "2 parts", "3 parts", "4 parts", "6 parts", "8 parts" }, "No split");
-                _collectParams = cut.Params;
-                break;
-            }
-            case ToolId.Merge:
-            {
-                var join = new MergeSlot();
-                join.codec = AddCodecDropdown(host);
-                AddNote(host, "Clips with matching codec, size and frame rate join instantly. Anything else is re-encoded to match the first clip.");
-                _collectParams = join.Params;
-                break;
-            }
-            case ToolId.ContactSheet:
-            {
-                var film_compression = new SheetSlot();
-                film_compression.cols = AddDropdown(host, "Columns", "How many thumbnails across.", new[] { "3", "4", "5", "6" }, "4");
-                film_compression.rows = AddDropdown(host, "Rows", "How many thumbnails down.", new[] { "2", "3", "4" }, "3");
-                film_compression.tw = AddDropdown(host, "Thumbnail size", "Bigger thumbnails = bigger sheet.", new[] { "Small (320 px)", "Medium (480 px)", "Large (640 px)" }, "Medium (480 px)");
-                _collectParams = film_compression.Params;
-                break;
-            }
-            case ToolId.ExtractAudio:
-            {
-                var aud = new AudSlot ();
-                aud.task = AddDropdown(host, "Task", "What to do with the audio.", new[] { "Extract as MP3", "Extract as WAV", "Remove audio (mute)", "Normalize loudness" }, "Extract as MP3");
-                AddNote(host, "Normalize evens out the volume so quiet and loud parts sit together nicely.");
-                _collectParams = aud.Params;
-                break;
-            }
-            case ToolId.Enhance:
-            {
-                var enh = new EnhSlot();
-                enh.up = AddDropdown(host, "Upscale to", "Lanczos upscaling. 8K is slow — grab a coffee.", new[] { "Keep original size", "Full HD (1080p)", "4K (2160p)", "8K (4320p)" }, "4K (2160p)");
-                enh.sharp = AddDropdown(host, "Sharpen", "Subtle cleans up softness; Strong adds punch (can look crunchy).", new[] { "Off", "Subtle", "Strong" }, "Subtle");
-                enh.aiup = AddDropdown(host, "AI Upscale", "Real-ESRGAN x4plus (BSD-3-Clause) rebuilds real detail instead of just stretching pixels. Downloads once on first use (~34 MB). Slower — worth it on soft footage.", new[] { "Off", "Real-ESRGAN x4plus (AI, slower)" }, "Off");
-                enh.aiden = AddDropdown(host, "AI Denoise", "DeJPG SRFormer (CC-BY-4.0) removes compression blockiness and sensor noise before upscaling. Downloads once on first use (~15 MB).", new[] { "Off", "AI Denoise (DeJPG, slower)" }, "Off");
-                enh.codec = AddCodecDropdown(host);
-                _collectParams = enh.Params;
-                break;
-            }
-            case ToolId.AiInterp:
-            {
-                var aint = new AIntSlot();
-                aint.factor = AddDropdown(host, "Interpolation", "2× turns 30 fps into 60 fps (same speed, smoother). 4× is for extreme slow motion — pair with Slow Motion after.", new[] { "2× (30→60 fps)", "4× (extreme)" }, "2× (30→60 fps)");
-                aint.width = AddDropdown(host, "Working resolution", "AI runs at this width (aspect kept). Higher = sharper, slower, more VRAM.", new[] { "1280 (faster)", "1920 (balanced)", "2560 (sharper)" }, "1920 (balanced)");
-                aint.codec = AddCodecDropdown(host);
-                AddNote(host, "Powered by RIFE v4.26 (MIT) running on your GPU via DirectML. The model downloads once on first use (~23 MB).");
-                _collectParams = aint.Params;
-                break;
-            }
-            case ToolId.FormatConvert:
-            {
-                var conv = new ConvSlot();
-                conv.preset = AddDropdown(host, "Preset", "YouTube presets upscale so YouTube serves the higher-quality codec. Archive keeps full quality in half the space.",
-                    new[] { "YouTube 8K", "YouTube 4K", "Instagram", "Archive (H.265)" }, "YouTube 4K");
-                conv.container = AddDropdown(host, "Container", "MP4 plays everywhere; MKV is the archivist's choice.", new[] { "MP4", "MOV", "MKV" }, "MP4");
-                _collectParams = conv.Params;
-                break;
-            }
-            case ToolId.MetadataDoctor:
-                AddNote(host, "Checks the file for 360° spherical metadata and injects (or repairs) it, then verifies the fix. Some players and editors only treat a file as 360° when this tag is present.");
-                _collectParams = DoctorSlot.Params;
-                break;
-            case ToolId.Proxy:
-                AddNote(host, "Makes a tiny 720p copy with the same name + _proxy so your editor scrubs smoothly. Swap back to the full-res file before export.");
-                _collectParams = ProxySlot.Params;
-                break;
-            case ToolId.GpsOverlay:
-                BuildGpsOptions(host);
-                break;
-            case ToolId.KeyframeReframe:
-                BuildKeyframeEditor(host);
-                break;
-            case ToolId.Vertical:
-            {
-                var vert = new VertSlot();
-                vert.preset = AddDropdown(host, "Preset", "All export 1080×1920 — the presets just frame the shot differently.",
-                    new[] { "YouTube Shorts", "Reels", "TikTok" }, "YouTube Shorts");
-                vert.yaw = AddSlider(host, "Look direction (left ↔ right)", "Which way the virtual camera points.", -180, 180, 1, 0, "0°");
-                vert.pitch = AddSlider(host, "Look up / down", "Tilt the virtual camera up or down.", -90, 90, 1, 0, "0°");
-                vert.codec = AddCodecDropdown(host);
-                _collectParams = vert.Params;
-                break;
-            }
-            case ToolId.ColorGrade:
-            {
-                var grade = new GradeSlot();
-                grade.grade = AddDropdown(host, "Look", "One-click film looks, tuned for GoPro's flat color profile.",
-                    ToolRecipes.Grades, "Vivid");
-                AddNote(host, "Works best on footage shot with the Flat color profile.");
-                _collectParams = grade.Params;
-                break;
-            }
-            case ToolId.BulletTime:
-            {
-                var bullet = new BulletSlot();
-                bullet.speed = AddDropdown(host, "Slow motion", "25% freezes the spin dramatically; 50% is gentler.",
-                    new[] { "25% speed (dramatic)", "50% speed (gentle)" }, "25% speed (dramatic)");
-                bullet.smooth = AddToggle(host, "Buttery smoothing", "Invent in-between frames for glassy 60 fps motion (slower render).", true);
-                bullet.track = AddToggle(host, "AI subject tracking", "The AI finds your subject and keeps the camera glued to it for the entire shot. Off = fixed camera direction.", true);
-                bullet.fov = AddSlider(host, "Zoom", "Punch in on the action.", 40, 120, 1, 75, "0°");
-                bullet.yaw = AddSlider(host, "Look direction (left ↔ right)", "Which way the virtual camera points.", -180, 180, 1, 0, "0°");
-                bullet.pitch = AddSlider(host, "Look up / down", "Tilt the virtual camera up or down.", -90, 90, 1, 0, "0°");
-                bullet.size = AddDropdown(host, "Output size", "4K is sharper; Full HD renders faster.", new[] { "4K (3840×2160)", "Full HD (1920×1080)" }, "Full HD (1920×1080)");
-                bullet.codec = AddCodecDropdown(host);
-                AddNote(host, "Shoot at 120 or 240 fps, swing the camera around your subject on a selfie stick, and this freezes the orbit mid-spin.");
-                _collectParams = bullet.Params;
-                break;
-            }
-            case ToolId.NadirPatch:
-            {
-                var patch = new PatchSlot();
-                patch.mode = AddDropdown(host, "Patch style", "Blur melts the tripod away; Mirror reflects the ground over it; Darken fades it to black; AI Inpaint rebuilds the ground with LaMa (Apache-2.0) — best quality, much slower, downloads once (~208 MB).",
-                    new[] { "Blur (soft)", "Mirror (reflect the ground)", "Darken (fade to black)", "AI Inpaint (LaMa, slow)" }, "Blur (soft)");
-                patch.size = AddSlider(host, "Patch size", "How tall the patched band at the bottom is. Bigger covers more, smaller looks more natural.", 10, 35, 1, 18, "0\\%");
-                patch.codec = AddCodecDropdown(host);
-                AddNote(host, "Works on the full 360° sphere — the patch sits at the very bottom (nadir), where the tripod lives.");
-                _collectParams = patch.Params;
-                break;
-            }
-            case ToolId.ShotOrbit:
-            {
-                var orbit = new OrbitSlot();
-                orbit.turns = AddDropdown(host, "Spins", "How many full 360° rotations across the clip.", new[] { "1 spin", "2 spins" }, "1 spin");
-                orbit.dir = AddDropdown(host, "Direction", "Which way the camera orbits.", new[] { "Clockwise", "Counter-clockwise" }, "Clockwise");
-                orbit.fov = AddSlider(host, "Zoom", "Punch in on the action.", 40, 120, 1, 75, "0°");
-                orbit.yaw = AddSlider(host, "Start direction (left ↔ right)", "Where the orbit begins.", -180, 180, 1, 0, "0°");
-                orbit.pitch = AddSlider(host, "Look up / down", "Tilt the virtual camera up or down.", -90, 90, 1, 0, "0°");
-                orbit.size = AddDropdown(host, "Output size", "4K is sharper; Full HD renders faster.", new[] { "4K (3840×2160)", "Full HD (1920×1080)" }, "Full HD (1920×1080)");
-                orbit.codec = AddCodecDropdown(host);
-                AddNote(host, "Best on a static 360° clip — the camera does the moving, not you.");
-                _collectParams = orbit.Params;
-                break;
-            }
-            case ToolId.ShotSkyFlip:
-            {
-                var flip = new FlipSlot();
-                flip.flip = AddDropdown(host, "Flip style", "Full flip spins the world 360° overhead; Up and back dives to the sky and returns.",
-                    new[] { "Full 360° flip", "Up and back" }, "Full 360° flip");
-                flip.fov = AddSlider(host, "Zoom", "Punch in on the action.", 40, 120, 1, 75, "0°");
-                flip.yaw = AddSlider(host, "Look direction (left ↔ right)", "Which way the virtual camera points.", -180, 180, 1, 0, "0°");
-                flip.size = AddDropdown(host, "Output size", "4K is sharper; Full HD renders faster.", new[] { "4K (3840×2160)", "Full HD (1920×1080)" }, "Full HD (1920×1080)");
-                flip.codec = AddCodecDropdown(host);
-                AddNote(host, "A vertical world-flip — great as an opener or transition shot.");
-                _collectParams = flip.Params;
-                break;
-            }
-            case ToolId.ShotCloneTrail:
-            {
-                var trail = new TrailSlot();
-                trail.trail = AddDropdown(host, "Trail length", "Longer trails = dreamier, but needs movement in the shot.", new[] { "Short", "Medium", "Long" }, "Medium");
-                trail.fov = AddSlider(host, "Zoom", "Punch in on the action.", 40, 120, 1, 75, "0°");
-                trail.yaw = AddSlider(host, "Look direction (left ↔ right)", "Which way the virtual camera points.", -180, 180, 1, 0, "0°");
-                trail.pitch = AddSlider(host, "Look up / down", "Tilt the virtual camera up or down.", -90, 90, 1, 0, "0°");
-                trail.size = AddDropdown(host, "Output size", "4K is sharper; Full HD renders faster.", new[] { "4K (3840×2160)", "Full HD (1920×1080)" }, "Full HD (1920×1080)");
-                trail.codec = AddCodecDropdown(host);
-                AddNote(host, "Works best with a moving subject — dancers, skaters, dogs.");
-                _collectParams = trail.Params;
-                break;
-            }
-            case ToolId.ShotPlanetInvert:
-            {
-                var invert_planet = new InvertSlot();
-                invert_planet.size = AddDropdown(host, "Planet size", "Square video — the classic tiny-planet look, inverted.", new[] { "1080×1080", "2160×2160" }, "1080×1080");
-                invert_planet.yaw = AddSlider(host, "Spin the planet (left ↔ right)", "Rotate which part of the scene is centered.", -180, 180, 1, 0, "0°");
-                invert_planet.codec = AddCodecDropdown(host);
-                AddNote(host, "The sky collapses into a floating planet — clouds and ceilings look unreal.");
-                _collectParams = invert_planet.Params;
-                break;
-            }
-            case ToolId.MotionNd:
-            {
-                var motion_blur = new NdSlot();
-                motion_blur.strength = AddDropdown(host, "Blur strength", "Subtle smooths judder; Dreamy turns headlights into ribbons.", new[] { "Subtle", "Cinematic", "Dreamy" }, "Cinematic");
-                motion_blur.codec = AddCodecDropdown(host);
-                AddNote(host, "Simulates the motion blur of an ND filter — made for biking, driving and action shots.");
-                _collectParams = motion_blur.Params;
-                break;
-            }
-            case ToolId.SpeedRamp:
-            {
-                var ramp = new RampSlot();
-                ramp.start = AddDropdown(host, "Start speed", "How fast the clip begins.", new[] { "4× (hyper)", "2× (fast)", "1× (normal)" }, "4× (hyper)");
-                ramp.end = AddDropdown(host, "End speed", "How the clip lands.", new[] { "0.25× (dramatic slow)", "0.5× (gentle slow)", "1× (normal)", "2× (fast)" }, "0.25× (dramatic slow)");
-                ramp.curve = AddDropdown(host, "Ramp feel", "Smooth eases in and out; Punch slams the brakes.", new[] { "Smooth", "Linear", "Punch" }, "Smooth");
-                ramp.codec = AddCodecDropdown(host);
-                AddNote(host, "The classic action-movie move: hyperspeed into frozen slow motion. Audio stays in sync.");
-                _collectParams = ramp.Params;
-                break;
-            }
-            case ToolId.AiGrade:
-            {
-                var grading = new GradingSlot();
-                grading.strength = AddDropdown(host, "Grade strength", "How far to push the AI look. Subtle keeps it natural.", new[] { "Subtle", "Balanced", "Full AI look" }, "Balanced");
-                grading.size = AddDropdown(host, "Output size", "Match source keeps every pixel; smaller renders faster.", new[] { "Match source", "4K (3840×2160)", "Full HD (1920×1080)" }, "Match source");
-                grading.codec = AddCodecDropdown(host);
-                AddNote(host, "A tiny neural network retouches every frame — exposure, contrast and color, learned from professional edits. Runs on your CPU; a minute of footage takes a few minutes.");
-                _collectParams = grading.Params;
-                break;
-            }
-            case ToolId.AutoHighlights:
-            {
-                var highlight = new HighlightSlot();
-                highlight.shots = AddDropdown(host, "Highlight shots", "How many of the best shots make the reel.", new[] { "4 shots", "6 shots", "8 shots", "10 shots" }, "6 shots");
-                highlight.total = AddDropdown(host, "Reel length", "Maximum total length of the highlight reel.", new[] { "30 seconds", "60 seconds", "90 seconds" }, "60 seconds");
-                highlight.codec = AddCodecDropdown(host);
-                AddNote(host, "AI watches your footage, finds every cut, scores each shot (subject, motion, exposure) and stitches the winners into a crossfaded reel. Nothing is uploaded.");
-                _collectParams = highlight.Params;
-                break;
-            }
+            AddDetailRow(InputRow(def));
+            BuildOptions(_detail, def);
+            WidenRows(_detail);
+            BuildRunRow(_detail, def);
         }
-
-        AddDetailRow(card);
+        _detail.RowCount++;                                       // the space left over goes below the log
+        _detail.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        _detail.ResumeLayout();
     }
 
-    private Func<VideoCodec> AddCodecDropdown(FlowLayoutPanel host)
+    // The picked file, or for Merge the queue of files.
+    private Control InputRow(ToolDef def)
     {
-        var get = AddDropdown(host, "Codec", "H.265 files are about half the size; H.264 plays on everything.",
-            new[] { "H.264", "H.265" }, "H.264");
-        return () => get() == "H.265" ? VideoCodec.H265 : VideoCodec.H264;
+        var row = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Color.Transparent, Padding = new Padding(0, 0, 0, 8) };
+        var pick = new ModernButton { Text = def.MultiInput ? "Add videos…" : "Choose video…", Glyph = "📂", Width = 170, Height = 36 };
+        var names = new Label { Font = Theme.Ui(10), ForeColor = Theme.Text, AutoSize = true, MaximumSize = new Size(380, 0), Margin = new Padding(8, 9, 0, 0), BackColor = Color.Transparent };
+        void Show() => names.Text = _inputs.Count == 0 ? "No video chosen." : string.Join(Environment.NewLine, _inputs.Select(Path.GetFileName));
+        pick.Click += (_, _) =>
+        {
+            using var dlg = new OpenFileDialog { Filter = "Videos|*.mp4;*.MP4;*.mov;*.MOV;*.360;*.mkv|All files|*.*", Multiselect = def.MultiInput };
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            if (!def.MultiInput) _inputs.Clear();
+            _inputs.AddRange(dlg.FileNames);
+            Show();
+        };
+        row.Controls.Add(pick);
+        if (def.MultiInput)
+        {
+            var clear = new ModernButton { Text = "Clear", Width = 90, Height = 36 };
+            clear.Click += (_, _) => { _inputs.Clear(); Show(); };
+            row.Controls.Add(clear);
+        }
+        row.Controls.Add(names);
+        Show();
+        return row;
+    }
+
+    private TextBox Num(string placeholder) => KeyField(placeholder);
+
+    // Mono's top-down flow panels leave docked rows at their default width; give them the options' width.
+    private static void WidenRows(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (root is FlowLayoutPanel { FlowDirection: FlowDirection.TopDown } && c.Dock == DockStyle.Top && !c.AutoSize) c.Width = 520;
+            WidenRows(c);
+        }
+    }
+
+    // The four looks as .cube files for ffmpeg's lut3d, written once.
+    private static Task EnsureLutsAsync() => Task.Run(() =>
+    {
+        var dir = Path.Combine(ToolPaths.AppDataDir, "luts");
+        Directory.CreateDirectory(dir);
+        ToolRecipes.LutDir = dir;
+        foreach (var grade in ToolRecipes.Grades)
+        {
+            var path = ToolRecipes.LutFilePath(grade);
+            if (!File.Exists(path))
+                LutData.WriteCube(grade switch
+                {
+                    "Cinematic" => LutData.Cinematic,
+                    "Warm Sunset" => LutData.WarmSunset,
+                    "Black & White" => LutData.BlackWhite,
+                    _ => LutData.Vivid,
+                }, grade, path);
+        }
+    });
+
+    // Dashboard frames overlay_0000.png… in outDir, no wider than the video.
+    private static class GpsOverlayRunner
+    {
+        public static void RenderSequence(List<GpsSample> samples, double durSec, GpsOverlayOptions opt, string outDir, int videoWidth,
+            IProgress<double> progress, CancellationToken ct)
+        {
+            if (videoWidth > 0 && videoWidth < opt.Width) { opt.Width = Math.Max(2, videoWidth & ~1); opt.Height = Math.Max(2, opt.Width * 9 / 16 & ~1); }
+            RenderOverlayJob(samples, new ProbeInfo { Duration = TimeSpan.FromSeconds(durSec) }, opt, outDir, progress, ct)();
+        }
+    }
+
+    private static readonly ToolDef[] Catalogue =
+    {
+        new() { Id = ToolId.Reframe, Glyph = "🎥", Name = "Reframe", Suffix = "reframed", Blurb = "Turn a 360° clip into a normal flat video pointed where you choose." },
+        new() { Id = ToolId.TinyPlanet, Glyph = "🪐", Name = "Tiny Planet", Suffix = "tinyplanet", Blurb = "Wrap the whole sphere into a square little-planet video." },
+        new() { Id = ToolId.Hyperlapse, Glyph = "⏩", Name = "Hyperlapse", Suffix = "hyperlapse", Blurb = "Speed a long clip up 4–32× with smooth blended frames." },
+        new() { Id = ToolId.Stabilize, Glyph = "🫳", Name = "Stabilize", Suffix = "stabilized", Blurb = "Two-pass shake removal." },
+        new() { Id = ToolId.SlowMo, Glyph = "🐢", Name = "Slow Motion", Suffix = "slowmo", Blurb = "Slow a clip to 25–50 % with invented in-between frames." },
+        new() { Id = ToolId.Boomerang, Glyph = "🔁", Name = "Boomerang", Suffix = "boomerang", Blurb = "A moment that plays forward, then backward." },
+        new() { Id = ToolId.Stills, Glyph = "📸", Name = "Stills", Suffix = "stills", Blurb = "Save frames as photos every few seconds or at exact moments." },
+        new() { Id = ToolId.Trim, Glyph = "✂", Name = "Trim and Split", Suffix = "trim", Blurb = "Cut a clip down, or chop it into equal parts." },
+        new() { Id = ToolId.Merge, Glyph = "🔗", Name = "Merge", Suffix = "merged", MultiInput = true, Blurb = "Join several clips into one, in the order you add them." },
+        new() { Id = ToolId.ContactSheet, Glyph = "🗂", Name = "Contact Sheet", Suffix = "contactsheet", Blurb = "One image with thumbnails spread over the whole clip." },
+        new() { Id = ToolId.ExtractAudio, Glyph = "🎵", Name = "Audio", Suffix = "audio", Blurb = "Extract the sound as MP3 or WAV, mute it, or even out its loudness." },
+        new() { Id = ToolId.MuteAudio, Glyph = "🔇", Name = "Mute", Suffix = "Muted", Blurb = "A copy of the video without sound, picture untouched." },
+        new() { Id = ToolId.NormalizeAudio, Glyph = "🔊", Name = "Normalize Loudness", Suffix = "Normalized", Blurb = "Evens out the volume; the picture is copied untouched." },
+        new() { Id = ToolId.Enhance, Glyph = "✨", Name = "Enhance", Suffix = "enhanced", Blurb = "Upscale and sharpen, classic or with AI upscaling and denoising." },
+        new() { Id = ToolId.AiInterp, Glyph = "🎞", Name = "AI Frame Interpolation", Suffix = "interp", Blurb = "Doubles or quadruples the frame rate with invented frames." },
+        new() { Id = ToolId.FormatConvert, Glyph = "🔄", Name = "Format Convert", Suffix = "converted", Blurb = "Presets for YouTube, Instagram and archiving." },
+        new() { Id = ToolId.MetadataDoctor, Glyph = "🩺", Name = "360° Metadata Doctor", Suffix = "360fixed", Blurb = "Adds or repairs the tag that makes players show a video as 360°." },
+        new() { Id = ToolId.Proxy, Glyph = "🪶", Name = "Proxy", Suffix = "proxy", Blurb = "A light 720p copy for smooth editing." },
+        new() { Id = ToolId.GpsOverlay, Glyph = "🛰", Name = "GPS Overlay", Suffix = "gps", Blurb = "Burns a speed, altitude, compass and route dashboard from the camera's GPS into the video." },
+        new() { Id = ToolId.KeyframeReframe, Glyph = "🎬", Name = "Keyframe Reframe", Suffix = "keyframed", Blurb = "A virtual camera that glides between the directions you set over time." },
+        new() { Id = ToolId.Vertical, Glyph = "📱", Name = "Vertical", Suffix = "vertical", Blurb = "9:16 video for Shorts, Reels and TikTok out of a 360° clip." },
+        new() { Id = ToolId.ColorGrade, Glyph = "🎨", Name = "Color Grade", Suffix = "graded", Blurb = "One-click film looks." },
+        new() { Id = ToolId.BulletTime, Glyph = "🌀", Name = "Bullet Time", Suffix = "bullettime", Blurb = "Freeze an orbit mid-spin in slow motion, camera fixed or following the subject." },
+        new() { Id = ToolId.NadirPatch, Glyph = "🦶", Name = "Nadir Patch", Suffix = "nadirfixed", Blurb = "Hides the tripod at the bottom of a 360° shot." },
+        new() { Id = ToolId.ShotOrbit, Glyph = "🔭", Name = "Shot: Orbit", Suffix = "orbit", Blurb = "The camera circles around the scene on its own." },
+        new() { Id = ToolId.ShotSkyFlip, Glyph = "🙃", Name = "Shot: Sky Flip", Suffix = "skyflip", Blurb = "The world flips over overhead." },
+        new() { Id = ToolId.ShotCloneTrail, Glyph = "👥", Name = "Shot: Clone Trail", Suffix = "clonetrail", Blurb = "Moving subjects leave a trail of copies." },
+        new() { Id = ToolId.ShotPlanetInvert, Glyph = "🌐", Name = "Shot: Planet Invert", Suffix = "planetinvert", Blurb = "The sky becomes a floating planet." },
+        new() { Id = ToolId.MotionNd, Glyph = "🌫", Name = "Motion ND", Suffix = "motionnd", Blurb = "The motion blur of an ND filter, after the fact." },
+        new() { Id = ToolId.SpeedRamp, Glyph = "🚀", Name = "Speed Ramp", Suffix = "speedramp", Blurb = "Hyperspeed easing into slow motion, sound kept in step." },
+        new() { Id = ToolId.AiGrade, Glyph = "🧠", Name = "AI Grade", Suffix = "aigrade", Blurb = "A small neural network retouches exposure, contrast and color." },
+        new() { Id = ToolId.AutoHighlights, Glyph = "🏆", Name = "Auto Highlights", Suffix = "highlights", Blurb = "Finds the best shots and cuts them into a crossfaded reel." },
+        new() { Id = null, Glyph = "💾", Name = "SD Card Speed Test", Blurb = "Checks whether a card writes fast enough for this camera." },
+    };
+
+    // Each tool card's pickers; Params reads them when Run is pressed.
+    private sealed class ReframeSlot { public Func<double> yaw, pitch, fov; public Func<string> size; public Func<VideoCodec> codec; public ToolParams Params() => ReframeParams(yaw, pitch, fov, size, codec)(); }
+    private sealed class TinyPlanetSlot { public Func<double> yaw; public Func<string> size; public Func<VideoCodec> codec; public ToolParams Params() => TinyPlanetParams(yaw, size, codec)(); }
+    private sealed class HyperSlot { public Func<double> speed; public Func<bool> smooth; public ToolParams Params() => HyperlapseParams(speed, smooth)(); }
+    private sealed class StabSlot { public Func<VideoCodec> codec; public ToolParams Params() => CodecParams(codec)(); }
+    private sealed class SlowSlot { public Func<double> speed; public Func<string> mode; public ToolParams Params() => SlowParams(speed, mode)(); }
+    private sealed class BoomSlot { public Func<string> start, end; public ToolParams Params() => TrimParams(start, end)(); }
+    private sealed class StillsSlot { public Func<double> every; public Func<string> mode, stamps, fmt; public ToolParams Params() => StillsParams(every, mode, stamps, fmt)(); }
+    private sealed class TrimSlot { public Func<string> start, end, mode, split; public ToolParams Params() => SlowTrimParams(start, end, mode, split)(); }
+    private sealed class MergeSlot { public Func<VideoCodec> codec; public ToolParams Params() => CodecParams(codec)(); }
+    private sealed class SheetSlot { public Func<string> cols, rows, tw; public ToolParams Params() => ContactSheetParams(cols, rows, tw)(); }
+    private sealed class AudSlot { public Func<string> task; public ToolParams Params() => AudioParams(task)(); }
+    private sealed class EnhSlot { public Func<string> up, sharp, aiup, aiden; public Func<VideoCodec> codec; public ToolParams Params() => EnhanceParams(up, sharp, aiup, aiden, codec)(); }
+    private sealed class AIntSlot { public Func<string> factor, width; public Func<VideoCodec> codec; public ToolParams Params() => InterpolateParams(factor, width, codec)(); }
+    private sealed class ConvSlot { public Func<string> preset, container; public ToolParams Params() => FormatParams(preset, container)(); }
+    private static class DoctorSlot { public static ToolParams Params() => DefaultParams(); }
+    private static class ProxySlot { public static ToolParams Params() => DefaultParams(); }
+    private sealed class VertSlot { public Func<string> preset; public Func<double> yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => VerticalParams(yaw, pitch, preset, codec)(); }
+    private sealed class GradeSlot { public Func<string> grade; public ToolParams Params() => GradeParams(grade)(); }
+    private sealed class BulletSlot { public Func<string> speed, size; public Func<bool> smooth, track; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => BulletTimeParams(speed, smooth, track, fov, yaw, pitch, size, codec)(); }
+    private sealed class PatchSlot { public Func<string> mode; public Func<double> size; public Func<VideoCodec> codec; public ToolParams Params() => NadirParams(mode, size, codec)(); }
+    private sealed class OrbitSlot { public Func<string> turns, dir, size; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => ShotParams(turns, dir, fov, yaw, pitch, size, codec)(); }
+    private sealed class FlipSlot { public Func<string> flip, size; public Func<double> fov, yaw; public Func<VideoCodec> codec; public ToolParams Params() => FlipShotParams(flip, fov, yaw, size, codec)(); }
+    private sealed class TrailSlot { public Func<string> trail, size; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => TrailParams(trail, fov, yaw, pitch, size, codec)(); }
+    private sealed class InvertSlot { public Func<string> size; public Func<double> yaw; public Func<VideoCodec> codec; public ToolParams Params() => PlanetOrbitParams(size, yaw, codec)(); }
+    private sealed class NdSlot { public Func<string> strength; public Func<VideoCodec> codec; public ToolParams Params() => NdParams(strength, codec)(); }
+    private sealed class RampSlot { public Func<string> start, end, curve; public Func<VideoCodec> codec; public ToolParams Params() => RampParams(start, end, curve, codec)(); }
+    private sealed class GradingSlot { public Func<string> strength, size; public Func<VideoCodec> codec; public ToolParams Params() => AiGradeParams(strength, size, codec)(); }
+    private sealed class HighlightSlot { public Func<string> shots, total; public Func<VideoCodec> codec; public ToolParams Params() => HighlightParams(shots, total, codec)(); }
+}
+
+public static partial class LutData
+{
+    // The four 16³ looks, built from their formulas: r runs fastest, then g, then b (the .cube order).
+    public static string Vivid => Table((r, g, b) => Sat(Curve(r), Curve(g), Curve(b), 1.35f));
+    public static string Cinematic => Table((r, g, b) =>
+    {
+        var (cr, cg, cb) = Sat(Curve(r), Curve(g), Curve(b), 0.85f);
+        float l = 0.2126f * cr + 0.7152f * cg + 0.0722f * cb;
+        return (cr + 0.08f * (l - 0.5f), cg + 0.02f * (0.5f - l), cb - 0.10f * (l - 0.5f)); // teal shadows, warm highlights
+    });
+    public static string WarmSunset => Table((r, g, b) => (r * 1.08f + 0.04f, g * 1.0f + 0.015f, b * 0.82f));
+    public static string BlackWhite => Table((r, g, b) => { float l = Curve(0.2126f * r + 0.7152f * g + 0.0722f * b); return (l, l, l); });
+
+    private static float Curve(float x) => x + 0.25f * x * (1 - x) * (2 * x - 1) * 2; // gentle S: more contrast, ends kept
+
+    private static (float, float, float) Sat(float r, float g, float b, float s)
+    {
+        float l = 0.2126f * r + 0.7152f * g + 0.0722f * b;
+        return (l + (r - l) * s, l + (g - l) * s, l + (b - l) * s);
+    }
+
+    private static string Table(Func<float, float, float, (float R, float G, float B)> look)
+    {
+        var f = new float[16 * 16 * 16 * 3];
+        int i = 0;
+        for (int b = 0; b < 16; b++)
+            for (int g = 0; g < 16; g++)
+                for (int r = 0; r < 16; r++)
+                {
+                    var c = look(r / 15f, g / 15f, b / 15f);
+                    f[i++] = Math.Clamp(c.R, 0f, 1f); f[i++] = Math.Clamp(c.G, 0f, 1f); f[i++] = Math.Clamp(c.B, 0f, 1f);
+                }
+        var raw = new byte[f.Length * 4];
+        Buffer.BlockCopy(f, 0, raw, 0, raw.Length);
+        return Convert.ToBase64String(raw);
     }
 }
