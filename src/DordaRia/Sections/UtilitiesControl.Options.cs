@@ -213,11 +213,11 @@ public sealed partial class UtilitiesControl : UserControl
             }
             case ToolId.ContactSheet:
             {
-                var film_compression = new SheetSlot();
-                film_compression.cols = AddDropdown(host, "Columns", "How many thumbnails across.", new[] { "3", "4", "5", "6" }, "4");
-                film_compression.rows = AddDropdown(host, "Rows", "How many thumbnails down.", new[] { "2", "3", "4" }, "3");
-                film_compression.tw = AddDropdown(host, "Thumbnail size", "Bigger thumbnails = bigger sheet.", new[] { "Small (320 px)", "Medium (480 px)", "Large (640 px)" }, "Medium (480 px)");
-                _collectParams = film_compression.Params;
+                var sheet = new SheetSlot();
+                sheet.cols = AddDropdown(host, "Columns", "How many thumbnails across.", new[] { "3", "4", "5", "6" }, "4");
+                sheet.rows = AddDropdown(host, "Rows", "How many thumbnails down.", new[] { "2", "3", "4" }, "3");
+                sheet.tw = AddDropdown(host, "Thumbnail size", "Bigger thumbnails = bigger sheet.", new[] { "Small (320 px)", "Medium (480 px)", "Large (640 px)" }, "Medium (480 px)");
+                _collectParams = sheet.Params;
                 break;
             }
             case ToolId.ExtractAudio:

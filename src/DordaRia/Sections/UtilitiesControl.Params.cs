@@ -138,7 +138,7 @@ public sealed partial class UtilitiesControl : UserControl
         Codec = codec(),
     };
 
-    private static Func<ToolParams> ShotParams(Func<string> turns, Func<string> dir, Func<double> fov, Func<double> yaw, Func<double> pitch,
+    private static Func<ToolParams> OrbitShotParams(Func<string> turns, Func<string> dir, Func<double> fov, Func<double> yaw, Func<double> pitch,
         Func<string> size, Func<VideoCodec> codec) => () =>
     {
         var p = new ToolParams
@@ -214,7 +214,7 @@ public sealed partial class UtilitiesControl : UserControl
         return p;
     };
 
-    private static Func<ToolParams> PlanetOrbitParams(Func<string> size, Func<double> yaw, Func<VideoCodec> codec) => () => new ToolParams
+    private static Func<ToolParams> PlanetInvertParams(Func<string> size, Func<double> yaw, Func<VideoCodec> codec) => () => new ToolParams
     {
         PlanetSize = size().StartsWith("2160") ? 2160 : 1080,
         YawDeg = yaw(),
@@ -289,7 +289,7 @@ public sealed partial class UtilitiesControl : UserControl
         StillFormat = fmt().ToLowerInvariant(),
     };
 
-    private static Func<ToolParams> SlowTrimParams(Func<string> start, Func<string> end, Func<string> mode, Func<string> split) => () => new ToolParams
+    private static Func<ToolParams> TrimSplitParams(Func<string> start, Func<string> end, Func<string> mode, Func<string> split) => () => new ToolParams
     {
         StartSec = ParseTimeSec(start(), 0d),
         EndSec = string.IsNullOrWhiteSpace(end()) ? 0d : ParseTimeSec(end(), 0d),

@@ -210,7 +210,7 @@ public sealed partial class UtilitiesControl : UserControl
     private sealed class SlowSlot { public Func<double> speed; public Func<string> mode; public ToolParams Params() => SlowParams(speed, mode)(); }
     private sealed class BoomSlot { public Func<string> start, end; public ToolParams Params() => TrimParams(start, end)(); }
     private sealed class StillsSlot { public Func<double> every; public Func<string> mode, stamps, fmt; public ToolParams Params() => StillsParams(every, mode, stamps, fmt)(); }
-    private sealed class TrimSlot { public Func<string> start, end, mode, split; public ToolParams Params() => SlowTrimParams(start, end, mode, split)(); }
+    private sealed class TrimSlot { public Func<string> start, end, mode, split; public ToolParams Params() => TrimSplitParams(start, end, mode, split)(); }
     private sealed class MergeSlot { public Func<VideoCodec> codec; public ToolParams Params() => CodecParams(codec)(); }
     private sealed class SheetSlot { public Func<string> cols, rows, tw; public ToolParams Params() => ContactSheetParams(cols, rows, tw)(); }
     private sealed class AudSlot { public Func<string> task; public ToolParams Params() => AudioParams(task)(); }
@@ -223,10 +223,10 @@ public sealed partial class UtilitiesControl : UserControl
     private sealed class GradeSlot { public Func<string> grade; public ToolParams Params() => GradeParams(grade)(); }
     private sealed class BulletSlot { public Func<string> speed, size; public Func<bool> smooth, track; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => BulletTimeParams(speed, smooth, track, fov, yaw, pitch, size, codec)(); }
     private sealed class PatchSlot { public Func<string> mode; public Func<double> size; public Func<VideoCodec> codec; public ToolParams Params() => NadirParams(mode, size, codec)(); }
-    private sealed class OrbitSlot { public Func<string> turns, dir, size; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => ShotParams(turns, dir, fov, yaw, pitch, size, codec)(); }
+    private sealed class OrbitSlot { public Func<string> turns, dir, size; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => OrbitShotParams(turns, dir, fov, yaw, pitch, size, codec)(); }
     private sealed class FlipSlot { public Func<string> flip, size; public Func<double> fov, yaw; public Func<VideoCodec> codec; public ToolParams Params() => FlipShotParams(flip, fov, yaw, size, codec)(); }
     private sealed class TrailSlot { public Func<string> trail, size; public Func<double> fov, yaw, pitch; public Func<VideoCodec> codec; public ToolParams Params() => TrailParams(trail, fov, yaw, pitch, size, codec)(); }
-    private sealed class InvertSlot { public Func<string> size; public Func<double> yaw; public Func<VideoCodec> codec; public ToolParams Params() => PlanetOrbitParams(size, yaw, codec)(); }
+    private sealed class InvertSlot { public Func<string> size; public Func<double> yaw; public Func<VideoCodec> codec; public ToolParams Params() => PlanetInvertParams(size, yaw, codec)(); }
     private sealed class NdSlot { public Func<string> strength; public Func<VideoCodec> codec; public ToolParams Params() => NdParams(strength, codec)(); }
     private sealed class RampSlot { public Func<string> start, end, curve; public Func<VideoCodec> codec; public ToolParams Params() => RampParams(start, end, curve, codec)(); }
     private sealed class GradingSlot { public Func<string> strength, size; public Func<VideoCodec> codec; public ToolParams Params() => AiGradeParams(strength, size, codec)(); }
