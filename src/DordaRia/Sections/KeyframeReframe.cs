@@ -94,17 +94,17 @@ public static class KeyframeReframe
         int outW, int outH, bool useNvenc, InputFormat sourceFormat, int sourceStreams,
         int srcWidth = 0, int srcHeight = 0)
     {
-        var params2 = new ToolParams
+        var sourceParams = new ToolParams
         {
             SourceFormat = sourceFormat,
             SourceVideoStreams = sourceStreams,
             SourceWidth = srcWidth, SourceHeight = srcHeight,
         };
-        var (inArgs, filter) = ToolRecipes.WithSourceUnwrap(params2,
+        var (vf, vmap) = ToolRecipes.WithSourceUnwrap(sourceParams,
             $"v360=e:flat:yaw={F(slice.YawDeg)}:pitch={F(slice.PitchDeg)}:roll={F(slice.RollDeg)}:h_fov={F(slice.FovDeg)}:w={outW}:h={outH},format=yuv420p");
         double lead = slice.Index > 0 ? XfadeDurationSec : 0; // later slices start one crossfade early: the blend overlaps, the length stays
         return $"-hide_banner -y -ss {F(slice.StartSec - lead)} -t {F(slice.DurSec + lead)} -i {Q(input)} "
-             + $"{inArgs}{filter}-an {ToolRecipes.VideoEncArgs(VideoCodec.H264, useNvenc, 19)} -progress pipe:1 -nostats {Q(output)}";
+             + $"{vf}{vmap}-an {ToolRecipes.VideoEncArgs(VideoCodec.H264, useNvenc, 19)} -progress pipe:1 -nostats {Q(output)}";
     }
 
     /// <summary>

@@ -156,8 +156,8 @@ public static class OverlayRenderer
 
         // Route-wide 0-max scale for the speedo redline.
         double maxSpeed = Math.Max(1, samples.Max(s => s.Speed3d));
-        double kmh = opt.Imperial ? 2.23694 : 3.6;
-        double maxDisplay = maxSpeed * kmh;
+        double speedFactor = opt.Imperial ? 2.23694 : 3.6;
+        double maxDisplay = maxSpeed * speedFactor;
 
         for (int fi = 0; fi < frameCount; fi++)
         {
@@ -181,14 +181,14 @@ public static class OverlayRenderer
         g.Clear(Color.Transparent);
 
         var s = samples[idx];
-        double kmh = opt.Imperial ? 2.23694 : 3.6;
+        double speedFactor = opt.Imperial ? 2.23694 : 3.6;
         double altFactor = opt.Imperial ? 3.28084 : 1.0;
         double distFactor = opt.Imperial ? 0.000621371 : 0.001;
         string unit = opt.Imperial ? "mph" : "km/h";
         string altUnit = opt.Imperial ? "ft" : "m";
         string distUnit = opt.Imperial ? "mi" : "km";
 
-        double speedDisplay = s.Speed3d * kmh;
+        double speedDisplay = s.Speed3d * speedFactor;
         string speedText = speedDisplay.ToString("0", CultureInfo.InvariantCulture);
 
         float scale = opt.Width / 1920f; // all widths authored at 1080p

@@ -154,13 +154,13 @@ namespace DordaRia.Sections
                     string interp = p.BulletSmooth
                         ? "minterpolate=mi_mode=mci:mc_mode=aobmc:me_mode=bidir:vsbmc=1:fps=60"
                         : "fps=60";
-                    string fishNormalize = p.SourceFormat == InputFormat.Eac360 ||
+                    string equirectScale = p.SourceFormat == InputFormat.Eac360 ||
                                            p.SourceFormat == InputFormat.EquirectPassthrough
                         ? $"scale={p.OutWidth}:{p.OutWidth / 2},"
                         : "";
                     cmd.Append($"-i {Q(input)} ");
                     var (vf, vmap) = WithSourceUnwrap(p,
-                        $"{fishNormalize}setpts={F(1.0 / slow)}*PTS,{interp}," +
+                        $"{equirectScale}setpts={F(1.0 / slow)}*PTS,{interp}," +
                         $"v360=e:flat:yaw={F(p.BulletYaw)}:pitch={F(p.BulletPitch)}:h_fov={F(Math.Clamp(p.BulletFov, 30, 150))}:w={p.OutWidth}:h={p.OutHeight},format=yuv420p");
                     cmd.Append(vf);
                     cmd.Append($"{vmap}-map 0:a:0? {VideoEncArgs(p.Codec, useNvenc, 19)} ");
@@ -376,18 +376,18 @@ namespace DordaRia.Sections
                     break;
                 case ToolId.Enhance:
                 {
-                    var af = new StringBuilder();
+                    var chain = new StringBuilder();
                     if (p.EnhanceHeight > 0)
-                        af.Append($"scale=-2:{p.EnhanceHeight}:flags=lanczos,");
-                    af.Append(p.Sharpen switch
+                        chain.Append($"scale=-2:{p.EnhanceHeight}:flags=lanczos,");
+                    chain.Append(p.Sharpen switch
                     {
                         "Strong" => "cas=0.8,",
                         "Subtle" => "unsharp=5:5:0.6:5:5:0.0,",
                         _ => ""
                     });
-                    af.Append("format=yuv420p");
+                    chain.Append("format=yuv420p");
                     cmd.Append($"-i {Q(input)} ");
-                    var (vf, vmap) = WithSourceUnwrap(p, af.ToString());
+                    var (vf, vmap) = WithSourceUnwrap(p, chain.ToString());
                     cmd.Append(vf);
                     cmd.Append($"{vmap}-map 0:a:0? {VideoEncArgs(p.Codec, useNvenc, 19)} -c:a aac -ac 2 -b:a 192k -movflags +faststart ");
                     break;

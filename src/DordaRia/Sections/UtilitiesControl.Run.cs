@@ -445,10 +445,10 @@ public sealed partial class UtilitiesControl : UserControl
             // Pass 1 — the whole sphere slowed down and brought to 60 fps.
             var slow = Path.Combine(tmp, "slow.mp4");
             var interp = p.BulletSmooth ? "minterpolate=mi_mode=mci:mc_mode=aobmc:me_mode=bidir:vsbmc=1:fps=60" : "fps=60";
-            var (sBuild, sWrap) = ToolRecipes.WithSourceUnwrap(p, $"setpts={Num(1.0 / s)}*PTS,{interp},format=yuv420p");
+            var (vf, vmap) = ToolRecipes.WithSourceUnwrap(p, $"setpts={Num(1.0 / s)}*PTS,{interp},format=yuv420p");
             log.Report("Pass 1/4: slowing the whole sphere to 60 fps…");
             await RunFfmpegAsync(ffmpeg,
-                $"-hide_banner -y -i {ToolRecipes.Q(input)} {sBuild}{sWrap}" +
+                $"-hide_banner -y -i {ToolRecipes.Q(input)} {vf}{vmap}" +
                 $"-r 60 {ToolRecipes.VideoEncArgs(p.Codec, useNvenc, 19)} -movflags +faststart {ToolRecipes.Q(slow)}",
                 outDur, Slice(prog, 0.00, 0.30), log, ct, slow);
 
@@ -473,7 +473,7 @@ public sealed partial class UtilitiesControl : UserControl
                 KeyframeReframe.OutputDuration(outDur, plan.Count), Slice(prog, 0.80, 0.90), log, ct, concat);
 
             double finalDur = KeyframeReframe.OutputDuration(outDur, plan.Count);
-            var videoPartial = concat;
+            var audioSource = concat;
             if (probe.AudioStreams > 0)
             {
                 var aud = Path.Combine(tmp, "audio.m4a");
@@ -482,9 +482,9 @@ public sealed partial class UtilitiesControl : UserControl
                     $"-hide_banner -y -i {ToolRecipes.Q(input)} -af {ToolRecipes.Q(ToolRecipes.BuildAtempoChain(s))} " +
                     $"-vn -c:a aac -ac 2 -b:a 192k {ToolRecipes.Q(aud)}",
                     outDur, Slice(prog, 0.90, 0.95), log, ct, aud);
-                videoPartial = aud;
+                audioSource = aud;
             }
-            await RunFfmpegAsync(ffmpeg, KeyframeReframe.BuildAudioMuxArgs(concat, videoPartial, output, finalDur),
+            await RunFfmpegAsync(ffmpeg, KeyframeReframe.BuildAudioMuxArgs(concat, audioSource, output, finalDur),
                 finalDur, Slice(prog, 0.95, 1.00), log, ct, output);
             log.Report("Saved: " + output);
         }
