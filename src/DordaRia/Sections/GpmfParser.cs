@@ -214,8 +214,7 @@ public static class GpmfParser
                     break;
                 case "SCAL":
                     // Only accept int32 divisors with 5 or 9 entries; zero divisors are rejected below.
-                    bool scalOk = k != null && k.Type == 'l' && k.Size == 4 && (k.Repeat == 5 || k.Repeat == 9);
-                    if (scalOk)
+                    if (k != null && k.Type == 'l' && k.Size == 4 && (k.Repeat == 5 || k.Repeat == 9))
                     {
                         scal = new double[k.Repeat];
                         for (int i = 0; i < k.Repeat; i++) scal[i] = ReadI32BE(k.Payload, i * 4);

@@ -403,8 +403,7 @@ public sealed partial class UtilitiesControl : UserControl
         var dur = probe.Duration.TotalSeconds;
         var outDur = dur / s;
         var output = ToolRecipes.OutputName(input, "bullettime", ".mp4");
-        var inv = CultureInfo.InvariantCulture;
-        string Num(double v) => v.ToString("0.###", inv);
+        string Num(double v) => v.ToString("0.###", Inv);
 
         // Optional AI tracking: find the subject and turn it into camera keys.
         // With no keys the fixed-camera render runs instead.

@@ -34,12 +34,11 @@ public sealed partial class UtilitiesControl : UserControl
         var probes = new List<ProbeInfo>();
         foreach (var f in _inputs) probes.Add(await ProbeOrThrow(ffmpeg, f, ct));
 
-        bool homogeneous = probes.All(x =>
+        bool streamCopy = probes.All(x =>
             x.VideoCodecName == probes[0].VideoCodecName &&
             x.Width == probes[0].Width && x.Height == probes[0].Height &&
             Math.Abs(x.Fps - probes[0].Fps) < 0.01);
 
-        bool streamCopy = homogeneous;
         bool useNvenc = false;
         if (!streamCopy)
         {
