@@ -452,7 +452,7 @@ public sealed partial class UtilitiesControl : UserControl
                 outDur, Slice(prog, 0.00, 0.30), log, ct, slow);
 
             // Pass 2 — one reframed clip per camera slice off the shared 60p clip.
-            var plan = KeyframeReframe.BuildPlan(keys, outDur, 1.0);
+            var plan = KeyframeReframe.BuildPlan(keys, outDur, KeyframeReframe.DefaultSliceSec);
             if (plan.Count == 0) throw new InvalidOperationException("The camera plan came out empty — try the fixed camera instead.");
             log.Report($"Pass 2/4: rendering {plan.Count} tracked camera slices…");
             var sliceFiles = new List<(ReframeSlice slice, string file)>();

@@ -214,7 +214,7 @@ public sealed partial class UtilitiesControl : UserControl
         var input = _inputs[0];
         var probe = await ProbeOrThrow(ffmpeg, input, ct);
 
-        var plan = KeyframeReframe.BuildPlan(_keys.ToList(), probe.Duration.TotalSeconds, 1.0);
+        var plan = KeyframeReframe.BuildPlan(_keys.ToList(), probe.Duration.TotalSeconds, KeyframeReframe.DefaultSliceSec);
         if (plan.Count == 0)
             throw new InvalidOperationException(
                 "Add at least one keyframe first.");
