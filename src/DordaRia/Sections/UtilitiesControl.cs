@@ -2,7 +2,7 @@ using DordaRia.Controls;
 
 namespace DordaRia.Sections;
 
-/// <summary>The Utilities section's frame: tool list, detail pane and the state the tool fragments share.</summary>
+/// <summary>The Utilities section's frame: tool list, detail pane and the state its other partial files share.</summary>
 public sealed partial class UtilitiesControl : UserControl
 {
     private ToolDef? _current;
