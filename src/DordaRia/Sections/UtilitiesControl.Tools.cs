@@ -34,12 +34,11 @@ public sealed partial class UtilitiesControl : UserControl
         var probes = new List<ProbeInfo>();
         foreach (var f in _inputs) probes.Add(await ProbeOrThrow(ffmpeg, f, ct));
 
-        bool homogeneous = probes.All(x =>
+        bool streamCopy = probes.All(x =>
             x.VideoCodecName == probes[0].VideoCodecName &&
             x.Width == probes[0].Width && x.Height == probes[0].Height &&
             Math.Abs(x.Fps - probes[0].Fps) < 0.01);
 
-        bool streamCopy = homogeneous;
         bool useNvenc = false;
         if (!streamCopy)
         {
@@ -215,7 +214,7 @@ public sealed partial class UtilitiesControl : UserControl
         var input = _inputs[0];
         var probe = await ProbeOrThrow(ffmpeg, input, ct);
 
-        var plan = KeyframeReframe.BuildPlan(_keys.ToList(), probe.Duration.TotalSeconds, 1.0);
+        var plan = KeyframeReframe.BuildPlan(_keys.ToList(), probe.Duration.TotalSeconds, KeyframeReframe.DefaultSliceSec);
         if (plan.Count == 0)
             throw new InvalidOperationException(
                 "Add at least one keyframe first.");
