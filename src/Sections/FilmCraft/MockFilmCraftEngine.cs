@@ -105,23 +105,23 @@ public sealed class MockFilmCraftEngine : IFilmCraftEngine
                 ["clip"] = c.ClipId,
                 ["item"] = c.ItemId,
                 ["name"] = c.Name,
-                ["start"] = (long)(c.StartSec * 254016000000.0), // ticks
-                ["end"] = (long)((c.StartSec + c.DurationSec) * 254016000000.0),
-                ["duration"] = (long)(c.DurationSec * 254016000000.0),
+                ["start"] = (long)(c.StartSec * FilmCraftTimeline.TicksPerSecond), // ticks
+                ["end"] = (long)((c.StartSec + c.DurationSec) * FilmCraftTimeline.TicksPerSecond),
+                ["duration"] = (long)(c.DurationSec * FilmCraftTimeline.TicksPerSecond),
                 ["startFrame"] = (long)(c.StartSec * 30),
                 ["endFrame"] = (long)((c.StartSec + c.DurationSec) * 30),
                 ["durationFrames"] = (long)(c.DurationSec * 30),
                 ["sourceIn"] = 0L,
-                ["sourceOut"] = (long)(c.DurationSec * 254016000000.0),
+                ["sourceOut"] = (long)(c.DurationSec * FilmCraftTimeline.TicksPerSecond),
                 ["enabled"] = true,
             });
         var s = new JsonObject
         {
             ["id"] = 7UL,
             ["name"] = "Mock Sequence",
-            ["duration"] = (long)(end * 254016000000.0),
+            ["duration"] = (long)(end * FilmCraftTimeline.TicksPerSecond),
             ["durationFrames"] = (long)(end * 30),
-            ["playhead"] = (long)(_playheadSec * 254016000000.0),
+            ["playhead"] = (long)(_playheadSec * FilmCraftTimeline.TicksPerSecond),
             ["markers"] = new JsonArray(),
             ["settings"] = new JsonObject { ["frame_rate"] = 30.0 },
         };
