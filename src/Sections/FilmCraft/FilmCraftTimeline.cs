@@ -18,7 +18,7 @@ namespace DordaRia.Sections.FilmCraft
             if (obj["ok"]?.GetValue<bool>() == false) return null;
             var seq = new FcSequenceInfo
             {
-                Id = (ulong?)obj["id"]?.GetValue<ulong>() ?? 0,
+                Id = obj["id"]?.GetValue<ulong>() ?? 0,
                 Name = obj["name"]?.GetValue<string>() ?? "Sequence",
                 DurationSec = TicksToSeconds(obj["duration"]?.GetValue<long>() ?? 0),
                 DurationFrames = obj["durationFrames"]?.GetValue<long>() ?? 0,
@@ -40,7 +40,7 @@ namespace DordaRia.Sections.FilmCraft
                     if (t is not JsonObject to) continue;
                     var track = new FcTrack
                     {
-                        Id = (ulong?)to["id"]?.GetValue<ulong>() ?? 0,
+                        Id = to["id"]?.GetValue<ulong>() ?? 0,
                         Name = to["name"]?.GetValue<string>() ?? (isVideo ? "V?" : "A?"),
                         IsVideo = isVideo,
                         Muted = to["muted"]?.GetValue<bool>() ?? false,
@@ -51,8 +51,8 @@ namespace DordaRia.Sections.FilmCraft
                         if (ci is not JsonObject o) continue;
                         track.Clips.Add(new FcClip
                         {
-                            ClipId = (ulong?)o["clip"]?.GetValue<ulong>() ?? 0,
-                            ItemId = (ulong?)o["item"]?.GetValue<ulong>() ?? 0,
+                            ClipId = o["clip"]?.GetValue<ulong>() ?? 0,
+                            ItemId = o["item"]?.GetValue<ulong>() ?? 0,
                             Name = o["name"]?.GetValue<string>() ?? "clip",
                             StartSec = TicksToSeconds(o["start"]?.GetValue<long>() ?? 0),
                             EndSec = TicksToSeconds(o["end"]?.GetValue<long>() ?? 0),
@@ -61,7 +61,7 @@ namespace DordaRia.Sections.FilmCraft
                             SourceInSec = TicksToSeconds(o["sourceIn"]?.GetValue<long>() ?? 0),
                             TrackId = track.Id,
                             IsVideo = isVideo,
-                            LinkId = (ulong?)o["link"]?.GetValue<ulong>() ?? 0,
+                            LinkId = o["link"]?.GetValue<ulong>() ?? 0,
                         });
                     }
                     track.Clips.Sort((a, b) => a.StartSec.CompareTo(b.StartSec));
@@ -93,7 +93,7 @@ namespace DordaRia.Sections.FilmCraft
                     if (it is not JsonObject o) continue;
                     list.Add(new FcMediaItem
                     {
-                        Id = (ulong?)o["id"]?.GetValue<ulong>() ?? 0,
+                        Id = o["id"]?.GetValue<ulong>() ?? 0,
                         Name = o["name"]?.GetValue<string>() ?? "?",
                         Kind = o["kind"]?.GetValue<string>() ?? "",
                     });
