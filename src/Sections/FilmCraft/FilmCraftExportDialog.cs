@@ -122,7 +122,7 @@ namespace DordaRia.Sections.FilmCraft
                     3 => 0.5, // 720p draft
                     _ => 1.0,
                 };
-                var paramsJson = new System.Collections.Generic.Dictionary<string, object?>
+                var exportParams = new System.Collections.Generic.Dictionary<string, object?>
                 {
                     ["path"] = outPath,
                     ["format"] = FormatCode(),
@@ -130,7 +130,7 @@ namespace DordaRia.Sections.FilmCraft
                     ["scale"] = scale,
                     ["hardwareEncoding"] = _hw.SelectedIndex == 0 ? "auto" : "off",
                 };
-                _jobId = _engine.ExportStart(FilmCraftJson.Encode(paramsJson));
+                _jobId = _engine.ExportStart(FilmCraftJson.Encode(exportParams));
                 if (_jobId == 0) { _status.Text = "Export failed to start: " + _engine.LastError; return; }
                 _exporting = true;
                 _go.Enabled = false;
