@@ -6,7 +6,7 @@ using DordaRia.Controls;
 namespace DordaRia.Sections;
 
 /// <summary>
-/// pAD-549: a custom thumbnail. Pulls evenly-spaced frames out of the chosen video with
+/// A custom thumbnail. Pulls evenly-spaced frames out of the chosen video with
 /// ffmpeg and lets the user pick one, exporting it to a temporary JPEG.
 /// </summary>
 public static class ThumbPicker
@@ -121,7 +121,7 @@ public static class ThumbPicker
 
     /// <summary>
     /// Shows the frame picker and returns the exported thumbnail path, or null when the
-    /// user cancels (pAD-549).
+    /// user cancels.
     /// </summary>
     public static async Task<string?> PickAsync(System.Windows.Forms.IWin32Window owner,
         string videoPath, string ffmpegPath, CancellationToken ct)
