@@ -20,8 +20,8 @@ public sealed class OAuthCredentials
 }
 
 /// <summary>
-/// Google "installed app" OAuth. Credentials live in %LocalAppData%\OrbitStudio\youtube-oauth.json;
-/// the cached refresh token lives in %LocalAppData%\OrbitStudio\youtube-token\.
+/// Google "installed app" OAuth. Credentials live in %LocalAppData%\DordaRia\youtube-oauth.json;
+/// the cached refresh token lives in %LocalAppData%\DordaRia\youtube-token\.
 /// Install flow opens a browser the first time and listens on a loopback port for the redirect, so
 /// the user never needs to paste anything. Tokens refresh automatically after that.
 /// </summary>
