@@ -41,28 +41,28 @@ namespace DordaRia.Sections
             var parts = new List<DronePart>();
 
             // Body — a flattened box.
-            var red = new Vector3(0.42f, 0.44f, 0.47f);        // body shell
-            var red2 = new Vector3(0.22f, 0.23f, 0.25f);       // arms / secondary
+            var shellColor = new Vector3(0.42f, 0.44f, 0.47f);  // body shell
+            var secondaryColor = new Vector3(0.22f, 0.23f, 0.25f);  // arms / secondary
             var dark = new Vector3(0.08f, 0.08f, 0.09f);       // motor bells
             var glow = new Vector3(0.10f, 0.25f, 0.45f);       // a subtle navigation-light accent
             var emi = Vector3.Zero;
 
             var bodyMesh = Primitives.Box(0.72f, 0.22f, 1.05f);
-            parts.Add(new DronePart(bodyMesh, Matrix4.Identity, red, emi));
+            parts.Add(new DronePart(bodyMesh, Matrix4.Identity, shellColor, emi));
 
             // Flattened nose cone (cockpit hump).
             var noseMesh = Primitives.Box(0.62f, 0.16f, 0.92f);
-            parts.Add(new DronePart(noseMesh, Matrix4.CreateTranslation(0f, 0.18f, -0.04f), red, emi));
+            parts.Add(new DronePart(noseMesh, Matrix4.CreateTranslation(0f, 0.18f, -0.04f), shellColor, emi));
 
             // Thruster nozzle — tapered cylinder turned onto the Z axis.
             var nozzleMesh = Primitives.Cylinder(0.16f, 0.28f, 0.35f, 12);
             parts.Add(new DronePart(nozzleMesh,
                 Matrix4.CreateRotationX(MathF.PI / 2f) * Matrix4.CreateTranslation(0f, 0.08f, -0.62f),
-                red, emi));
+                shellColor, emi));
 
             // Cockpit/visor slab on top of the hump.
             var visorMesh = Primitives.Box(0.44f, 0.1f, 0.42f);
-            parts.Add(new DronePart(visorMesh, Matrix4.CreateTranslation(0f, 0.28f, 0.22f), red2, emi));
+            parts.Add(new DronePart(visorMesh, Matrix4.CreateTranslation(0f, 0.28f, 0.22f), secondaryColor, emi));
 
             // Two dark navigation dots on the nose.
             var navMesh = Primitives.Sphere(0.045f, 12, 12);
@@ -71,7 +71,7 @@ namespace DordaRia.Sections
 
             // Downward-facing camera gondola on the belly.
             var gondolaMesh = Primitives.Box(0.22f, 0.08f, 0.18f);
-            parts.Add(new DronePart(gondolaMesh, Matrix4.CreateTranslation(0f, -0.14f, -0.42f), red2, emi));
+            parts.Add(new DronePart(gondolaMesh, Matrix4.CreateTranslation(0f, -0.14f, -0.42f), secondaryColor, emi));
             var lensMesh = Primitives.Sphere(0.11f, 16, 16);
             parts.Add(new DronePart(lensMesh, Matrix4.CreateTranslation(0f, -0.22f, -0.44f), dark, emi));
             // Tiny emissive disc behind the lens to sell the "electronics".
@@ -94,9 +94,9 @@ namespace DordaRia.Sections
             {
                 var m = Matrix4.CreateRotationY(MathHelper.DegreesToRadians(yaw))
                       * Matrix4.CreateTranslation(sx * 0.55f, 0.02f, sz * 0.55f);
-                parts.Add(new DronePart(armMesh, m, red, emi));
+                parts.Add(new DronePart(armMesh, m, shellColor, emi));
 
-                parts.Add(new DronePart(motorCupMesh, Matrix4.CreateTranslation(sx, 0.08f, sz), red2, emi));
+                parts.Add(new DronePart(motorCupMesh, Matrix4.CreateTranslation(sx, 0.08f, sz), secondaryColor, emi));
                 // Propeller disc above the motor cup, flagged as a rotor.
                 parts.Add(new DronePart(propDiscMesh, Matrix4.CreateTranslation(sx, 0.17f, sz),
                     new Vector3(0.15f, 0.15f, 0.16f), emi, isRotor: true));
@@ -104,12 +104,12 @@ namespace DordaRia.Sections
 
             // Landing struts — two thin legs under the body.
             var strutMesh = Primitives.Cylinder(0.028f, 0.035f, 0.3f, 8);
-            parts.Add(new DronePart(strutMesh, Matrix4.CreateTranslation(-0.28f, -0.24f, -0.3f), red2, emi));
-            parts.Add(new DronePart(strutMesh, Matrix4.CreateTranslation(0.28f, -0.24f, -0.3f), red2, emi));
+            parts.Add(new DronePart(strutMesh, Matrix4.CreateTranslation(-0.28f, -0.24f, -0.3f), secondaryColor, emi));
+            parts.Add(new DronePart(strutMesh, Matrix4.CreateTranslation(0.28f, -0.24f, -0.3f), secondaryColor, emi));
             // Feet.
             var footMesh = Primitives.Box(0.08f, 0.06f, 0.12f);
-            parts.Add(new DronePart(footMesh, Matrix4.CreateTranslation(-0.25f, -0.14f, 0.42f), red2, emi));
-            parts.Add(new DronePart(footMesh, Matrix4.CreateTranslation(0.25f, -0.14f, 0.42f), red2, emi));
+            parts.Add(new DronePart(footMesh, Matrix4.CreateTranslation(-0.25f, -0.14f, 0.42f), secondaryColor, emi));
+            parts.Add(new DronePart(footMesh, Matrix4.CreateTranslation(0.25f, -0.14f, 0.42f), secondaryColor, emi));
 
             // A bright single status LED.
             var led = Primitives.Sphere(0.03f, 8, 8);

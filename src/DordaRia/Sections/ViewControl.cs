@@ -646,16 +646,16 @@ void main()
         _uMode = GL.GetUniformLocation(_program, "uMode");
         _uYaw = GL.GetUniformLocation(_program, "uYaw");
 
-        (float[] UV, float[] sphereUv, uint[] indices) = SphereMesh.BuildSphere(48, 96);
+        (float[] positions, float[] sphereUv, uint[] indices) = SphereMesh.BuildSphere(48, 96);
 
         // Interleave position (3 floats) + equirect UV (2 floats) into one
         // 5-float/20-byte stride.
-        float[] interleaved = new float[UV.Length / 3 * 5];
-        for (int i = 0; i < UV.Length / 3; i++)
+        float[] interleaved = new float[positions.Length / 3 * 5];
+        for (int i = 0; i < positions.Length / 3; i++)
         {
-            interleaved[i * 5 + 0] = UV[i * 3 + 0];
-            interleaved[i * 5 + 1] = UV[i * 3 + 1];
-            interleaved[i * 5 + 2] = UV[i * 3 + 2];
+            interleaved[i * 5 + 0] = positions[i * 3 + 0];
+            interleaved[i * 5 + 1] = positions[i * 3 + 1];
+            interleaved[i * 5 + 2] = positions[i * 3 + 2];
             interleaved[i * 5 + 3] = sphereUv[i * 2 + 0];
             interleaved[i * 5 + 4] = sphereUv[i * 2 + 1];
         }
