@@ -69,8 +69,8 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private CancellationTokenSource? _pumpCts;
     private CancellationTokenSource? _sessionCts;
     private readonly object _frameLock = new();
-    private byte[] _frontFrame = new byte[2048 * 1024 * 3];
-    private byte[] _uploadFrame = new byte[2048 * 1024 * 3]; // the UI's own: the frame it uploads, never the pump's
+    private byte[] _frontFrame = new byte[VideoPipe.FrameSize];
+    private byte[] _uploadFrame = new byte[VideoPipe.FrameSize]; // the UI's own: the frame it uploads, never the pump's
     private bool _frameDirty;
     private bool _disposed;
 
@@ -685,7 +685,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         {
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
-            GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgb8, 2048, 1024,
+            GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgb8, VideoPipe.FrameWidth, VideoPipe.FrameHeight,
                 0, PixelFormat.Rgb, PixelType.UnsignedByte, nint.Zero);
         }
         else
@@ -711,7 +711,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private void ResetGame()
     {
         _drone = new DroneState { Position = new System.Numerics.Vector3(0, 6, 22) };
-        _walk = new WalkState { Position = new System.Numerics.Vector3(0, 1.7f, 22) };
+        _walk = new WalkState { Position = new System.Numerics.Vector3(0, DronePhysics.EyeHeight, 22) };
         _lastWalkPos = _walk.Position;
         _walkSpeedShown = 0;
         _flyMode = true;
@@ -861,7 +861,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
 
     private async Task PumpVideoAsync(VideoPipe pipe, CancellationToken ct)
     {
-        byte[] buf = new byte[2048 * 1024 * 3];
+        byte[] buf = new byte[VideoPipe.FrameSize];
         try
         {
             while (!ct.IsCancellationRequested)
@@ -927,7 +927,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         else
         {
             _walk.Yaw += dx * 0.0045f;
-            _walk.Pitch = Math.Clamp(_walk.Pitch - dy * 0.0045f, -1.45f, 1.45f);
+            _walk.Pitch = Math.Clamp(_walk.Pitch - dy * 0.0045f, -DronePhysics.MaxLookPitch, DronePhysics.MaxLookPitch);
         }
     }
 
@@ -1113,7 +1113,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         var handle = GCHandle.Alloc(frame, GCHandleType.Pinned);
         try
         {
-            GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, 2048, 1024,
+            GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, VideoPipe.FrameWidth, VideoPipe.FrameHeight,
                 PixelFormat.Rgb, PixelType.UnsignedByte, handle.AddrOfPinnedObject());
         }
         finally { handle.Free(); }
