@@ -111,7 +111,6 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         // Start overlay: icon + instructions + Browse.
         _startOverlay = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(72) };
         _dropZone = new DropZone { Dock = DockStyle.Fill, AllowDrop = true };
-        var outer = _dropZone;
         var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -167,22 +166,22 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         layout.Controls.Add(subtitle, 0, 3);
         layout.Controls.Add(browseHost, 0, 4);
         layout.Controls.Add(spacer2, 0, 5);
-        outer.Controls.Add(layout);
-        outer.DragEnter += OnDropZoneDragEnter;
-        outer.DragLeave += (_, _) => outer.DragHighlight = false;
-        outer.DragDrop += OnDropZoneDrop;
-        foreach (Control c in AllDescendants(outer))
+        _dropZone.Controls.Add(layout);
+        _dropZone.DragEnter += OnDropZoneDragEnter;
+        _dropZone.DragLeave += (_, _) => _dropZone.DragHighlight = false;
+        _dropZone.DragDrop += OnDropZoneDrop;
+        foreach (Control c in AllDescendants(_dropZone))
         {
             c.AllowDrop = true;
             c.DragEnter += OnDropZoneDragEnter;
-            c.DragLeave += (_, _) => outer.DragHighlight = false;
+            c.DragLeave += (_, _) => _dropZone.DragHighlight = false;
             c.DragDrop += OnDropZoneDrop;
         }
         // Whole drop zone is also clickable to open the file picker.
-        outer.Click += (_, _) => BrowseMedia();
+        _dropZone.Click += (_, _) => BrowseMedia();
         foreach (Control c in layout.Controls) c.Click += (_, _) => BrowseMedia();
 
-        Theme.Tip(_tips, outer, "Drop a 360 photo (.jpg/.png) or video (.mp4/.mov/.360), or click to browse.");
+        Theme.Tip(_tips, _dropZone, "Drop a 360 photo (.jpg/.png) or video (.mp4/.mov/.360), or click to browse.");
 
         _statusLabel = new Label
         {
@@ -190,7 +189,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
             Font = Theme.Ui(10), ForeColor = Theme.TextDim, Dock = DockStyle.Bottom, Height = 34,
             TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent
         };
-        _startOverlay.Controls.Add(outer);
+        _startOverlay.Controls.Add(_dropZone);
         _startOverlay.Controls.Add(_statusLabel);
         Controls.Add(_startOverlay);
 
@@ -1041,9 +1040,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     /// <summary>Clean emergency stop — zeroes velocity so the drone hovers where it is.</summary>
     private void StopMotion()
     {
-        var d = _drone;
-        d.Velocity = System.Numerics.Vector3.Zero;
-        _drone = d;
+        _drone.Velocity = System.Numerics.Vector3.Zero;
         _rmbFly = false;
         FlashBanner("⏹ Stopped");
     }

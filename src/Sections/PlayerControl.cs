@@ -277,7 +277,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
             fixed (byte* src = rgb24)
             {
                 for (int y = 0; y < h; y++)
-                    Buffer.MemoryCopy(src + y * srcStride, dst + y * dstStride, (long)srcStride, srcStride);
+                    Buffer.MemoryCopy(src + y * srcStride, dst + y * dstStride, srcStride, srcStride);
             }
         }
         bmp.UnlockBits(bd);
@@ -300,7 +300,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
     {
         if (_fsForm != null) { _fsForm.Close(); _fsForm = null; return; }
         // Use whichever view is currently active (flat panorama or the 3D sphere).
-        Control content = _viewer360.Visible ? (Control)_viewer360 : _video;
+        Control content = _viewer360.Visible ? _viewer360 : _video;
         _fsForm = new Form
         {
             FormBorderStyle = FormBorderStyle.None,

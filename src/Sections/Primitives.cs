@@ -97,7 +97,6 @@ public static class Primitives
 
     public static GlMesh Sphere(float radius, int latSegs, int lonSegs, bool invertNormals = false)
     {
-        bool invert = invertNormals;
         var b = new Builder();
         for (int y = 0; y <= latSegs; y++)
         {
@@ -108,7 +107,7 @@ public static class Primitives
                 float u = x / (float)lonSegs * MathF.PI * 2f;
                 var pos = new Vector3(sv * MathF.Cos(u) * radius, cv * radius, sv * MathF.Sin(u) * radius);
                 var n = Vector3.Normalize(pos);
-                if (invert) n = -n;
+                if (invertNormals) n = -n;
                 b.Add(pos, n, SphereUv(y, latSegs, x, lonSegs));
             }
         }
@@ -117,7 +116,7 @@ public static class Primitives
             for (int x = 0; x < lonSegs; x++)
             {
                 uint a = (uint)(y * stride + x), c2 = (uint)((y + 1) * stride + x);
-                if (!invert)
+                if (!invertNormals)
                 {
                     b.I.Add(a); b.I.Add(c2); b.I.Add(a + 1);
                     b.I.Add(a + 1); b.I.Add(c2); b.I.Add(c2 + 1);
