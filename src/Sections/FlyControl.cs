@@ -69,8 +69,8 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private CancellationTokenSource? _pumpCts;
     private CancellationTokenSource? _sessionCts;
     private readonly object _frameLock = new();
-    private byte[] _frontFrame = new byte[2048 * 1024 * 3];
-    private byte[] _uploadFrame = new byte[2048 * 1024 * 3]; // the UI's own: the frame it uploads, never the pump's
+    private byte[] _frontFrame = new byte[VideoPipe.FrameSize];
+    private byte[] _uploadFrame = new byte[VideoPipe.FrameSize]; // the UI's own: the frame it uploads, never the pump's
     private bool _frameDirty;
     private bool _disposed;
 
@@ -111,7 +111,6 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         // Start overlay: icon + instructions + Browse.
         _startOverlay = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(72) };
         _dropZone = new DropZone { Dock = DockStyle.Fill, AllowDrop = true };
-        var outer = _dropZone;
         var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -167,22 +166,22 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         layout.Controls.Add(subtitle, 0, 3);
         layout.Controls.Add(browseHost, 0, 4);
         layout.Controls.Add(spacer2, 0, 5);
-        outer.Controls.Add(layout);
-        outer.DragEnter += OnDropZoneDragEnter;
-        outer.DragLeave += (_, _) => outer.DragHighlight = false;
-        outer.DragDrop += OnDropZoneDrop;
-        foreach (Control c in AllDescendants(outer))
+        _dropZone.Controls.Add(layout);
+        _dropZone.DragEnter += OnDropZoneDragEnter;
+        _dropZone.DragLeave += (_, _) => _dropZone.DragHighlight = false;
+        _dropZone.DragDrop += OnDropZoneDrop;
+        foreach (Control c in AllDescendants(_dropZone))
         {
             c.AllowDrop = true;
             c.DragEnter += OnDropZoneDragEnter;
-            c.DragLeave += (_, _) => outer.DragHighlight = false;
+            c.DragLeave += (_, _) => _dropZone.DragHighlight = false;
             c.DragDrop += OnDropZoneDrop;
         }
         // Whole drop zone is also clickable to open the file picker.
-        outer.Click += (_, _) => BrowseMedia();
+        _dropZone.Click += (_, _) => BrowseMedia();
         foreach (Control c in layout.Controls) c.Click += (_, _) => BrowseMedia();
 
-        Theme.Tip(_tips, outer, "Drop a 360 photo (.jpg/.png) or video (.mp4/.mov/.360), or click to browse.");
+        Theme.Tip(_tips, _dropZone, "Drop a 360 photo (.jpg/.png) or video (.mp4/.mov/.360), or click to browse.");
 
         _statusLabel = new Label
         {
@@ -190,7 +189,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
             Font = Theme.Ui(10), ForeColor = Theme.TextDim, Dock = DockStyle.Bottom, Height = 34,
             TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent
         };
-        _startOverlay.Controls.Add(outer);
+        _startOverlay.Controls.Add(_dropZone);
         _startOverlay.Controls.Add(_statusLabel);
         Controls.Add(_startOverlay);
 
@@ -685,7 +684,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         {
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
-            GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgb8, 2048, 1024,
+            GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgb8, VideoPipe.FrameWidth, VideoPipe.FrameHeight,
                 0, PixelFormat.Rgb, PixelType.UnsignedByte, nint.Zero);
         }
         else
@@ -711,7 +710,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     private void ResetGame()
     {
         _drone = new DroneState { Position = new System.Numerics.Vector3(0, 6, 22) };
-        _walk = new WalkState { Position = new System.Numerics.Vector3(0, 1.7f, 22) };
+        _walk = new WalkState { Position = new System.Numerics.Vector3(0, DronePhysics.EyeHeight, 22) };
         _lastWalkPos = _walk.Position;
         _walkSpeedShown = 0;
         _flyMode = true;
@@ -861,7 +860,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
 
     private async Task PumpVideoAsync(VideoPipe pipe, CancellationToken ct)
     {
-        byte[] buf = new byte[2048 * 1024 * 3];
+        byte[] buf = new byte[VideoPipe.FrameSize];
         try
         {
             while (!ct.IsCancellationRequested)
@@ -927,7 +926,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         else
         {
             _walk.Yaw += dx * 0.0045f;
-            _walk.Pitch = Math.Clamp(_walk.Pitch - dy * 0.0045f, -1.45f, 1.45f);
+            _walk.Pitch = Math.Clamp(_walk.Pitch - dy * 0.0045f, -DronePhysics.MaxLookPitch, DronePhysics.MaxLookPitch);
         }
     }
 
@@ -1041,9 +1040,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
     /// <summary>Clean emergency stop — zeroes velocity so the drone hovers where it is.</summary>
     private void StopMotion()
     {
-        var d = _drone;
-        d.Velocity = System.Numerics.Vector3.Zero;
-        _drone = d;
+        _drone.Velocity = System.Numerics.Vector3.Zero;
         _rmbFly = false;
         FlashBanner("⏹ Stopped");
     }
@@ -1113,7 +1110,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         var handle = GCHandle.Alloc(frame, GCHandleType.Pinned);
         try
         {
-            GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, 2048, 1024,
+            GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, VideoPipe.FrameWidth, VideoPipe.FrameHeight,
                 PixelFormat.Rgb, PixelType.UnsignedByte, handle.AddrOfPinnedObject());
         }
         finally { handle.Free(); }
