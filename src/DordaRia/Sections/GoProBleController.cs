@@ -295,7 +295,7 @@ namespace DordaRia.Sections
 
                 // The handshake the camera expects before it'll accept real commands.
                 byte[] pairingComplete = GoProBleProtocol.BuildPairingComplete("DordaRia");
-                await WriteAndWaitResponseAsync(_chCommand, GoProBleUuids.CommandResponse, pairingComplete, m => m.Length >= 2 && m[0] == 3, ct).ConfigureAwait(false);
+                await WriteAndWaitResponseAsync(_chCommand, GoProBleUuids.CommandResponse, pairingComplete, m => m.Length >= 2 && m[0] == GoProBleProtocol.FeatureWirelessManagement, ct).ConfigureAwait(false);
 
                 ConnectedDeviceName = string.IsNullOrWhiteSpace(deviceName) ? device.Name : deviceName;
                 IsConnected = true;
@@ -515,8 +515,8 @@ namespace DordaRia.Sections
                 throw new GoProBleException(GoProBleError.NotConnected, "Not connected to a camera.", null);
             }
 
-            var queryMessage = GoProBleProtocol.BuildStatusQuery(new byte[] { 10, 70, 54, 35, 89 });
-            var rawResponse = await WriteAndWaitResponseAsync(chQuery, GoProBleUuids.QueryResponse, queryMessage, m => m.Length >= 2 && m[0] == 19, ct).ConfigureAwait(false);
+            var queryMessage = GoProBleProtocol.BuildStatusQuery(new byte[] { GoProBleProtocol.StatusEncoding, GoProBleProtocol.StatusBatteryPercent, GoProBleProtocol.StatusSdCardRemaining, GoProBleProtocol.StatusRemainingVideoTime, GoProBleProtocol.StatusFlatMode });
+            var rawResponse = await WriteAndWaitResponseAsync(chQuery, GoProBleUuids.QueryResponse, queryMessage, m => m.Length >= 2 && m[0] == GoProBleProtocol.QueryGetStatusValue, ct).ConfigureAwait(false);
 
             if (!GoProBleProtocol.TryParseQueryResponse(rawResponse, out _, out var status, out var parameters) || status != GoProCommandStatus.Success)
             {
@@ -593,7 +593,7 @@ namespace DordaRia.Sections
                 chSettings,
                 GoProBleUuids.SettingsResponse,
                 GoProBleProtocol.BuildKeepAlive(),
-                m => m.Length >= 2 && m[0] == 91,
+                m => m.Length >= 2 && m[0] == GoProBleProtocol.SettingLed,
                 ct).ConfigureAwait(false);
 
             if (!GoProBleProtocol.TryParseCommandResponse(raw, out _, out var status, out _) || status != GoProCommandStatus.Success)
