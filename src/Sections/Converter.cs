@@ -456,8 +456,8 @@ public static class Converter
                     var m = ProgressTimeRe.Match(line);
                     if (m.Success && totalMs > 0)
                     {
-                        double ms = double.Parse(m.Groups[1].Value);
-                        progress.Report(new ConversionProgress { Fraction = Math.Clamp(ms / (totalMs * 1000.0), 0, 1), Phase = "Converting" });
+                        double us = double.Parse(m.Groups[1].Value);
+                        progress.Report(new ConversionProgress { Fraction = Math.Clamp(us / (totalMs * 1000.0), 0, 1), Phase = "Converting" });
                     }
                     else if (line.StartsWith("progress=end", System.StringComparison.Ordinal))
                     {
