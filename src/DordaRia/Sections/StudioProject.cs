@@ -253,7 +253,7 @@ public static class StudioRenderer
         foreach (var a in clipAudios) sb.Append($"-i {Q(a)} ");
         int titleBase = clipVideos.Count + clipAudios.Count; // first video index for title PNGs
         foreach (var t in titles) sb.Append($"-i {Q(t.file)} ");
-        int audioBase = titleBase + titles.Count;
+        int musicInput = titleBase + titles.Count;
         bool hasMusic = !string.IsNullOrEmpty(musicFile);
         if (hasMusic) sb.Append($"-i {Q(musicFile)} ");
 
@@ -314,7 +314,7 @@ public static class StudioRenderer
         if (hasMusic)
         {
             double fade = Math.Min(3.0, totalDurSec / 3.0);
-            chain.Append($"[{audioBase}:a]afade=t=in:st=0:d={F(fade)}," +
+            chain.Append($"[{musicInput}:a]afade=t=in:st=0:d={F(fade)}," +
                          $"afade=t=out:st={F(Math.Max(0, totalDurSec - fade))}:d={F(fade)}," +
                          $"volume={F(Math.Clamp(musicVolume, 0, 1))}[mx];");
             chain.Append($"[{aprev}][mx]amix=inputs=2:duration=first:dropout_transition=0[aout];");
