@@ -59,7 +59,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
             Margin = new Padding(0, 0, 0, 16),
             Padding = new Padding(28, 20, 28, 20)
         };
-        var heart = new FlowLayoutPanel
+        var brandRow = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
@@ -67,7 +67,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
             WrapContents = false,
             BackColor = Color.Transparent
         };
-        heart.Controls.Add(new Label
+        brandRow.Controls.Add(new Label
         {
             Text = "◉",
             Font = Theme.Ui(52, FontStyle.Bold),
@@ -99,7 +99,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
             ForeColor = Theme.Accent,
             AutoSize = true
         });
-        heart.Controls.Add(titleColumn);
+        brandRow.Controls.Add(titleColumn);
         var body = new Label
         {
             Text = "The all-in-one companion for your GoPro Max 2 — offload, convert, view, fly through, enhance, stream to Quest 3, and share your 360° footage.",
@@ -139,10 +139,10 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
             Dock = DockStyle.Bottom,
             AutoSize = true
         });
-        // Reverse add order — Dock=Top docks bottom-up. Heart is above body text.
+        // Reverse add order — Dock=Top docks bottom-up. The brand row is above the body text.
         card.Controls.Add(updateRow);
         card.Controls.Add(Theme.Wrap(body));
-        card.Controls.Add(heart);
+        card.Controls.Add(brandRow);
         return card;
     }
 
@@ -193,7 +193,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                 Margin = new Padding(0, 0, 8, 0),
                 Tag = t.Name
             };
-            b.Click += (s, _) => { ThemeManager.SetTheme((string)((ModernButton)s!).Tag!); ToastHost.Show("Theme: " + ThemeManager.ThemeName, ToastKind.Success, 3200); BuildUiRefresh(); };
+            b.Click += (_, _) => { ThemeManager.SetTheme(t.Name); ToastHost.Show("Theme: " + ThemeManager.ThemeName, ToastKind.Success, 3200); BuildUiRefresh(); };
             themeRow.Controls.Add(b);
         }
         card.Controls.Add(themeRow);
@@ -257,7 +257,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                 Margin = new Padding(0, 0, 8, 0),
                 Tag = name
             };
-            b.Click += (s, _) => { ThemeManager.SetTextSize((string)((ModernButton)s!).Tag!); ToastHost.Show("Text size: " + ThemeManager.TextSizeName + " (restart for full effect)", ToastKind.Success, 3200); BuildUiRefresh(); };
+            b.Click += (_, _) => { ThemeManager.SetTextSize(name); ToastHost.Show("Text size: " + ThemeManager.TextSizeName + " (restart for full effect)", ToastKind.Success, 3200); BuildUiRefresh(); };
             sizeRow.Controls.Add(b);
         }
         card.Controls.Add(sizeRow);
