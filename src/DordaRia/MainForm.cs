@@ -83,7 +83,7 @@ public sealed class MainForm : Form
                 Font = Theme.Ui(11.5f, FontStyle.Bold),
                 Dock = DockStyle.Top, Height = 54, Margin = new Padding(0, 0, 0, 6), Tag = key
             };
-            btn.Click += (_, _) => NavigateTo((string)btn.Tag!);
+            btn.Click += (_, _) => NavigateTo(key);
             navScroll.Controls.Add(btn);
             navScroll.Controls.SetChildIndex(btn, 0);
             _navButtons[key] = btn;
@@ -259,8 +259,7 @@ public sealed class MainForm : Form
                 gpu = "GPU: DirectML ready";
             }
             catch { gpu = "GPU: CPU fallback"; }
-            bool venv = Directory.Exists(PythonSidecar.VenvDir);
-            string sidecar = venv ? "sidecar: ready" : "sidecar: not set up";
+            string sidecar = Directory.Exists(PythonSidecar.VenvDir) ? "sidecar: ready" : "sidecar: not set up";
             if (IsDisposed) return;
             BeginInvoke(new Action(() =>
             {
