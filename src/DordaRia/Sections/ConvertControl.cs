@@ -449,8 +449,7 @@ public sealed class ConvertControl : UserControl, ISectionLifecycle
             ForeColor = Theme.Accent, Location = new Point(16, 10), AutoSize = true
         };
         card.Controls.Add(titleLabel);
-        int cardHeight = build(card);
-        card.Height = cardHeight + 14;
+        card.Height = build(card) + 14;
         parent.Controls.Add(card);
         return y + card.Height + 12;
     }
