@@ -1685,11 +1685,11 @@ public sealed class LibraryControl : UserControl, ISectionLifecycle
     {
         try
         {
-            var methodMeta = System.Type.GetType("DordaRia.Sections.SphericalMetadata, DordaRia")?
+            var method = System.Type.GetType("DordaRia.Sections.SphericalMetadata, DordaRia")?
                 .GetMethod("HasSphericalXmp", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
                     null, new[] { typeof(string) }, null);
-            if (methodMeta != null && methodMeta.ReturnType == typeof(bool))
-                return (bool)methodMeta.Invoke(null, new object[] { path })!;
+            if (method != null && method.ReturnType == typeof(bool))
+                return (bool)method.Invoke(null, new object[] { path })!;
         }
         catch { }
         return SphericalFallback.HasSphericalXmp(path);
