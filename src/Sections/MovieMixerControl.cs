@@ -90,8 +90,7 @@ public sealed class MovieMixerControl : UserControl
         peopleToggle.CheckedChanged += (_, _) => _peopleFirst = peopleToggle.Checked;
         var peopleLbl = new Label { Text = "👤 People first", Font = Theme.Ui(10f), ForeColor = Theme.TextDim,
             Location = new Point(56, 0), Size = new Size(130, 48), TextAlign = ContentAlignment.MiddleLeft };
-        var pt = new ToolTip();
-        Theme.Tip(pt, peopleWrap, "When on, the AI puts shots with people first and aims the virtual camera at them.");
+        Theme.Tip(new ToolTip(), peopleWrap, "When on, the AI puts shots with people first and aims the virtual camera at them.");
         peopleWrap.Controls.Add(peopleToggle);
         peopleWrap.Controls.Add(peopleLbl);
         mixRow.Controls.Add(peopleWrap);
@@ -367,7 +366,7 @@ public sealed class MovieMixerControl : UserControl
                 try
                 {
                     using var det = OnnxSessions.Create(AiAnalyzer.DetectPath);
-                    var ranked = new List<(AiEdit.MixerShot S, int I, double P)>();
+                    var ranked = new List<(AiEdit.MixerShot Shot, int Order, double People)>();
                     for (int i = 0; i < draft.Count; i++)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -376,7 +375,7 @@ public sealed class MovieMixerControl : UserControl
                         ranked.Add((shot, i, pr));
                         if (pr > 0.5) peopleShots.Add(ShotKey(shot));
                     }
-                    draft = ranked.OrderByDescending(r => r.P).ThenBy(r => r.I).Select(r => r.S).ToList();
+                    draft = ranked.OrderByDescending(r => r.People).ThenBy(r => r.Order).Select(r => r.Shot).ToList();
                 }
                 catch (Exception ex) { AppendLog("People-first probe failed: " + ex.Message); }
             }
@@ -536,11 +535,11 @@ public sealed class MovieMixerControl : UserControl
         keep.CheckedChanged += (_, _) => { bs.Included = keep.Checked; RebuildBoard(); };
         card.Controls.Add(keep);
 
-        var up = new ModernButton { Text = "←", Size = new Size(44, 32), Location = new Point(132, 172), Style = ModernButtonStyle.Secondary };
-        var down = new ModernButton { Text = "→", Size = new Size(44, 32), Location = new Point(180, 172), Style = ModernButtonStyle.Secondary };
-        up.Click += (_, _) => MoveCard(index, -1);
-        down.Click += (_, _) => MoveCard(index, 1);
-        card.Controls.Add(up); card.Controls.Add(down);
+        var moveLeft = new ModernButton { Text = "←", Size = new Size(44, 32), Location = new Point(132, 172), Style = ModernButtonStyle.Secondary };
+        var moveRight = new ModernButton { Text = "→", Size = new Size(44, 32), Location = new Point(180, 172), Style = ModernButtonStyle.Secondary };
+        moveLeft.Click += (_, _) => MoveCard(index, -1);
+        moveRight.Click += (_, _) => MoveCard(index, 1);
+        card.Controls.Add(moveLeft); card.Controls.Add(moveRight);
 
         var trimLbl = new Label { Text = "Trim start / end (s):", Font = Theme.Ui(9f), ForeColor = Theme.TextFaint,
             Location = new Point(8, 206), Size = new Size(212, 18) };
@@ -581,7 +580,7 @@ public sealed class MovieMixerControl : UserControl
         FileInfo fi;
         try { fi = new FileInfo(shot.Source); } catch { return; }
         // Descriptor from the card's already-chosen shot — no analysis re-run.
-        var center = SmartSearchItems.ForMixerShot(
+        var reference = SmartSearchItems.ForMixerShot(
             shot.Source, shot.StartSec, shot.EndSec, shot.Score, shot.Saliency,
             shot.Motion, shot.FrameMode, ThumbCache.IsPhoto(shot.Source), 0, 0,
             fi.Exists ? fi.Length : 0L, fi.Exists ? fi.LastWriteTimeUtc : DateTime.UtcNow);
@@ -590,7 +589,7 @@ public sealed class MovieMixerControl : UserControl
         using var dlg = new SmartSearchDialog(
             SmartSearchDialog.DialogMode.Similar,
             (ct, prog) => SmartSearchItems.BuildLibraryDescriptorsAsync(prog, null, ct),
-            center, shot.Label,
+            reference, shot.Label,
             onOpenFolder: null,
             onUseShot: (d, score) =>
             {
