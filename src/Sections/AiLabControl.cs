@@ -513,7 +513,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 if (g[1]().StartsWith("List"))
                 {
                     log.Report($"{ranges.Count} silence(s): " +
-                        string.Join(", ", ranges.Take(8).Select(s => $"{s.Item1:0.0}s–{s.Item2:0.0}s")) +
+                        string.Join(", ", ranges.Take(8).Select(s => $"{s.Start:0.0}s–{s.End:0.0}s")) +
                         (ranges.Count > 8 ? $" (+{ranges.Count - 8} more)" : ""));
                     return;
                 }
@@ -773,7 +773,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
     /// <summary>Person presence in a 320x320 frame at the given time, used as a shot's highlight score.
     /// Falls back to 0.2 when no detector is loaded or the frame can't be read.</summary>
     static async Task<double> PersonBoostAsync(string ffmpeg, string source, ToolParams tp, double atSec,
-        IDisposable? detSession, IProgress<string>? log, CancellationToken ct)
+        Microsoft.ML.OnnxRuntime.InferenceSession? detSession, IProgress<string>? log, CancellationToken ct)
     {
         if (detSession == null) return 0.2;   // no YOLO model = neutral-low, never blocks a reel
         var raw = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".raw");
@@ -785,7 +785,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 2, new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct);
             var bytes = await File.ReadAllBytesAsync(raw, ct);
             if (bytes.Length < 320 * 320 * 3) return 0.2;
-            return await Task.Run(() => AiAnalyzer.PersonPresence((Microsoft.ML.OnnxRuntime.InferenceSession)detSession, bytes, 320, 320), ct);
+            return await Task.Run(() => AiAnalyzer.PersonPresence(detSession, bytes, 320, 320), ct);
         }
         catch { return 0.2; }
         finally { try { File.Delete(raw); } catch { } }
@@ -793,7 +793,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
 
     /// <summary>One YOLO session shared across a whole reel's shots — loading the model per shot
     /// would dominate the run.</summary>
-    static IDisposable? OpenDetector()
+    static Microsoft.ML.OnnxRuntime.InferenceSession? OpenDetector()
     {
         try
         {
