@@ -30,20 +30,20 @@ public static class HighlightV2
             .Select(t => (t.shot, score: Rescore(t.shot.Score, t.personBoost, t.faceBoost)))
             .OrderByDescending(t => t.score).ToList();
 
-        var kept = new List<(DordaRia.Sections.AiShot, double)>();
+        var kept = new List<(DordaRia.Sections.AiShot Shot, double Score)>();
         double used = 0;
         foreach (var cand in ranked)
         {
             if (kept.Count >= maxShots) break;
             if (used + cand.shot.DurationSec > budgetSec) continue;
             // skip if it overlaps an already-kept shot
-            bool overlap = kept.Any(p => cand.shot.StartSec < p.Item1.EndSec &&
-                                         cand.shot.EndSec > p.Item1.StartSec);
+            bool overlap = kept.Any(p => cand.shot.StartSec < p.Shot.EndSec &&
+                                         cand.shot.EndSec > p.Shot.StartSec);
             if (overlap) continue;
             kept.Add(cand);
             used += cand.shot.DurationSec;
         }
-        return kept.OrderBy(p => p.Item1.StartSec).ToList();
+        return kept.OrderBy(p => p.Shot.StartSec).ToList();
     }
 
     /// <summary>
