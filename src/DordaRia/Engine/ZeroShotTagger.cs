@@ -27,11 +27,11 @@ public static class ZeroShotTagger
     /// <summary>Rank vocabulary against a clip embedding via cosine. Returns (tag, score) sorted desc.</summary>
     public static List<(string Tag, double Score)> RankTags(float[] clipEmbedding, float[][] tagEmbeddings, int topK = 8)
     {
-        var scored = new List<(string, double)>();
+        var scored = new List<(string Tag, double Score)>();
         int n = Math.Min(Vocabulary.Length, tagEmbeddings.Length);
         for (int i = 0; i < n; i++)
             scored.Add((Vocabulary[i], SemanticSearchEngine.Cosine(clipEmbedding, tagEmbeddings[i])));
-        return scored.OrderByDescending(t => t.Item2).Take(Math.Max(1, topK)).ToList();
+        return scored.OrderByDescending(t => t.Score).Take(Math.Max(1, topK)).ToList();
     }
 
     /// <summary>Tags whose score is at or above the threshold.</summary>
