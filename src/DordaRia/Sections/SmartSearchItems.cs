@@ -29,8 +29,8 @@ public static class SmartSearchItems
             {
                 ct.ThrowIfCancellationRequested();
                 var dir = stack.Pop();
-                string[] entriesFiles;
-                try { entriesFiles = Directory.GetFiles(dir); }
+                string[] dirFiles;
+                try { dirFiles = Directory.GetFiles(dir); }
                 catch { continue; }
                 string[] subdirs;
                 try { subdirs = Directory.GetDirectories(dir); }
@@ -38,7 +38,7 @@ public static class SmartSearchItems
                 foreach (var sub in subdirs)
                     stack.Push(sub);
 
-                foreach (var f in entriesFiles)
+                foreach (var f in dirFiles)
                 {
                     var ext = Path.GetExtension(f);
                     var isPhoto = ThumbCache.IsPhoto(f);
@@ -66,8 +66,7 @@ public static class SmartSearchItems
         var inCollections = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var col in collections)
         {
-            var paths = col.Files ?? Enumerable.Empty<string>();
-            foreach (var p in paths)
+            foreach (var p in col.Files ?? Enumerable.Empty<string>())
             {
                 if (!inCollections.TryGetValue(p, out var list)) inCollections[p] = list = new List<string>();
                 if (!list.Contains(col.Name)) list.Add(col.Name);
