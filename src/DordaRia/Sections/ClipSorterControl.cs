@@ -193,7 +193,7 @@ public sealed class ClipSorterControl : UserControl
         _busy = true; _analyzeBtn.Enabled = false; _cancelBtn.Enabled = true;
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
-        var prog = new Progress<double>(f => { if (!_progress.IsDisposed) _progress.Fraction = f; });
+        IProgress<double> prog = new Progress<double>(f => { if (!_progress.IsDisposed) _progress.Fraction = f; });
         try
         {
             var ffmpeg = await EnsureFfmpegAsync(ct);
@@ -211,9 +211,9 @@ public sealed class ClipSorterControl : UserControl
                     ClipDurationSec = info.Duration.TotalSeconds, HasAudio = info.AudioStreams > 0,
                 };
                 var det = await AiEdit.DetectShotsAsync(ffmpeg, src, info, p, null,
-                    new Progress<double>(f => ((IProgress<double>)prog).Report((i + f * 0.8) / files.Length)), ct);
+                    new Progress<double>(f => prog.Report((i + f * 0.8) / files.Length)), ct);
                 var scored = await AiEdit.ScoreShotsAsync(ffmpeg, src, p, det.Shots, det.TinyFrames, det.FrameCount, det.Fps, null,
-                    new Progress<double>(f => ((IProgress<double>)prog).Report((i + 0.8 + 0.2 * f) / files.Length)), ct);
+                    new Progress<double>(f => prog.Report((i + 0.8 + 0.2 * f) / files.Length)), ct);
                 foreach (var s in scored)
                     _queue.Add(new SortShot
                     {
