@@ -289,7 +289,7 @@ public static class AiEnhance
         var canvas = new float[w * h * 3];
         var tiles = AiModels.PlanTiles(w, h, 256, 16);
         int done = 0;
-        foreach (AiModels.Tile tile in tiles)
+        foreach (var tile in tiles)
         {
             ct.ThrowIfCancellationRequested();
             var src = wrapX
