@@ -160,9 +160,9 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var input = g[0]();
                 var s = ParseSec(g[1]());
                 var d = ParseSec(g[2]());
-                var tool = await Ffmpeg(log, ct);
+                var ffmpeg = await Ffmpeg(log, ct);
                 var output = OutPath(input, "quickcut", Path.GetExtension(input));
-                await FfmpegRunner.RunAsync(tool, ToolboxJobs.QuickCutArgs(input, s, d, output), d, prog, log, ct, output);
+                await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.QuickCutArgs(input, s, d, output), d, prog, log, ct, output);
             });
 
         // 2 — GIF & WebP
@@ -387,7 +387,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var streams = new List<string>();
                 var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
                 if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
-                await PythonSidecarShim(ffprobe, ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
+                await CaptureLinesAsync(ffprobe, ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
                 var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(0).First();
                 await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, gpmd, output), 30, prog, log, ct, output);
                 var info = new FileInfo(output);
@@ -420,8 +420,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
                 if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
                 var lines = new List<string>();
-                var sink = new Progress<string>(s => lines.Add(s));
-                await PythonSidecarShim(ffprobe, ToolboxJobs.InspectArgs(input), sink, ct);
+                await CaptureLinesAsync(ffprobe, ToolboxJobs.InspectArgs(input), new Progress<string>(s => lines.Add(s)), ct);
                 var json = string.Join("\n", lines);
                 using var dlg = new MetadataInspectorDialog(Path.GetFileName(input), json);
                 dlg.ShowDialog(this);
@@ -436,7 +435,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var input = g[0]();
                 var ffmpeg = await Ffmpeg(log, ct);
                 var lines = new List<string>();
-                await PythonSidecarShim(ffmpeg, ToolboxJobs.LoudnessArgs(input), new Progress<string>(s => lines.Add(s)), ct);
+                await CaptureLinesAsync(ffmpeg, ToolboxJobs.LoudnessArgs(input), new Progress<string>(s => lines.Add(s)), ct);
                 var values = ToolboxJobs.ParseLoudness(string.Join("\n", lines));
                 log.Report(values.Count == 0 ? "No audio stream found." : string.Join(" · ", values.Take(4).Select(kv => kv.Key + ": " + kv.Value)));
             });
@@ -531,7 +530,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
     void SetProg(CardCtx ctx, double v) { if (!ctx.Progress.IsDisposed) ctx.Progress.Fraction = v; }
 
     // convenience wrapper that runs a tool and captures its output lines into a progress sink
-    static async Task PythonSidecarShim(string exe, string args, IProgress<string> log, CancellationToken ct)
+    static async Task CaptureLinesAsync(string exe, string args, IProgress<string> log, CancellationToken ct)
         => await PythonSidecar.RunCaptureAsync(exe, args, Path.GetTempPath(), log, TimeSpan.FromMinutes(10), ct).ConfigureAwait(false);
     sealed class MetadataInspectorDialog : Form
     {
