@@ -319,14 +319,14 @@ public sealed partial class UtilitiesControl : UserControl
         }
         else
         {
-            bool own = await FindGpmdStreamAsync(ffmpeg, input, ct);
+            bool own = await HasGpmdStreamAsync(ffmpeg, input, ct);
             teleSource = own ? input : "";
             if (string.IsNullOrEmpty(teleSource))
             {
                 // No telemetry here: fall back to a sibling in the same folder that has it.
                 foreach (var sib in TelemetryFinder.FindSiblingTelemetry(input))
                 {
-                    if (!await FindGpmdStreamAsync(ffmpeg, sib, ct)) continue;
+                    if (!await HasGpmdStreamAsync(ffmpeg, sib, ct)) continue;
                     teleSource = sib;
                     log.Report($"No telemetry in {Path.GetFileName(input)} — " +
                                $"using {Path.GetFileName(sib)}. " +
@@ -373,7 +373,7 @@ public sealed partial class UtilitiesControl : UserControl
     // Ask ffmpeg which streams `file` has and whether one is the gpmd telemetry track.
     // `-i` alone lists streams, then errors — the RunFfmpegCaptureAsync stderr tail is exactly
     // what we want.
-    private static async Task<bool> FindGpmdStreamAsync(string ffmpeg, string file, CancellationToken ct)
+    private static async Task<bool> HasGpmdStreamAsync(string ffmpeg, string file, CancellationToken ct)
     {
         return (await Converter.ProbeAsync(ffmpeg, file, ct)).GpmdStreamIndex >= 0;
     }
