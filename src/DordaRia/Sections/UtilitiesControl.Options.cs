@@ -241,12 +241,12 @@ public sealed partial class UtilitiesControl : UserControl
             }
             case ToolId.AiInterp:
             {
-                var aint = new AIntSlot();
-                aint.factor = AddDropdown(host, "Interpolation", "2× turns 30 fps into 60 fps (same speed, smoother). 4× is for extreme slow motion — pair with Slow Motion after.", new[] { "2× (30→60 fps)", "4× (extreme)" }, "2× (30→60 fps)");
-                aint.width = AddDropdown(host, "Working resolution", "AI runs at this width (aspect kept). Higher = sharper, slower, more VRAM.", new[] { "1280 (faster)", "1920 (balanced)", "2560 (sharper)" }, "1920 (balanced)");
-                aint.codec = AddCodecDropdown(host);
+                var interp = new AiInterpSlot();
+                interp.factor = AddDropdown(host, "Interpolation", "2× turns 30 fps into 60 fps (same speed, smoother). 4× is for extreme slow motion — pair with Slow Motion after.", new[] { "2× (30→60 fps)", "4× (extreme)" }, "2× (30→60 fps)");
+                interp.width = AddDropdown(host, "Working resolution", "AI runs at this width (aspect kept). Higher = sharper, slower, more VRAM.", new[] { "1280 (faster)", "1920 (balanced)", "2560 (sharper)" }, "1920 (balanced)");
+                interp.codec = AddCodecDropdown(host);
                 AddNote(host, "Powered by RIFE v4.26 (MIT) running on your GPU via DirectML. The model downloads once on first use (~23 MB).");
-                _collectParams = aint.Params;
+                _collectParams = interp.Params;
                 break;
             }
             case ToolId.FormatConvert:
@@ -391,12 +391,12 @@ public sealed partial class UtilitiesControl : UserControl
             }
             case ToolId.AiGrade:
             {
-                var grading = new GradingSlot();
-                grading.strength = AddDropdown(host, "Grade strength", "How far to push the AI look. Subtle keeps it natural.", new[] { "Subtle", "Balanced", "Full AI look" }, "Balanced");
-                grading.size = AddDropdown(host, "Output size", "Match source keeps every pixel; smaller renders faster.", new[] { "Match source", "4K (3840×2160)", "Full HD (1920×1080)" }, "Match source");
-                grading.codec = AddCodecDropdown(host);
+                var aiGrade = new AiGradeSlot();
+                aiGrade.strength = AddDropdown(host, "Grade strength", "How far to push the AI look. Subtle keeps it natural.", new[] { "Subtle", "Balanced", "Full AI look" }, "Balanced");
+                aiGrade.size = AddDropdown(host, "Output size", "Match source keeps every pixel; smaller renders faster.", new[] { "Match source", "4K (3840×2160)", "Full HD (1920×1080)" }, "Match source");
+                aiGrade.codec = AddCodecDropdown(host);
                 AddNote(host, "A tiny neural network retouches every frame — exposure, contrast and color, learned from professional edits. Runs on your CPU; a minute of footage takes a few minutes.");
-                _collectParams = grading.Params;
+                _collectParams = aiGrade.Params;
                 break;
             }
             case ToolId.AutoHighlights:

@@ -215,7 +215,7 @@ public sealed partial class UtilitiesControl : UserControl
     private sealed class SheetSlot { public Func<string> cols, rows, tw; public ToolParams Params() => ContactSheetParams(cols, rows, tw)(); }
     private sealed class AudSlot { public Func<string> task; public ToolParams Params() => AudioParams(task)(); }
     private sealed class EnhSlot { public Func<string> up, sharp, aiup, aiden; public Func<VideoCodec> codec; public ToolParams Params() => EnhanceParams(up, sharp, aiup, aiden, codec)(); }
-    private sealed class AIntSlot { public Func<string> factor, width; public Func<VideoCodec> codec; public ToolParams Params() => InterpolateParams(factor, width, codec)(); }
+    private sealed class AiInterpSlot { public Func<string> factor, width; public Func<VideoCodec> codec; public ToolParams Params() => InterpolateParams(factor, width, codec)(); }
     private sealed class ConvSlot { public Func<string> preset, container; public ToolParams Params() => FormatParams(preset, container)(); }
     private static class DoctorSlot { public static ToolParams Params() => DefaultParams(); }
     private static class ProxySlot { public static ToolParams Params() => DefaultParams(); }
@@ -229,7 +229,7 @@ public sealed partial class UtilitiesControl : UserControl
     private sealed class InvertSlot { public Func<string> size; public Func<double> yaw; public Func<VideoCodec> codec; public ToolParams Params() => PlanetInvertParams(size, yaw, codec)(); }
     private sealed class NdSlot { public Func<string> strength; public Func<VideoCodec> codec; public ToolParams Params() => NdParams(strength, codec)(); }
     private sealed class RampSlot { public Func<string> start, end, curve; public Func<VideoCodec> codec; public ToolParams Params() => RampParams(start, end, curve, codec)(); }
-    private sealed class GradingSlot { public Func<string> strength, size; public Func<VideoCodec> codec; public ToolParams Params() => AiGradeParams(strength, size, codec)(); }
+    private sealed class AiGradeSlot { public Func<string> strength, size; public Func<VideoCodec> codec; public ToolParams Params() => AiGradeParams(strength, size, codec)(); }
     private sealed class HighlightSlot { public Func<string> shots, total; public Func<VideoCodec> codec; public ToolParams Params() => HighlightParams(shots, total, codec)(); }
 }
 
