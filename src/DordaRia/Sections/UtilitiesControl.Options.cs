@@ -361,21 +361,21 @@ public sealed partial class UtilitiesControl : UserControl
             }
             case ToolId.ShotPlanetInvert:
             {
-                var invert_planet = new InvertSlot();
-                invert_planet.size = AddDropdown(host, "Planet size", "Square video — the classic tiny-planet look, inverted.", new[] { "1080×1080", "2160×2160" }, "1080×1080");
-                invert_planet.yaw = AddSlider(host, "Spin the planet (left ↔ right)", "Rotate which part of the scene is centered.", -180, 180, 1, 0, "0°");
-                invert_planet.codec = AddCodecDropdown(host);
+                var invert = new InvertSlot();
+                invert.size = AddDropdown(host, "Planet size", "Square video — the classic tiny-planet look, inverted.", new[] { "1080×1080", "2160×2160" }, "1080×1080");
+                invert.yaw = AddSlider(host, "Spin the planet (left ↔ right)", "Rotate which part of the scene is centered.", -180, 180, 1, 0, "0°");
+                invert.codec = AddCodecDropdown(host);
                 AddNote(host, "The sky collapses into a floating planet — clouds and ceilings look unreal.");
-                _collectParams = invert_planet.Params;
+                _collectParams = invert.Params;
                 break;
             }
             case ToolId.MotionNd:
             {
-                var motion_blur = new NdSlot();
-                motion_blur.strength = AddDropdown(host, "Blur strength", "Subtle smooths judder; Dreamy turns headlights into ribbons.", new[] { "Subtle", "Cinematic", "Dreamy" }, "Cinematic");
-                motion_blur.codec = AddCodecDropdown(host);
+                var nd = new NdSlot();
+                nd.strength = AddDropdown(host, "Blur strength", "Subtle smooths judder; Dreamy turns headlights into ribbons.", new[] { "Subtle", "Cinematic", "Dreamy" }, "Cinematic");
+                nd.codec = AddCodecDropdown(host);
                 AddNote(host, "Simulates the motion blur of an ND filter — made for biking, driving and action shots.");
-                _collectParams = motion_blur.Params;
+                _collectParams = nd.Params;
                 break;
             }
             case ToolId.SpeedRamp:
