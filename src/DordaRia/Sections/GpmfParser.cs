@@ -20,7 +20,7 @@ namespace DordaRia.Sections;
 
 public static class GpmfParser
 {
-    private const double EarthM = 6_371_000.0;
+    private const double EarthRadiusM = 6_371_000.0;
 
     // ---------- KLV primitives ----------
 
@@ -187,8 +187,8 @@ public static class GpmfParser
     private static GpsBlock? ParseGpsStream(byte[] payload)
     {
         double[]? scal = null;
-        byte[]? gps5 = null;     // for GPS5 payload bytes (if stream is GPS5)
-        int gps5Stride = 0;       // 5 for GPS5, 9 for GPS9
+        byte[]? gpsPayload = null;     // GPS5 or GPS9 payload bytes
+        int gpsStride = 0;       // 5 for GPS5, 9 for GPS9
         ulong? stmp = null;
         DateTime? gpsu = null;
         int fix = 0;
@@ -223,31 +223,31 @@ public static class GpmfParser
                 case "GPS5":
                     if (k != null && k.Type == 'l' && k.Size == 20)
                     {
-                        gps5 = k.Payload;
-                        gps5Stride = 5;
+                        gpsPayload = k.Payload;
+                        gpsStride = 5;
                     }
                     break;
                 case "GPS9":
                     if (k != null && k.Type == 'l' && k.Size == 4 && k.Repeat % 9 == 0)
                     {
-                        gps5 = k.Payload;
-                        gps5Stride = 9;
+                        gpsPayload = k.Payload;
+                        gpsStride = 9;
                     }
                     break;
             }
         }
         // Only GPS streams carry GPS5/GPS9; other sensors (accelerometer etc.) may share STMP layout.
         if (!name.StartsWith("GPS", StringComparison.OrdinalIgnoreCase)) return null;
-        if (gps5 == null || scal == null || gps5Stride == 0) return null;
+        if (gpsPayload == null || scal == null || gpsStride == 0) return null;
         // A SCAL containing zeros can't decode samples; skip cleanly.
         if (scal.Any(v => v == 0)) return null;
-        int n = gps5.Length / 4 / gps5Stride;
+        int n = gpsPayload.Length / 4 / gpsStride;
         var blk = new GpsBlock { StmpUs = stmp, Gpsu = gpsu, Fix = fix, Scal = scal };
         for (int i = 0; i < n; i++)
         {
             var v = new double[5];
             for (int j = 0; j < 5; j++)
-                v[j] = ReadI32BE(gps5, (i * gps5Stride + j) * 4) / scal[j];
+                v[j] = ReadI32BE(gpsPayload, (i * gpsStride + j) * 4) / scal[j];
             blk.Samples.Add(v);
         }
         return blk;
@@ -257,13 +257,12 @@ public static class GpmfParser
 
     public static double HaversineM(double lat1, double lon1, double lat2, double lon2)
     {
-        const double R = EarthM;
         double dLat = (lat2 - lat1) * Math.PI / 180.0;
         double dLon = (lon2 - lon1) * Math.PI / 180.0;
         double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
                  + Math.Cos(lat1 * Math.PI / 180) * Math.Cos(lat2 * Math.PI / 180)
                  * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-        return R * 2 * Math.Asin(Math.Min(1, Math.Sqrt(a)));
+        return EarthRadiusM * 2 * Math.Asin(Math.Min(1, Math.Sqrt(a)));
     }
 
     public static double BearingDeg(double lat1, double lon1, double lat2, double lon2)
