@@ -64,7 +64,7 @@ public static class GpmfBuilder
         W32(tsmpPayload, (uint)track.Length);
         var tsmpBytes = Klv("TSMP", 'L', 4, 1, tsmpPayload.ToArray());
         // GPSU = "yyMMddHHmmss.SSS"
-        var gpsuStr = startUtc.ToString("yyMMddHHmmss.fff", System.Globalization.CultureInfo.InvariantCulture);
+        var gpsuStr = startUtc.ToString("yyMMddHHmmss.fff", Inv);
         var gpsuBytes = Klv("GPSU", 'c', 1, (ushort)(gpsuStr.Length + 1), CStr(gpsuStr));
         // GPSF
         var gpsfPayload = new List<byte>();
