@@ -241,7 +241,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
     }
 
     /// <summary>Paints the decoded frame into the preview.</summary>
-    private void OnFrame(byte[] rgb24)
+    private void OnFrame(byte[] bgr24)
     {
         if (IsDisposed || _engine == null) return;
         // 360° files get the interactive 3D viewer; everything else paints to the flat PictureBox.
@@ -253,17 +253,17 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
                 BeginInvoke(new Action(() =>
                 {
                     if (_engine == null) return;
-                    _viewer360.ShowFrame(rgb24, w, h);
+                    _viewer360.ShowFrame(bgr24, w, h);
                     if (!_viewer360.ViewAvailable) ApplyViewMode();
                 }));
             }
             catch { }
             return;
         }
-        try { BeginInvoke(new Action(() => PaintFrame(rgb24))); } catch { }
+        try { BeginInvoke(new Action(() => PaintFrame(bgr24))); } catch { }
     }
 
-    private void PaintFrame(byte[] rgb24)
+    private void PaintFrame(byte[] bgr24)
     {
         if (_engine == null) return;
         int w = _engine.FrameWidth, h = _engine.FrameHeight;
@@ -274,7 +274,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
         unsafe
         {
             byte* dst = (byte*)bd.Scan0;
-            fixed (byte* src = rgb24)
+            fixed (byte* src = bgr24)
             {
                 for (int y = 0; y < h; y++)
                     Buffer.MemoryCopy(src + y * srcStride, dst + y * dstStride, srcStride, srcStride);
