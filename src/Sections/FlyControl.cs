@@ -276,21 +276,16 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         _projButton.Click += (_, _) => ShowProjectionDialog();
         Theme.Tip(_tips, _projButton, "Override the auto-detected video projection if the world looks warped");
 
-        var g1 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
         _hud.Controls.Add(_closeButton);
-        _hud.Controls.Add(g1);
+        _hud.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent });
         _hud.Controls.Add(_modeButton);
-        var g2 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
-        _hud.Controls.Add(g2);
+        _hud.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent });
         _hud.Controls.Add(_stopButton);
-        var g3 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
-        _hud.Controls.Add(g3);
+        _hud.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent });
         _hud.Controls.Add(_fsButton);
-        var g4 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
-        _hud.Controls.Add(g4);
+        _hud.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent });
         _hud.Controls.Add(_projButton);
-        var g5 = new Panel { Dock = DockStyle.Right, Width = 10, BackColor = Color.Transparent };
-        _hud.Controls.Add(g5);
+        _hud.Controls.Add(new Panel { Dock = DockStyle.Right, Width = 10, BackColor = Color.Transparent });
         Controls.Add(_hud);
 
         _fsHint = new Label
@@ -1007,12 +1002,12 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
         }
     }
 
-    private void PhysicsStep(float h)
+    private void PhysicsStep(float dt)
     {
         // Zoom holds through Plus/Minus (and their numpad twins) rather than being
         // edge-triggered, so a held key steps the FOV continuously.
-        if (Key(Keys.Add) || Key(Keys.Oemplus)) ApplyZoom(-40f * h);
-        if (Key(Keys.Subtract) || Key(Keys.OemMinus)) ApplyZoom(40f * h);
+        if (Key(Keys.Add) || Key(Keys.Oemplus)) ApplyZoom(-40f * dt);
+        if (Key(Keys.Subtract) || Key(Keys.OemMinus)) ApplyZoom(40f * dt);
 
         if (_flyMode)
         {
@@ -1024,7 +1019,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
                 Pitch = (Key(Keys.Space) ? 1f : 0f) - (Key(Keys.C) || Key(Keys.ControlKey) ? 1f : 0f),
             };
             var prev = _drone.Position;
-            _drone = DronePhysics.Step(_drone, input, h, WorldRadius);
+            _drone = DronePhysics.Step(_drone, input, dt, WorldRadius);
             CheckRings(prev, _drone.Position);
         }
         else
@@ -1032,7 +1027,7 @@ public sealed class FlyControl : UserControl, ISectionLifecycle
             float fwd = (Key(Keys.W) ? 1f : 0f) - (Key(Keys.S) ? 1f : 0f) + (_rmbFly ? 1f : 0f);
             float strafe = (Key(Keys.D) ? 1f : 0f) - (Key(Keys.A) ? 1f : 0f);
             var prev = _walk.Position;
-            _walk = DronePhysics.WalkStep(_walk, fwd, strafe, 0, 0, h, WorldRadius);
+            _walk = DronePhysics.WalkStep(_walk, fwd, strafe, 0, 0, dt, WorldRadius);
             CheckRings(prev, _walk.Position);
         }
     }
