@@ -9,7 +9,7 @@ namespace DordaRia.Sections;
 /// </summary>
 public sealed class StudioControl : UserControl, ISectionLifecycle
 {
-    private static readonly string[] Kinds = { "fade", "dip", "wipe", "slide", "zoom", "blur", "whip", "barrel", "planet" };
+    private static readonly string[] TransitionKinds = { "fade", "dip", "wipe", "slide", "zoom", "blur", "whip", "barrel", "planet" };
     private static readonly (string Text, int W, int H)[] Sizes =
         { ("3840 × 2160", 3840, 2160), ("1920 × 1080", 1920, 1080), ("1280 × 720", 1280, 720), ("640 × 360", 640, 360) };
 
@@ -78,14 +78,14 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
             cy = Field(c, cy, "Out (s)", _out = Num(0, 36000, 2));
             cy = Field(c, cy, "Speed", _speed = Num(0.25m, 4, 2));
             _speed.Value = 1;
-            cy = Field(c, cy, "Transition", _trKind = Combo(Kinds));
+            cy = Field(c, cy, "Transition", _trKind = Combo(TransitionKinds));
             cy = Field(c, cy, "Transition (s)", _trSec = Num(0, 10, 2));
             Theme.Tip(_tips, _out, "0 = to the end of the source.");
             _in.ValueChanged += (_, _) => Edit(c => c.InSec = (double)_in.Value);
             _out.ValueChanged += (_, _) => Edit(c => c.OutSec = (double)_out.Value);
             _speed.ValueChanged += (_, _) => Edit(c => c.Speed = (double)_speed.Value);
             _trSec.ValueChanged += (_, _) => Edit(c => c.TransitionSec = (double)_trSec.Value);
-            _trKind.SelectedIndexChanged += (_, _) => Edit(c => c.Transition = Kinds[Math.Max(0, _trKind.SelectedIndex)]);
+            _trKind.SelectedIndexChanged += (_, _) => Edit(c => c.Transition = TransitionKinds[Math.Max(0, _trKind.SelectedIndex)]);
             return cy;
         });
         y = Card(side, "Camera keyframes (360 clips)", y, (c, cy) =>
@@ -268,7 +268,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
         if (c != null)
         {
             _in.Value = (decimal)c.InSec; _out.Value = (decimal)c.OutSec; _speed.Value = (decimal)Math.Clamp(c.Speed, 0.25, 4.0);
-            _trSec.Value = (decimal)Math.Clamp(c.TransitionSec, 0, 10); _trKind.SelectedIndex = Math.Max(0, Array.IndexOf(Kinds, c.Transition));
+            _trSec.Value = (decimal)Math.Clamp(c.TransitionSec, 0, 10); _trKind.SelectedIndex = Math.Max(0, Array.IndexOf(TransitionKinds, c.Transition));
         }
         _loading = false;
         foreach (Control k in _camera.Controls) k.Enabled = c?.Is360Source == true;
@@ -464,7 +464,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
         var ct = _cts.Token;
         _render.Enabled = false; _cancel.Enabled = true; _bar.Fraction = 0;
         string work = Path.Combine(ToolPaths.TempDir, "studio-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        string P(string name) => Path.Combine(work, name);
+        string WorkFile(string name) => Path.Combine(work, name);
         try
         {
             Directory.CreateDirectory(work);
@@ -478,15 +478,15 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
             {
                 var c = pr.Clips[i];
                 double dur = StudioProject.ClipOutDuration(c);
-                string pre = P($"c{i}_pre.mp4"), vid = P($"c{i}.mp4"), aud = P($"c{i}.m4a");
+                string pre = WorkFile($"c{i}_pre.mp4"), vid = WorkFile($"c{i}.mp4"), aud = WorkFile($"c{i}.m4a");
                 jobs.Add((StudioRenderer.BuildClipPrepassArgs(c.Source, pre, c, false), dur, pre));
                 if (c.Is360Source)
                 {
                     var slices = KeyframeReframe.BuildPlan(StudioRenderer.ClipKeys(c, dur), dur);
-                    var files = slices.Select(s => P($"c{i}_s{s.Index}.mp4")).ToList();
+                    var files = slices.Select(s => WorkFile($"c{i}_s{s.Index}.mp4")).ToList();
                     jobs.AddRange(slices.Select(s => (StudioRenderer.BuildCameraSliceArgs(pre, files[s.Index], s, w, h, false), s.DurSec, files[s.Index])));
-                    StudioRenderer.WriteConcatList(P($"c{i}.txt"), files);
-                    jobs.Add((StudioRenderer.BuildSliceConcatArgs(P($"c{i}.txt"), vid), dur, vid));
+                    StudioRenderer.WriteConcatList(WorkFile($"c{i}.txt"), files);
+                    jobs.Add((StudioRenderer.BuildSliceConcatArgs(WorkFile($"c{i}.txt"), vid), dur, vid));
                 }
                 else
                     jobs.Add(($"-hide_banner -y -i \"{pre}\" -vf \"{Fit(w, h)}\" -an {ToolRecipes.VideoEncArgs(VideoCodec.H264, false, 19)} -progress pipe:1 -nostats \"{vid}\"", dur, vid));
@@ -495,7 +495,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
                     : StudioRenderer.BuildSilenceArgs(aud, dur), dur, aud));
                 videos.Add(vid); audios.Add(aud); durs.Add(dur);
             }
-            var titles = pr.Titles.Select((t, k) => (file: DrawTitle(t, w, h, P($"title{k}.png")), start: t.StartSec, end: t.EndSec)).ToList();
+            var titles = pr.Titles.Select((t, k) => (file: DrawTitle(t, w, h, WorkFile($"title{k}.png")), start: t.StartSec, end: t.EndSec)).ToList();
             jobs.Add((StudioRenderer.BuildAssemblyArgs(videos, durs, audios, pr.Clips.Take(pr.Clips.Count - 1).Select(c => c.TransitionSec).ToList(),
                 pr.Clips.Select(c => c.Transition).ToList(), titles, pr.MusicFile, pr.MusicVolume, total, VideoCodec.H264, false, w, h, output), total, output));
 
