@@ -33,8 +33,8 @@ namespace DordaRia.Sections.FilmCraft
         public string Exec(string command, object? paramsObj)
         {
             ThrowIfDisposed();
-            var pj = FilmCraftJson.Encode(paramsObj ?? new { });
-            var p = FilmCraftNative.fc_exec(_session.DangerousGetHandle(), command, pj);
+            var paramsJson = FilmCraftJson.Encode(paramsObj ?? new { });
+            var p = FilmCraftNative.fc_exec(_session.DangerousGetHandle(), command, paramsJson);
             return FilmCraftNative.PtrToStringAndFree(p);
         }
 
