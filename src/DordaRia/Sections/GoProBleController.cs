@@ -294,8 +294,7 @@ namespace DordaRia.Sections
                 await EnableNotificationsAsync(_chQueryResponse, ct).ConfigureAwait(false);
 
                 // The handshake the camera expects before it'll accept real commands.
-                byte[] pairingComplete = GoProBleProtocol.BuildPairingComplete("DordaRia");
-                await WriteAndWaitResponseAsync(_chCommand, GoProBleUuids.CommandResponse, pairingComplete, m => m.Length >= 2 && m[0] == GoProBleProtocol.FeatureWirelessManagement, ct).ConfigureAwait(false);
+                await WriteAndWaitResponseAsync(_chCommand, GoProBleUuids.CommandResponse, GoProBleProtocol.BuildPairingComplete("DordaRia"), m => m.Length >= 2 && m[0] == GoProBleProtocol.FeatureWirelessManagement, ct).ConfigureAwait(false);
 
                 ConnectedDeviceName = string.IsNullOrWhiteSpace(deviceName) ? device.Name : deviceName;
                 IsConnected = true;
@@ -515,8 +514,7 @@ namespace DordaRia.Sections
                 throw new GoProBleException(GoProBleError.NotConnected, "Not connected to a camera.", null);
             }
 
-            var queryMessage = GoProBleProtocol.BuildStatusQuery(new byte[] { GoProBleProtocol.StatusEncoding, GoProBleProtocol.StatusBatteryPercent, GoProBleProtocol.StatusSdCardRemaining, GoProBleProtocol.StatusRemainingVideoTime, GoProBleProtocol.StatusFlatMode });
-            var rawResponse = await WriteAndWaitResponseAsync(chQuery, GoProBleUuids.QueryResponse, queryMessage, m => m.Length >= 2 && m[0] == GoProBleProtocol.QueryGetStatusValue, ct).ConfigureAwait(false);
+            var rawResponse = await WriteAndWaitResponseAsync(chQuery, GoProBleUuids.QueryResponse, GoProBleProtocol.BuildStatusQuery(new byte[] { GoProBleProtocol.StatusEncoding, GoProBleProtocol.StatusBatteryPercent, GoProBleProtocol.StatusSdCardRemaining, GoProBleProtocol.StatusRemainingVideoTime, GoProBleProtocol.StatusFlatMode }), m => m.Length >= 2 && m[0] == GoProBleProtocol.QueryGetStatusValue, ct).ConfigureAwait(false);
 
             if (!GoProBleProtocol.TryParseQueryResponse(rawResponse, out _, out var status, out var parameters) || status != GoProCommandStatus.Success)
             {
