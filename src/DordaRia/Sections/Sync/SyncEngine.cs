@@ -119,13 +119,13 @@ public static class SyncEngine
         // File.Exists is false for a *directory*, so a folder already sitting on the plain name
         // ("name.jpg" made a folder earlier) would slip through as "free" and then poison the
         // candidate every run after. Treat a non-file path as occupied and move on.
-        static bool ExistsAsFile(string p) { try { return File.Exists(p) && !Directory.Exists(p); } catch { return false; } }
+        static bool Occupied(string p) { try { return File.Exists(p) || Directory.Exists(p); } catch { return false; } }
 
         Directory.CreateDirectory(destDir);
         var candidate = Path.Combine(destDir, fileName);
-        if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
+        if (!Occupied(candidate)) { isDuplicate = false; return candidate; }
 
-        if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+        if (File.Exists(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
         {
             isDuplicate = true;
             return candidate; // same bytes already backed up (e.g. re-picking the same source folder)
@@ -136,8 +136,8 @@ public static class SyncEngine
         for (int i = 2; ; i++)
         {
             candidate = Path.Combine(destDir, $"{stem} ({i}){ext}");
-            if (!ExistsAsFile(candidate)) { isDuplicate = false; return candidate; }
-            if (string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
+            if (!Occupied(candidate)) { isDuplicate = false; return candidate; }
+            if (File.Exists(candidate) && string.Equals(ComputeSha256(candidate), srcHash, StringComparison.OrdinalIgnoreCase))
             {
                 isDuplicate = true;
                 return candidate;
