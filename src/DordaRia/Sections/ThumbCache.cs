@@ -31,12 +31,12 @@ public static class ThumbCache
         var key = KeyFor(info);
         var cacheDir = Path.Combine(LibraryStore.AppDataDir, "thumbs");
         var target = Path.Combine(cacheDir, key);
-        if (File.Exists(target)) return Task.FromResult(target);
 
         lock (Gate)
         {
-            if (File.Exists(target)) return Task.FromResult(target);
+            // In flight comes first: ffmpeg creates the target before it has finished writing it.
             if (InFlight.TryGetValue(key, out var existing)) return existing;
+            if (File.Exists(target)) return Task.FromResult(target);
             var task = GenerateAsync(ffmpeg, mediaPath, target, key, ct);
             if (!task.IsCompleted) InFlight[key] = task;   // one that ended already has run its finally
             return task;
