@@ -35,7 +35,9 @@ public static class ThumbCache
         lock (Gate)
         {
             // In flight comes first: ffmpeg creates the target before it has finished writing it.
-            if (InFlight.TryGetValue(key, out var existing)) return existing;
+            // That run has its first caller's token; when that caller cancels, this one asks again.
+            if (InFlight.TryGetValue(key, out var existing))
+                return existing.ContinueWith(t => t.IsCanceled && !ct.IsCancellationRequested ? GetAsync(ffmpeg, mediaPath, ct) : t, TaskScheduler.Default).Unwrap();
             if (File.Exists(target)) return Task.FromResult(target);
             var task = GenerateAsync(ffmpeg, mediaPath, target, key, ct);
             if (!task.IsCompleted) InFlight[key] = task;   // one that ended already has run its finally
