@@ -43,7 +43,7 @@ public static class AiMetaStore
     private static Dictionary<string, FileMeta> Load()
     {
         try { if (File.Exists(StorePath)) return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, FileMeta>>(File.ReadAllText(StorePath)) ?? new(); }
-        catch { }
+        catch { try { File.Copy(StorePath, StorePath + ".bad", overwrite: true); } catch { } }   // kept aside: the next save starts the store afresh
         return new();
     }
 
