@@ -83,6 +83,6 @@ public static class AiMetaStore
     public static List<string> FilesWithRating(IEnumerable<string> paths, int minStars)
     {
         var cache = Cache;
-        return paths.Where(p => cache.TryGetValue(KeyFor(p), out var m) && m.Rating >= minStars).ToList();
+        lock (Gate) return paths.Where(p => cache.TryGetValue(KeyFor(p), out var m) && m.Rating >= minStars).ToList();
     }
 }
