@@ -221,11 +221,12 @@ public static class Converter
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(90));
             try { await proc.WaitForExitAsync(timeoutCts.Token); }
-            catch (OperationCanceledException) { try { proc.Kill(true); } catch { } return (false, "probe timed out after 90s"); }
+            catch (OperationCanceledException) { try { proc.Kill(true); } catch { } ct.ThrowIfCancellationRequested(); return (false, "probe timed out after 90s"); }
             string stderr = "";
             try { stderr = await stderrTask; } catch { }
             return (proc.ExitCode == 0, stderr);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) { return (false, ex.Message); }
     }
 
