@@ -296,7 +296,7 @@ public static class Converter
     /// <item><see cref="EncoderMode.Nvenc"/> → require NVENC; false if the probe fails.</item>
     /// <item><see cref="EncoderMode.Auto"/> → try NVENC first, fall back to CPU.</item>
     /// </list>
-    /// Any probe error yields false.
+    /// Any probe error yields false; a cancellation is thrown.
     /// </summary>
     public static async Task<bool> ResolveUseNvencAsync(string ffmpeg, ConvertOptions opt, IProgress<string>? log, CancellationToken ct)
     {
@@ -319,6 +319,10 @@ public static class Converter
             if (ok) { log?.Report("NVENC available — encoding on the GPU."); NotifyGpu("NVENC ready"); }
             else log?.Report("NVENC not available — using the CPU encoder.");
             return ok;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch
         {
