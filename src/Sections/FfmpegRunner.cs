@@ -94,6 +94,7 @@ public static class FfmpegRunner
             CreateNoWindow = true
         };
         using var proc = Process.Start(psi)!;
+        using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
         var stderr = await proc.StandardError.ReadToEndAsync(ct);
         await proc.WaitForExitAsync(ct);
         if (proc.ExitCode != 0)
