@@ -309,7 +309,11 @@ public sealed class QuestShareServer : IDisposable
                         "-y", thumbPath
                     }
                 });
-                process?.WaitForExit(30000);
+                if (process != null && !process.WaitForExit(30000))
+                {
+                    try { process.Kill(); process.WaitForExit(); File.Delete(thumbPath); } catch { }
+                    return false;
+                }
                 return process?.ExitCode == 0 && File.Exists(thumbPath);
             }
             catch
