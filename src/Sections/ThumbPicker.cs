@@ -78,8 +78,18 @@ public static class ThumbPicker
             CreateNoWindow = true,
         };
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Could not start ffmpeg.");
-        string err = await p.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);
-        await p.WaitForExitAsync(ct).ConfigureAwait(false);
+        string err;
+        try
+        {
+            err = await p.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);
+            await p.WaitForExitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            try { p.Kill(); p.WaitForExit(); } catch { }
+            try { Directory.Delete(dir, recursive: true); } catch { }
+            throw;
+        }
         if (p.ExitCode != 0)
             throw new InvalidOperationException("Could not extract preview frames: " + err.Trim());
 
