@@ -141,6 +141,7 @@ public static class ThumbPicker
         double[] stamps = FilmstripTimestamps(duration, count);
         string[] frames = await ExtractFilmstripAsync(ffmpegPath, videoPath, stamps, 320, 180, ct)
             .ConfigureAwait(true);
+        try { if (ct.IsCancellationRequested) Directory.Delete(Path.GetDirectoryName(frames[0])!, recursive: true); } catch { }
         ct.ThrowIfCancellationRequested();
 
         int picked;
