@@ -65,7 +65,7 @@ public sealed partial class UtilitiesControl : UserControl
     private async Task<ProbeInfo> ProbeOrThrow(string ffmpeg, string input, CancellationToken ct)
     {
         try { return await Converter.ProbeAsync(ffmpeg, input, ct); }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         { throw new InvalidOperationException($"Couldn't read \"{Path.GetFileName(input)}\" — is it a video file? ({ex.Message})"); }
     }
 
