@@ -31,12 +31,14 @@ public static class ThumbCache
         var key = KeyFor(info);
         var cacheDir = Path.Combine(LibraryStore.AppDataDir, "thumbs");
         var target = Path.Combine(cacheDir, key);
-        if (File.Exists(target)) return Task.FromResult(target);
 
         lock (Gate)
         {
+            // In flight comes first: ffmpeg creates the target before it has finished writing it.
+            // That run has its first caller's token; when that caller cancels, this one asks again.
+            if (InFlight.TryGetValue(key, out var existing))
+                return existing.ContinueWith(t => t.IsCanceled && !ct.IsCancellationRequested ? GetAsync(ffmpeg, mediaPath, ct) : t, TaskScheduler.Default).Unwrap();
             if (File.Exists(target)) return Task.FromResult(target);
-            if (InFlight.TryGetValue(key, out var existing)) return existing;
             var task = GenerateAsync(ffmpeg, mediaPath, target, key, ct);
             if (!task.IsCompleted) InFlight[key] = task;   // one that ended already has run its finally
             return task;
