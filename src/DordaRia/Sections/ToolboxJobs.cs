@@ -131,6 +131,7 @@ public static class ToolboxJobs
 	/// <summary>Change playback length by altering PTS + atempo (audio kept, stretched).</summary>
 	public static string RetimeArgs(string input, double srcDurSec, double targetSec, string output)
 	{
+		if (srcDurSec <= 0) throw new ArgumentException("Enter the clip's source length in seconds.");
 		double ratio = srcDurSec / Math.Max(0.1, targetSec);   // >1 speeds up
 		var atempo = new List<string>();
 		double r = ratio;
