@@ -65,6 +65,7 @@ public sealed partial class UtilitiesControl : UserControl
     private async Task<ProbeInfo> ProbeOrThrow(string ffmpeg, string input, CancellationToken ct)
     {
         try { return await Converter.ProbeAsync(ffmpeg, input, ct); }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         { throw new InvalidOperationException($"Couldn't read \"{Path.GetFileName(input)}\" — is it a video file? ({ex.Message})"); }
     }
