@@ -388,7 +388,8 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
                 if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
                 await CaptureLinesAsync(ffprobe, ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
-                var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(0).First();
+                var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(-1).First();
+                if (gpmd < 0) throw new InvalidOperationException("No GoPro telemetry (gpmd) stream in this file.");
                 await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, gpmd, output), 30, prog, log, ct, output);
                 var info = new FileInfo(output);
                 log.Report($"Telemetry: {info.Length / 1024} KB extracted → {Path.GetFileName(output)}");
