@@ -283,16 +283,17 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("Pick a folder first.");
                 var files = Directory.GetFiles(dir).Where(WatchFolderService.IsMedia).OrderBy(f => f).ToList();
                 var counter = 1;
+                var renamed = 0;
                 foreach (var f in files)
                 {
                     ct.ThrowIfCancellationRequested();
                     var name = ToolboxJobs.ApplyRenamePattern(g[1](), f, File.GetCreationTime(f), counter++);
                     var dest = Path.Combine(dir, name);
                     if (!string.Equals(f, dest, StringComparison.OrdinalIgnoreCase) && !File.Exists(dest))
-                        File.Move(f, dest);
+                    { File.Move(f, dest); renamed++; }
                     prog.Report((double)(counter - 1) / files.Count);
                 }
-                log.Report($"Renamed {files.Count} files.");
+                log.Report(renamed == files.Count ? $"Renamed {files.Count} files." : $"Renamed {renamed} of {files.Count} files — {files.Count - renamed} skipped, the new name already exists.");
                 await Task.CompletedTask;
             });
 
