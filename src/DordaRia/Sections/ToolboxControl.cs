@@ -17,6 +17,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
 {
     readonly FlowLayoutPanel _cards = new();
     readonly WatchFolderService _watcher = new();
+    Action<IReadOnlyList<string>>? _watchSink;
     CancellationTokenSource? _cts;
     sealed class CardCtx
     {
@@ -324,7 +325,9 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var dir = g[0]();
                 if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("Pick a folder first.");
                 if (_watcher.Running) _watcher.Stop();
-                _watcher.FilesArrived += files => log.Report($"👁 {files.Count} new file(s): {string.Join(", ", files.Select(Path.GetFileName))} — added to Library roots on next scan.");
+                _watcher.FilesArrived -= _watchSink;   // one sink: the latest run's
+                _watchSink = files => log.Report($"👁 {files.Count} new file(s): {string.Join(", ", files.Select(Path.GetFileName))} — added to Library roots on next scan.");
+                _watcher.FilesArrived += _watchSink;
                 _watcher.Start(dir);
                 log.Report("Watching " + dir + " — drop footage in and it will be noticed.");
                 await Task.CompletedTask;
