@@ -20,6 +20,8 @@ public sealed class WatchFolderService : IDisposable
 	public string? Folder { get; private set; }
 	public bool Running => _watcher != null;
 
+	public WatchFolderService() => _debounce.Elapsed += (_, _) => Flush();
+
 	public void Start(string folder)
 	{
 		Stop();
@@ -33,7 +35,6 @@ public sealed class WatchFolderService : IDisposable
 		};
 		_watcher.Created += OnCreated;
 		_watcher.Changed += OnChanged;
-		_debounce.Elapsed += (_, _) => Flush();
 	}
 
 	void OnCreated(object s, FileSystemEventArgs e)
@@ -66,6 +67,8 @@ public sealed class WatchFolderService : IDisposable
 	{
 		_watcher?.Dispose();
 		_watcher = null;
+		_debounce.Stop();
+		lock (_gate) _pending.Clear();   // the old folder's unsettled files are not reported
 		Folder = null;
 	}
 
