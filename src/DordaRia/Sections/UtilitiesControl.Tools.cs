@@ -547,7 +547,7 @@ public sealed partial class UtilitiesControl : UserControl
             }
             return;
         }
-        var root = _driveBox.SelectedItem.ToString()!.Split(' ')[0];
+        var root = _driveBox.SelectedItem.ToString()!.Split(new[] { "  (" }, StringSplitOptions.None)[0];
         run.Enabled = false;
         _sdResult.ForeColor = DordaRia.Controls.Theme.TextDim;
         _sdResult.Text = "Writing 256 MB… please wait.";
