@@ -113,7 +113,8 @@ public static class ToolboxJobs
 			if (line.EndsWith("Summary:", StringComparison.Ordinal)) { inSummary = true; continue; }
 			if (!inSummary || string.IsNullOrWhiteSpace(line)) continue;
 			int colon = line.IndexOf(':');
-			if (colon > 0 && colon < line.Length - 1) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
+			// a key met again (the range's Threshold) keeps its first, integrated value
+			if (colon > 0 && colon < line.Length - 1 && !result.ContainsKey(line[..colon].Trim())) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
 		}
 		return result;
 	}
