@@ -238,7 +238,7 @@ public sealed partial class UtilitiesControl : UserControl
                         probe.DetectedFormat, probe.VideoStreams,
                         probe.Width, probe.Height),
                     plan[i].DurSec,
-                    Slice(prog, 0.0, 0.80 * (i + 1) / plan.Count), log, ct, outputToDelete: sf);
+                    Slice(prog, 0.80 * i / plan.Count, 0.80 * (i + 1) / plan.Count), log, ct, outputToDelete: sf);
                 slices.Add((plan[i], sf));
             }
 
