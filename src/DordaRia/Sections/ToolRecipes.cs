@@ -659,7 +659,9 @@ namespace DordaRia.Sections
                         ? (pre.Codec, pre.W, pre.H)
                         : (pre.Codec, probe.Width, probe.Height);
                 case ToolId.Enhance:
-                    return (p.Codec, probe.Width, p.EnhanceHeight > 0 ? p.EnhanceHeight : probe.Height);
+                    return p.EnhanceHeight > 0   // scale=-2:H keeps the aspect, width rounded to even
+                        ? (p.Codec, (int)Math.Round(probe.Width * (double)p.EnhanceHeight / probe.Height / 2, MidpointRounding.AwayFromZero) * 2, p.EnhanceHeight)
+                        : (p.Codec, probe.Width, probe.Height);
                 case ToolId.Merge:
                     return (p.Codec, p.MergeWidth, p.MergeHeight);
                 case ToolId.GpsOverlay:
