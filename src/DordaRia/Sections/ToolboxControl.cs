@@ -17,6 +17,7 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
 {
     readonly FlowLayoutPanel _cards = new();
     readonly WatchFolderService _watcher = new();
+    Action<IReadOnlyList<string>>? _watchSink;
     CancellationTokenSource? _cts;
     sealed class CardCtx
     {
@@ -283,16 +284,17 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("Pick a folder first.");
                 var files = Directory.GetFiles(dir).Where(WatchFolderService.IsMedia).OrderBy(f => f).ToList();
                 var counter = 1;
+                var renamed = 0;
                 foreach (var f in files)
                 {
                     ct.ThrowIfCancellationRequested();
                     var name = ToolboxJobs.ApplyRenamePattern(g[1](), f, File.GetCreationTime(f), counter++);
                     var dest = Path.Combine(dir, name);
                     if (!string.Equals(f, dest, StringComparison.OrdinalIgnoreCase) && !File.Exists(dest))
-                        File.Move(f, dest);
+                    { File.Move(f, dest); renamed++; }
                     prog.Report((double)(counter - 1) / files.Count);
                 }
-                log.Report($"Renamed {files.Count} files.");
+                log.Report(renamed == files.Count ? $"Renamed {files.Count} files." : $"Renamed {renamed} of {files.Count} files — {files.Count - renamed} skipped, the new name already exists.");
                 await Task.CompletedTask;
             });
 
@@ -323,7 +325,9 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var dir = g[0]();
                 if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("Pick a folder first.");
                 if (_watcher.Running) _watcher.Stop();
-                _watcher.FilesArrived += files => log.Report($"👁 {files.Count} new file(s): {string.Join(", ", files.Select(Path.GetFileName))} — added to Library roots on next scan.");
+                _watcher.FilesArrived -= _watchSink;   // one sink: the latest run's
+                _watchSink = files => log.Report($"👁 {files.Count} new file(s): {string.Join(", ", files.Select(Path.GetFileName))} — added to Library roots on next scan.");
+                _watcher.FilesArrived += _watchSink;
                 _watcher.Start(dir);
                 log.Report("Watching " + dir + " — drop footage in and it will be noticed.");
                 await Task.CompletedTask;
@@ -388,7 +392,8 @@ public sealed class ToolboxControl : UserControl, ISectionLifecycle
                 var ffprobe = Path.Combine(Path.GetDirectoryName(ffmpeg) ?? "", "ffprobe" + Path.GetExtension(ffmpeg));
                 if (!File.Exists(ffprobe)) ffprobe = "ffprobe"; // try PATH
                 await CaptureLinesAsync(ffprobe, ToolboxJobs.TelemetryProbeArgs(input), new Progress<string>(streams.Add), ct);
-                var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(0).First();
+                var gpmd = streams.Where(l => l.EndsWith("codec_tag_string=\"gpmd\"")).Select(l => int.Parse(l.Split('.')[2])).DefaultIfEmpty(-1).First();
+                if (gpmd < 0) throw new InvalidOperationException("No GoPro telemetry (gpmd) stream in this file.");
                 await FfmpegRunner.RunAsync(ffmpeg, ToolboxJobs.TelemetryExtractArgs(input, gpmd, output), 30, prog, log, ct, output);
                 var info = new FileInfo(output);
                 log.Report($"Telemetry: {info.Length / 1024} KB extracted → {Path.GetFileName(output)}");

@@ -113,7 +113,8 @@ public static class ToolboxJobs
 			if (line.EndsWith("Summary:", StringComparison.Ordinal)) { inSummary = true; continue; }
 			if (!inSummary || string.IsNullOrWhiteSpace(line)) continue;
 			int colon = line.IndexOf(':');
-			if (colon > 0 && colon < line.Length - 1) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
+			// a key met again (the range's Threshold) keeps its first, integrated value
+			if (colon > 0 && colon < line.Length - 1 && !result.ContainsKey(line[..colon].Trim())) result[line[..colon].Trim()] = line[(colon + 1)..].Trim();
 		}
 		return result;
 	}
@@ -131,6 +132,7 @@ public static class ToolboxJobs
 	/// <summary>Change playback length by altering PTS + atempo (audio kept, stretched).</summary>
 	public static string RetimeArgs(string input, double srcDurSec, double targetSec, string output)
 	{
+		if (srcDurSec <= 0) throw new ArgumentException("Enter the clip's source length in seconds.");
 		double ratio = srcDurSec / Math.Max(0.1, targetSec);   // >1 speeds up
 		var atempo = new List<string>();
 		double r = ratio;

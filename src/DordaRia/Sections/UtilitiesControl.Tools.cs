@@ -238,7 +238,7 @@ public sealed partial class UtilitiesControl : UserControl
                         probe.DetectedFormat, probe.VideoStreams,
                         probe.Width, probe.Height),
                     plan[i].DurSec,
-                    Slice(prog, 0.0, 0.80 * (i + 1) / plan.Count), log, ct, outputToDelete: sf);
+                    Slice(prog, 0.80 * i / plan.Count, 0.80 * (i + 1) / plan.Count), log, ct, outputToDelete: sf);
                 slices.Add((plan[i], sf));
             }
 
@@ -547,7 +547,7 @@ public sealed partial class UtilitiesControl : UserControl
             }
             return;
         }
-        var root = _driveBox.SelectedItem.ToString()!.Split(' ')[0];
+        var root = _driveBox.SelectedItem.ToString()!.Split(new[] { "  (" }, StringSplitOptions.None)[0];
         run.Enabled = false;
         _sdResult.ForeColor = DordaRia.Controls.Theme.TextDim;
         _sdResult.Text = "Writing 256 MB… please wait.";
