@@ -262,10 +262,12 @@ public static class StudioRenderer
         // video: xfade each clip into the next at (running duration − transition) offsets
         string prev = "0:v";
         double running = clipDurations[0];
+        var fades = new List<double>();   // the crossfades the video uses, for the audio to match
         for (int i = 1; i < clipVideos.Count; i++)
         {
             double tr = i - 1 < transitions.Count ? Math.Max(0, transitions[i - 1]) : 0;
             tr = Math.Min(tr, Math.Min(running, clipDurations[i]) / 2.0);
+            fades.Add(tr);
             if (tr > 0.01)
             {
                 double offset = running - tr;
@@ -296,7 +298,7 @@ public static class StudioRenderer
         string aprev = $"{clipVideos.Count}:a";
         for (int i = 1; i < clipAudios.Count; i++)
         {
-            double tr = i - 1 < transitions.Count ? Math.Max(0, transitions[i - 1]) : 0;
+            double tr = i - 1 < fades.Count ? fades[i - 1] : 0;
             if (tr > 0.01)
             {
                 chain.Append($"[{aprev}][{clipVideos.Count + i}:a]acrossfade=d={F(tr)}[a{i}];");
