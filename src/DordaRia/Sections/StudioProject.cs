@@ -266,7 +266,7 @@ public static class StudioRenderer
         for (int i = 1; i < clipVideos.Count; i++)
         {
             double tr = i - 1 < transitions.Count ? Math.Max(0, transitions[i - 1]) : 0;
-            tr = Math.Min(tr, Math.Min(running, clipDurations[i]) / 2.0);
+            tr = Math.Min(tr, Math.Min(clipDurations[i - 1], clipDurations[i]) / 2.0);
             fades.Add(tr);
             if (tr > 0.01)
             {
