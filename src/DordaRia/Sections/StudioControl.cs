@@ -405,7 +405,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
     public async Task LoadProjectAsync(string path)
     {
         StudioProject pr;
-        try { pr = StudioProject.Load(path); }
+        try { pr = StudioProject.Load(path); await ToolPaths.EnsureFfmpegAsync(new Progress<string>(Log), default); }   // unprobed, every clip would drop
         catch (Exception ex) { Status("Could not open the project: " + ex.Message); return; }
         foreach (var c in pr.Clips) c.Source = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, c.Source);
         int count = pr.Clips.Count;
