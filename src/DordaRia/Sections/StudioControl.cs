@@ -529,7 +529,7 @@ public sealed class StudioControl : UserControl, ISectionLifecycle
         using var font = new Font(FontFamily.GenericSansSerif, Math.Max(6f, t.FontSize * h / 1080f), FontStyle.Bold, GraphicsUnit.Pixel);
         using var shadow = new SolidBrush(Color.FromArgb(160, 0, 0, 0));
         using var brush = new SolidBrush(ColorTranslator.FromHtml(t.Color));
-        var fmt = new StringFormat { Alignment = StringAlignment.Center,
+        using var fmt = new StringFormat { Alignment = StringAlignment.Center,
             LineAlignment = t.Position == "top" ? StringAlignment.Near : t.Position == "center" ? StringAlignment.Center : StringAlignment.Far };
         var box = new RectangleF(0, h * 0.06f, w, h * 0.88f);
         g.DrawString(t.Text, font, shadow, new RectangleF(box.X + h / 200f + 1, box.Y + h / 200f + 1, box.Width, box.Height), fmt);
