@@ -18,7 +18,7 @@ public sealed class MonitorView : UserControl
     {
         DoubleBuffered = true;
         BackColor = Color.Black;
-        ThemeManager.Changed += () => Invalidate();
+        ThemeManager.Changed += Invalidate;
     }
 
     /// <summary>Display RGBA8 pixels of size w×h.</summary>
@@ -95,7 +95,7 @@ public sealed class MonitorView : UserControl
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _frame?.Dispose();
+        if (disposing) { _frame?.Dispose(); ThemeManager.Changed -= Invalidate; }
         base.Dispose(disposing);
     }
 }
