@@ -62,7 +62,9 @@ public sealed class TimelineView : UserControl
         BackColor = Color.Transparent;
         _hscroll.Scroll += (_, _) => { _viewStartSec = _hscroll.Value / 10.0; Invalidate(); };
         Controls.Add(_hscroll);
-        ThemeManager.Changed += () => Invalidate(true);
+        Action themed = () => Invalidate(true);
+        ThemeManager.Changed += themed;
+        Disposed += (_, _) => ThemeManager.Changed -= themed;
         MouseWheel += OnWheel;
     }
 
