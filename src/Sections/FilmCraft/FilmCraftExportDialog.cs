@@ -97,7 +97,9 @@ namespace DordaRia.Sections.FilmCraft
             Controls.Add(layout);
 
             _poll.Tick += (_, __) => PollExport();
-            ThemeManager.Changed += () => BackColor = Theme.Bg;
+            Action themed = () => BackColor = Theme.Bg;
+            ThemeManager.Changed += themed;
+            Disposed += (_, __) => ThemeManager.Changed -= themed;
         }
 
         string FormatCode() => _format.SelectedIndex switch
