@@ -106,23 +106,26 @@ public sealed class TimelineView : UserControl
 
         if (_seq is null)
         {
-            TextRenderer.DrawText(g, "No sequence — create or open one to start editing.", Theme.Ui(11),
+            using var hint = Theme.Ui(11);
+            TextRenderer.DrawText(g, "No sequence — create or open one to start editing.", hint,
                 new Rectangle(HeaderW + 16, 56, w - HeaderW - 32, 40), Theme.TextFaint, TextFormatFlags.WordBreak);
             return;
         }
 
         // Ruler
-        g.FillRectangle(new SolidBrush(Theme.Bg2), 0, 0, w, RulerH);
+        using (var ruler = new SolidBrush(Theme.Bg2)) g.FillRectangle(ruler, 0, 0, w, RulerH);
         double step = PickStep();
         double first = Math.Ceiling(_viewStartSec / step) * step;
         using var tickPen = new Pen(Theme.BorderLight);
+        using var tickFont = Theme.Ui(8);
+        using var tickText = new SolidBrush(Theme.TextDim);
         for (double s = first; s < _viewStartSec + ViewSeconds + step; s += step)
         {
             float x = XOf(s);
             g.DrawLine(tickPen, x, RulerH - 8, x, RulerH);
             var tc = Timecode(s);
-            var sz = g.MeasureString(tc, Theme.Ui(8));
-            g.DrawString(tc, Theme.Ui(8), new SolidBrush(Theme.TextDim), x + 3, RulerH - 8 - sz.Height);
+            var sz = g.MeasureString(tc, tickFont);
+            g.DrawString(tc, tickFont, tickText, x + 3, RulerH - 8 - sz.Height);
         }
 
         // Tracks
@@ -130,13 +133,13 @@ public sealed class TimelineView : UserControl
         {
             int y = TrackTop(t);
             int th = TrackHeight(t);
-            g.FillRectangle(new SolidBrush(t.IsVideo ? Theme.Bg : Theme.Bg2), HeaderW, y, w - HeaderW, th);
-            g.FillRectangle(new SolidBrush(Theme.Panel), 0, y, HeaderW, th);
-            g.DrawRectangle(new Pen(Theme.Border), 0, y, HeaderW - 1, th - 1);
+            using (var lane = new SolidBrush(t.IsVideo ? Theme.Bg : Theme.Bg2)) g.FillRectangle(lane, HeaderW, y, w - HeaderW, th);
+            using (var head = new SolidBrush(Theme.Panel)) g.FillRectangle(head, 0, y, HeaderW, th);
+            using (var edge = new Pen(Theme.Border)) g.DrawRectangle(edge, 0, y, HeaderW - 1, th - 1);
             string glyph = t.IsVideo ? "🎬" : "🔊";
-            TextRenderer.DrawText(g, glyph + " " + t.Name, Theme.Ui(9, FontStyle.Bold), new Rectangle(6, y + 4, HeaderW - 10, 22), Theme.TextDim, TextFormatFlags.EndEllipsis);
+            using (var name = Theme.Ui(9, FontStyle.Bold)) TextRenderer.DrawText(g, glyph + " " + t.Name, name, new Rectangle(6, y + 4, HeaderW - 10, 22), Theme.TextDim, TextFormatFlags.EndEllipsis);
             if (t.Muted)
-                TextRenderer.DrawText(g, "muted", Theme.Ui(8), new Rectangle(6, y + 22, HeaderW - 10, 16), Theme.Warning);
+                using (var small = Theme.Ui(8)) TextRenderer.DrawText(g, "muted", small, new Rectangle(6, y + 22, HeaderW - 10, 16), Theme.Warning);
 
             foreach (var clip in t.Clips)
             {
@@ -147,10 +150,10 @@ public sealed class TimelineView : UserControl
                 var fill = sel ? Theme.AccentDim : (t.IsVideo ? Theme.Panel : Color.FromArgb(38, 42, 58));
                 using (var path = Theme.RoundedRect(rect, 5))
                 {
-                    g.FillPath(new SolidBrush(fill), path);
-                    g.DrawPath(new Pen(sel ? Theme.Accent : Theme.BorderLight), path);
+                    using (var body = new SolidBrush(fill)) g.FillPath(body, path);
+                    using (var outline = new Pen(sel ? Theme.Accent : Theme.BorderLight)) g.DrawPath(outline, path);
                     if (rect.Width > 26)
-                        TextRenderer.DrawText(g, clip.Name, Theme.Ui(9), new Rectangle(rect.X + 6, rect.Y + 4, rect.Width - 12, rect.Height - 8), sel ? Theme.Text : Theme.TextDim, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                        using (var label = Theme.Ui(9)) TextRenderer.DrawText(g, clip.Name, label, new Rectangle(rect.X + 6, rect.Y + 4, rect.Width - 12, rect.Height - 8), sel ? Theme.Text : Theme.TextDim, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 }
             }
         }
@@ -160,7 +163,7 @@ public sealed class TimelineView : UserControl
         {
             float x = XOf(m.Seconds);
             if (x < HeaderW || x > w) continue;
-            g.FillPolygon(new SolidBrush(Theme.Success), new[] { new PointF(x - 5, 2), new PointF(x + 5, 2), new PointF(x, 10) });
+            using (var flag = new SolidBrush(Theme.Success)) g.FillPolygon(flag, new[] { new PointF(x - 5, 2), new PointF(x + 5, 2), new PointF(x, 10) });
         }
 
         // Playhead
@@ -169,7 +172,7 @@ public sealed class TimelineView : UserControl
         {
             using var phPen = new Pen(Theme.Danger, 2f);
             g.DrawLine(phPen, px, 0, px, h);
-            g.FillPolygon(new SolidBrush(Theme.Danger), new[] { new PointF(px - 6, 0), new PointF(px + 6, 0), new PointF(px, 9) });
+            using (var head = new SolidBrush(Theme.Danger)) g.FillPolygon(head, new[] { new PointF(px - 6, 0), new PointF(px + 6, 0), new PointF(px, 9) });
         }
 
         // Roll-edit position guide between the two clips being dragged.
