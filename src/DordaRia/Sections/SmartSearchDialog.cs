@@ -396,7 +396,7 @@ namespace DordaRia.Sections
                 SetStatus($"Ready — {_index.Clips.Count} items indexed.{tip}", Theme.Success);
 
                 _ready = true;
-                _searchBtn.Enabled = _mode == DialogMode.Library;
+                try { BeginInvoke(() => _searchBtn.Enabled = _mode == DialogMode.Library); } catch { }
                 SetProgress(0);
                 HideState();   // prepared — drop the overlay so the result panels/buttons show
 
