@@ -61,7 +61,7 @@ main()
         foreach (var block in srt.Replace("\r\n", "\n").Split("\n\n", StringSplitOptions.RemoveEmptyEntries))
         {
             var lines = block.Split('\n');
-            if (lines.Length < 3) continue;
+            if (lines.Length < 2) continue;
             int ti = int.TryParse(lines[0].Trim(), out _) ? 1 : 0;
             if (ti >= lines.Length) continue;
             var parts = lines[ti].Split(new[] { "-->" }, StringSplitOptions.None);
