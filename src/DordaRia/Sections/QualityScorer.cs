@@ -70,7 +70,7 @@ public static class SceneSummary
         var seen = captions.Where(c => !string.IsNullOrWhiteSpace(c.Caption))
             .GroupBy(c => c.Caption.Trim().TrimEnd('.'), StringComparer.OrdinalIgnoreCase)
             .Select(g => (Text: g.Key, Dur: g.Sum(c => c.DurSec))).ToList();
-        string len = durSec >= 60 ? $"{(int)(durSec / 60)} min {durSec % 60:0} s" : $"{durSec:0} s";
+        string len = durSec >= 60 ? $"{(int)Math.Round(durSec) / 60} min {(int)Math.Round(durSec) % 60} s" : $"{durSec:0} s";
         if (seen.Count == 0) return $"{fileName} ({len}): the scene AI found nothing to describe.";
         if (seen.Count == 1) return $"{fileName} ({len}) shows {seen[0].Text} throughout.";
         var main = seen.OrderByDescending(s => s.Dur).First();
