@@ -428,7 +428,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 foreach (var a in vecs)
                 {
                     if (!assigned.Add(a.P)) continue;
-                    var group = vecs.Where(o => o.P != a.P && SemanticSearchEngine.Cosine(a.V, o.V) > 0.965)
+                    var group = vecs.Where(o => !assigned.Contains(o.P) && SemanticSearchEngine.Cosine(a.V, o.V) > 0.965)
                         .Select(o => o.P).ToList();
                     if (group.Count > 0) { group.Insert(0, a.P); foreach (var gp in group) assigned.Add(gp); groups.Add(group); }
                 }
