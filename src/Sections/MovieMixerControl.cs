@@ -337,6 +337,7 @@ public sealed class MovieMixerControl : UserControl
             {
                 ct.ThrowIfCancellationRequested();
                 var src = _sources[i];
+                int k = i;   // the progress callbacks run later, when i may have moved on
                 SetStatus($"AI watching {Path.GetFileName(src)}… ({i + 1}/{_sources.Count})");
                 var info = await Converter.ProbeAsync(ffmpeg, src, ct);
                 probes[src] = info;
@@ -348,10 +349,10 @@ public sealed class MovieMixerControl : UserControl
                     HasAudio = info.AudioStreams > 0,
                 };
                 var det = await AiEdit.DetectShotsAsync(ffmpeg, src, info, p, log,
-                    new Progress<double>(f => prog.Report((i + f) / _sources.Count * 0.7)), ct);
+                    new Progress<double>(f => prog.Report((k + f * 0.7) / _sources.Count)), ct);
                 var scored = await AiEdit.ScoreShotsAsync(ffmpeg, src, p, det.Shots, det.TinyFrames,
                     det.FrameCount, det.Fps, log,
-                    new Progress<double>(f => prog.Report((i + 0.7 + 0.3 * f) / _sources.Count)), ct);
+                    new Progress<double>(f => prog.Report((k + 0.7 + 0.3 * f) / _sources.Count)), ct);
                 perVideo.Add((src, scored));
             }
             var draft = AiEdit.BuildDraft(perVideo, _vibe);
