@@ -376,7 +376,7 @@ public sealed class MovieMixerControl : UserControl
                         ranked.Add((shot, i, pr));
                         if (pr > 0.5) peopleShots.Add(ShotKey(shot));
                     }
-                    draft = ranked.OrderByDescending(r => r.People).ThenBy(r => r.Order).Select(r => r.Shot).ToList();
+                    draft = ranked.OrderByDescending(r => r.People > 0.5).ThenBy(r => r.Order).Select(r => r.Shot).ToList();
                 }
                 catch (Exception ex) { AppendLog("People-first probe failed: " + ex.Message); }
             }
