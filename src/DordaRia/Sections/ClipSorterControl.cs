@@ -322,10 +322,10 @@ public sealed class ClipSorterControl : UserControl
                            $"-frames:v 1 -q:v 4 {ToolRecipes.Q(thumb)}";
                 await FfmpegRunner.RunAsync(ffmpeg, args, 1, new Progress<double>(_ => { }), new Progress<string>(_ => { }), CancellationToken.None);
             }
-            if (File.Exists(thumb) && ReferenceEquals(_queue[_cursor], cur))
+            if (File.Exists(thumb))
             {
                 cur.ThumbPath = thumb;
-                UpdateCard();
+                if (ReferenceEquals(_queue[_cursor], cur)) UpdateCard();
             }
         }
         catch { }
