@@ -203,6 +203,7 @@ public sealed class ClipSorterControl : UserControl
             {
                 ct.ThrowIfCancellationRequested();
                 var src = files[i];
+                int k = i;   // the progress callbacks run later, when i may have moved on
                 SetStatus($"AI finding shots in {Path.GetFileName(src)}… ({i + 1}/{files.Length})");
                 var info = await Converter.ProbeAsync(ffmpeg, src, ct);
                 var p = new ToolParams
@@ -211,9 +212,9 @@ public sealed class ClipSorterControl : UserControl
                     ClipDurationSec = info.Duration.TotalSeconds, HasAudio = info.AudioStreams > 0,
                 };
                 var det = await AiEdit.DetectShotsAsync(ffmpeg, src, info, p, null,
-                    new Progress<double>(f => prog.Report((i + f * 0.8) / files.Length)), ct);
+                    new Progress<double>(f => prog.Report((k + f * 0.8) / files.Length)), ct);
                 var scored = await AiEdit.ScoreShotsAsync(ffmpeg, src, p, det.Shots, det.TinyFrames, det.FrameCount, det.Fps, null,
-                    new Progress<double>(f => prog.Report((i + 0.8 + 0.2 * f) / files.Length)), ct);
+                    new Progress<double>(f => prog.Report((k + 0.8 + 0.2 * f) / files.Length)), ct);
                 foreach (var s in scored)
                     _queue.Add(new SortShot
                     {
