@@ -277,7 +277,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                     try
                     {
                         await FfmpegRunner.RunAsync(ffmpeg,
-                            $"-hide_banner -y -ss {t:0.###} -i \"{input}\" {vf}{map}-frames:v 1 -an -f rawvideo -pix_fmt rgb24 " + $"\"{raw}\"",
+                            $"-hide_banner -y -ss {t.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -i \"{input}\" {vf}{map}-frames:v 1 -an -f rawvideo -pix_fmt rgb24 " + $"\"{raw}\"",
                             2, new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct);
                         var bytes = await File.ReadAllBytesAsync(raw, ct);
                         if (bytes.Length >= frameBytes)
@@ -292,7 +292,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 }
                 var outp = OutPath(input, "poster", ".jpg");
                 await FfmpegRunner.RunAsync(ffmpeg,
-                    $"-hide_banner -y -ss {bestT:0.###} -i \"{input}\" -frames:v 1 -vf \"scale=1280:-2\" -q:v 3 \"{outp}\"",
+                    $"-hide_banner -y -ss {bestT.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -i \"{input}\" -frames:v 1 -vf \"scale=1280:-2\" -q:v 3 \"{outp}\"",
                     3, new Progress<double>(_ => { }), log, ct, outp);
                 AiMetaStore.Get(input).PosterFrame = outp;
                 AiMetaStore.Save();
@@ -528,7 +528,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                 foreach (var (s, e) in keeps)
                 {
                     var seg = Path.Combine(Path.GetTempPath(), $"keep_{Guid.NewGuid():N}.mp4");
-                    await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -ss {s:0.###} -t {e - s:0.###} -i \"{input}\" -c copy \"{seg}\"", e - s,
+                    await FfmpegRunner.RunAsync(ffmpeg, $"-hide_banner -y -ss {s.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -t {(e - s).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -i \"{input}\" -c copy \"{seg}\"", e - s,
                         new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct, seg);
                     segs.Add(seg);
                     prog.Report((double)++i / keeps.Count);
@@ -681,7 +681,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
                     try
                     {
                         await FfmpegRunner.RunAsync(ffmpeg,
-                            $"-hide_banner -y -ss {dur * frac:0.###} -i \"{input}\" -frames:v 1 -vf \"scale=480:270\" -an -f rawvideo -pix_fmt rgb24 " + $"\"{raw}\"",
+                            $"-hide_banner -y -ss {(dur * frac).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -i \"{input}\" -frames:v 1 -vf \"scale=480:270\" -an -f rawvideo -pix_fmt rgb24 " + $"\"{raw}\"",
                             3, new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct);
                         var rgb = await File.ReadAllBytesAsync(raw, ct);
                         if (rgb.Length >= 480 * 270 * 3) { total += QualityScorer.Score(rgb, 480, 270); n++; }
@@ -781,7 +781,7 @@ public sealed class AiLabControl : UserControl, ISectionLifecycle
         {
             var (vf, map) = ToolRecipes.WithSourceUnwrap(tp, "scale=320:320,format=rgb24");
             await FfmpegRunner.RunAsync(ffmpeg,
-                $"-hide_banner -y -ss {atSec:0.###} -i \"{source}\" {vf}{map}-frames:v 1 -an -f rawvideo -pix_fmt rgb24 \"{raw}\"",
+                $"-hide_banner -y -ss {atSec.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} -i \"{source}\" {vf}{map}-frames:v 1 -an -f rawvideo -pix_fmt rgb24 \"{raw}\"",
                 2, new Progress<double>(_ => { }), new Progress<string>(_ => { }), ct);
             var bytes = await File.ReadAllBytesAsync(raw, ct);
             if (bytes.Length < 320 * 320 * 3) return 0.2;
