@@ -159,7 +159,9 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
 
         try
         {
-            _engine = await PlayerEngine.OpenAsync(ToolPaths.FfmpegPath, path, ct).ConfigureAwait(true);
+            var engine = await PlayerEngine.OpenAsync(ToolPaths.FfmpegPath, path, ct).ConfigureAwait(true);
+            ct.ThrowIfCancellationRequested(); // a newer open has taken over
+            _engine = engine;
             _engine.FrameReady += OnFrame;
             _engine.PlaybackEnded += OnEnded;
             _engine.PlaybackError += OnError;
