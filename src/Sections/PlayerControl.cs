@@ -172,7 +172,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
             ApplyViewMode();
             _viewer360.ResetView();
             _playing = false;
-            await TogglePlayAsync().ConfigureAwait(true);
+            if (Visible) await TogglePlayAsync().ConfigureAwait(true); // left while loading: it waits for Play
             _uiTimer.Start();
         }
         catch (OperationCanceledException) { }
