@@ -132,7 +132,7 @@ public sealed class PlayerEngine : IAsyncDisposable
                 if (!await pipe.ReadAsync(frame, run.Token).ConfigureAwait(false)) break;
                 var wait = TimeSpan.FromSeconds(n / _fps) - clock.Elapsed;
                 if (wait > TimeSpan.Zero) await Task.Delay(wait, run.Token).ConfigureAwait(false);
-                Interlocked.Exchange(ref _shown, n);
+                lock (_gate) { if (run.IsCancellationRequested) break; Interlocked.Exchange(ref _shown, n); } // not over a stop's reset
                 FrameReady?.Invoke(frame);
             }
         }
