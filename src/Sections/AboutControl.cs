@@ -225,7 +225,9 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
                 Cursor = Cursors.Hand,
                 BorderStyle = ThemeManager.AccentName == a.Name ? BorderStyle.Fixed3D : BorderStyle.FixedSingle
             };
-            Theme.Tip(new ToolTip(), sw, a.Name);
+            var tip = new ToolTip();
+            Theme.Tip(tip, sw, a.Name);
+            sw.Disposed += (_, _) => tip.Dispose();
             sw.Click += (_, _) => { ThemeManager.SetAccent(a.Name); ToastHost.Show("Accent: " + a.Name, ToastKind.Success, 3200); BuildUiRefresh(); };
             accentRow.Controls.Add(sw);
         }
@@ -269,6 +271,7 @@ public sealed class AboutControl : UserControl, ISectionLifecycle
 
     private void BuildUiRefresh()
     {
+        foreach (var c in Controls.Cast<Control>().ToArray()) c.Dispose();
         Controls.Clear();
         BuildUi();
     }
