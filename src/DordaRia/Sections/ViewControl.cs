@@ -143,6 +143,7 @@ void main()
 
     // Loaded photo.
     private string? _photoPath;
+    private string? _shownPath; // the last photo that decoded: the one on screen
     private int _photoW;
     private int _photoH;
 
@@ -331,6 +332,7 @@ void main()
             (System.Drawing.Bitmap? bmp, string? error, int w, int h, bool isEquirect) = t.Result;
             if (error != null || bmp == null)
             {
+                _photoPath = _shownPath; // the HUD keeps naming the photo still shown
                 ShowError(error ?? "Couldn't open that photo.");
                 UpdateChrome();
                 return;
@@ -340,6 +342,7 @@ void main()
             // picked a second photo before it got uploaded.
             _pendingBitmap?.Dispose();
             _pendingBitmap = bmp;
+            _shownPath = path;
             _photoW = w;
             _photoH = h;
             _photoIsEquirect = isEquirect;
