@@ -340,7 +340,13 @@ public sealed class MainForm : Form
 
         if (section is ISectionLifecycle life)
         {
-            try { life.OnShow(); } catch { }
+            try { life.OnShow(); }
+            catch (Exception ex)
+            {
+                Program.Log($"Section '{key}' failed to start when shown: {ex}");
+                SetStatus(nav.Label + " couldn't start — details are in the startup log.");
+                return;
+            }
         }
         SetStatus(nav.Label + " ready.");
     }
