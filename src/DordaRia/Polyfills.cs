@@ -235,6 +235,7 @@ static class Polyfills
                     b.LostFocus += (_, _) => Sync();
                     b.BackColorChanged += (_, _) => Sync();
                     b.Controls.Add(l);
+                    Sync();
                     return l;
                 });
                 hint.Text = value;
