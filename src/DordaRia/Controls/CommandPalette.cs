@@ -70,11 +70,15 @@ public sealed class CommandPalette : Form
         using var bg = new SolidBrush(sel ? Theme.AccentDim : Theme.Bg2);
         e.Graphics.FillRectangle(bg, e.Bounds);
         using var glyph = new SolidBrush(sel ? Theme.Accent : Theme.TextDim);
-        e.Graphics.DrawString(entry.Glyph, Theme.Ui(14f), glyph, new RectangleF(e.Bounds.X + 10, e.Bounds.Y, 30, e.Bounds.Height), new System.Drawing.StringFormat { LineAlignment = System.Drawing.StringAlignment.Center });
+        using var glyphFont = Theme.Ui(14f);
+        using var middle = new System.Drawing.StringFormat { LineAlignment = System.Drawing.StringAlignment.Center };
+        e.Graphics.DrawString(entry.Glyph, glyphFont, glyph, new RectangleF(e.Bounds.X + 10, e.Bounds.Y, 30, e.Bounds.Height), middle);
         using var title = new SolidBrush(Theme.Text);
-        e.Graphics.DrawString(entry.Title, Theme.Ui(11f, FontStyle.Bold), title, new RectangleF(e.Bounds.X + 44, e.Bounds.Y + 2, e.Bounds.Width - 54, 22));
+        using var titleFont = Theme.Ui(11f, FontStyle.Bold);
+        e.Graphics.DrawString(entry.Title, titleFont, title, new RectangleF(e.Bounds.X + 44, e.Bounds.Y + 2, e.Bounds.Width - 54, 22));
         using var hint = new SolidBrush(Theme.TextFaint);
-        e.Graphics.DrawString(entry.Hint, Theme.Ui(9f), hint, new RectangleF(e.Bounds.X + 44, e.Bounds.Y + 21, e.Bounds.Width - 54, 16));
+        using var hintFont = Theme.Ui(9f);
+        e.Graphics.DrawString(entry.Hint, hintFont, hint, new RectangleF(e.Bounds.X + 44, e.Bounds.Y + 21, e.Bounds.Width - 54, 16));
     }
 
     private void ActivateSelected()
