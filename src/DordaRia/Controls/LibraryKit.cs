@@ -34,7 +34,8 @@ public class DropOverlay : Control
         using var pen = new Pen(Theme.Accent, 2) { DashStyle = DashStyle.Dash };
         using var path = Theme.RoundedRect(new Rectangle(12, 12, Width - 25, Height - 25), 16);
         e.Graphics.DrawPath(pen, path);
-        TextRenderer.DrawText(e.Graphics, "⬇  " + Text, Theme.Ui(14f, FontStyle.Bold), ClientRectangle, Theme.Text,
+        using var font = Theme.Ui(14f, FontStyle.Bold);
+        TextRenderer.DrawText(e.Graphics, "⬇  " + Text, font, ClientRectangle, Theme.Text,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
     }
 }
