@@ -159,7 +159,9 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
 
         try
         {
-            _engine = await PlayerEngine.OpenAsync(ToolPaths.FfmpegPath, path, ct).ConfigureAwait(true);
+            var engine = await PlayerEngine.OpenAsync(ToolPaths.FfmpegPath, path, ct).ConfigureAwait(true);
+            ct.ThrowIfCancellationRequested(); // a newer open has taken over
+            _engine = engine;
             _engine.FrameReady += OnFrame;
             _engine.PlaybackEnded += OnEnded;
             _engine.PlaybackError += OnError;
@@ -170,7 +172,7 @@ public sealed class PlayerControl : UserControl, ISectionLifecycle
             ApplyViewMode();
             _viewer360.ResetView();
             _playing = false;
-            await TogglePlayAsync().ConfigureAwait(true);
+            if (Visible) await TogglePlayAsync().ConfigureAwait(true); // left while loading: it waits for Play
             _uiTimer.Start();
         }
         catch (OperationCanceledException) { }
